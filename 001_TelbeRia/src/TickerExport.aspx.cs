@@ -132,7 +132,7 @@ namespace TelbeRia
             {
                 SendError("Query", "Incorrect item path, couldn't parse signature");
             }
-            if (System.IO.Directory.Exists(m_sTickerPath + "\\" + m_sSign) == false)
+            if (System.IO.Directory.Exists(m_sTickerPath + dirSep + m_sSign) == false)
             {
                 SendError("Query", "Signature does not have a ticker folder configured");
             }
