@@ -78,6 +78,7 @@ namespace obrenex
           WebClient wc = new WebClient();
           Stream fs = wc.OpenRead(tpath);
           buf.append(readEverything2(fs,-1));
+          fs.Close();
         }
         else
         {
@@ -145,6 +146,7 @@ namespace obrenex
           WebClient wc = new WebClient();
           Stream fs = wc.OpenRead(tpath);
           buf.append(readEverything2(fs,-1));
+          fs.Close();
         }
         else
         {

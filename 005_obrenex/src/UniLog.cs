@@ -136,6 +136,10 @@ namespace obrenex
 		} //end Log(String)
       
 
+		public void DEBUG(String sText) {
+			Log("D", sText);
+		}
+
 		public void AddType(String sType) {
 	      m_sTypes = m_sTypes + sType;
 		} //end AddType(String)

@@ -17,7 +17,6 @@ namespace obrenex
     using System.Text;
     using System.Collections.Specialized;
     using Microsoft.Win32;
-    using EvreniaKernel.Crypt;
 
     /**
     *  udn-class for FENVODEX

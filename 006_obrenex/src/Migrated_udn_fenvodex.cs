@@ -30,11 +30,11 @@ namespace obrenex
 			}
 		}
 
-		protected new ASP.global_asax ApplicationInstance
+		protected new obrenex.Global ApplicationInstance
 		{
 			get
 			{
-				return ((ASP.global_asax)(this.Context.ApplicationInstance));
+				return ((obrenex.Global)(this.Context.ApplicationInstance));
 			}
 		}
 
@@ -796,6 +796,7 @@ namespace obrenex
 					FileStream fs = null;
 					fs = new FileStream(filename, System.IO.FileMode.Open);
 					sb.Append(udn_fenvodex.readEverything(fs, -1));
+					fs.Close();
 				}
 				else
 				{
@@ -817,6 +818,7 @@ namespace obrenex
 					Stream strm = client.OpenRead(filename);
 
 					sb.Append(udn_fenvodex.readEverything2(strm, -1));
+					strm.Close();
 				}
 				uLog.Log("Language selected="+lang+" fil: "+filename);
 
@@ -961,8 +963,8 @@ namespace obrenex
 						//If the value is off, remove that Dyncount val from Session
 						if(val.Equals("off"))
 						{
-							HttpContext.Current.Session.RemoveAt(i);
-							HttpContext.Current.Session.RemoveAt(i);
+							HttpContext.Current.Session.Remove("dyncnt_count");
+							HttpContext.Current.Session.Remove("dyncnt_sect");
 						}
 						else
 						{
@@ -978,8 +980,8 @@ namespace obrenex
 							catch(Exception)
 							{
 								//remove the param from session integer array - in fact remove the array
-								HttpContext.Current.Session.RemoveAt(i);
-								HttpContext.Current.Session.RemoveAt(i);
+								HttpContext.Current.Session.Remove("dyncnt_count");
+								HttpContext.Current.Session.Remove("dyncnt_sect");
 							}
 						}
 					}
