@@ -8,7 +8,7 @@ namespace QUARARIX
 	/// <summary>
 	/// Summary description for Exec.
 	/// </summary>
-	public class Exec
+	public partial class Exec
 	{
 
 		private FenmeroControl[] m_controls;

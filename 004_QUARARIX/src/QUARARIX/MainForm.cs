@@ -723,7 +723,7 @@ namespace QUARARIX
 					if (link.ID.Substring(0, 1) != "X" && link.ID.Substring(0, 1) != "Y")
 						nSel = Int32.Parse(link.Text);
 					ExecuteEvent(m_dwDlgID, m_controls, (int)Messages.WM_COMMAND, 0 ,0);
-					((Fenmero.ListControl)(m_controls[j].control)).SetPage(nSel);//set a selection change on the server
+					((ListControl)(m_controls[j].control)).SetPage(nSel);//set a selection change on the server
 				}
 				if (Global.m_cCommon[Global.GetSessionIndex()].m_session.m_bPhoneDevice)
 				{
@@ -731,7 +731,7 @@ namespace QUARARIX
 					{
 						wW = ((ListControlMob)(m_controls[j].control)).WantEvent();
 						((ListControlMob)(m_controls[j].control)).SetCurSelInternal(nSel);
-						ExecuteEvent(m_dwDlgID, m_controls, (int) Messages.APPLET_COMMAND, MemOp.PackStruct.MAKELONG((ushort)m_controls[j].nCtrlID, wW), m_controls[j].nCtrlID);
+						ExecuteEvent(m_dwDlgID, m_controls, (int) Messages.APPLET_COMMAND, Fenmero.MemOp.PackStruct.MAKELONG((ushort)m_controls[j].nCtrlID, wW), m_controls[j].nCtrlID);
 					}
 				}
 				else
@@ -740,7 +740,7 @@ namespace QUARARIX
 					{
 						wW = ((ListControl)(m_controls[j].control)).WantEvent();
 						((ListControl)(m_controls[j].control)).SetCurSelInternal(nSel);
-						ExecuteEvent(m_dwDlgID, m_controls, (int) Messages.APPLET_COMMAND, MemOp.PackStruct.MAKELONG((ushort)m_controls[j].nCtrlID, wW), m_controls[j].nCtrlID);
+						ExecuteEvent(m_dwDlgID, m_controls, (int) Messages.APPLET_COMMAND, Fenmero.MemOp.PackStruct.MAKELONG((ushort)m_controls[j].nCtrlID, wW), m_controls[j].nCtrlID);
 					}
 				}
 			}
@@ -761,7 +761,7 @@ namespace QUARARIX
 				}
 				if (j == m_controls.Length) return;
 				ExecuteEvent(m_dwDlgID, m_controls, (int)Messages.WM_COMMAND, 0 ,0);
-				((Fenmero.ListControl)(m_controls[j].control)).SetPage(nPage);//set a selection change on the server
+				((ListControl)(m_controls[j].control)).SetPage(nPage);//set a selection change on the server
 			}
 		}
 
@@ -783,7 +783,7 @@ namespace QUARARIX
 			{
 				if (m_controls[i].control == sender)
 				{
-					ExecuteEvent(m_dwDlgID, m_controls, (int) Messages.APPLET_COMMAND, MemOp.PackStruct.MAKELONG((ushort)m_controls[i].nCtrlID,1) , m_controls[i].nCtrlID);
+					ExecuteEvent(m_dwDlgID, m_controls, (int) Messages.APPLET_COMMAND, Fenmero.MemOp.PackStruct.MAKELONG((ushort)m_controls[i].nCtrlID,1) , m_controls[i].nCtrlID);
 					return;
 				}
 			}
@@ -807,7 +807,7 @@ namespace QUARARIX
 					{
 						slist = (SelectList)m_controls[j].control;
 						slist.SetCurSel(nSel);//force a selection change on the server
-						ExecuteEvent(m_dwDlgID, m_controls, (int) Messages.APPLET_COMMAND, MemOp.PackStruct.MAKELONG((ushort)m_controls[j].nCtrlID,2) , m_controls[j].nCtrlID);
+						ExecuteEvent(m_dwDlgID, m_controls, (int) Messages.APPLET_COMMAND, Fenmero.MemOp.PackStruct.MAKELONG((ushort)m_controls[j].nCtrlID,2) , m_controls[j].nCtrlID);
 						return;
 					}
 				}
@@ -821,7 +821,7 @@ namespace QUARARIX
 			{
 				if (m_controls[i].control == sender)
 				{
-					ExecuteEvent(m_dwDlgID, m_controls, (int) Messages.APPLET_COMMAND, MemOp.PackStruct.MAKELONG((ushort)m_controls[i].nCtrlID, 30) , m_controls[i].nCtrlID);					
+					ExecuteEvent(m_dwDlgID, m_controls, (int) Messages.APPLET_COMMAND, Fenmero.MemOp.PackStruct.MAKELONG((ushort)m_controls[i].nCtrlID, 30) , m_controls[i].nCtrlID);					
 					return;
 				}
 			}

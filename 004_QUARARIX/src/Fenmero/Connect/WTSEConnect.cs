@@ -1,13 +1,13 @@
 using System;
 using System.Net.Sockets;
 using System.Reflection;
-using QUARARIX;
 using Fenmero.Crypt;
 using Fenmero.MemOp;
 using Fenmero.Structs;
 
 namespace Fenmero.Connect
 {
+	using QUARARIX;
 	class WTSEConnect
 	{
 		const int HEADER_SIZE=8;

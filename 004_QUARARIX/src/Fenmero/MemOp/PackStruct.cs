@@ -1,10 +1,10 @@
 using System;
 using System.Security.Cryptography;
 using Fenmero.Structs;
-using QUARARIX;
 
 namespace Fenmero.MemOp
 {
+	using QUARARIX;
 	class PackStruct
 	{
 		unsafe public static void  MemCopy(byte[] src,int srcIndex,
@@ -138,7 +138,7 @@ namespace Fenmero.MemOp
 			}
 
 			ControlData cOne = new ControlData();
-			byte[] btAllControls = new byte[nModified * (2*4+2*2)];
+			byte[] btAllControls = new byte[nModified * ControlData.STRUCT_SIZE];
 
 			i = 0;
 			// make one big array
@@ -155,15 +155,15 @@ namespace Fenmero.MemOp
 							(ushort) controls[j].dwStateHigh);
 
 						MemCopy(cOne.ToByte(),0,btAllControls,
-							i,2*4+2*2);
-						i += 2*4+2*2;
+							i,ControlData.STRUCT_SIZE);
+						i += ControlData.STRUCT_SIZE;
 					}
 				}
 			}
 
 			nSize += 5*16;
 			nSize += 4*3;
-			nSize += (2*4+2*2) * nModified;
+			nSize += ControlData.STRUCT_SIZE * nModified;
 
 			byte[] btPro = new byte[nSize];
 
@@ -183,17 +183,17 @@ namespace Fenmero.MemOp
 		public Fenmero.Structs.ControlData [] ExtractControls(Fenmero.Structs.ProtoFld p, byte[] btData)
 		{
 			Fenmero.Structs.ControlData[] ct = new Fenmero.Structs.ControlData[p.nControls];
-			byte[] bt = new byte[(2*4+2*2)];
+			byte[] bt = new byte[ControlData.STRUCT_SIZE];
 			int off = p.nOffsetControls;
 			Fenmero.Structs.ControlData cd;
 
 			for(int i=0;i<p.nControls;i++)
 			{
-				MemCopy(btData,off,bt,0,(2*4+2*2));
+				MemCopy(btData,off,bt,0,ControlData.STRUCT_SIZE);
 				cd = new Fenmero.Structs.ControlData();
 				cd.FromByte(bt);
 				ct[i] = cd;
-				off += (2*4+2*2);
+				off += ControlData.STRUCT_SIZE;
 			}
 			return ct;
 		}
