@@ -282,7 +282,7 @@
 			}
 
 			//Handle ID-part of the tag ---------------------------
-			if (ut.getPos(actStr, "id")) {
+			if (ut.getPos(actStr, "id") && this.id != null) {
 				prevIx = 0;
 				qIx = this.id.IndexOf ('?');
 				dIx = anchor = this.id.IndexOf ('$');
