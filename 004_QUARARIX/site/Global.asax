@@ -1,0 +1,1 @@
+<%@ Application Inherits="QUARARIX.Global" Language="C#" %>
