@@ -97,7 +97,7 @@ namespace PyXML2Word
                     // so each line reads like Method (File.cs:42).
                     string file = System.IO.Path.GetFileName(frame.GetFileName());
                     description += string.Format("{0} ({1}:{2})\n",
-                        frame.GetMethod().Name,
+                        frame.GetMethod()?.Name,
                         file,
                         frame.GetFileLineNumber());
                 }
