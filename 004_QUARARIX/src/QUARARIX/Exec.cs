@@ -1391,11 +1391,11 @@ namespace QUARARIX
 				else {
 					sub = sStr;
 				}
-				// n = equal sign pos
-				n = sub.IndexOf("=");
-				if (n != -1) {
-					ctrlID = Int32.Parse(sub.Substring(0, n));
-					sel = Int32.Parse(sub.Substring(n+1));
+				// e = equal sign pos (n keeps the comma pos for the loop)
+				int e = sub.IndexOf("=");
+				if (e != -1) {
+					ctrlID = Int32.Parse(sub.Substring(0, e));
+					sel = Int32.Parse(sub.Substring(e+1));
 				}
 				else {
 					ctrlID = sel = -1;
