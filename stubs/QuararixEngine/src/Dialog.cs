@@ -26,6 +26,7 @@ namespace QuararixEngine
 		public const short NUMERIC = (short)Fenmero.Utils.Constants.INTYPE_NUMERIC;
 		public const int GRID_NOTIFY = (int)Fenmero.Global.SFS.SFS_NOTIFYSELC;
 		public const short RIGHT = (short)Fenmero.Global.DTA_RIGHT;
+		public const int NOSEL = -2;		// a grid without a selected row, as ListControl reports it
 		public const int INITIALIZE = (int)Messages.APPLET_INITIALIZE, COMMAND = (int)Messages.APPLET_COMMAND,
 			WM_COMMAND = (int)Messages.WM_COMMAND, TIMER = (int)Messages.APPLET_TIMER,
 			FRAMECMD = (int)Messages.APPLET_FRAMECMD, PDAOPTIMIZE = (int)Messages.APPLET_PDAOPTIMIZE,

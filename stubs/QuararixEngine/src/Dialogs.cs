@@ -13,14 +13,10 @@ namespace QuararixEngine
 		protected override void Build(string sArgs)
 		{
 			Title = "QUARARIX start";
+			Cy = 350;
 			GridHeader = new[] { "No", "Name", "Member", "Colour" };
 			GridMap = new[] { 0, 1, 2, 3 };
 			GridWidths = new short[] { 10, 40, 15, 20 };
-			if (S.Rows.Count == 0)
-			{
-				S.Rows.Add(new[] { "1", "Ada", "J", "Red" });
-				S.Rows.Add(new[] { "2", "Linus", "N", "Blue" });
-			}
 			Add(1, K.STATIC, 10, 10, 55, 10, "Name:", 0);
 			Add(2, K.EDIT, 70, 8, 100, 12, "", K.TABSTOP | K.TEXTCHANGE);
 			Add(3, K.STATIC, 10, 26, 55, 10, "Password:", 0);
@@ -43,18 +39,18 @@ namespace QuararixEngine
 			Add(15, K.TABPAGE, 10, 102, 300, 40, "", 0).Hidden = true;
 			Add(16, K.STATIC, 4, 4, 290, 10, "Type a name, tick Member and press Compute.", 0).Parent = 14;
 			Add(17, K.TEXT, 4, 4, 290, 32, "", K.TABSTOP).Parent = 15;
-			Add(10, K.GRID, 10, 146, 300, 80, "", K.GRID_NOTIFY);
-			Button(20, 10, 236, "&Compute");
-			Button(21, 75, 236, "C&lear rows");
-			Button(22, 140, 236, "&Second dialog");
-			Button(23, 205, 236, "&Timer");
-			Button(24, 270, 236, "&Frames");
-			Button(25, 335, 236, "&Quit");
-			Add(30, K.STATIC, 10, 256, 400, 10, "", 0);
-			Add(31, K.STATIC, 10, 268, 400, 10, "No timer set.", 0);
-			Add(32, K.STATIC, 10, 280, 400, 10, "", 0);
-			Add(33, K.STATIC, 10, 292, 400, 10, "", 0);
-			Add(34, K.STATIC, 10, 304, 400, 10, "", 0);
+			Add(10, K.GRID, 10, 146, 300, 80, "", K.GRID_NOTIFY).State = K.NOSEL;
+			Button(20, 10, 262, "&Compute");
+			Button(21, 75, 262, "C&lear rows");
+			Button(22, 140, 262, "&Second dialog");
+			Button(23, 205, 262, "&Timer");
+			Button(24, 270, 262, "&Frames");
+			Button(25, 335, 262, "&Quit");
+			Add(30, K.STATIC, 10, 282, 400, 10, "", 0);
+			Add(31, K.STATIC, 10, 294, 400, 10, "No timer set.", 0);
+			Add(32, K.STATIC, 10, 306, 400, 10, "", 0);
+			Add(33, K.STATIC, 10, 318, 400, 10, "", 0);
+			Add(34, K.STATIC, 10, 330, 400, 10, "", 0);
 			FocusId = 2;
 		}
 
@@ -80,6 +76,7 @@ namespace QuararixEngine
 					if (x.MsgBox("Delete all " + n + " grid rows?", "Clear rows", K.YESNO) == K.YES)
 					{
 						S.Rows.Clear();
+						Find(10).State = K.NOSEL;
 						x.Set(Find(10));
 						SetText(x, 30, "Deleted " + n + " row(s).");
 					}
@@ -218,7 +215,7 @@ namespace QuararixEngine
 			Add(1, K.STATIC, 4, 4, 190, 10, "", 0);
 			Add(2, K.EDIT, 4, 18, 120, 12, "", K.TABSTOP);
 			Button(3, 130, 18, "&Add");
-			Add(4, K.GRID, 4, 34, 190, 96, "", 0);
+			Add(4, K.GRID, 4, 34, 190, 96, "", K.GRID_NOTIFY).State = K.NOSEL;
 			Add(6, K.STATIC, 4, 134, 190, 10, "", 0);
 			Button(5, 4, 148, "&Quit");
 			FocusId = 2;

@@ -34,6 +34,8 @@ namespace QuararixEngine
 			m_listener = l;
 			m_users = users;
 			m_onClose = onClose;
+			Rows.Add(new[] { "1", "Ada", "J", "Red" });
+			Rows.Add(new[] { "2", "Linus", "N", "Blue" });
 		}
 
 		public int Port { get { return ((IPEndPoint)m_listener.LocalEndpoint).Port; } }
