@@ -202,4 +202,12 @@ public class ConnectTests
 		Assert.Equal(ProtoFld.CODE_QUIT, Post(s, (int)Messages.APPLET_COMMAND, 25).nOpCode);
 		Assert.False(s.m_c.LoadForm("aspmain.d", "", 0));		// the engine session has ended
 	}
+
+	[Fact]
+	public void Session_end_sends_quit_and_the_engine_session_ends()
+	{
+		FenmeroSession s = Started();
+		s.DisConnect(0);
+		Assert.False(s.m_c.LoadForm("aspmain.d", "", 0));
+	}
 }

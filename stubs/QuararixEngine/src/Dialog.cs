@@ -266,8 +266,10 @@ namespace QuararixEngine
 			p.nOpCode = K.BLCK_MSGBOX;
 			p.nUnionVar = ProtoFld.STRUCT_SIZE;
 			int nMsg = ProtoFld.STRUCT_SIZE + 12;
-			return Block(p, new Pack().Int(nFlags).Int(nMsg).Int(nMsg + Wire.Ansi.GetByteCount(sMsg) + 1)
-				.CStr(sMsg).CStr(sTitle)).nCtrlCurr;
+			ProtoFld a = Block(p, new Pack().Int(nFlags).Int(nMsg).Int(nMsg + Wire.Ansi.GetByteCount(sMsg) + 1)
+				.CStr(sMsg).CStr(sTitle));
+			if (a.nOpCode == ProtoFld.CODE_QUIT) Quit = true;	// the web session ended while the box waited
+			return a.nCtrlCurr;
 		}
 
 		public void SetTimer(int nMs)

@@ -32,13 +32,14 @@ namespace QuararixEngine
 		public Session(TcpListener l, Dictionary<string, string> users, Action<Session> onClose)
 		{
 			m_listener = l;
+			Port = ((IPEndPoint)l.LocalEndpoint).Port;
 			m_users = users;
 			m_onClose = onClose;
 			Rows.Add(new[] { "1", "Ada", "J", "Red" });
 			Rows.Add(new[] { "2", "Linus", "N", "Blue" });
 		}
 
-		public int Port { get { return ((IPEndPoint)m_listener.LocalEndpoint).Port; } }
+		public readonly int Port;
 
 		public void Start()
 		{
@@ -99,6 +100,7 @@ namespace QuararixEngine
 				default: ans = Error(K.ERR_EVENT, "Unknown request " + p.nOpCode); break;
 			}
 			Console.WriteLine("session {0}: op {1} -> {2} bytes", Port, p.nOpCode, ans.Length);
+			if (m_bEnd) m_listener.Stop();		// the session's last answer: no more connections
 			Wire.Write(s, ans, false);
 		}
 
