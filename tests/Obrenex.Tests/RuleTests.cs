@@ -1,0 +1,246 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Web;
+using System.Web.SessionState;
+using obrenex;
+using Xunit;
+
+namespace Obrenex.Tests
+{
+    /// <summary>The rules the page's jobs rest on, through the page's own classes.</summary>
+    public class RuleTests : IDisposable
+    {
+        readonly string dir = Path.Combine(Path.GetTempPath(), "obrenex-rules-" + Guid.NewGuid().ToString("N"));
+
+        public RuleTests()
+        {
+            Directory.CreateDirectory(dir);
+            udn_fenvodex.uLog = new UniLog(dir + "/", "log.txt", 0, "");
+            HttpContext ctx = new HttpContext(new HttpRequest("", "http://127.0.0.1/udn_fenvodex.aspx", ""), new HttpResponse(new StringWriter()));
+            SessionStateUtility.AddHttpSessionStateToContext(ctx, new HttpSessionStateContainer("S1", new SessionStateItemCollection(),
+                new HttpStaticObjectsCollection(), 20, true, HttpCookieMode.UseCookies, SessionStateMode.InProc, false));
+            HttpContext.Current = ctx;
+        }
+
+        public void Dispose()
+        {
+            HttpContext.Current = null;
+            Directory.Delete(dir, true);
+        }
+
+        const char S = (char)1;
+        static readonly string ItemsReply = "2" + S + "fenmero.STATUS=0" + S + "fenmero.SECTION=page" + S + "fenmero.COUNT=0" + S + "fenmero.SECTIONEND=page"
+            + S + "fenmero.SECTION=items" + S + "fenmero.COUNT=3" + S + "$HEAD=Fruit"
+            + S + "fenmero.RECORD=1" + S + "$NAME=apple" + S + "$PRICE=12" + S + "$STOCK=5" + S + "$ID=7"
+            + S + "fenmero.RECORD=2" + S + "$NAME=pear" + S + "$PRICE=0" + S + "$STOCK=0" + S + "$ID=8"
+            + S + "fenmero.RECORD=3" + S + "$NAME=plum" + S + "$PRICE=3" + S + "$STOCK=" + S + "$ID=9"
+            + S + "fenmero.SECTIONEND=items";
+
+        static FenbezoReply Reply(string packet)
+        {
+            FenbezoReply r = new FenbezoReply("S1", packet, false);
+            Assert.True(r.parsePacket());
+            return r;
+        }
+
+        string Render(string template, FenbezoReply reply, string status = "0", string name = "t")
+        {
+            File.WriteAllText(Path.Combine(dir, name + ".htm"), template);
+            StringWriter w = new StringWriter();
+            Assert.True(new FenbezoParse(false, "sv", "", false).ParseHtmlFile(reply, w, "127.0.0.1/", "", name, dir + "/", status, false));
+            return w.ToString();
+        }
+
+        string[] Scan(string template, params string[] posted)
+        {
+            File.WriteAllText(Path.Combine(dir, "t.htm"), template);
+            FenbezoData q = new FenbezoData();
+            q.setInit(0);
+            foreach (string p in posted) q.addPar(p);
+            Assert.True(new FenbezoParse(false, "sv", "", false).ScanHtmlFile(q, "127.0.0.1/", "", "t.htm", dir + "/", false));
+            string[] lines = new string[q.getParCount()];
+            for (int i = 0; i < lines.Length; i++) lines[i] = q.getTag(i);
+            return lines;
+        }
+
+        [Fact]
+        public void ReplyKeepsHeaderSectionFieldsAndRecords()
+        {
+            FenbezoReply r = Reply(ItemsReply);
+            Assert.Equal(FenbezoReply.RESULT, r.getType());
+            Assert.Equal("0", r.find("fenmero.STATUS"));
+            r.find_SectionInit("items");
+            Assert.Equal(3, r.getSectionRecordCount());
+            Assert.Equal("Fruit", r.findinRecord("$HEAD", 0));
+            Assert.Equal("3", r.findinRecord("fenmero.COUNT", 0));
+            Assert.Equal("pear", r.findinRecord("$NAME", 2));
+            Assert.Equal("9", r.findinRecord("$ID", 3));
+            Assert.Equal("", r.findinRecord("$NAME", 4));
+            Assert.Equal("12", r.findRecordInSection("items", "$PRICE", 1));
+            r.find_SectionInit("page");
+            Assert.Equal(0, r.getSectionRecordCount());
+        }
+
+        [Fact]
+        public void ReplyTypesAreTheFirstItem()
+        {
+            Assert.Equal(FenbezoReply.TIMEOUT, Reply("3" + S + "fenmero.STATUS=902").getType());
+            FenbezoReply e = Reply("4" + S + "fenmero.STATUS=17");
+            Assert.Equal(FenbezoReply.ERROR, e.getType());
+            Assert.Equal("17", e.find("fenmero.STATUS"));
+            FenbezoReply none = new FenbezoReply(false);
+            none.setPacketERROR();
+            Assert.True(none.parsePacket()); // a lost reply reads as an error reply
+            Assert.Equal(FenbezoReply.ERROR, none.getType());
+        }
+
+        [Fact]
+        public void ScanTurnsSectionsAndFieldsIntoRequestLines()
+        {
+            string[] lines = Scan("<html><body><SECTION NAME=\"items\" COMMAND=\"select\" DATABASE=\"items\" INDEX=\"$NAME\" KEY=\"[$ID]\" COUNT=\"5\" BETA=\"b\">"
+                + "<RECORD name=\"r\">$NAME [$PRICE:I8] [$NAME:U] <IF name=\"$STOCK\" op=\"greater\" value=\"0\">x</IF>"
+                + "<A HREF=\"../udn_fenvodex.aspx?fenmero.PAGE=h_item.htm&$ID\">s</A><INPUT TYPE=\"hidden\" NAME=\"$NR\" VALUE=\"\"></RECORD></SECTION></body></html>",
+                "$ID=7");
+            Assert.Equal(new[] { "$ID=7", "fenmero.SECTION=items", "fenmero.COMMAND=select", "fenmero.DATABASE=items", "fenmero.INDEX=$NAME",
+                "fenmero.KEY=7", "fenmero.COUNT=5", "fenmero.BETA=b", "fenmero.RECORD=1", "fenmero.RETFIELD=$NAME", "fenmero.RETFIELD=$PRICE",
+                "fenmero.RETFIELD=$STOCK", "fenmero.RETFIELD=$ID", "fenmero.RETFIELD=$NR", "fenmero.RECORDEND=1", "fenmero.SECTIONEND=items" }, lines);
+            // no KEY line without KEY, COUNT -1 without COUNT
+            string[] bare = Scan("<SECTION NAME=\"a\" DATABASE=\"d\"></SECTION>");
+            Assert.Contains("fenmero.COUNT=-1", bare);
+            Assert.DoesNotContain(bare, l => l.StartsWith("fenmero.KEY"));
+        }
+
+        [Fact]
+        public void ParseRepeatsRecordsAndFillsFields()
+        {
+            string html = Render("<html><head></head><body><SECTION NAME=\"items\"><h1>$HEAD</h1><RECORD name=\"r\"><li><RECIX>:$NAME=[$PRICE:Z]</li></RECORD></SECTION>$NAME</body></html>", Reply(ItemsReply));
+            Assert.Contains("<BASE HREF=\"http://127.0.0.1/\" />", html);
+            Assert.Contains("<h1>Fruit</h1><li>1:apple=12</li><li>2:pear=</li><li>3:plum=3</li>", html);
+            Assert.EndsWith("$NAME</body></html>", html); // outside a section a field stays as it is
+            // COUNT on the section tag caps the records shown
+            Assert.Contains("<li>apple</li><li>pear</li></ul>", Render("<body><SECTION NAME=\"items\" COUNT=\"2\"><ul><RECORD name=\"r\"><li>$NAME</li></RECORD></ul></SECTION></body>", Reply(ItemsReply)));
+        }
+
+        [Fact]
+        public void ParseFailsWhenTheReplyLacksASection()
+        {
+            File.WriteAllText(Path.Combine(dir, "t.htm"), "<body><SECTION NAME=\"other\">x</SECTION></body>");
+            Assert.False(new FenbezoParse(false, "sv", "", false).ParseHtmlFile(Reply(ItemsReply), new StringWriter(), "127.0.0.1/", "", "t.htm", dir + "/", "0", false));
+        }
+
+        [Fact]
+        public void ErrorStatusEndsThePageWithShowSysStat()
+        {
+            HttpContext.Current.Session["ERRET"] = "more";
+            string html = Render("<html><head></head><body><p id=\"stat\"></p></body></html>", null, "0802;h_list.htm", "sys_stat");
+            Assert.Contains("<script src=\"script/uj_ln_sv.js\"></script>", html);
+            Assert.EndsWith("<script>showSys_STAT('0802;h_list.htm','','','more','" + udn_fenvodex.m_iSessionTimeout + "');</script></body></html>", html);
+        }
+
+        [Theory]
+        [InlineData("equal", "Apple", "apple", true)]
+        [InlineData("not_equal", "apple", "pear", true)]
+        [InlineData("greater", "10", "9", true)]     // numbers compare as numbers
+        [InlineData("greater", "b", "a", true)]      // else as text
+        [InlineData("less", "2.5", "10.0", true)]
+        [InlineData("greater_or_equal", "5", "5", true)]
+        [InlineData("less_or_equal", "6", "5", false)]
+        [InlineData("startswith", "Banana", "ban", true)]
+        [InlineData("endswith", "Banana", "NA", true)]
+        [InlineData("contains", "Banana", "nan", true)]
+        [InlineData("empty", "", "", true)]
+        [InlineData("not_empty", "", "", false)]
+        public void IfOperators(string op, string field, string value, bool expected)
+        {
+            Assert.Equal(expected, new IFTag("<IF name=\"$X\">").Expression(field, op, value));
+        }
+
+        [Fact]
+        public void IfElseIfElseChooseOneBranchPerRecord()
+        {
+            string html = Render("<body><SECTION NAME=\"items\"><RECORD name=\"r\">(<IF name=\"$STOCK\" op=\"greater\" value=\"0\">in<ELSEIF name=\"$STOCK\" op=\"equal\" value=\"0\">out<ELSE>none</IF>"
+                + "<IF name=\"index\" op=\"equal\" value=\"2\">*</IF><IF name=\"$PRICE\" op=\"not_empty\" value=\"\" && name=\"$STOCK\" op=\"empty\" value=\"\">!</IF>)</RECORD>"
+                + "<IF name=\"count\" op=\"equal\" value=\"3\">three</IF><IF name=\"sess.WHO\" op=\"equal\" value=\"anna\">anna</IF></SECTION></body>", Reply(ItemsReply).WithSession("WHO", "Anna"));
+            Assert.Equal("<body>(in)(out*)(none!)threeanna</body>", html);
+        }
+
+        [Fact]
+        public void FieldFormats()
+        {
+            FenbezoReply r = new FenbezoReply(false);
+            Func<string, string[], string> f = (v, codes) => r.formatVariable(v, new ArrayList(codes));
+            Assert.Equal("APPLE", f("apple", new[] { "U" }));
+            Assert.Equal("   apple", f(" Apple", new[] { "I8" }));
+            Assert.Equal("ple", f("apple", new[] { "I3" }));
+            Assert.Equal("Apple", f("aPPLE", new[] { "X3" }));
+            Assert.Equal("", f("0", new[] { "Z" }));
+            Assert.Equal("it\\'s", f("it's", new[] { "W1" }));
+            Assert.Equal("a%32b%43", f("a b+", new[] { "W3" }));
+            Assert.Equal("a\r\nb", f("a<BR>b", new[] { "W4" }));
+            Assert.Equal("   APPLE", f("apple", new[] { "I8", "U" }));
+            // the page splits "[$X:UI8]" into the codes U, I8
+            Assert.Contains("<b>   APPLE</b>", Render("<body><SECTION NAME=\"items\"><RECORD name=\"r\"><IF name=\"index\" op=\"equal\" value=\"1\"><b>[$NAME:I8U]</b></IF></RECORD></SECTION></body>", Reply(ItemsReply)));
+        }
+
+        [Fact]
+        public void LinksAndInputsAreRewrittenPerRecord()
+        {
+            string html = Render("<body><SECTION NAME=\"items\"><RECORD name=\"r\"><A HREF=\"../udn_fenvodex.aspx?fenmero.PAGE=h_item.htm&$ID\">$NAME</A>"
+                + "<INPUT TYPE=\"text\" NAME=\"$PRICE\" VALUE=\"$PRICE\"><INPUT TYPE=\"checkbox\" NAME=\"$STOCK\" VALUE=\"[$STOCK]\"></RECORD>"
+                + "<a href=\"x.htm?$ID\">plain</a><INPUT TYPE=\"text\" NAME=\"$HEAD\" VALUE=\"\"></SECTION></body>", Reply(ItemsReply));
+            Assert.Contains("<A HREF=\"../udn_fenvodex.aspx?fenmero.PAGE=h_item.htm&$ID=8\">pear</A>", html);
+            Assert.Contains("<INPUT TYPE=\"text\" NAME=\"$PRICE(2)\" VALUE=\"0\">", html);
+            Assert.Contains("<INPUT TYPE=\"checkbox\" NAME=\"$STOCK(1)\" VALUE=\"5\">", html);
+            // outside the records: section fields, no index on the name
+            Assert.Contains("<INPUT TYPE=\"text\" NAME=\"$HEAD\" VALUE=\"Fruit\">", html);
+            Assert.Contains("<a href=\"x.htm?$ID=\">plain</a>", html);
+        }
+
+        [Fact]
+        public void TreeSectionBuildsNestedListAndWordlist()
+        {
+            string reply = "2" + S + "fenmero.STATUS=0" + S + "fenmero.SECTION=menu" + S + "fenmero.COUNT=4"
+                + S + "fenmero.RECORD=1" + S + "$LE=1" + S + "$TY=0" + S + "$VA=1" + S + "$TX=Items"
+                + S + "fenmero.RECORD=2" + S + "$LE=2" + S + "$TY=1" + S + "$VA=l.htm" + S + "$TX=List"
+                + S + "fenmero.RECORD=3" + S + "$LE=2" + S + "$TY=1" + S + "$VA=f.htm" + S + "$TX=Find"
+                + S + "fenmero.RECORD=4" + S + "$LE=1" + S + "$TY=1" + S + "$VA=o.htm" + S + "$TX=Out"
+                + S + "fenmero.SECTIONEND=menu";
+            string html = Render("<body><SECTION NAME=\"menu\" COMMAND=\"treeviewmenu\" KEY=\"1\"></SECTION></body>", Reply(reply));
+            Assert.Contains("<ul class=\"treeviewmenu\"><li>Items<ul><li><a href=\"l.htm\">List</a></li><li><a href=\"f.htm\">Find</a></li></ul></li><li><a href=\"o.htm\">Out</a></li></ul>", html);
+            Assert.Contains("<ul class=\"wordlist\"><li><a href=\"f.htm\">Find</a></li><li><a href=\"l.htm\">List</a></li><li><a href=\"o.htm\">Out</a></li></ul>", html);
+            // "treeview" alone builds nothing
+            Assert.DoesNotContain("<ul", Render("<body><SECTION NAME=\"menu\" COMMAND=\"treeview\"></SECTION></body>", Reply(reply)));
+        }
+
+        [Fact]
+        public void LanguageTagsTakeTheSessionsTexts()
+        {
+            Hashtable lang = new Hashtable();
+            lang["save"] = "Save";
+            HttpContext.Current.Session["hLang"] = lang;
+            Assert.Equal("<body>Save Namn<input value=\"Save\"></body>", Render("<body>['Spara':save] ['Namn':name]<input value=\"['Spara':save]\"></body>", null));
+        }
+
+        [Fact]
+        public void CryptRoundTripWithThePagesKey()
+        {
+            string body = "1\rfenmero.SESSION=ABC\rlogin_NAME=anna\rfenmero.END=\r";
+            string sent = new UniCrypt().encrypt("<CRYPT_KEY>", body);
+            Assert.NotEqual(body, sent);
+            Assert.Equal(body.Length, sent.Length);
+            Assert.Equal('\r', sent[1]); // only printable characters are enciphered
+            Assert.Equal(body, new UniCrypt().decrypt("<CRYPT_KEY>", sent));
+            Assert.NotEqual(body, new UniCrypt().decrypt("other", sent));
+        }
+    }
+
+    static class ReplyExtensions
+    {
+        public static FenbezoReply WithSession(this FenbezoReply r, string key, string value)
+        {
+            HttpContext.Current.Session[key] = value;
+            return r;
+        }
+    }
+}
