@@ -2,10 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Web;
 using System.Web.Hosting;
 using System.Web.SessionState;
+using Fenmero.Connect;
 using Fenmero.MemOp;
 using Fenmero.Structs;
 using QUARARIX;
@@ -201,6 +205,39 @@ public class ConnectTests
 
 		Assert.Equal(ProtoFld.CODE_QUIT, Post(s, (int)Messages.APPLET_COMMAND, 25).nOpCode);
 		Assert.False(s.m_c.LoadForm("aspmain.d", "", 0));		// the engine session has ended
+	}
+
+	[Fact]
+	public void An_answer_that_arrives_in_pieces_is_read_to_its_end()
+	{
+		TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+		l.Start();
+		ProtoFld a = new ProtoFld();
+		a.nOffsetTexts = ProtoFld.STRUCT_SIZE;
+		byte[] answer = a.ToByte().Concat(Encoding.ASCII.GetBytes("the last words\0")).ToArray();
+		Thread t = new Thread(() =>
+		{
+			using (TcpClient c = l.AcceptTcpClient())
+			{
+				NetworkStream s = c.GetStream();
+				byte[] req = new byte[8 + ProtoFld.STRUCT_SIZE];
+				for (int n = 0; n < req.Length; n += s.Read(req, n, req.Length - n)) ;
+				byte[] pkt = Encoding.ASCII.GetBytes(answer.Length.ToString().PadLeft(8, '0')).Concat(answer).ToArray();
+				pkt[0] = 0;		// in the clear
+				s.Write(pkt, 0, pkt.Length - 5);
+				s.Flush();
+				Thread.Sleep(300);
+				s.Write(pkt, pkt.Length - 5, 5);
+			}
+		});
+		t.Start();
+		WTSEConnect w = new WTSEConnect();
+		w.SetINetAddr("127.0.0.1");
+		w.SetPort(((IPEndPoint)l.LocalEndpoint).Port, 0);
+		byte[] r = w.Connect(new PackStruct().MakeDisconnectPacket(new ProtoFld()));
+		t.Join();
+		l.Stop();
+		Assert.Equal("the last words", new PackStruct().ParseResult(r).GetErrMsg(r));
 	}
 
 	[Fact]

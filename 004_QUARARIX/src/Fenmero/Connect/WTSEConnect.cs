@@ -107,7 +107,7 @@ namespace Fenmero.Connect
 
             byte[] Buf = new byte[nBufSize];
 
-            while(nPacketSize>nBufPos && nBufSize>0)
+            while(nPacketSize+HEADER_SIZE>nBufPos && nBufSize>0)
             {
                 nBytes=stream.Read(Buf,nBufPos,nBufSize);
                 nBufPos+=nBytes;
