@@ -133,7 +133,7 @@ namespace QuararixEngine
 			}
 			else if (nMsg == K.COMMAND || nMsg == K.WM_COMMAND || nMsg == 0)
 			{
-				FocusId = wp & 0xffff;
+				if (Find(wp & 0xffff) != null) FocusId = wp & 0xffff;
 				Command(x, wp & 0xffff, (wp >> 16) & 0xffff);
 			}
 			else if (nMsg == K.TIMER) Timer(x);
