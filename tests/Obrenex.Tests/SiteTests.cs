@@ -1,0 +1,236 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+namespace Obrenex.Tests
+{
+    /// <summary>
+    /// Serves a copy of 005_obrenex/site with 005_obrenex/serve-obrenex (the data server stand-in on 9100,
+    /// nginx + fastcgi-mono-server4 on 8005), as README says.
+    /// </summary>
+    public sealed class ObrenexSite : IDisposable
+    {
+        public const string Page = "http://127.0.0.1:8005/udn_fenvodex.aspx";
+        public readonly string Root, Site;
+
+        public ObrenexSite()
+        {
+            Root = AppContext.BaseDirectory;
+            while (!File.Exists(Path.Combine(Root, "Enterprise.slnx"))) Root = Path.GetDirectoryName(Root);
+            Site = Path.Combine(Path.GetTempPath(), "obrenex-site-" + Guid.NewGuid().ToString("N"));
+            Copy(Path.Combine(Root, "005_obrenex", "site"), Site);
+            Start();
+        }
+
+        public void Start()
+        {
+            Run("005_obrenex/serve-obrenex", "start " + Site);
+            // The first request compiles the page; a 502 means the FastCGI server is not up yet.
+            for (int i = 0; i < 100; i++)
+            {
+                try { new Browser().Get("h_ix1.htm"); return; }
+                catch (WebException) { Thread.Sleep(300); }
+            }
+        }
+
+        public void Run(string script, string args)
+        {
+            ProcessStartInfo psi = new ProcessStartInfo("bash", Path.Combine(Root, script) + " " + args) { UseShellExecute = false };
+            psi.EnvironmentVariables["OBRENEX_NO_BUILD"] = "1";
+            using (Process p = Process.Start(psi)) p.WaitForExit();
+        }
+
+        static void Copy(string from, string to)
+        {
+            Directory.CreateDirectory(to);
+            foreach (string f in Directory.GetFiles(from)) File.Copy(f, Path.Combine(to, Path.GetFileName(f)));
+            foreach (string d in Directory.GetDirectories(from)) Copy(d, Path.Combine(to, Path.GetFileName(d)));
+        }
+
+        public void Dispose()
+        {
+            Run("005_obrenex/serve-obrenex", "stop");
+            try { Directory.Delete(Site, true); } catch (IOException) { }
+        }
+    }
+
+    /// <summary>One browser session (its own cookies).</summary>
+    public class Browser
+    {
+        static readonly Encoding Cp1252 = Encoding.GetEncoding(1252);
+        readonly CookieContainer cookies = new CookieContainer();
+
+        public string Get(string page, string query = "")
+        {
+            return Send(ObrenexSite.Page + "?fenmero.PAGE=" + page + query, null);
+        }
+
+        public string Post(params string[] pairs)
+        {
+            StringBuilder sb = new StringBuilder();
+            for (int i = 0; i < pairs.Length; i += 2)
+                sb.Append(i == 0 ? "" : "&").Append(HttpUtility(pairs[i])).Append('=').Append(HttpUtility(pairs[i + 1]));
+            return Send(ObrenexSite.Page, sb.ToString());
+        }
+
+        static string HttpUtility(string s) { return System.Web.HttpUtility.UrlEncode(s, Cp1252); }
+
+        string Send(string url, string form)
+        {
+            HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
+            req.CookieContainer = cookies;
+            req.UserAgent = "Mozilla/5.0 (X11; Linux x86_64)";
+            req.Timeout = 30000;
+            if (form != null)
+            {
+                req.Method = "POST";
+                req.ContentType = "application/x-www-form-urlencoded";
+                byte[] body = Encoding.ASCII.GetBytes(form);
+                using (Stream s = req.GetRequestStream()) s.Write(body, 0, body.Length);
+            }
+            using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
+            using (StreamReader r = new StreamReader(resp.GetResponseStream(), Cp1252))
+                return r.ReadToEnd();
+        }
+
+        /// <summary>The login form's transport encoding (script/login.js), which the page's decryptLogin undoes.</summary>
+        public static string Encode(string s)
+        {
+            int[] keep = { 196, 197, 198, 214, 216, 220, 228, 229, 230, 246, 248, 252 };
+            StringBuilder sb = new StringBuilder();
+            for (int i = 0; i < s.Length; i++)
+            {
+                int t = s[i];
+                if (Array.IndexOf(keep, t) < 0)
+                {
+                    t += s.Length - s.Length % (i + 1);
+                    if (Array.IndexOf(keep, t) >= 0) t -= 95;
+                }
+                sb.Append("&#").Append(t.ToString("000")).Append(';');
+            }
+            return sb.ToString();
+        }
+
+        public string Login(string page, string name, string password, params string[] more)
+        {
+            List<string> p = new List<string> { "fenmero.PAGE", page, "fenmero.ACTION", "login", "login_NAME", Encode(name), "login_PASSWORD", Encode(password) };
+            p.AddRange(more);
+            return Post(p.ToArray());
+        }
+
+        public static string Status(string html)
+        {
+            int i = html.IndexOf("showSys_STAT('");
+            return i < 0 ? null : html.Substring(i + 14, html.IndexOf(';', i) - i - 14);
+        }
+
+        public static int Rows(string html)
+        {
+            int n = 0;
+            for (int i = html.IndexOf("class=\"row\""); i >= 0; i = html.IndexOf("class=\"row\"", i + 1)) n++;
+            return n;
+        }
+    }
+
+    public class SiteTests : IClassFixture<ObrenexSite>
+    {
+        readonly ObrenexSite site;
+        public SiteTests(ObrenexSite site) { this.site = site; }
+
+        [Fact]
+        public void RendersARecordPageFilledFromTheServer()
+        {
+            Browser b = new Browser();
+            string html = b.Login("h_list.htm", "anna", "anna1");
+            Assert.Null(Browser.Status(html));
+            Assert.Contains("<BASE HREF=\"http://127.0.0.1:8005/t/\" />", html);
+            Assert.Equal(5, Browser.Rows(html)); // COUNT="5" of the 7 items, ordered by name
+            Assert.Contains("<tr class=\"row\"><td>1</td><td class=\"name\">Banan</td><td>BANAN</td><td>       3</td>\n<td>slut</td>", html);
+            Assert.Contains("<td class=\"name\">Citron</td><td>CITRON</td><td>       6</td>\n<td>i lager</td>", html);
+            Assert.Contains("<td class=\"name\">Dadel</td><td>DADEL</td><td>      25</td>\n<td>-</td>", html);
+            Assert.Contains("<A HREF=\"../udn_fenvodex.aspx?fenmero.PAGE=h_item.htm&$ID=3\">visa</A>", html);
+            Assert.Contains("<INPUT TYPE=\"hidden\" NAME=\"$ID(2)\" VALUE=\"3\">", html);
+            // the link's page: one record by KEY
+            string item = b.Get("h_item.htm", "&$ID=3");
+            Assert.Contains("<h1 class=\"name\">Citron</h1>", item);
+            Assert.Contains("<p>Pris 6 &middot; Lager 15</p>", item);
+            // the tree section
+            string tree = b.Get("h_tree.htm");
+            Assert.Contains("<ul class=\"treeviewmenu\"><li>Artiklar<ul><li><a href=\"1.1\">Lista</a></li>", tree);
+            Assert.Contains("<ul class=\"wordlist\"><li><a href=\"1.1\">Lista</a></li><li><a href=\"2.2\">Logga ut</a></li>", tree);
+        }
+
+        [Fact]
+        public void LoginWrongPasswordLoginRequiredAndLogout()
+        {
+            Assert.Equal("0801", Browser.Status(new Browser().Login("h_list.htm", "anna", "nope")));
+            Browser b = new Browser();
+            Assert.Contains("name=\"login_PASSWORD\"", b.Get("h_ix1.htm")); // the start page needs no login
+            string refused = b.Get("h_list.htm");
+            Assert.Equal("0802", Browser.Status(refused));
+            Assert.Contains("<script src=\"script/uj_ln_sv.js\"></script>", refused);
+            Assert.Equal(5, Browser.Rows(b.Login("h_list.htm", "bertil", "b3rtil")));
+            Assert.Equal(5, Browser.Rows(b.Get("h_list.htm")));
+            Assert.Contains("name=\"login_NAME\"", b.Get("h_ix1.htm", "&fenmero.ACTION=logout"));
+            Assert.Equal("0802", Browser.Status(b.Get("h_list.htm")));
+        }
+
+        [Fact]
+        public void ServerErrorsShowTheErrorPageWithTheirCode()
+        {
+            Browser b = new Browser();
+            b.Login("h_ix1.htm", "anna", "anna1");
+            Assert.Equal(2, Browser.Rows(b.Get("h_report.htm", "&$TABLE=orders")));
+            Assert.Equal("0901", Browser.Status(b.Get("h_report.htm", "&$TABLE=nosuch")));  // error reply
+            Assert.Equal("0902", Browser.Status(b.Get("h_report.htm", "&$TABLE=slow")));    // timeout reply
+            site.Run("stubs/ObrenexServer/start", "stop 9100");
+            try
+            {
+                Assert.Equal("0903", Browser.Status(b.Get("h_list.htm")));                 // server down
+            }
+            finally
+            {
+                site.Run("stubs/ObrenexServer/start", "9100");
+            }
+            Assert.Equal(5, Browser.Rows(b.Get("h_list.htm")));
+        }
+
+        [Fact]
+        public void MultiValueSessionValuesDynacountAndLanguage()
+        {
+            Browser b = new Browser();
+            b.Login("h_ix1.htm", "anna", "anna1", "sess.who", "Anna A");
+            string html = b.Post("fenmero.PAGE", "h_list.htm", "fenmero.ACTION", "update", "multivalue", "$ID,$QTY", "multiValueRow", "$ID",
+                "$ID(4)", "5", "$QTY(4)", "11", "$ID(5)", "6", "$QTY(5)", "12");
+            Assert.Contains("<INPUT TYPE=\"hidden\" NAME=\"$ID(4)\" VALUE=\"5\"><INPUT TYPE=\"text\" NAME=\"$QTY(4)\" VALUE=\"11\">", html);
+            Assert.Contains("<INPUT TYPE=\"hidden\" NAME=\"$ID(5)\" VALUE=\"6\"><INPUT TYPE=\"text\" NAME=\"$QTY(5)\" VALUE=\"12\">", html);
+            Assert.Contains("<p id=\"who\">Anna A</p>", html); // sess.who kept in the session
+            Assert.Equal(2, Browser.Rows(b.Get("h_list.htm", "&use_dynacount=1&dynacount_items=2")));
+            Assert.Equal(2, Browser.Rows(b.Get("h_list.htm", "&use_dynacount=1")));
+            Assert.Equal(5, Browser.Rows(b.Get("h_list.htm", "&use_dynacount=1&dynacount_items=off")));
+            Assert.Equal(5, Browser.Rows(b.Get("h_list.htm", "&use_dynacount=1")));
+            string en = b.Get("h_list.htm", "&fenmero.LANGUAGE=en");
+            Assert.Contains("<h1>Items</h1>", en);
+            Assert.Contains("<td>sold out</td>", en);
+            Assert.Contains("value=\"Save\"", en);
+            Assert.Contains("<p>Price 3 &middot; Stock 0</p>", b.Get("h_item.htm", "&$ID=2")); // kept for the session
+            Assert.Contains("<h1>Artiklar</h1>", b.Get("h_list.htm", "&fenmero.LANGUAGE=sv"));
+        }
+
+        [Fact]
+        public void PaymentReportIsForwardedAndAnswered()
+        {
+            Browser b = new Browser();
+            Assert.Equal("", b.Get("", "&action=payreport&fenmero.ACTION=cart.ORDERBET&$DT_NR=9&$ORDER_ID=1001").Trim()); // not a POST: refused
+            Assert.Contains("<!-- VerifyEasy_response:_OK -->", b.Post("action", "payreport", "fenmero.ACTION", "cart.ORDERBET", "$DT_NR", "555", "$ORDER_ID", "1002"));
+            string orders = b.Login("h_report.htm", "anna", "anna1", "$TABLE", "orders");
+            Assert.Contains("<td>1001</td><td>3</td><td>60</td><td>-</td>", orders);
+            Assert.Contains("<td>1002</td><td>5</td><td>24</td><td>betald</td>", orders);
+        }
+    }
+}
