@@ -70,6 +70,11 @@ namespace Obrenex.Tests
             return Send(ObrenexSite.Page + "?fenmero.PAGE=" + page + query, null);
         }
 
+        public string Open(string path)
+        {
+            return Send("http://127.0.0.1:8005/" + path, null);
+        }
+
         public string Post(params string[] pairs)
         {
             StringBuilder sb = new StringBuilder();
@@ -231,6 +236,31 @@ namespace Obrenex.Tests
             string orders = b.Login("h_report.htm", "anna", "anna1", "$TABLE", "orders");
             Assert.Contains("<td>1001</td><td>3</td><td>60</td><td>-</td>", orders);
             Assert.Contains("<td>1002</td><td>5</td><td>24</td><td>betald</td>", orders);
+        }
+
+        [Fact]
+        public void SessionEndLogsTheSessionOutOfTheRegister()
+        {
+            // This Mono never times InProc sessions out (its cache's expiry timer stays stopped), so a test
+            // page ends the session the way a timeout would: Session.Abandon raises Global.Session_End.
+            string config = Path.Combine(site.Site, "web.config"), original = File.ReadAllText(config);
+            File.WriteAllText(config, original.Replace("key=\"maxsessions\" value=\"50\"", "key=\"maxsessions\" value=\"1\""));
+            File.WriteAllText(Path.Combine(site.Site, "end.aspx"), "<%@ Page Language=\"C#\" %><% Session.Abandon(); %>ended");
+            site.Start();
+            try
+            {
+                Browser a = new Browser(), b = new Browser();
+                Assert.Equal(5, Browser.Rows(a.Login("h_list.htm", "anna", "anna1")));
+                Assert.Equal("0905", Browser.Status(b.Get("h_list.htm"))); // the register is full
+                Assert.Equal("ended", a.Open("end.aspx"));
+                Assert.Equal("0802", Browser.Status(b.Get("h_list.htm"))); // a's session left it
+                Assert.Equal("0802", Browser.Status(a.Get("h_list.htm")));
+            }
+            finally
+            {
+                File.WriteAllText(config, original);
+                site.Start();
+            }
         }
     }
 }
