@@ -8,7 +8,7 @@ function QxDateOk(v, fmt) {
 
 function DateCheck(id, fmt) {
 	var e = document.getElementById(id);
-	if (e && !QxDateOk(e.value, fmt)) { alert("Date as " + fmt); e.focus(); return false; }
+	if (e && !QxDateOk(e.value, fmt)) { alert("Date as " + fmt); return false; }
 	return true;
 }
 

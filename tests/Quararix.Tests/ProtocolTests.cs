@@ -199,6 +199,14 @@ namespace Quararix.Tests
         }
 
         [Fact]
+        public void GridSelectionsPostedBackInListAreReadToTheirEnd()
+        {
+            // List holds "ctrl=row,ctrl=row"; each post hands it back to the grids before the event
+            var t = System.Threading.Tasks.Task.Run(() => new QUARARIX.Exec().SetListControlSel(new FenmeroControl[0], "4=0,5=1"));
+            Assert.True(t.Wait(5000), "SetListControlSel did not finish");
+        }
+
+        [Fact]
         public void MessageBoxTextsAreReadAtTheirPacketOffsets()
         {
             // offsets count from the packet start; the description follows the 80-byte proto
