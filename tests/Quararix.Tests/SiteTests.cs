@@ -289,7 +289,7 @@ namespace Quararix.Tests
             Assert.StartsWith("Timer fired at ", b.Text("KR31"));
             b.Submit("KR24", "Frames");
             Assert.Equal("L,150,quararix.aspx?dlg=aspsecond.d", b.Field("Frames"));
-            Assert.Equal("L,refresh", b.Field("Cmd"));
+            Assert.Equal("L,24", b.Field("Cmd"));
             b.Submit("CmdArgs", "F24");                               // a frame command delivered to this page
             Assert.Equal("Last event: frame command 24", b.Text("KR32"));
             Assert.Equal("KR33|0|Live: 'abc' has 3 characters, upper case ABC.",

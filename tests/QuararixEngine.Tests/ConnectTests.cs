@@ -161,7 +161,7 @@ public class ConnectTests
 
 		ProtoFld p = Post(s, (int)Messages.APPLET_COMMAND, 20,
 			new object[] { 2, 0, "Grace" }, new object[] { 4, 0, "pw12" }, new object[] { 5, 1 }, new object[] { 8, 2 });
-		Assert.Equal("Grace: member yes, size Small, colour Blue, list (none), date " + DateTime.Today.ToString("yyyy-MM-dd")
+		Assert.Equal("Grace: member yes, size Small, colour Blue, list (none), date " + DateTime.Today.ToString("yyMMdd")
 			+ ", password 4 characters; row 3 added.", Text(s, 30));
 		Assert.Equal(new[] { "3", "Grace", "J", "Blue" }, Grid(s).Skip(3 * 4).ToArray());
 		Assert.Equal(2, p.nCtrlCurr);

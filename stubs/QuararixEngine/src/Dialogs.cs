@@ -27,7 +27,7 @@ namespace QuararixEngine
 			Add(40, K.STATIC, 10, 42, 55, 10, "Colour:", 0);
 			Add(8, K.COMBO, 70, 40, 100, 60, "", K.TABSTOP | K.AUTOPOST).Items = new[] { "Red", "Green", "Blue" };
 			Add(41, K.STATIC, 10, 58, 55, 10, "Date:", 0);
-			Add(11, K.DATE, 70, 56, 100, 12, DateTime.Today.ToString("yyyy-MM-dd"), K.TABSTOP);
+			Add(11, K.DATE, 70, 56, 100, 12, DateTime.Today.ToString("yyMMdd"), K.TABSTOP);
 			Ctl list = Add(9, K.SELECTLIST, 185, 40, 100, 40, "", K.TABSTOP);
 			list.Items = new[] { "Alpha", "Beta", "Gamma" };
 			list.State = -1;	// nothing chosen yet
@@ -90,8 +90,8 @@ namespace QuararixEngine
 					break;
 				case 24:
 					x.Frame(K.BLCK_SET_FRAME, K.FRAME_LEFT, 150, "aspsecond.d");
-					x.Frame(K.BLCK_SET_FRAMECOM, K.FRAME_LEFT, 0, "refresh");
-					SetText(x, 30, "Left frame set to aspsecond.d (150), frame command 'refresh' sent.");
+					x.Frame(K.BLCK_SET_FRAMECOM, K.FRAME_LEFT, 0, "24");
+					SetText(x, 30, "Left frame set to aspsecond.d (150), frame command 24 sent.");
 					break;
 				case 25: x.Quit = true; break;
 				case 12:
