@@ -24,7 +24,7 @@ namespace PyActivityDoc
         {
 
             //Start MS Word
-            type = Type.GetTypeFromProgID("Word.Application");
+            type = TypeFromProgID("Word.Application");
             officeApplication = Activator.CreateInstance(type);
 
             //Access the documents
@@ -105,7 +105,7 @@ namespace PyActivityDoc
 
                 searchVal = "#" + fieldName.Substring(1).ToUpper(); //Predicate cannot point to variable 
                 PyWordTxt.TableValues tv = tvList.Find(GetField);
-                if (!tv.Equals(null))
+                if (tv.datanr != null)
                 {
                     fieldValues[i].name = fieldName;
                     fieldValues[i].value = tv.value;

@@ -263,5 +263,27 @@ namespace PyActivityDoc
     {
       officeApplication.GetType().InvokeMember("Quit", BindingFlags.InvokeMethod, null, officeApplication, null);
     }
+
+    /// <summary>
+    /// Mono has no COM registry and throws here: then, as VB's CreateObject does on Mono, the class
+    /// marked with this ProgId is taken from the assemblies in the program's folder.
+    /// </summary>
+    protected internal static Type TypeFromProgID(string progId)
+    {
+      try { return Type.GetTypeFromProgID(progId, true); }
+      catch (NotImplementedException)
+      {
+        foreach (string dll in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.dll"))
+          try
+          {
+            foreach (Type t in Assembly.LoadFrom(dll).GetExportedTypes())
+              foreach (System.Runtime.InteropServices.ProgIdAttribute a in t.GetCustomAttributes(typeof(System.Runtime.InteropServices.ProgIdAttribute), false))
+                if (a.Value == progId)
+                  return t;
+          }
+          catch (Exception) { }
+        throw;
+      }
+    }
   }
 }

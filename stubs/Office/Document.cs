@@ -75,7 +75,7 @@ namespace OfficeStandIn
             if (!parts.ContainsKey("content.xml"))
                 throw new unoidl.com.sun.star.uno.Exception("Not an ODF document: " + path);
             using (MemoryStream m = new MemoryStream(parts["content.xml"]))
-                Content = XDocument.Load(m);
+                Content = XDocument.Load(m, LoadOptions.PreserveWhitespace);
             parts.Remove("content.xml");
             IsCalc = Content.Root.Element(O + "body").Element(O + "spreadsheet") != null;
             Title = new[] { ".ott", ".ots", ".dot", ".dotx", ".xlt", ".xltx" }.Contains(Path.GetExtension(path).ToLower()) ? "Untitled 1" : Path.GetFileName(path);

@@ -20,7 +20,7 @@ namespace OfficeStandIn
     public partial class ExcelWorkbooks
     {
         /// <summary>A new workbook from the template file, or a blank one (no template, or Missing).</summary>
-        public ExcelWorkbook Add(object template)
+        public ExcelWorkbook Add(object template = null)
         {
             string file = template as string;
             return new ExcelWorkbook(string.IsNullOrEmpty(file) ? new Document(true) : new Document(file));
