@@ -396,7 +396,7 @@ namespace PyXML2Word
                                 if (a.Value == progId)
                                     return t;
                     }
-                    catch (BadImageFormatException) { }
+                    catch (Exception) { } // not an assembly, or one whose types cannot be loaded here
                 throw;
             }
         }
