@@ -340,6 +340,26 @@ namespace Quararix.Tests
         }
 
         [Fact]
+        public void SessionEndSendsQuitToTheEngine()
+        {
+            // Mono raises Session_End on Session.Abandon, not on timeout: a page of the test's own ends the session.
+            File.WriteAllText(Path.Combine(site.Site, "end.aspx"), "<%@ Page Language=\"C#\" %><% Session.Abandon(); %>ended");
+            var log = new StringWriter();
+            TextWriter was = Console.Out;
+            Console.SetOut(TextWriter.Synchronized(log));               // the engine stand-in runs in this process
+            try
+            {
+                var b = new Browser();
+                b.LogIn();
+                Assert.Equal("ended", b.Get("end.aspx"));
+                var quit = new Regex(@"session (\d+): op 2 -> \d+ bytes\s+session \1 closed");
+                for (int i = 0; i < 50 && !quit.IsMatch(log.ToString()); i++) Thread.Sleep(100);
+                Assert.Matches(quit, log.ToString());
+            }
+            finally { Console.SetOut(was); }
+        }
+
+        [Fact]
         public void MsgSendsAFileAsAttachmentAndSystemToolsSwitchesRecording()
         {
             var d = new Browser();
