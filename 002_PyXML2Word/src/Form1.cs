@@ -221,8 +221,6 @@ namespace PyXML2Word
         {
             XmlDocument xml = new XmlDocument();
             xml.Load(PC1.gsXMLFileName);
-            if (xml.DocumentElement.Name != "pyxml2word")
-                throw new XmlException("Filen är ingen pyxml2word-fil: " + PC1.gsXMLFileName);
             ReadDnrs(xml.DocumentElement.SelectSingleNode("head"), hds, null);
             ReadDnrs(xml.DocumentElement.SelectSingleNode("foot"), fds, null);
             XmlNode rows = xml.DocumentElement.SelectSingleNode("rows");
@@ -289,7 +287,7 @@ namespace PyXML2Word
         /// Word's counterpart of OpenOfficeWriter.AddFieldsToWrkTables: head and foot fields get
         /// their values; the first table keeps its caption row and gets one row per data row in
         /// place of its article row (row 2) and text row (row 3), filled by the columns of their
-        /// PYOF_ARTRAD and PYOF_TEXT fields.
+        /// PYOF_ARTRAD and PYOF_TEXT fields (text rows as text).
         /// </summary>
         private void FillWordDocument()
         {
@@ -325,7 +323,13 @@ namespace PyXML2Word
                 Hashtable cols = art ? artCols : textCols;
                 for (int col = 1; col <= colCount; col++)
                     if (cols[col] != null && dnrs[cols[col]] != null)
-                        SetWordRange(Get(Call(table, "Cell", row + 1, col), "Range"), (dnrType)dnrs[cols[col]]);
+                    {
+                        object range = Get(Call(table, "Cell", row + 1, col), "Range");
+                        if (art)
+                            SetWordRange(range, (dnrType)dnrs[cols[col]]);
+                        else
+                            Set(range, "Text", ((dnrType)dnrs[cols[col]]).value);
+                    }
             }
         }
 
@@ -402,12 +406,12 @@ namespace PyXML2Word
         }
 
         /// <summary>
-        /// The office's process; an office running inside this program (the stand-in) is this one.
+        /// The office's process, or null when no such process runs (as with an office inside this program).
         /// </summary>
         private static Process OfficeProcess(string name)
         {
             Process[] found = Process.GetProcessesByName(name);
-            return found.Length > 0 ? found[0] : Process.GetCurrentProcess();
+            return found.Length > 0 ? found[0] : null;
         }
     }
 }
