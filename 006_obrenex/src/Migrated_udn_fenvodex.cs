@@ -489,13 +489,13 @@ namespace obrenex
 
 							if(bLogin)
 							{
-								createSession(2);
-
 								if(bStatusError)
 								{
 									ShowErrorMessage(Reply.find("fenmero.STATUS"), Reply, toClient, sHostUrl, m_sRoot, "sys_stat", InPacket.find("fenmero.PAGE"), m_sHomedir, par, lang, bWml);
 									break;
 								}
+
+								createSession(2);
 							}
 
 							if(!bStatusError)

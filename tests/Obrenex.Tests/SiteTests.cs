@@ -1,10 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Text;
-using System.Threading;
+using Tests.Shared;
 using Xunit;
 
 namespace Obrenex.Tests
@@ -16,41 +15,22 @@ namespace Obrenex.Tests
     public sealed class ObrenexSite : IDisposable
     {
         public const string Page = "http://127.0.0.1:8005/udn_fenvodex.aspx";
-        public readonly string Root, Site;
+        public readonly string Site;
 
         public ObrenexSite()
         {
-            Root = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(Root, "Enterprise.slnx"))) Root = Path.GetDirectoryName(Root);
             Site = Path.Combine(Path.GetTempPath(), "obrenex-site-" + Guid.NewGuid().ToString("N"));
-            Copy(Path.Combine(Root, "005_obrenex", "site"), Site);
+            SiteHost.Copy(Path.Combine(SiteHost.Root, "005_obrenex", "site"), Site);
             Start();
         }
 
         public void Start()
         {
             Run("005_obrenex/serve-obrenex", "start " + Site);
-            // The first request compiles the page; a 502 means the FastCGI server is not up yet.
-            for (int i = 0; i < 100; i++)
-            {
-                try { new Browser().Get("h_ix1.htm"); return; }
-                catch (WebException) { Thread.Sleep(300); }
-            }
+            SiteHost.WaitFor(() => new Browser().Get("h_ix1.htm"));
         }
 
-        public void Run(string script, string args)
-        {
-            ProcessStartInfo psi = new ProcessStartInfo("bash", Path.Combine(Root, script) + " " + args) { UseShellExecute = false };
-            psi.EnvironmentVariables["OBRENEX_NO_BUILD"] = "1";
-            using (Process p = Process.Start(psi)) p.WaitForExit();
-        }
-
-        static void Copy(string from, string to)
-        {
-            Directory.CreateDirectory(to);
-            foreach (string f in Directory.GetFiles(from)) File.Copy(f, Path.Combine(to, Path.GetFileName(f)));
-            foreach (string d in Directory.GetDirectories(from)) Copy(d, Path.Combine(to, Path.GetFileName(d)));
-        }
+        public void Run(string script, string args) { SiteHost.Run(script, args); }
 
         public void Dispose()
         {
@@ -173,10 +153,10 @@ namespace Obrenex.Tests
         [Fact]
         public void LoginWrongPasswordLoginRequiredAndLogout()
         {
-            Assert.Equal("0801", Browser.Status(new Browser().Login("h_list.htm", "anna", "nope")));
             Browser b = new Browser();
+            Assert.Equal("0801", Browser.Status(b.Login("h_list.htm", "anna", "nope")));
             Assert.Contains("name=\"login_PASSWORD\"", b.Get("h_ix1.htm")); // the start page needs no login
-            string refused = b.Get("h_list.htm");
+            string refused = b.Get("h_list.htm"); // the refused login did not log the session in
             Assert.Equal("0802", Browser.Status(refused));
             Assert.Contains("<script src=\"script/uj_ln_sv.js\"></script>", refused);
             Assert.Equal(5, Browser.Rows(b.Login("h_list.htm", "bertil", "b3rtil")));
