@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -9,6 +8,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Web;
 using QuararixEngine;
+using Tests.Shared;
 using Xunit;
 
 namespace Quararix.Tests
@@ -20,63 +20,31 @@ namespace Quararix.Tests
     public sealed class SiteFixture : IDisposable
     {
         public const string Url = "http://127.0.0.1:8004/";
-        public readonly string Root, Site, PhoneSite;
+        public readonly string Site, PhoneSite;
         readonly Engine engine;
 
         public SiteFixture()
         {
-            Root = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(Root, "Enterprise.slnx"))) Root = Path.GetDirectoryName(Root);
             string tmp = Path.Combine(Path.GetTempPath(), "quararix-site-" + Guid.NewGuid().ToString("N"));
             Site = Path.Combine(tmp, "site");
             PhoneSite = Path.Combine(tmp, "phone");
-            Copy(Path.Combine(Root, "004_QUARARIX", "site"), Site);
-            Copy(Site, PhoneSite);
+            SiteHost.Copy(Path.Combine(SiteHost.Root, "004_QUARARIX", "site"), Site);
+            SiteHost.Copy(Site, PhoneSite);
             File.AppendAllText(Path.Combine(PhoneSite, "settings.ini"), "devtype=2\n");
             try
             {
-                engine = new Engine(5000, Engine.ReadUsers(Path.Combine(Root, "stubs", "QuararixEngine", "engine.ini")));
+                engine = new Engine(5000, Engine.ReadUsers(Path.Combine(SiteHost.Root, "stubs", "QuararixEngine", "engine.ini")));
                 engine.Start();
             }
             catch (SocketException) { }   // the stand-in already runs on its port (README start)
             Serve(Site);
         }
 
-        static void Copy(string from, string to)
-        {
-            Directory.CreateDirectory(to);
-            foreach (string f in Directory.GetFiles(from)) File.Copy(f, Path.Combine(to, Path.GetFileName(f)));
-            foreach (string d in Directory.GetDirectories(from)) Copy(d, Path.Combine(to, Path.GetFileName(d)));
-        }
-
-        public void Serve(string dir)
-        {
-            ServeSite("stop 8004");
-            for (int i = 0; i < 50 && Listening(9004); i++) Thread.Sleep(200);
-            ServeSite("start " + dir + " 8004");
-            // the first request compiles the pages; 502 while the FastCGI server starts
-            for (int i = 0; i < 100; i++)
-            {
-                try { new Browser().Get("pc.htm"); return; }
-                catch (WebException) { Thread.Sleep(300); }
-            }
-        }
-
-        static bool Listening(int port)
-        {
-            try { using (new TcpClient("127.0.0.1", port)) return true; }
-            catch (SocketException) { return false; }
-        }
-
-        void ServeSite(string args)
-        {
-            var psi = new ProcessStartInfo("bash", "tools/serve-site " + args) { WorkingDirectory = Root, UseShellExecute = false };
-            using (var p = Process.Start(psi)) p.WaitForExit(60000);
-        }
+        public void Serve(string dir) { SiteHost.Serve(dir, 8004, () => new Browser().Get("pc.htm")); }
 
         public void Dispose()
         {
-            ServeSite("stop 8004");
+            SiteHost.Run("tools/serve-site", "stop 8004");
             if (engine != null) engine.Stop();
         }
     }

@@ -1,10 +1,9 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Text;
-using System.Threading;
 using System.Xml;
+using Tests.Shared;
 using Xunit;
 
 namespace TelbeRia.Tests
@@ -21,24 +20,15 @@ namespace TelbeRia.Tests
 
         public SiteFixture()
         {
-            root = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(root, "Enterprise.slnx"))) root = Path.GetDirectoryName(root);
+            root = SiteHost.Root;
             site = Path.Combine(Path.GetTempPath(), "telberia-site-" + Guid.NewGuid().ToString("N"));
-            Copy(Path.Combine(root, "001_TelbeRia", "site"), site);
+            SiteHost.Copy(Path.Combine(root, "001_TelbeRia", "site"), site);
             string ticker = Path.Combine(site, "..", Path.GetFileName(site) + "-ticker");
             Directory.CreateDirectory(Path.Combine(ticker, "demo", "nopass"));
             AddFolder("noconfig", "<remove key=\"tickerPath\" />");
             AddFolder("badpath", "<add key=\"tickerPath\" value=\"" + ticker + "-none\" />");
             AddFolder("otherdata", "<add key=\"tickerPath\" value=\"" + Path.GetFullPath(ticker) + "\" />");
-            ServeSite("stop 8001");
-            for (int i = 0; i < 50 && Listening(9001); i++) Thread.Sleep(200);
-            ServeSite("start " + site + " 8001");
-            // The first request compiles the page; a 502 means the FastCGI server is not up yet.
-            for (int i = 0; i < 100; i++)
-            {
-                try { Get("TickerExport.aspx", ""); return; }
-                catch (WebException) { Thread.Sleep(300); }
-            }
+            SiteHost.Serve(site, 8001, () => Get("TickerExport.aspx", ""));
         }
 
         void AddFolder(string name, string setting)
@@ -48,25 +38,6 @@ namespace TelbeRia.Tests
             File.Copy(Path.Combine(site, "TickerExport.aspx"), Path.Combine(dir, "TickerExport.aspx"));
             File.WriteAllText(Path.Combine(dir, "web.config"),
                 "<configuration><appSettings>" + setting + "</appSettings></configuration>");
-        }
-
-        static void Copy(string from, string to)
-        {
-            Directory.CreateDirectory(to);
-            foreach (string f in Directory.GetFiles(from)) File.Copy(f, Path.Combine(to, Path.GetFileName(f)));
-            foreach (string d in Directory.GetDirectories(from)) Copy(d, Path.Combine(to, Path.GetFileName(d)));
-        }
-
-        static bool Listening(int port)
-        {
-            try { using (new System.Net.Sockets.TcpClient("127.0.0.1", port)) return true; }
-            catch (System.Net.Sockets.SocketException) { return false; }
-        }
-
-        void ServeSite(string args)
-        {
-            var psi = new ProcessStartInfo("bash", "tools/serve-site " + args) { WorkingDirectory = root, UseShellExecute = false };
-            using (var p = Process.Start(psi)) p.WaitForExit(60000);
         }
 
         /// <summary>GET (query) or POST (form) to a page; redirects are not followed.</summary>
@@ -99,7 +70,7 @@ namespace TelbeRia.Tests
 
         public void Dispose()
         {
-            ServeSite("stop 8001");
+            SiteHost.Run("tools/serve-site", "stop 8001");
             try { Directory.Delete(site, true); Directory.Delete(site + "-ticker", true); } catch (IOException) { }
         }
     }
