@@ -63,7 +63,7 @@ namespace PyActivityDoc
         foreach (StackFrame frame in stackTrace.GetFrames())
         {
           string fileName = Path.GetFileName(frame.GetFileName());
-          desc += string.Format("{0} ({1}:{2})\n", frame.GetMethod().Name, fileName, frame.GetFileLineNumber());
+          desc += string.Format("{0} ({1}:{2})\n", frame.GetMethod()?.Name, fileName, frame.GetFileLineNumber());
         }
         if (ex.InnerException != null)
           desc = desc + "\nInre undantag:\n" + GetDescription(ex.InnerException);

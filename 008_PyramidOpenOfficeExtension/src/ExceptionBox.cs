@@ -175,7 +175,7 @@ namespace PyramidOpenOfficeExtension
                     tmp = System.IO.Path.GetFileName(frame.GetFileName());
 
                     desc += string.Format("{0} ({1}:{2})\n",
-                        frame.GetMethod().Name,
+                        frame.GetMethod()?.Name,
                         tmp,
                         frame.GetFileLineNumber());
                 }

@@ -224,6 +224,8 @@ namespace PyActivityDoc.Tests
             Environment.SetEnvironmentVariable("OFFICE_PICK_FILE", Out("gone.ott"));
             Assert.Contains("Fel i CreateDoc (004)", Assert.Single(Run(null, Out("a.odt"), "1", "612 - Aktiviteter", "O")));
             Assert.False(File.Exists(Out("a.odt")));
+            // A failing save: on Mono its stack trace has wrapper frames without a method.
+            Assert.Contains("Fel i CreateDoc (005)", Assert.Single(Run(null, Out("no/a.odt"), "0", "", "O")));
         }
     }
 }
