@@ -1,7 +1,7 @@
 namespace obrenex
 {
 	/// <summary>
-	/// BROWSER tag: the browser and operating system a template block is meant for,
+	/// BROWSER tag: the session's browser and operating system (its callers set m_browser and m_OS),
 	/// with the codes setUserInfo keeps in the session.
 	/// </summary>
 	public class BROWSERTag
@@ -16,24 +16,8 @@ namespace obrenex
 		public string m_browser;
 		public string m_OS;
 
-		public BROWSERTag()
+		public BROWSERTag(string tag = null)
 		{
-		}
-
-		public BROWSERTag(string tag)
-		{
-			m_browser = readParameter(tag, "browser");
-			m_OS = readParameter(tag, "os");
-		}
-
-		private string readParameter(string tag, string key)
-		{
-			UniTag ut = new UniTag();
-			if (ut.getPos(tag, key))
-			{
-				return tag.Substring(ut.iStartData, ut.iEndData - ut.iStartData);
-			}
-			return null;
 		}
 	}
 }
