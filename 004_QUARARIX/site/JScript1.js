@@ -10,9 +10,18 @@ function QxTarget(loc) {
 	return loc == "M" ? window : null;
 }
 
+// Sets the size the engine gave frame L, T, R or B in the entry page's frameset (pc.htm).
+function QxSize(loc, size) {
+	var k = (loc == "L" || loc == "R") ? "cols" : "rows", fs = top.document.getElementById("Qx" + k), a;
+	if (!fs || "LTRB".indexOf(loc) < 0) return;
+	a = fs[k].split(",");
+	a[(loc == "L" || loc == "T") ? 0 : 2] = size;
+	fs[k] = a.join(",");
+}
+
 // Called by the body's onload with the session timeout (seconds) and the device type.
 function InitialCheck(timeout, type) {
-	var f, s, i, p, w;
+	var f, s, i, p, w, loading = {};
 	Resize();
 	f = QxField("Alert");
 	if (f && f.value.length > 0) {
@@ -22,6 +31,19 @@ function InitialCheck(timeout, type) {
 		QxSubmit();
 		return;
 	}
+	f = QxField("Frames");
+	if (f && f.value.length > 0) {
+		s = f.value.split("|");
+		for (i = 0; i < s.length; i++) {
+			p = s[i].split(",");
+			w = QxTarget(p[0]);
+			QxSize(p[0], p[1]);
+			if (w && p.length > 2 && p[2].length > 0) { w.location.href = p.slice(2).join(","); loading[p[0]] = 1; }
+		}
+	}
+	// a frame command for a frame that was loading waits in the entry page (top) for the frame's page
+	s = top["QxCmd" + self.name];
+	if (s && self != top) { top["QxCmd" + self.name] = ""; QxField("CmdArgs").value = "F" + s; QxSubmit(); return; }
 	f = QxField("Cmd");
 	if (f && f.value.length > 0) {
 		s = f.value.split("|");
@@ -30,20 +52,12 @@ function InitialCheck(timeout, type) {
 			if (s[i] == "QUIT") { top.location.href = "default.aspx"; return; }
 			p = s[i].indexOf(",");
 			w = QxTarget(s[i].substring(0, p));
-			if (w && w.document.getElementById("CmdArgs")) {
+			if (loading[s[i].substring(0, p)]) top["QxCmd" + s[i].substring(0, p)] = s[i].substring(p + 1);
+			else if (w && w.document.getElementById("CmdArgs")) {
 				w.document.getElementById("CmdArgs").value = "F" + s[i].substring(p + 1);
 				w.document.forms[0].submit();
 				if (w == window) return;
 			}
-		}
-	}
-	f = QxField("Frames");
-	if (f && f.value.length > 0) {
-		s = f.value.split("|");
-		for (i = 0; i < s.length; i++) {
-			p = s[i].split(",");
-			w = QxTarget(p[0]);
-			if (w && p.length > 2 && p[2].length > 0) w.location.href = p.slice(2).join(",");
 		}
 	}
 	f = QxField("NewDialog");

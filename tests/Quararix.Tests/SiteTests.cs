@@ -155,7 +155,10 @@ namespace Quararix.Tests
         public void EntryLeadsToLoginAndARightLoginShowsTheStartDialogAWrongOneTheEnginesMessage()
         {
             var b = new Browser();
-            b.Get("");
+            b.Get("");   // the frames the engine names (Frames, Cmd), the login in M
+            Assert.Matches("<frame name=\"T\">\\s*<frameset[^>]*>\\s*<frame name=\"L\">\\s*<frame name=\"M\" src=\"login.htm\">\\s*"
+                + "<frame name=\"R\">\\s*</frameset>\\s*<frame name=\"B\">", b.Page);
+            b.Get("login.htm");
             Assert.Matches("<form [^>]*action=\"quararix.aspx\"", b.Page);
             Assert.Contains("name=\"LOGIN\"", b.Page);
             Assert.Contains("onsubmit=\"return FreshSession()\"", b.Page);
@@ -166,9 +169,9 @@ namespace Quararix.Tests
             var w = new Browser();
             w.LogIn("demo", "wrong");
             Assert.Contains("Wrong login or password for user 'demo'.", w.Text("Label2"));
-            Assert.Contains("href=\"Default.aspx?reconnect=1\"", w.Page);
+            Assert.Contains("href=\"Default.aspx?reconnect=1\" target=\"_top\"", w.Page);   // out of the frames
             w.Get("Default.aspx?reconnect=1");
-            Assert.Contains("name=\"PASSWD\"", w.Page);
+            Assert.Contains("src=\"login.htm\"", w.Page);
         }
 
         [Fact]
@@ -228,6 +231,8 @@ namespace Quararix.Tests
             Assert.Matches("<textarea [^>]*name=\"KR17\"", b.Page);
             b.PostBack("LC10$C10_2_0");
             Assert.Equal("Last event: row 2 selected: 2 Linus N Blue", b.Text("KR32"));
+            b.Get("quararix.aspx?dlg=aspmain.d&br=stock|42");           // a broadcast from a web page
+            Assert.Equal("Last event: message 'stock\t42'", b.Text("KR32"));
         }
 
         [Fact]
@@ -292,6 +297,10 @@ namespace Quararix.Tests
             Assert.Contains("css/menu4.css", pda.Page);
             Assert.DoesNotContain("Position:Absolute", pda.Page);      // flowing table layout
             Assert.DoesNotContain("DatePick.js", pda.Page);
+            pda.Get("defpda.aspx?debug=1");                            // quararix.aspx without dlg in the live session
+            Assert.EndsWith("quararix.aspx?debug=1", pda.Address);
+            Assert.Equal("QUARARIX start", pda.Title);
+            Assert.Contains(">Start recording</a>", pda.Page);
             try
             {
                 site.Serve(site.PhoneSite);

@@ -87,8 +87,6 @@ namespace QUARARIX
 		{
 			int j;
 
-			m_nOffset = 0;
-			m_btTextBlock = new byte[1];
 			for (j= 0; j<m_controls.Length; j++) {
 				m_controls[j].bModified = false;
 				m_controls[j].nTextOffset = -1;
@@ -1305,6 +1303,8 @@ namespace QUARARIX
 				else
 					nRet = ParseEventResults(Global.m_cCommon[Global.GetSessionIndex()].m_session.m_c.m_btResult);
 			}
+			m_nOffset = 0;		// the texts added for this event went with it
+			m_btTextBlock = new byte[1];
 
 			if (nRet == -1) { // error
 

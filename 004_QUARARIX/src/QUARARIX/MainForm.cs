@@ -363,7 +363,7 @@ namespace QUARARIX
 
             if ( (!bStartup && !Global.m_cCommon[Global.GetSessionIndex()].m_session.m_bPhoneDevice) || (!bStartup && sPhone == "true" ) )
 			{
-				if (sDlg != "new")
+				if (sDlg != null && sDlg.Length > 0 && sDlg != "new")
 				{
                     int nFlags = 0;
 					//broadcast from web page can send a message on startup, store it here
