@@ -139,8 +139,8 @@ namespace Quararix.Tests
             Assert.Equal(plain, b);
         }
 
-        // A one-shot engine: reads one framed packet, answers with the given header flag and payload.
-        static byte[] Exchange(byte[] payload, byte flag, byte[] answer, out byte[] received)
+        // A one-shot engine: reads one framed packet, answers with the given header flag and payload (its last `late` bytes later).
+        static byte[] Exchange(byte[] payload, byte flag, byte[] answer, out byte[] received, int late = 0)
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
@@ -164,7 +164,9 @@ namespace Quararix.Tests
                     byte[] h = Ansi(a.Length.ToString().PadLeft(8, '0'));
                     h[0] = flag;
                     s.Write(h, 0, 8);
-                    s.Write(a, 0, a.Length);
+                    s.Write(a, 0, a.Length - late);
+                    Thread.Sleep(late > 0 ? 300 : 0);
+                    s.Write(a, a.Length - late, late);
                 }
             });
             t.Start();
@@ -194,8 +196,8 @@ namespace Quararix.Tests
             Assert.Equal(payload, body);
             // the answer comes back without its header, decrypted
             Assert.Equal(answer, Slice(r, 0, 80));
-            // an answer sent in the clear (flag 0) is taken as it is
-            Assert.Equal(answer, Slice(Exchange(payload, 0, answer, out got), 0, 80));
+            // an answer sent in the clear (flag 0) is taken as it is, read to its end when it arrives in pieces
+            Assert.Equal(answer, Slice(Exchange(payload, 0, answer, out got, 5), 0, 80));
         }
 
         [Fact]
