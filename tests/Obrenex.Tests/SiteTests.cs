@@ -219,6 +219,27 @@ namespace Obrenex.Tests
         }
 
         [Fact]
+        public void KeptConnectionWithCryptTalksToTheServer()
+        {
+            string config = Path.Combine(site.Site, "web.config"), original = File.ReadAllText(config);
+            File.WriteAllText(config, original.Replace("\"KeepConnection\" value=\"false\"", "\"KeepConnection\" value=\"true\"")
+                .Replace("\"crypt\" value=\"0\"", "\"crypt\" value=\"1\""));
+            site.Start();
+            try
+            {
+                Browser b = new Browser();
+                Assert.Equal("0801", Browser.Status(b.Login("h_list.htm", "anna", "nope")));
+                Assert.Equal(5, Browser.Rows(b.Login("h_list.htm", "anna", "anna1")));
+                Assert.Contains("<h1 class=\"name\">Citron</h1>", b.Get("h_item.htm", "&$ID=3"));
+            }
+            finally
+            {
+                File.WriteAllText(config, original);
+                site.Start();
+            }
+        }
+
+        [Fact]
         public void SessionEndLogsTheSessionOutOfTheRegister()
         {
             // This Mono never times InProc sessions out (its cache's expiry timer stays stopped), so a test
