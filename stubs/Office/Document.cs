@@ -2,8 +2,9 @@
  * Stands in for an office document (Writer text or Calc spreadsheet) as UNO, and through
  * Word.cs/Excel.cs Word and Excel, see it: an ODF package whose content.xml is held as XML and
  * changed in place. Input fields (text:text-input, their text:description is the Hint), tables,
- * rows and cells, images and a view cursor work on that XML. The view cursor stands at the end of
- * the last paragraph of the text (in the last cell when the text ends with a table).
+ * rows and cells, images and a view cursor work on that XML. The view cursor starts at the end of
+ * the last paragraph of the text (in the last cell when the text ends with a table) and stays where
+ * gotoRange puts it, as a click in a table cell does.
  * storeAsURL writes an ODF package whatever the FilterName: the stand-in writes no .doc or .xls.
  */
 using System;
@@ -156,8 +157,7 @@ namespace OfficeStandIn
 
         public bool supportsService(string service)
         {
-            return service == "com.sun.star.document.OfficeDocument" ||
-                service == (IsCalc ? "com.sun.star.sheet.SpreadsheetDocument" : "com.sun.star.text.TextDocument");
+            return !IsCalc && service == "com.sun.star.text.TextDocument";
         }
 
         /// <summary>The view cursor: at the end of the last paragraph of the text.</summary>
@@ -191,7 +191,8 @@ namespace OfficeStandIn
         readonly Frame frame;
         public Controller(Document doc) { this.doc = doc; frame = new Frame(doc); }
         public XFrame getFrame() { return frame; }
-        public XTextViewCursor getViewCursor() { return doc.ViewCursor(); }
+        TextRange viewCursor;
+        public XTextViewCursor getViewCursor() { return viewCursor ?? (viewCursor = doc.ViewCursor()); }
     }
 
     /// <summary>The document's window; the in-process office shows none, so activating it does nothing.</summary>
@@ -307,7 +308,7 @@ namespace OfficeStandIn
 
         public bool supportsService(string service)
         {
-            return service == "com.sun.star.text.textfield.Input" || service == "com.sun.star.text.TextField";
+            return service == "com.sun.star.text.textfield.Input";
         }
     }
 
