@@ -26,15 +26,13 @@ namespace Obrenex.Tests
 
         public void Start()
         {
-            Run("005_obrenex/serve-obrenex", "start " + Site);
+            SiteHost.Run("005_obrenex/serve-obrenex", "start " + Site);
             SiteHost.WaitFor(() => new Browser().Get("h_ix1.htm"));
         }
 
-        public void Run(string script, string args) { SiteHost.Run(script, args); }
-
         public void Dispose()
         {
-            Run("005_obrenex/serve-obrenex", "stop");
+            SiteHost.Run("005_obrenex/serve-obrenex", "stop");
             try { Directory.Delete(Site, true); } catch (IOException) { }
         }
     }
@@ -173,14 +171,14 @@ namespace Obrenex.Tests
             Assert.Equal(2, Browser.Rows(b.Get("h_report.htm", "&$TABLE=orders")));
             Assert.Equal("0901", Browser.Status(b.Get("h_report.htm", "&$TABLE=nosuch")));  // error reply
             Assert.Equal("0902", Browser.Status(b.Get("h_report.htm", "&$TABLE=slow")));    // timeout reply
-            site.Run("stubs/ObrenexServer/start", "stop 9100");
+            SiteHost.Run("stubs/ObrenexServer/start", "stop 9100");
             try
             {
                 Assert.Equal("0903", Browser.Status(b.Get("h_list.htm")));                 // server down
             }
             finally
             {
-                site.Run("stubs/ObrenexServer/start", "9100");
+                SiteHost.Run("stubs/ObrenexServer/start", "9100");
             }
             Assert.Equal(5, Browser.Rows(b.Get("h_list.htm")));
         }
