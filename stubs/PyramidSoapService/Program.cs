@@ -51,7 +51,7 @@ namespace PyramidSoapService
                 catch (XmlException e) { fault = e.Message; }
                 string body = fault == null
                     ? "<GetPriceResponse xmlns=\"" + Prices + "\"><price>" + price + "</price></GetPriceResponse>"
-                    : "<soap:Fault><faultcode>soap:Client</faultcode><faultstring>" + SecurityEscape(fault) + "</faultstring></soap:Fault>";
+                    : "<soap:Fault><faultcode>soap:Client</faultcode><faultstring>" + System.Security.SecurityElement.Escape(fault) + "</faultstring></soap:Fault>";
                 byte[] bytes = Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"utf-8\"?><soap:Envelope xmlns:soap=\""
                     + Soap + "\"><soap:Body>" + body + "</soap:Body></soap:Envelope>");
                 ctx.Response.StatusCode = fault == null ? 200 : 500;
@@ -61,7 +61,5 @@ namespace PyramidSoapService
                 ctx.Response.Close();
             }
         }
-
-        static string SecurityEscape(string s) => System.Security.SecurityElement.Escape(s);
     }
 }
