@@ -23,6 +23,7 @@ namespace obrenex {
         private bool m_KeepConnected;
         private static TcpClient m_GlobalSocket;
         private static bool bBusy;
+        private static readonly object m_BusyLock = new object();
 
         /// <summary>
         /// Konstruktor         
@@ -208,8 +209,12 @@ namespace obrenex {
             if(m_KeepConnected){
                 do {
                     iTryCount--;
-                    if (!bBusy)
-                        break;
+                    lock (m_BusyLock) {
+                        if (!bBusy) {
+                            bBusy = true;
+                            break;
+                        }
+                    }
                     try {
                         // vänta på att socketen ska bli ledig
                         System.Threading.Thread.Sleep(m_iTryWait);
@@ -223,7 +228,7 @@ namespace obrenex {
             byte[] input1 = new byte[100];
             try {
                 bBusy = true;
-                if (m_GlobalSocket==null && m_KeepConnected) { // Första gången global socket används
+                if ((m_GlobalSocket==null || !m_GlobalSocket.Connected) && m_KeepConnected) { // Första gången global socket används, eller den är stängd
                     udn_fenvodex.uLog.Log("S", "i GetNewPort,  m_GlobalSocket SKA skapas");
                     m_GlobalSocket = new System.Net.Sockets.TcpClient(m_Host, m_Port);
                     if(m_KeepConnected)
@@ -293,11 +298,12 @@ namespace obrenex {
                 if (iPortNr == 0)
                     udn_fenvodex.uLog.Log(
                                      "S","Multiengine: FENMERO returned a zero Port");
-                bBusy = false;
             } catch(System.IO.IOException e) {
                     if(terminateFault)
                             udn_fenvodex.uLog.Log("X", "Could not attach to host in GetNewPort, shutting down: (Host=" + m_Host + " Port=" + iPortNr + ") " + e.Message);
                     iPortNr=0;
+            } finally {
+                bBusy = false;
             }
             udn_fenvodex.uLog.Log("S", "i GetNewPort engin port nr: "+iPortNr);
             return iPortNr;
