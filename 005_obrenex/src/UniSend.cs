@@ -62,7 +62,7 @@ namespace obrenex
 				udn_fenvodex.uLog.Log("S", "MaxParCount reached " + iNr + " Max=" + iMax);
 				return;
 				}
-			if(sBuff.ToString().IndexOf(sTag+"=") > -1) {
+			if((SEP + sBuff.ToString()).IndexOf(SEP + sTag + "=") > -1) {
 				return;
 				}
 			sBuff.Append(sTag + '=' + sTagValue.Trim());

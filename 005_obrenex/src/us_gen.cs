@@ -54,6 +54,8 @@ namespace obrenex
         public static string m_sRoot = "";
         private bool bAjax;
         private FenbezoData Client;
+        private static readonly string[] m_sOwnSessionKeys = { "ROOT", "ID", "HOST", "UA", "OS", "BROWSER", "LANG", "HLANG",
+                                                               "DYNCNT_COUNT", "DYNCNT_SECT", "SE.FENBEZO.LISTENER" };
 
 
         public us_gen()
@@ -94,7 +96,8 @@ namespace obrenex
                     if (!sLang.Equals("sv")) {
                         Hashtable hLang;
                         hLang = loadLanguage(
-                                   sLang, HttpContext.Current.Request.Headers.Get("Host") + "/udn_fenvodex",
+                                   sLang, HttpContext.Current.Request.ServerVariables["LOCAL_ADDR"] + ":"
+                                   + HttpContext.Current.Request.ServerVariables["SERVER_PORT"] + "/udn_fenvodex",
                                    m_sHomedir, m_sRoot);
                         if (hLang != null) {
                             HttpContext.Current.Session["hLang"] = hLang;
@@ -107,7 +110,8 @@ namespace obrenex
                         sLang = m_sDefaultLang;
                         Hashtable hLang;
                         hLang = loadLanguage(
-                                   sLang, HttpContext.Current.Request.Headers.Get("Host") + "/udn_fenvodex",
+                                   sLang, HttpContext.Current.Request.ServerVariables["LOCAL_ADDR"] + ":"
+                                   + HttpContext.Current.Request.ServerVariables["SERVER_PORT"] + "/udn_fenvodex",
                                    m_sHomedir, m_sRoot);
                         if (hLang != null) {
                             HttpContext.Current.Session["hLang"] = hLang;
@@ -205,7 +209,8 @@ namespace obrenex
                                 for (int j = 0; j < arr.Length; j++) {
                                     if (arr[j].Equals(sKey.Substring(0, sKey.IndexOf("(")))) {
                                         uSend.addPar(sKey, sValue);
-                                    } else {
+                                        break;
+                                    } else if (j == arr.Length - 1) {
                                         uSend.addParNoDupl(sKey.Substring(0, sKey.IndexOf("(")), sValue);
                                     }
                                 }
@@ -261,6 +266,7 @@ namespace obrenex
                     setValue = str[i].Substring(str[i].IndexOf("=") + 1, str[i].Length - 1 - str[i].IndexOf("="));
                 } else {
                     setName = str[i];
+                    setValue = "";
                 }
                 if (setName == "passthru") {
                     setName = "fenmero.ACCESS";    // the other pyramid system-variables ...
@@ -395,6 +401,7 @@ namespace obrenex
                     receivePacket(myGenAttach.m_InStream, uniReply, true);
                 } // end if client connected ok
 
+                myGenAttach.disconnectHost();
             }
             ds = uDataset.getDataset();
             if (ds.Tables["SESSION"].Rows[0]["fenmero.STATUS"].ToString().Equals("0")) {
@@ -514,9 +521,9 @@ namespace obrenex
                 return false;
 
             if (m_iCrypt == 0) {
-                firstbyte = '0';
+                firstbyte = '\0';
             } else {
-                firstbyte = '2';
+                firstbyte = '\u0002';
             }
             return send(OutStream, outgoing, firstbyte);
         }
@@ -566,7 +573,8 @@ namespace obrenex
                 if (sKey != null) {
                     if (sKey.ToLower().StartsWith("sess.")) {                                  // save sess.-tags in session
                         String sreplace = sKey.Substring(sKey.IndexOf(".") + 1).ToUpper();     //       and remove "sess."
-                        HttpContext.Current.Session[sreplace] = sValue;
+                        if (Array.IndexOf(m_sOwnSessionKeys, sreplace) < 0)                    //       not the page's own entries
+                            HttpContext.Current.Session[sreplace] = sValue;
                     } else if (sKey.StartsWith("fenmero.TIMEOUT")) {
                         m_iSocketTimeout = int.Parse(sValue);
                     } else if (sKey.StartsWith("fenmero.HttpContext.Current(") || sKey.Equals("fenmero.HttpContext.Current")
@@ -1110,7 +1118,7 @@ namespace obrenex
                         } else if (a > 127 || a == 34 || a == 63 || (a > 34 && a < 40)
                                    || a == 61 || a == 32 || a == 43) {
                             s.Append("%");
-                            s.Append(a.ToString());
+                            s.Append(a.ToString("X2"));
                         } else {
                             s.Append((char) a);
                         }

@@ -80,7 +80,7 @@ namespace obrenex
 			    	  
 				    	iRead = reader.Read(bufferArr,0, 8193);
 				    	if (iRead <=0) return("ERROR"); 
-				   		sBuf=inStr.GetString(bufferArr);
+				   		sBuf=swedStr.GetString(bufferArr);
 						sBuf=sBuf.Substring(0,System.Convert.ToInt32(iRead)); //get rid of the extra spaces 
 					    sBufWork+=sBuf;
 				    	totalread+=iRead;
