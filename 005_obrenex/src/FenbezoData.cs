@@ -174,6 +174,8 @@ namespace obrenex
 											{
 												outFile = File.AppendText(FILENAME);
 											}
+											else
+												outFile = File.CreateText(FILENAME);
 											for (int i = strtPos; i < m_Packet.Length; i++)
 											{
 												outFile.Write(m_Packet[i]);

@@ -85,7 +85,7 @@ namespace obrenex
 				int par = 0;
 				while (arPacket.Length>par)
 				{
-					switch(m_Type = getType(sb[par].ToString()))
+					switch(m_Type = getType(arPacket[par]))
 					{
 					case RESULT:
 					case TIMEOUT:
@@ -276,7 +276,8 @@ namespace obrenex
 		*/
 		private	int getType(string Token)
 		{
-			int i		= System.Convert.ToInt32(Token);
+			int i;
+			System.Int32.TryParse(Token, out i);
 			return i;
 		}
 
@@ -380,7 +381,7 @@ namespace obrenex
 						else
 						{
 							sb3.Append("%");
-							sb3.Append(e.ToString());
+							sb3.Append(e.ToString("X2"));
 						}
 					}
 					variable = sb3.ToString();

@@ -81,7 +81,7 @@ namespace obrenex
                 }
                 else if (((DateTime)reg[sessid]).AddMinutes(timeout) < DateTime.Now)
                 {
-                    reg.Remove(sessid);
+                    removeSession(sessid);
                     return true;
                 }
                 else

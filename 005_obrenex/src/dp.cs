@@ -148,6 +148,8 @@ namespace obrenex
         {
             int ix;
             ix = m_Sections.m_Desc.IndexOf(sName);
+            if (ix < 0)
+                return null;
             return (dpsection)(m_Sections.m_Data[ix]);
         }
 
