@@ -1,7 +1,13 @@
 using System;
 using System.Collections;
+using System.Data;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
 using System.Web;
+using System.Web.Hosting;
 using System.Web.SessionState;
 using obrenex;
 using Xunit;
@@ -16,8 +22,13 @@ namespace Obrenex.Tests
         public RuleTests()
         {
             Directory.CreateDirectory(dir);
-            udn_fenvodex.uLog = new UniLog(dir + "/", "log.txt", 0, "");
-            HttpContext ctx = new HttpContext(new HttpRequest("", "http://127.0.0.1/udn_fenvodex.aspx", ""), new HttpResponse(new StringWriter()));
+            udn_fenvodex.uLog = us_gen.uLog = us_generic.uLog = new UniLog(dir + "/", "log.txt", 0, "");
+            Request("");
+        }
+
+        static void Request(string query)
+        {
+            HttpContext ctx = new HttpContext(new SimpleWorkerRequest("/", Path.GetTempPath(), "udn_fenvodex.aspx", query, new StringWriter()));
             SessionStateUtility.AddHttpSessionStateToContext(ctx, new HttpSessionStateContainer("S1", new SessionStateItemCollection(),
                 new HttpStaticObjectsCollection(), 20, true, HttpCookieMode.UseCookies, SessionStateMode.InProc, false));
             HttpContext.Current = ctx;
@@ -93,6 +104,27 @@ namespace Obrenex.Tests
             none.setPacketERROR();
             Assert.True(none.parsePacket()); // a lost reply reads as an error reply
             Assert.Equal(FenbezoReply.ERROR, none.getType());
+            Assert.Equal(FenbezoReply.ERROR, Reply("12" + S + "4" + S + "fenmero.STATUS=1").getType()); // the whole token is the type
+            Assert.False(new FenbezoReply(false).parsePacket()); // an empty reply has none
+        }
+
+        [Fact]
+        public void MissingSectionAndFieldAreNotFound()
+        {
+            Assert.Null(new dp().getSection("nosuch"));
+            dpdb d = new dpdb(2, 2);
+            d.add("$A", "1");
+            Assert.Equal(-1, d.findBeginsWith(0, "$SEL"));
+        }
+
+        [Fact]
+        public void FilePacketIsSaved()
+        {
+            string file = "JavaWebServer1.1.3public_htmltmpxxx.txt";
+            File.Delete(file);
+            Assert.True(new FenbezoData("5\rfenmero.FILETYPE=txt\rfenmero.SIZE=3\rfenmero.END=\rabc").parsePacket());
+            Assert.Equal("abc", File.ReadAllText(file));
+            File.Delete(file);
         }
 
         [Fact]
@@ -176,7 +208,8 @@ namespace Obrenex.Tests
             Assert.Equal("Apple", f("aPPLE", new[] { "X3" }));
             Assert.Equal("", f("0", new[] { "Z" }));
             Assert.Equal("it\\'s", f("it's", new[] { "W1" }));
-            Assert.Equal("a%32b%43", f("a b+", new[] { "W3" }));
+            Assert.Equal("a%20b%2B%E5", f("a b+\u00e5", new[] { "W3" }));
+            Assert.Equal("a%20b%2B%E5", new us_gen().formatVariable("a b+\u00e5", "W3"));
             Assert.Equal("a\r\nb", f("a<BR>b", new[] { "W4" }));
             Assert.Equal("   APPLE", f("apple", new[] { "I8", "U" }));
             // the page splits "[$X:UI8]" into the codes U, I8
@@ -232,6 +265,68 @@ namespace Obrenex.Tests
             Assert.Equal('\r', sent[1]); // only printable characters are enciphered
             Assert.Equal(body, new UniCrypt().decrypt("<CRYPT_KEY>", sent));
             Assert.NotEqual(body, new UniCrypt().decrypt("other", sent));
+        }
+
+        class Gen : us_gen
+        {
+            public bool Client() { return clientPacket(); }
+            public bool Build() { return buildPacket(); }
+            public bool Send(NetworkStream s) { return sendPacket(new TcpClient(), s, 1); }
+        }
+
+        [Fact]
+        public void GenPacketTakesEachFieldOnce()
+        {
+            Request("multivalue=$ID,$QTY&$ID(4)=5&$QTY(4)=11&$X(1)=7&$X(2)=8&sess.root=x&sess.who=Anna");
+            Gen g = new Gen();
+            Assert.True(g.Client() && g.Build());
+            Assert.Equal("1\rmultivalue=$ID,$QTY\r$ID(4)=5\r$QTY(4)=11\r$X=7\rsess.root=x\rsess.who=Anna\r", g.uSend.BufToString("1"));
+            Assert.Null(HttpContext.Current.Session["ROOT"]); // the page's own entry
+            Assert.Equal("Anna", HttpContext.Current.Session["WHO"]);
+            g.uDataset.addTable(new DataTable("SESSION"));
+            g.addFieldValues("a=1,b");
+            Assert.EndsWith("\ra=1\rb=\r", g.uSend.BufToString("1"));
+            UniSend u = new UniSend();
+            u.addParNoDupl("$XID", "5");
+            u.addParNoDupl("ID", "6");
+            u.addParNoDupl("ID", "7");
+            Assert.Equal("1\r$XID=5\rID=6\r", u.BufToString("1"));
+        }
+
+        [Fact]
+        public void GenSendsTheCryptByteAndReadsLongReplies()
+        {
+            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            NetworkStream client = new TcpClient("127.0.0.1", ((IPEndPoint)l.LocalEndpoint).Port).GetStream(), server = l.AcceptTcpClient().GetStream();
+            l.Stop();
+            Gen g = new Gen();
+            g.uSend.addPar("login_NAME", "anna");
+            Assert.True(g.Send(client));
+            byte[] b = new byte[100];
+            string got = Encoding.GetEncoding(1252).GetString(b, 0, server.Read(b, 0, b.Length));
+            Assert.Equal('\u0002', got[0]); // crypt on: the byte the data server reads
+            Assert.Equal(g.uSend.BufToString("1"), new UniCrypt().decrypt("CRYPT_KEY_PLACEHOLDER", got.Substring(8)));
+            string body = new string('x', 9000) + "\u00e5";
+            b = Encoding.GetEncoding(1252).GetBytes("\0" + (body.Length + 8).ToString("D7") + body);
+            server.Write(b, 0, b.Length);
+            Assert.Equal(body, us_generic.receive(client, false));
+        }
+
+        [Fact]
+        public void ExpiredSessionAndFailedPortLookupLeaveNothingBehind()
+        {
+            SessionRegister r = new SessionRegister();
+            r.addSession(null, "A", DateTime.Now.AddMinutes(-30));
+            Assert.True(r.hasExpired("A", 20));
+            r.addSession(null, "A", DateTime.Now);
+            Assert.False(r.hasExpired("A", 20));
+            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            Assert.False(new UniAttach(port, "127.0.0.1", 1, 1, 1, 1000, true).attachToHost());
+            Assert.False((bool)typeof(UniAttach).GetField("bBusy", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)); // later callers need not wait
         }
     }
 

@@ -229,6 +229,16 @@ namespace Obrenex.Tests
                 Assert.Equal("0801", Browser.Status(b.Login("h_list.htm", "anna", "nope")));
                 Assert.Equal(5, Browser.Rows(b.Login("h_list.htm", "anna", "anna1")));
                 Assert.Contains("<h1 class=\"name\">Citron</h1>", b.Get("h_item.htm", "&$ID=3"));
+                SiteHost.Run("stubs/ObrenexServer/start", "stop 9100");
+                try
+                {
+                    Assert.Equal("0903", Browser.Status(b.Get("h_list.htm")));
+                }
+                finally
+                {
+                    SiteHost.Run("stubs/ObrenexServer/start", "9100");
+                }
+                Assert.Equal(5, Browser.Rows(b.Get("h_list.htm"))); // the kept connection is made anew
             }
             finally
             {
