@@ -75,10 +75,9 @@ namespace obrenex
           tpath = tpath.Replace("\\","/");
           tpath = tpath.Replace("//","/");
           tpath = abs + tpath;
-          WebClient wc = new WebClient();
-          Stream fs = wc.OpenRead(tpath);
-          buf.append(readEverything2(fs,-1));
-          fs.Close();
+          using (WebClient wc = new WebClient())
+          using (Stream fs = wc.OpenRead(tpath))
+            buf.append(readEverything2(fs,-1));
         }
         else
         {
@@ -143,10 +142,9 @@ namespace obrenex
           tpath = tpath.Replace("\\","/");
           tpath = tpath.Replace("//","/");
           tpath = abs + tpath;
-          WebClient wc = new WebClient();
-          Stream fs = wc.OpenRead(tpath);
-          buf.append(readEverything2(fs,-1));
-          fs.Close();
+          using (WebClient wc = new WebClient())
+          using (Stream fs = wc.OpenRead(tpath))
+            buf.append(readEverything2(fs,-1));
         }
         else
         {
@@ -310,7 +308,7 @@ namespace obrenex
                   string auth_level=tag.Substring(tag.IndexOf("=")+1,(tag.IndexOf(">")-tag.IndexOf("=")-1));
                   if (auth_level.Trim().StartsWith("\""))
                   {
-                    auth_level=auth_level.Substring(1,auth_level.Length-1);
+                    auth_level=auth_level.Trim().Trim('"');
                   }
                   Query.addPar("fenmero.AUTH",auth_level);
                 }
@@ -340,11 +338,11 @@ namespace obrenex
                   {
                     Query.addParNoDuplDataFromIx("fenmero.RETFIELD",itag.setname(),sectionTag[tagLevel-1].getreadrecords());
                   }
-                  else if (itag.setname().Equals("$12214"))
+                  else if ("$12214".Equals(itag.setname()))
                   {
                     Query.addParNoDuplDataFromIx("fenmero.RETFIELD",itag.setname(),sectionTag[tagLevel-1].getreadrecords());
                   }
-                  if (itag.isSrcDatafield() && !itag.setname().Equals(itag.srcDataField()))
+                  if (itag.isSrcDatafield() && !itag.srcDataField().Equals(itag.setname()))
                   {
                     Query.addParNoDuplDataFromIx("fenmero.RETFIELD",itag.srcDataField(),sectionTag[tagLevel-1].getreadrecords());
                   }
@@ -792,13 +790,13 @@ namespace obrenex
                 else if (tag.ToUpper().StartsWith("<IF "))
                 {
                   int ht_index = tagLevel>0?(sectionTag[tagLevel-1].index):0;
-                  ifTag[ifLevel] = new IFTag(tag, Reply, ht_index, sectionTag[tagLevel-1].getreadrecords(), (ifLevel>0)?ifTag[ifLevel-1].UseSection():true, HttpContext.Current);
+                  ifTag[ifLevel] = new IFTag(tag, Reply, ht_index, tagLevel>0?sectionTag[tagLevel-1].getreadrecords():0, (ifLevel>0)?ifTag[ifLevel-1].UseSection():true, HttpContext.Current);
                   ifLevel++;
                 }
                 else if (tag.ToUpper().StartsWith("<ELSEIF ") && ifLevel > 0)
                 {
                   int ht_index=tagLevel>0?(sectionTag[tagLevel-1].index):0;
-                  ifTag[ifLevel-1].ELIFTag(tag, Reply, ht_index,sectionTag[tagLevel-1].getreadrecords(), HttpContext.Current);
+                  ifTag[ifLevel-1].ELIFTag(tag, Reply, ht_index,tagLevel>0?sectionTag[tagLevel-1].getreadrecords():0, HttpContext.Current);
                 }
                 else if (tag.ToUpper().StartsWith("<ELSE") && ifLevel > 0)
                 {
@@ -1267,7 +1265,7 @@ namespace obrenex
         return tag;
       }
       StringBuilder tagBuffer=new StringBuilder(tag.Length+200);
-      while (iPos2 >= iPos)
+      while (iPos2 >= iPos && iPos >= 0)
       {
         iPos=tag.IndexOf("]",iPos2+2);  //Hitta tagens slut
         int iPosx=iPos;

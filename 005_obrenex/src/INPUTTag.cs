@@ -20,7 +20,7 @@ namespace obrenex {
 		at=s.Substring(0,s.IndexOf('>')+1);
                 if(bDEBUG) Console.WriteLine(at);
                 this.index=index;
-		type=readParameter(at,"type");
+		type=readParameter(at,"type") ?? "text";
                 name=readParameter(at,"name");
                 src=readParameter(at,"src");
                 srcValue=subParameter(src);
@@ -68,7 +68,7 @@ namespace obrenex {
 		return type.ToLower().Equals("image");
             }
              public bool isDatafield(){
-                    return (name[0] == '$');               
+                    return (!String.IsNullOrEmpty(name) && name[0] == '$');               
              }
              public bool isValueDatafield(){
                 if(value==null || value.Length==0) return false;
