@@ -438,16 +438,17 @@ namespace obrenex
             //Special--
             if (utag.getPos(s, "name") && name!= null && !name.Equals(""))
             {
-                iPos = name.IndexOf("$RECIX");
+                rs = s.Substring(utag.iStartData, utag.iEndData - utag.iStartData);
+                iPos = rs.IndexOf("$RECIX");
                 if (iPos >= 0)
                 {
                     sb3 = new StringBuilder(100);
                     sb3.Append(s.Substring(0, utag.iStart));
                     if (utag.bFnutt)
                         sb3.Append("\"");
-                    sb3.Append(name.Substring(0, iPos));
+                    sb3.Append(rs.Substring(0, iPos));
                     sb3.Append(Convert.ToString(udataIndex));
-                    sb3.Append(name.Substring(iPos + 6));
+                    sb3.Append(rs.Substring(iPos + 6));
                     if (utag.bFnutt)
                         sb3.Append("\"");
                     sb3.Append(s.Substring(utag.iEnd));

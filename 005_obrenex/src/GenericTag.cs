@@ -83,7 +83,7 @@ namespace obrenex
 				
 				if (sVariable.Equals("$TIMESTAMP"))
 				{
-					System.DateTime d	= new System.DateTime();
+					System.DateTime d	= System.DateTime.Now;
 					sb.Append("tmst=" + System.Convert.ToString(d.TimeOfDay));
 				}
 

@@ -210,7 +210,7 @@
 						varStr = forClause.ToString();
 
 						if (varStr.ToUpper().Equals("$TIMESTAMP")) {
-							DateTime dummy = new DateTime();
+							DateTime dummy = DateTime.Now;
 							newStr.Append("tmst=" + Convert.ToString(dummy.TimeOfDay));
 						} else if (varStr.ToUpper().Equals("$RECIX")) {
 							newStr.Append(Convert.ToString(this.udataIndex));
@@ -303,7 +303,7 @@
 						idStr.Append(this.id.Substring(prevIx, dIx - prevIx));
 						varStr = forClause.ToString();
 						if (varStr.ToUpper().Equals("$TIMESTAMP")) {
-							DateTime dummy = new DateTime();
+							DateTime dummy = DateTime.Now;
 							idStr.Append("tmst=" + Convert.ToString(dummy.TimeOfDay));
 						} else if (varStr.ToUpper().Equals("$RECIX")) {
 							idStr.Append(Convert.ToString(this.udataIndex));
@@ -401,7 +401,7 @@
 				pos1 = this.at.IndexOf ("]", apos);
 				actStr= this.at.Substring (apos+1, pos1 - apos - 1);
 				if (actStr.Equals("$TIMESTAMP")) {
-					DateTime dummy = new DateTime();
+					DateTime dummy = DateTime.Now;
 					newStr.Append("tmst=" + Convert.ToString(dummy.TimeOfDay));
 				}
 

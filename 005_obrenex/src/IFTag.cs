@@ -1057,8 +1057,7 @@ namespace obrenex
 				case IFTag.NOT_EQUAL:
 					return (!Val1.ToLower().Equals(ValCompareTo.ToLower()));
 				case IFTag.GREATER:
-					if (!ValCompareTo.Equals("")
-						&& !ValCompareTo.Equals("0"))
+					if (!ValCompareTo.Equals(""))
 					{
 						if (ValCompareTo.IndexOf(".") != -1)
 						{
@@ -1091,8 +1090,7 @@ namespace obrenex
 					}
 					return tmpRes;
 				case IFTag.LESS:
-					if (!ValCompareTo.Equals("")
-						&& !ValCompareTo.Equals("0"))
+					if (!ValCompareTo.Equals(""))
 					{
 						if (ValCompareTo.IndexOf(".") != -1)
 						{
@@ -1125,8 +1123,7 @@ namespace obrenex
 					}
 					return tmpRes;
 				case IFTag.GREATER_OR_EQUAL:
-					if (!ValCompareTo.Equals("")
-						&& !ValCompareTo.Equals("0"))
+					if (!ValCompareTo.Equals(""))
 					{
 						if (ValCompareTo.IndexOf(".") != -1)
 						{
@@ -1159,8 +1156,7 @@ namespace obrenex
 					}
 					return tmpRes;
 				case IFTag.LESS_OR_EQUAL:
-					if (!ValCompareTo.Equals("")
-						&& !ValCompareTo.Equals("0"))
+					if (!ValCompareTo.Equals(""))
 					{
 						if (ValCompareTo.IndexOf(".") != -1)
 						{
@@ -1260,8 +1256,7 @@ namespace obrenex
 				case IFTag.NOT_EQUAL:
 					return (!Val1.ToLower().Equals(ValCompareTo.ToLower()));
 				case IFTag.GREATER:
-					if (!ValCompareTo.Equals("")
-						&& !ValCompareTo.Equals("0"))
+					if (!ValCompareTo.Equals(""))
 					{
 						if (ValCompareTo.IndexOf(".") != -1)
 						{
@@ -1294,8 +1289,7 @@ namespace obrenex
 					}
 					return tmpRes;
 				case IFTag.LESS:
-					if (!ValCompareTo.Equals("")
-						&& !ValCompareTo.Equals("0"))
+					if (!ValCompareTo.Equals(""))
 					{
 						if (ValCompareTo.IndexOf(".") != -1)
 						{
@@ -1328,8 +1322,7 @@ namespace obrenex
 					}
 					return tmpRes;
 				case IFTag.GREATER_OR_EQUAL:
-					if (!ValCompareTo.Equals("")
-						&& !ValCompareTo.Equals("0"))
+					if (!ValCompareTo.Equals(""))
 					{
 						if (ValCompareTo.IndexOf(".") != -1)
 						{
@@ -1362,8 +1355,7 @@ namespace obrenex
 					}
 					return tmpRes;
 				case IFTag.LESS_OR_EQUAL:
-					if (!ValCompareTo.Equals("")
-						&& !ValCompareTo.Equals("0"))
+					if (!ValCompareTo.Equals(""))
 					{
 						if (ValCompareTo.IndexOf(".") != -1)
 						{

@@ -550,16 +550,17 @@ namespace obrenex
             if (meta.getPos(sTmp, "name") && name != null && !name.Equals(""))
             {
                 // kolla $RECIX i name
-                iTmpix = name.IndexOf("$RECIX");
+                sDummy = sTmp.Substring(meta.iStartData, meta.iEndData - meta.iStartData);
+                iTmpix = sDummy.IndexOf("$RECIX");
                 if (iTmpix >= 0)
                 {
                     sbContent = new StringBuilder(100);
                     sbContent.Append(sTmp.Substring(0, meta.iStart));
                     if (meta.bFnutt)
                         sbContent.Append("\"");
-                    sbContent.Append(name.Substring(0, iTmpix));
+                    sbContent.Append(sDummy.Substring(0, iTmpix));
                     sbContent.Append(Convert.ToString(udataIndex));
-                    sbContent.Append(name.Substring(iTmpix + 6));
+                    sbContent.Append(sDummy.Substring(iTmpix + 6));
                     if (meta.bFnutt)
                         sbContent.Append("\"");
                     sbContent.Append(sTmp.Substring(meta.iEnd));

@@ -88,7 +88,7 @@ namespace obrenex {
             		m_text = new Text();
             		m_charBuff = new StringBuilder();
             		for (int i=0; i < attrs.Count; i++){
-            			eName = attrs.Item(i).Value;
+            			eName = attrs.Item(i).Name;
             			if (eName.Equals("x"))
             				m_text.x = int.Parse(attrs.Item(i).Value);
             			else if (eName.Equals("y"))
@@ -112,7 +112,7 @@ namespace obrenex {
             	else if (qName.Equals("RECT") || qName.Equals("LINE")){
             		m_rect = new Rect();
             		for (int i=0; i < attrs.Count; i++){
-            			eName = attrs.Item(i).Value;
+            			eName = attrs.Item(i).Name;
             			if (eName.Equals("x"))
             				m_rect.x = int.Parse(attrs.Item(i).Value);
             			else if (eName.Equals("y"))
@@ -129,11 +129,11 @@ namespace obrenex {
             		m_layout.fixedLayout.Add(m_rect);
             	}
             	else if (qName.Equals("IMAGE")){
-					DateTime dt = new DateTime();
+					DateTime dt = DateTime.Now;
             		m_image = new Image();
             		m_charBuff = new StringBuilder();
             		for (int i=0; i < attrs.Count; i++){
-            			eName = attrs.Item(i).Value;
+            			eName = attrs.Item(i).Name;
             			if (eName.Equals("x"))
             				m_image.x = int.Parse(attrs.Item(i).Value);
             			else if (eName.Equals("y"))
@@ -161,7 +161,7 @@ namespace obrenex {
             	else if (qName.Equals("DATA")){
             		m_text = new Text();
             		for (int i=0; i < attrs.Count; i++){
-            			eName = attrs.Item(i).Value;
+            			eName = attrs.Item(i).Name;
             			if (eName.Equals("id"))
             				m_text.id = attrs.Item(i).Value;
             			else if (eName.Equals("x"))
