@@ -1626,7 +1626,7 @@ namespace obrenex
 				out_Renamed.Close();
 
 				errorpage.Visible = true;
-				errorpage.Text=myError;
+				errorpage.Text=HttpUtility.HtmlEncode(myError);
 
 			}
 			catch(Exception e)
