@@ -1,8 +1,10 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Threading.Tasks;
 using System.Web;
 using System.Web.SessionState;
+using System.Xml;
 using obrenex;
 using Xunit;
 
@@ -44,11 +46,11 @@ namespace Obrenex.Tests
             return r;
         }
 
-        string Render(string template, FenbezoReply reply, string status = "0", string name = "t")
+        string Render(string template, FenbezoReply reply, string status = "0", string name = "t", bool wml = false)
         {
             File.WriteAllText(Path.Combine(dir, name + ".htm"), template);
             StringWriter w = new StringWriter();
-            Assert.True(new FenbezoParse(false, "sv", "", false).ParseHtmlFile(reply, w, "127.0.0.1/", "", name, dir + "/", status, false));
+            Assert.True(new FenbezoParse(wml, "sv", "", false).ParseHtmlFile(reply, w, "127.0.0.1/", "", name, dir + "/", status, false));
             return w.ToString();
         }
 
@@ -109,6 +111,11 @@ namespace Obrenex.Tests
             string[] bare = Scan("<SECTION NAME=\"a\" DATABASE=\"d\"></SECTION>");
             Assert.Contains("fenmero.COUNT=-1", bare);
             Assert.DoesNotContain(bare, l => l.StartsWith("fenmero.KEY"));
+            // an input without TYPE is a text field, one without NAME still asks for its SRC field; the AUTH level without its quotes
+            string[] more = Scan("<!AUTH level=\"3\"><SECTION NAME=\"a\" DATABASE=\"d\"><INPUT NAME=\"$X\" VALUE=\"$X\"><INPUT TYPE=\"image\" SRC=\"$IMG\"></SECTION>");
+            Assert.Contains("fenmero.AUTH=3", more);
+            Assert.Contains("fenmero.RETFIELD=$X", more);
+            Assert.Contains("fenmero.RETFIELD=$IMG", more);
         }
 
         [Fact]
@@ -146,6 +153,8 @@ namespace Obrenex.Tests
         [InlineData("less", "2.5", "10.0", true)]
         [InlineData("greater_or_equal", "5", "5", true)]
         [InlineData("less_or_equal", "6", "5", false)]
+        [InlineData("greater", "-5", "0", false)]    // against 0 too
+        [InlineData("less", "-5", "0", true)]
         [InlineData("startswith", "Banana", "ban", true)]
         [InlineData("endswith", "Banana", "NA", true)]
         [InlineData("contains", "Banana", "nan", true)]
@@ -163,6 +172,13 @@ namespace Obrenex.Tests
                 + "<IF name=\"index\" op=\"equal\" value=\"2\">*</IF><IF name=\"$PRICE\" op=\"not_empty\" value=\"\" && name=\"$STOCK\" op=\"empty\" value=\"\">!</IF>)</RECORD>"
                 + "<IF name=\"count\" op=\"equal\" value=\"3\">three</IF><IF name=\"sess.WHO\" op=\"equal\" value=\"anna\">anna</IF></SECTION></body>", Reply(ItemsReply).WithSession("WHO", "Anna"));
             Assert.Equal("<body>(in)(out*)(none!)threeanna</body>", html);
+        }
+
+        [Fact]
+        public void IfOutsideASection()
+        {
+            Assert.Equal("<body>anna</body>", Render("<body><IF name=\"sess.WHO\" op=\"equal\" value=\"anna\">anna<ELSEIF name=\"sess.WHO\" op=\"empty\" value=\"\">none</IF></body>",
+                Reply(ItemsReply).WithSession("WHO", "anna")));
         }
 
         [Fact]
@@ -197,6 +213,49 @@ namespace Obrenex.Tests
             Assert.Contains("<a href=\"x.htm?$ID=\">plain</a>", html);
         }
 
+        [Theory]
+        [InlineData("<INPUT NAME=\"$NAME\" VALUE=\"\">", "<INPUT NAME=\"$NAME(2)\" VALUE=\"pear\">")] // no TYPE: a text field
+        [InlineData("<INPUT TYPE=\"submit\" VALUE=\"ok\">", "<INPUT TYPE=\"submit\" VALUE=\"ok\">")]
+        [InlineData("<INPUT TYPE=\"text\" NAME=\"\" VALUE=\"ok\">", "VALUE=\"ok\">")]
+        [InlineData("<DIV NAME=\"d$RECIX.$NAME\">", "<DIV NAME=\"d2.pear\">")] // $RECIX in a name keeps its other fields
+        [InlineData("<META NAME=\"m$RECIX.$NAME\" CONTENT=\"x\">", "<META NAME=\"m2.pear\" CONTENT=\"x\">")]
+        public void TagsInARecord(string tag, string expected)
+        {
+            Assert.Contains(expected, Render("<body><SECTION NAME=\"items\"><RECORD name=\"r\">" + tag + "</RECORD></SECTION></body>", Reply(ItemsReply)));
+        }
+
+        [Theory]
+        [InlineData(false, "<OPTION VALUE=\"[$TIMESTAMP]\">")]
+        [InlineData(false, "<A HREF=\"x.htm?$TIMESTAMP\">")]
+        [InlineData(false, "<A ID=\"$TIMESTAMP\" HREF=\"x.htm\">")]
+        [InlineData(true, "<a href=\"x.wml?[$TIMESTAMP]\">")]
+        public void TimestampIsTheTimeNow(bool wml, string tag)
+        {
+            string html = Render("<body><SECTION NAME=\"items\"><RECORD name=\"r\">" + tag + "</RECORD></SECTION></body>", Reply(ItemsReply), wml: wml);
+            Assert.Contains("tmst=", html);
+            Assert.DoesNotContain("tmst=00:00:00", html);
+        }
+
+        [Fact]
+        public void LayoutElementsKeepTheirAttributes()
+        {
+            XMLLayoutHandler h = new XMLLayoutHandler("S1", null);
+            foreach (string xml in new[] { "<LAYOUTDATA/>", "<TEXT x=\"5\" font=\"f1\"/>", "<RECT x=\"1\" cy=\"4\" pen=\"2\"/>", "<IMAGE x=\"3\" name=\"a.gif\" type=\"gif\"/>", "<DATA id=\"$NAME\" y=\"7\" type=\"L\"/>" })
+            {
+                XmlDocument doc = new XmlDocument();
+                doc.LoadXml(xml);
+                XmlElement e = doc.DocumentElement;
+                h.startElement("", e.Name, e.Name, e.Attributes);
+                h.endElement("", e.Name, e.Name);
+            }
+            Text t = (Text)h.m_layout.fixedLayout[0], d = (Text)h.m_layout.userLayout[0];
+            Rect r = (Rect)h.m_layout.fixedLayout[1];
+            Image i = (Image)h.m_layout.fixedLayout[2];
+            Assert.Equal(new object[] { 5, "f1", 1, 4, 2, 3, "gif", "$NAME", 7, true }, new object[] { t.x, t.font, r.x, r.height, r.pen, i.x, i.type, d.id, d.y, d.logic });
+            Assert.StartsWith("a.gif", i.name);
+            Assert.NotEqual("a.gif00:00:00", i.name);
+        }
+
         [Fact]
         public void TreeSectionBuildsNestedListAndWordlist()
         {
@@ -220,6 +279,15 @@ namespace Obrenex.Tests
             lang["save"] = "Save";
             HttpContext.Current.Session["hLang"] = lang;
             Assert.Equal("<body>Save Namn<input value=\"Save\"></body>", Render("<body>['Spara':save] ['Namn':name]<input value=\"['Spara':save]\"></body>", null));
+        }
+
+        [Fact]
+        public void AnUnclosedLanguageTagStaysAsItIs()
+        {
+            HttpContext ctx = HttpContext.Current;
+            Task<string> html = Task.Run(() => { HttpContext.Current = ctx; return Render("<body><input value=\"['Spara'\"></body>", null); });
+            Assert.True(html.Wait(10000)); // it hung
+            Assert.Equal("<body><input value=\"['Spara'\"></body>", html.Result);
         }
 
         [Fact]

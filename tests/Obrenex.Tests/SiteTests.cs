@@ -206,6 +206,12 @@ namespace Obrenex.Tests
         }
 
         [Fact]
+        public void ShowErrShowsThePageParameterAsText()
+        {
+            Assert.Equal("<span id=\"errorpage\">&lt;b&gt;no such page&lt;/b&gt;</span>", new Browser().Get("", "&action=showerr&page=%3Cb%3Eno+such+page%3C%2Fb%3E").Trim());
+        }
+
+        [Fact]
         public void PaymentReportIsForwardedAndAnswered()
         {
             Browser b = new Browser();
