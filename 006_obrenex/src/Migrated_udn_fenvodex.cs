@@ -696,7 +696,7 @@ namespace obrenex
 		public override void setUserInfo(HttpRequest req, HttpResponse session)
 		{
 			//Browser uppgifter...
-			String sUA = System.Web.HttpContext.Current.Request.ServerVariables["HTTP_USER_AGENT"];
+			String sUA = System.Web.HttpContext.Current.Request.ServerVariables["HTTP_USER_AGENT"] ?? "";
 
 			//save in session
 			Session["UA"] = sUA;
@@ -813,12 +813,9 @@ namespace obrenex
 					filename = prot+sURL+"\\"+sRoot+"hk_l_"+lang+".txt";
 
 
-					WebClient client = new WebClient();
-
-					Stream strm = client.OpenRead(filename);
-
-					sb.Append(udn_fenvodex.readEverything2(strm, -1));
-					strm.Close();
+					using (WebClient client = new WebClient())
+					using (Stream strm = client.OpenRead(filename))
+						sb.Append(udn_fenvodex.readEverything2(strm, -1));
 				}
 				uLog.Log("Language selected="+lang+" fil: "+filename);
 
