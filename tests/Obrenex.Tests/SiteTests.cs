@@ -212,6 +212,13 @@ namespace Obrenex.Tests
         }
 
         [Fact]
+        public void APageWithoutUserAgentIsServed()
+        {
+            using (WebClient w = new WebClient()) // sends no User-Agent
+                Assert.Contains("name=\"login_PASSWORD\"", w.DownloadString(ObrenexSite.Page + "?fenmero.PAGE=h_ix1.htm"));
+        }
+
+        [Fact]
         public void PaymentReportIsForwardedAndAnswered()
         {
             Browser b = new Browser();
