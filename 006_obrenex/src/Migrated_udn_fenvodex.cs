@@ -67,6 +67,8 @@ namespace obrenex
 		private string m_sLogDir = "C:\\tmp\\";
 		private string m_sLogFileName = "udn_fenvodex.log";	
 		private static string m_sHomedir = "0";
+		private static readonly string[] m_sOwnSessionKeys = { "ROOT", "ID", "HOST", "UA", "OS", "BROWSER", "LANG", "HLANG",
+													   "PAR", "M_TRYHOST", "DYNCNT_COUNT", "DYNCNT_SECT", "SV.FENBEZO.LISTENER" };
 
 		private bool m_keepAlive = false;
 		private bool bAjax = false;
@@ -749,7 +751,8 @@ namespace obrenex
 				if (key.ToLower().StartsWith("sess."))
 				{
 					string keyVal = key.Substring(key.IndexOf(".") +1).ToUpper();
-					Session[keyVal] = val;
+					if (Array.IndexOf(m_sOwnSessionKeys, keyVal) < 0)	// not the page's own entries
+						Session[keyVal] = val;
 				}
 				else if (key.StartsWith("fenmero.TIMEOUT"))
 				{

@@ -197,6 +197,7 @@ namespace Obrenex.Tests
             Assert.Equal(2, Browser.Rows(b.Get("h_list.htm", "&use_dynacount=1")));
             Assert.Equal(5, Browser.Rows(b.Get("h_list.htm", "&use_dynacount=1&dynacount_items=off")));
             Assert.Equal(5, Browser.Rows(b.Get("h_list.htm", "&use_dynacount=1")));
+            b.Get("h_list.htm", "&sess.lang=en"); // the page's own LANG stays its own
             string en = b.Get("h_list.htm", "&fenmero.LANGUAGE=en");
             Assert.Contains("<h1>Items</h1>", en);
             Assert.Contains("<td>sold out</td>", en);
