@@ -59,8 +59,9 @@ namespace TelbeRia
             if (sSubItem != ConfigurationManager.AppSettings["userXmlFile"])
             {
                 // company path is ($tickerPath\$sign\$what), check that it exists
-                String sCompany = sSubItem.Substring(0, sSubItem.IndexOf("/"));
-                if (!Directory.Exists(m_sTickerPath + dirSep + m_sSign + dirSep + sCompany))
+                int nCompanySlash = sSubItem.IndexOf("/");
+                String sCompany = (nCompanySlash < 0) ? "" : sSubItem.Substring(0, nCompanySlash);
+                if ((sCompany == "") || !Directory.Exists(m_sTickerPath + dirSep + m_sSign + dirSep + sCompany))
                 {
                     SendError("Query", "Specified company does not exist");
                 }
