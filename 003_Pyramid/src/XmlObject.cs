@@ -871,7 +871,7 @@ namespace Pyramid
             // A 500 status with an XML body is a SOAP fault, so it is parsed and returned like a
             // normal reply. The caller can then check IsFault on the result.
             if (response.StatusCode != HttpStatusCode.InternalServerError ||
-                !response.ContentType.ToLower().Contains("text/xml")) throw;
+                !response.ContentType.ToLower().Contains("text/xml")) { response.Close(); throw; }
         }
 
         // Disposing the response closes the connection whether or not parsing succeeds.
@@ -881,7 +881,7 @@ namespace Pyramid
         n.doc.XmlResolver = null;
         // When the server names a charset, that charset decides the decoding. When it names none,
         // the parser detects the encoding from the XML declaration or byte order mark.
-        if (response.CharacterSet != "") {
+        if (response.ContentType.ToLower().Contains("charset=")) {
             Encoding encoding = Encoding.GetEncoding(response.CharacterSet);
             using (StreamReader streamReader = new StreamReader(response.GetResponseStream(), encoding)) {
                 n.doc.Load(streamReader);
@@ -943,13 +943,13 @@ namespace Pyramid
             response = (HttpWebResponse) e.Response;
             // SOAP 1.2 faults come as 500 with the application/soap+xml media type, not text/xml.
             if (response.StatusCode != HttpStatusCode.InternalServerError ||
-                !response.ContentType.ToLower().Contains("application/soap+xml")) throw;
+                !response.ContentType.ToLower().Contains("application/soap+xml")) { response.Close(); throw; }
         }
 
         using (HttpWebResponse httpResponse = response) {
         XmlObject n = new XmlObject();
         n.doc.XmlResolver = null;
-        if (response.CharacterSet != "") {
+        if (response.ContentType.ToLower().Contains("charset=")) {
             Encoding encoding = Encoding.GetEncoding(response.CharacterSet);
             using (StreamReader streamReader = new StreamReader(response.GetResponseStream(), encoding)) {
                 n.doc.Load(streamReader);

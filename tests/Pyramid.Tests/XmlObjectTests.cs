@@ -228,6 +228,12 @@ namespace Pyramid.Tests
                     status = 200;
                     answer = string.Format(env11, "<e:Header><Session>7</Session></e:Header>", "<OkResponse xmlns='urn:t'>\u00e5</OkResponse>");
                 }
+                else if (body.Contains("<Plain"))
+                {
+                    status = 200;
+                    type = "text/xml";
+                    answer = "<?xml version='1.0' encoding='utf-8'?><r>\u00e5</r>";
+                }
                 else if (body.Contains("<Fail xmlns"))
                     answer = string.Format(env11, "", "<e:Fault><faultcode>e:Server</faultcode><faultstring>Broken</faultstring></e:Fault>");
                 else if (body.Contains("<Fail12"))
@@ -275,6 +281,19 @@ namespace Pyramid.Tests
             XmlObject header = answer.SOAPHeaderFromUnwrap;
             header.MoveToRoot();
             Assert.True(header.MoveToChild("Session"));
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void AnswerWithoutCharsetIsDecodedByItsDeclaration(bool soap12)
+        {
+            XmlObject x = Request("<Plain xmlns='urn:t'/>");
+            if (soap12) x.WrapIntoSOAPEnvelope12(); else x.WrapIntoSOAPEnvelope();
+            XmlObject answer = soap12 ? x.CallSOAPService12(SoapEndpoint.Url) : x.CallSOAPService(SoapEndpoint.Url);
+            Assert.True(answer != null, x.ErrorMessage);
+            answer.MoveToRoot();
+            Assert.Equal("\u00e5", answer.Text);
         }
 
         [Fact]
