@@ -114,7 +114,7 @@ namespace PyXML2Word
         public static void Show(Exception ex, string extraInfo, Form1.pathClass PC1)
         {
             // ShowDialog blocks the caller until the user closes the dialog with OK.
-            new ExceptionBox(ex, extraInfo, PC1).ShowDialog();
+            using (ExceptionBox box = new ExceptionBox(ex, extraInfo, PC1)) box.ShowDialog();
         }
 
         private void OKButton_Click(object sender, EventArgs e)

@@ -149,6 +149,8 @@ namespace PyXML2Word
             {
                 try
                 {
+                    // The bootstrap below reads the variable from this process.
+                    System.Environment.SetEnvironmentVariable(OO_REG_UNO_ENV_VAR, value.ToString());
                     string unoPath = System.Environment.GetEnvironmentVariable(OO_REG_UNO_ENV_VAR,
                         target == HKCU ? EnvironmentVariableTarget.User : EnvironmentVariableTarget.Machine);
                     // Writes the variable to the persistent User or Machine scope, matching the
@@ -528,8 +530,8 @@ namespace PyXML2Word
             Image img = Image.FromFile(imagePath);
             // UNO sizes are in hundredths of a millimetre. For example, a factor of 0.25 mm per
             // pixel gives 25 per pixel, so a 40-pixel dimension becomes 1000, that is 10 mm.
-            int nHeight = System.Convert.ToInt32(System.Math.Round(img.Height * mmPerPixelXt100, MidpointRounding.AwayFromZero));
-            int nWidth = System.Convert.ToInt32(System.Math.Round(img.Width * mmPerPixelYt100, MidpointRounding.AwayFromZero));
+            int nHeight = System.Convert.ToInt32(System.Math.Round(img.Height * mmPerPixelYt100, MidpointRounding.AwayFromZero));
+            int nWidth = System.Convert.ToInt32(System.Math.Round(img.Width * mmPerPixelXt100, MidpointRounding.AwayFromZero));
             unoidl.com.sun.star.awt.Size size = new unoidl.com.sun.star.awt.Size(nWidth, nHeight);
             xPropSetImage.setPropertyValue("Size", new uno.Any(typeof(unoidl.com.sun.star.awt.Size), size));
             return xImage;

@@ -209,6 +209,8 @@ namespace PyXML2Word.Tests
         {
             RunForm1(new[] { Sample + "data.xml", W("mall.ott"), W("out.odt"), "", "O", Sample + "images/" }, f => f.Close());
             AssertFilled(W("out.odt"));
+            // The office bootstrap finds the office by UNO_PATH in the running process.
+            Assert.Equal(Path.GetDirectoryName(typeof(OfficeStandIn.Office).Assembly.Location) + Path.DirectorySeparatorChar, Environment.GetEnvironmentVariable("UNO_PATH"));
         }
 
         // Job 3: fill the template with Word.
