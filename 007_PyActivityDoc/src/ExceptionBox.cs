@@ -74,7 +74,7 @@ namespace PyActivityDoc
     public static void Show(Exception ex, string extraInfo)
     {
       // ShowDialog blocks the caller until the user closes the box.
-      new ExceptionBox(ex, extraInfo).ShowDialog();
+      using (ExceptionBox box = new ExceptionBox(ex, extraInfo)) box.ShowDialog();
     }
 
     private void OKButton_Click(object sender, EventArgs e)

@@ -143,6 +143,8 @@ namespace PyActivityDoc
       {
         try
         {
+          // The bootstrap reads the variable from this process.
+          Environment.SetEnvironmentVariable(OO_REG_UNO_ENV_VAR, targetValue.ToString());
           string val = Environment.GetEnvironmentVariable(OO_REG_UNO_ENV_VAR,
             targetHive == HKCU ? EnvironmentVariableTarget.User : EnvironmentVariableTarget.Machine);
           // Written only when the current value does not already contain the install path, so

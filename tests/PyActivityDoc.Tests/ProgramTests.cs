@@ -165,6 +165,8 @@ namespace PyActivityDoc.Tests
             Assert.Empty(Run(null, Out("a.odt"), "1", "612 - Aktiviteter", "O"));
             Assert.Equal("application/vnd.oasis.opendocument.text", Mime(Out("a.odt")));
             Assert.Equal(Filled, Text(Out("a.odt")));
+            // The office bootstrap finds the office by UNO_PATH in the running process.
+            Assert.Equal(Path.GetDirectoryName(typeof(OfficeStandIn.Office).Assembly.Location) + Path.DirectorySeparatorChar, Environment.GetEnvironmentVariable("UNO_PATH"));
         }
 
         [Theory]

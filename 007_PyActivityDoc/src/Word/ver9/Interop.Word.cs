@@ -105,11 +105,10 @@ namespace PyActivityDoc.Word.ver9 {
     [Guid("00020910-0000-0000-C000-000000000046")]
     internal interface Dialogs {
         
-        // Properties:
+        // Methods:
         [DispId(0)]
-        PyActivityDoc.Word.ver9.Dialog Item {
-            get;
-        }
+        PyActivityDoc.Word.ver9.Dialog Item(
+			[In] int Index);
     }
 
 
