@@ -206,6 +206,7 @@ namespace PyramidOpenOfficeExtension
             // ShowDialog blocks the caller until OK or the close box is used, so the caller's
             // error handling resumes only after the user has seen the report.
             eb.ShowDialog();
+            eb.Dispose();
         }
 
         private void OKButton_Click(object sender, System.EventArgs e)
