@@ -30,7 +30,8 @@ namespace Quararix.Tests
             PhoneSite = Path.Combine(tmp, "phone");
             SiteHost.Copy(Path.Combine(SiteHost.Root, "004_QUARARIX", "site"), Site);
             SiteHost.Copy(Site, PhoneSite);
-            File.AppendAllText(Path.Combine(PhoneSite, "settings.ini"), "devtype=2\n");
+            File.WriteAllText(Path.Combine(PhoneSite, "settings.ini"),   // written as settings.ini's documentation shows it
+                "inetaddr = 127.0.0.1\nport = 5000\nstartdlg = aspmain.d\nlogdir = /tmp/quararix-8004\ndevtype = 2\n");
             try
             {
                 engine = new Engine(5000, Engine.ReadUsers(Path.Combine(SiteHost.Root, "stubs", "QuararixEngine", "engine.ini")));
@@ -172,6 +173,51 @@ namespace Quararix.Tests
             Assert.Contains("href=\"Default.aspx?reconnect=1\" target=\"_top\"", w.Page);   // out of the frames
             w.Get("Default.aspx?reconnect=1");
             Assert.Contains("src=\"login.htm\"", w.Page);
+        }
+
+        // A broker of the test's own that answers each connection in turn ("reset" drops it, "" answers nothing, PORT is its port).
+        static List<string> Broker(TcpListener l, params string[] answers)
+        {
+            var got = new List<string>();
+            new Thread(() =>
+            {
+                try
+                {
+                    for (int i = 0; ; i++)
+                        using (TcpClient c = l.AcceptTcpClient())
+                        {
+                            string a = i < answers.Length ? answers[i].Replace("PORT", ((IPEndPoint)l.LocalEndpoint).Port.ToString()) : "";
+                            var req = new byte[10];
+                            for (int n = 0, r; n < 10 && (r = c.GetStream().Read(req, n, 10 - n)) > 0; n += r) ;
+                            lock (got) got.Add(Encoding.ASCII.GetString(req));
+                            if (a != "reset") c.GetStream().Write(Encoding.ASCII.GetBytes(a), 0, a.Length);
+                            else { c.Client.LingerState = new LingerOption(true, 0); c.Client.Close(); }
+                        }
+                }
+                catch (Exception) { }   // stopped
+            }) { IsBackground = true }.Start();
+            return got;
+        }
+
+        [Theory]
+        [InlineData("The engine is down for service.", "0", "PORT", "00000031The engine is down for service.")]  // 0: ask for the service's message
+        [InlineData("Kunde inte ansluta", "0", "")]   // 0, and no port for the message
+        [InlineData("Kunde läsas data", "reset")]     // the broker drops the connection
+        public void ABrokerWithoutASessionLeadsToTheErrorPage(string error, params string[] answers)
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            string ini = Path.Combine(site.Site, "settings.ini"), was = File.ReadAllText(ini);
+            try
+            {
+                File.WriteAllText(ini, was.Replace("port=5000", "port=" + ((IPEndPoint)l.LocalEndpoint).Port));
+                List<string> got = Broker(l, answers);
+                var b = new Browser();
+                b.LogIn();
+                Assert.Contains(error, b.Page);
+                if (answers.Length > 2) Assert.Equal("6\0\0\0\0\0\0\0\0\0", got[2]);   // the message's request
+            }
+            finally { File.WriteAllText(ini, was); l.Stop(); }
         }
 
         [Fact]

@@ -114,7 +114,7 @@ namespace QUARARIX
 		/// </summary>
 		public Generic() 
 		{
-			string sa = HttpContext.Current.Request.ServerVariables["HTTP_USER_AGENT"].ToLower();
+			string sa = (HttpContext.Current.Request.ServerVariables["HTTP_USER_AGENT"] ?? "?").ToLower();
 			m_bMSIE = sa.IndexOf("netscape") == -1 && sa.IndexOf("firefox") == -1;
 		}
 
@@ -196,7 +196,7 @@ namespace QUARARIX
 							string name = XmlConvert.DecodeName(reader.Name);
 							if (reader.Depth==1 && name.Length > 0 && sa.IndexOf(name.ToLower()) > -1)
 							{
-								bFound = true;
+								bFound = bPhoneDevice = true;
 								while (reader.Read() && nWidth == 0)
 								{
 									if (reader.Depth==2 && reader.Name.ToLower() == "width" && reader.Read())
@@ -254,13 +254,13 @@ namespace QUARARIX
 				try
 				{
 					StreamReader file = new StreamReader(sFileName);
-					string line;
-					while((line = file.ReadLine()) != null)
+					string line, value;
+					while((value = line = file.ReadLine()) != null)
 					{
 						line = line.ToLower();
 						if (line.IndexOf("inetaddr") >=0 && (n = line.IndexOf("=")) > 0)
 						{
-							sInetAddr = line.Substring(n+1);
+							sInetAddr = value.Substring(n+1).Trim();
 							bRet = true;
 						}
 						if (line.IndexOf("port") >=0 && (n = line.IndexOf("=")) > 0)
@@ -270,24 +270,24 @@ namespace QUARARIX
 						}
 						if (line.IndexOf("startdlg") >=0 && (n = line.IndexOf("=")) > 0)
 						{
-							sStartDlg = line.Substring(n+1);
+							sStartDlg = value.Substring(n+1).Trim();
 							bRet = true;
 						}
 						if (line.IndexOf("args") >=0 && (n = line.IndexOf("=")) > 0)
 						{
-							sArgs = line.Substring(n+1);
+							sArgs = value.Substring(n+1).Trim();
 							bRet = true;
 						}
 						if (line.IndexOf("logdir") >=0 && (n = line.IndexOf("=")) > 0)
 						{
-							m_sLogDir = line.Substring(n+1);
+							m_sLogDir = value.Substring(n+1).Trim();
 							bRet = true;
 						}
 						if (line.IndexOf("devtype") >=0 && (n = line.IndexOf("=")) > 0)
 						{
-							bSmallDevice = (line.Substring(n+1) == "1" || line.Substring(n+1) == "2");
+							bSmallDevice = (line.Substring(n+1).Trim() == "1" || line.Substring(n+1).Trim() == "2");
 							bPhoneDevice = false;
-							if (line.Substring(n+1) == "2")
+							if (line.Substring(n+1).Trim() == "2")
 							{
 								bPhoneDevice = true;
 							}
@@ -484,8 +484,8 @@ namespace QUARARIX
 
 		private string		m_sLogDir;
 	
-		// global list of temporary files associated with the current session
-		static	private string[]	m_sTempFiles=null;
-		public static bool m_bMSIE;
+		// list of temporary files associated with the current session
+		private string[]	m_sTempFiles=null;
+		public bool m_bMSIE;
 	}
 }

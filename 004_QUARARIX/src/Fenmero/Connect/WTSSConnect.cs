@@ -52,6 +52,7 @@ namespace Fenmero.Connect
 		public string Connect6(string server, int nPort)
 		{
 			int nErrF=1;
+			TcpClient client = null;
 
 			try
 			{
@@ -62,13 +63,14 @@ namespace Fenmero.Connect
 			
 				int fenmeroPort=Connect(server, nPort, data, false);
 
-				if(fenmeroPort==0)
+				if(fenmeroPort<=0)
 				{
 					return null;
 				}
 
-				TcpClient client = new TcpClient(server, fenmeroPort); 
+				client = new TcpClient(server, fenmeroPort); 
 
+				data = new byte[10];
 				message="6";
 				PackStruct.MemCopy(CvtAnsiToString.Cvt(message.ToCharArray()),0,data,0,message.Length);
 
@@ -95,6 +97,11 @@ namespace Fenmero.Connect
 			{
 				MakeErr(nErrF, e.Message + " (Socketfel:" + e.ErrorCode + ")",  server, nPort); 
 			}
+			catch (System.IO.IOException e) 
+			{
+				client.Close();
+				MakeErr(nErrF, e.Message, server, nPort); 
+			}
 
 			return null;
 		}
@@ -103,11 +110,12 @@ namespace Fenmero.Connect
 		{
             int nEndPort=-1;
 			int nErrF=1;
+			TcpClient client = null;
 
 			try
 			{
 				int port = nPort;
-				TcpClient client = new TcpClient(server, port); 
+				client = new TcpClient(server, port); 
 
 				NetworkStream stream = client.GetStream();
 				nErrF++;
@@ -138,6 +146,11 @@ namespace Fenmero.Connect
 			catch (SocketException e) 
 			{
 				MakeErr(nErrF, e.Message + " (Socketfel:" + e.ErrorCode + ")", server, nPort); 
+			}
+			catch (System.IO.IOException e) 
+			{
+				client.Close();
+				MakeErr(nErrF, e.Message, server, nPort); 
 			}
 
 			if(nEndPort==0 && bConnect6)
