@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using Fenmero.Connect;
@@ -105,6 +106,14 @@ namespace Quararix.Tests
         static byte[] Slice(byte[] b, int off, int len) { var r = new byte[len]; Array.Copy(b, off, r, 0, len); return r; }
 
         [Fact]
+        public void AColorRecordIsItsIdAndAFourByteRgbValue()
+        {
+            var c = new FenmeroColor();
+            c.FromByte(new byte[] { 3, 0, 0x11, 0x22, 0x33, 0, 4, 0 });   // the next record follows
+            Assert.Equal(new object[] { (short)3, 0x332211UL, 0x11, 0x22, 0x33 }, new object[] { c.id, c.clr, c.red, c.green, c.blue });
+        }
+
+        [Fact]
         public void ItemListsAreCountedNulSeparatedStrings()
         {
             byte[] list = Concat(BitConverter.GetBytes(2), Ansi("one\0two\0"));
@@ -201,11 +210,40 @@ namespace Quararix.Tests
         }
 
         [Fact]
+        public void IdleTimeCountsTheMinutesOfWholeHoursToo()
+        {
+            var t = new FENMEROTime(0);
+            typeof(FENMEROTime).GetField("m_last", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(t, DateTime.Now.AddMinutes(-75));
+            Assert.Equal(75, t.Diff());
+        }
+
+        [Fact]
+        public void TheErrorLogGoesOnWhenItsFileIsInUse()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "quararix-log-" + Guid.NewGuid().ToString("N")) + "/";
+            Directory.CreateDirectory(dir);
+            var log = new QUARARIX.Log();
+            log.InitLogging(dir);
+            using (new FileStream(dir + "kraspr.txt", FileMode.Create, FileAccess.ReadWrite, FileShare.None))
+                log.ErrorString("while another request writes");
+            log.ErrorString("afterwards");
+            Assert.EndsWith(" afterwards\n", File.ReadAllText(dir + "kraspr.txt"));
+        }
+
+        [Fact]
         public void GridSelectionsPostedBackInListAreReadToTheirEnd()
         {
             // List holds "ctrl=row,ctrl=row"; each post hands it back to the grids before the event
             var t = System.Threading.Tasks.Task.Run(() => new QUARARIX.Exec().SetListControlSel(new FenmeroControl[0], "4=0,5=1"));
             Assert.True(t.Wait(5000), "SetListControlSel did not finish");
+        }
+
+        [Fact]
+        public void ControlDataForAnEventSentWithoutControlsIsPassedOver()
+        {
+            // the recording switch and the AJAX path send events with no controls; the answer may still carry control data
+            var set = typeof(QUARARIX.Exec).GetMethod("SetControlDataX", BindingFlags.NonPublic | BindingFlags.Instance);
+            Assert.Equal(0, set.Invoke(new QUARARIX.Exec(), new object[] { new[] { new ControlData { nCtrlID = 33, nTextOffset = 0 } }, Ansi("Live\0") }));
         }
 
         [Fact]

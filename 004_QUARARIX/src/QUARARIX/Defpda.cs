@@ -12,7 +12,7 @@ namespace QUARARIX
 		private void Page_Load(object sender, System.EventArgs e)
 		{
 			
-			string sa = System.Web.HttpContext.Current.Request.ServerVariables["HTTP_USER_AGENT"].ToLower();
+			string sa = (System.Web.HttpContext.Current.Request.ServerVariables["HTTP_USER_AGENT"] ?? "?").ToLower();
 			string[] sarr = {"windows ce", "palm", "avantgo", "sonyericsson", "sharp", "nokia" };
 			bool bLook = false;
 			for (int i = 0; i < sarr.Length; i++)

@@ -98,7 +98,7 @@ namespace QUARARIX
 			int slashPos;
 			string savePath = "";
 
-			slashPos = ufile.PostedFile.FileName.LastIndexOf('\\');
+			slashPos = ufile.PostedFile.FileName.LastIndexOfAny(new char[] {'\\', '/'});
 			string filePath = System.Web.HttpContext.Current.Server.MapPath(null);
 			filePath = filePath + @"\" + sDir;
 			if (slashPos != -1) {
@@ -244,6 +244,8 @@ namespace QUARARIX
 								else
 									cookie.Value = "";
 								cookie.Expires = System.DateTime.Now.AddDays(30);
+								cookie.HttpOnly = true;
+								cookie.Secure = System.Web.HttpContext.Current.Request.IsSecureConnection;
 								System.Web.HttpContext.Current.Response.Cookies.Add(cookie);
 							}
 						}
@@ -561,7 +563,7 @@ namespace QUARARIX
 		{
 			int j;
 
-			for (j = 0; j < m_controls.Length; j++) {
+			for (j = 0; m_controls != null && j < m_controls.Length; j++) {
 				if (m_controls[j].nCtrlID == nCtrlID)
 					return j;
 			}
@@ -1033,7 +1035,7 @@ namespace QUARARIX
 					SetDlgTexts(ctrls[j].nTextOffset, btTexts);
 				}
 			}
-			for (j = 0; j < m_controls.Length; j++) {
+			for (j = 0; m_controls != null && j < m_controls.Length; j++) {
 				SetVisibleState(j);
 				SetTableColor(j);
 			}

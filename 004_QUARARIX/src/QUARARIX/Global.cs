@@ -18,6 +18,7 @@ namespace QUARARIX
 		public static Common [] m_cCommon;
 		public static SessionStartup [] m_sStartUpParams;
 		private static int m_nCnt;
+		private static readonly object m_lock = new object();
 
 		private System.ComponentModel.IContainer components = null;
 	
@@ -37,6 +38,7 @@ namespace QUARARIX
 			int i;
 			bool bHaveSession = false;
 
+			lock (m_lock)
 			if (m_cCommon == null)
 			{
 				m_cCommon = new Common [1];
@@ -145,7 +147,8 @@ namespace QUARARIX
 			m_cCommon[nCnt].m_log.LogString("Disconnect Session ID: " + Session.SessionID);
 			m_cCommon[nCnt].m_gen.EraseTempFiles();
 			m_cCommon[nCnt].m_session.DisConnect(nCnt);
-			m_cCommon[nCnt] = null;
+			lock (m_lock)
+				m_cCommon[nCnt] = null;
 		}
 	
 		protected void Application_End(Object sender, EventArgs e)

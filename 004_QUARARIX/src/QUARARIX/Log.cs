@@ -53,6 +53,10 @@ namespace QUARARIX
 				}
 			} catch( System.IO.IOException ) {
 				bErr = true;
+				if (sw != null)
+					try { sw.Close(); } catch( System.IO.IOException ) { }
+			} catch( System.UnauthorizedAccessException ) {
+				bErr = true;
 			}
 
 		}
@@ -70,22 +74,30 @@ namespace QUARARIX
 				sLogDir = Generic.AddSlash(LOG_DIR);
 			path = sLogDir + FILE_NAME_ERR;
 
-			if( File.Exists( path ) ) {
-				sw = File.AppendText( path );
-			} else {
-				DirectoryInfo dir = new DirectoryInfo( sLogDir );
-				if (!dir.Exists)
-					dir.Create();
-				if (dir.Exists)
-					sw = File.CreateText( path );
-				else
-					bErr = true;
-			}
-			if (!bErr) {
-				sw.Write( System.DateTime.Now );
-				sw.Write( " " );
-				sw.WriteLine( str );
-				sw.Close();
+			try {
+				if( File.Exists( path ) ) {
+					sw = File.AppendText( path );
+				} else {
+					DirectoryInfo dir = new DirectoryInfo( sLogDir );
+					if (!dir.Exists)
+						dir.Create();
+					if (dir.Exists)
+						sw = File.CreateText( path );
+					else
+						bErr = true;
+				}
+				if (!bErr) {
+					sw.Write( System.DateTime.Now );
+					sw.Write( " " );
+					sw.WriteLine( str );
+					sw.Close();
+				}
+			} catch( System.IO.IOException ) {
+				bErr = true;
+				if (sw != null)
+					try { sw.Close(); } catch( System.IO.IOException ) { }
+			} catch( System.UnauthorizedAccessException ) {
+				bErr = true;
 			}
 		}
 		public void LogDevice()

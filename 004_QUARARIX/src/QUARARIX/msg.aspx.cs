@@ -24,12 +24,16 @@ namespace QUARARIX
 				path = path.Substring ( path.IndexOf( "/" ) + 1, path.Length - ( path.IndexOf( "/" ) + 1 ) );
 
 			}
+			string root = Request.PhysicalApplicationPath;
+			string file = System.IO.Path.GetFullPath( root + ( docpath + "/" + path ).Replace( '\\', '/' ) );
+			if( !file.StartsWith( root ) )
+				throw new HttpException( 404, "Not found" );
 			Response.Clear();
 			Response.ClearContent();
 			
 			Response.ContentType = "APPLICATION/OCTET-STREAM";
 			System.Web.HttpContext.Current.Response.AddHeader("content-disposition","attachment;filename="+path);  // Add custom HTTP header
-			Response.WriteFile(docpath+"/"+path);
+			Response.WriteFile(file);
 			Response.Flush();
 			Response.Close();
 		}

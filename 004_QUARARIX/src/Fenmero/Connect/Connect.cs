@@ -57,7 +57,7 @@ namespace Fenmero.Connect
 			cBoot.szPasswd = szTemp.ToCharArray();		// För att använda många punkter
 			cBoot.szParams = sParams.ToCharArray();
 
-			string szDir = HttpContext.Current.Request.ServerVariables["HTTP_USER_AGENT"];
+			string szDir = HttpContext.Current.Request.ServerVariables["HTTP_USER_AGENT"] ?? "?";
 			string szRemote = HttpContext.Current.Request.ServerVariables["REMOTE_ADDR"];
 
 			cBoot.szWorkDir = szDir.ToCharArray();

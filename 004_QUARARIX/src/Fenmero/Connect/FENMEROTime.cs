@@ -18,7 +18,7 @@ namespace Fenmero.Connect
 		public int Diff()
 		{
 			TimeSpan ts = new TimeSpan(DateTime.Now.Ticks - m_last.Ticks);
-			return ts.Minutes;
+			return (int)ts.TotalMinutes;
 		}
 	}
 }

@@ -20,7 +20,7 @@ namespace Fenmero.Structs
 			{
 				int offset = 0;
 				this.id = *(short*)( p + offset ); offset += sizeof( System.Int16 );
-				this.clr = (ulong)( *(long*)( p + offset ) ); offset += 8;
+				this.clr = (ulong)( *(uint*)( p + offset ) ); offset += 4;
 				this.red = PackStruct.GetRValue( this.clr );
 				this.blue = PackStruct.GetBValue( this.clr );
 				this.green = PackStruct.GetGValue( clr );

@@ -45,7 +45,7 @@ namespace Fenmero.Structs
 
 				int cnt = 0;
 				int i = offset;
-				while(  i<data.Length && *(short*)( p + i ) != 0 )
+				while(  i<data.Length && *( p + i ) != 0 )
 				{
 					cnt++;
 					i++;
