@@ -21,11 +21,12 @@ namespace QuararixEngine
 			GROUP = (short)Fenmero.Controls.GROUP, GRID = (short)Fenmero.Controls.GRID, DATE = (short)Fenmero.Controls.DATE;
 		public const int TABSTOP = (int)CtlPos.WS_TABSTOP, HIDE = (int)CtlPos.WS_HIDE,
 			AUTOPOST = (int)CtlPos.WS_GROUP, HTMLBTN = (int)Py.F_HtmlBtns, PASSWORD = (int)Py.F_Password,
-			CHANGE = (int)Py.F_Change, TEXTCHANGE = 1024;	// Form.MakeForm: an edit that posts when changed
+			CHANGE = (int)Py.F_Change, TEXTCHANGE = 1024,	// Form.MakeForm: an edit that posts when changed
+			UPLOAD = (int)Py.F_AddFile;		// an edit that is a file field
 		public const int ST_HIDDEN = (int)Fenmero.Utils.Constants.ST_HIDDEN, ST_GRAYED = (int)Fenmero.Utils.Constants.ST_GRAYED;
 		public const short NUMERIC = (short)Fenmero.Utils.Constants.INTYPE_NUMERIC;
 		public const int GRID_NOTIFY = (int)Fenmero.Global.SFS.SFS_NOTIFYSELC;
-		public const short RIGHT = (short)Fenmero.Global.DTA_RIGHT;
+		public const short RIGHT = (short)Fenmero.Global.DTA_RIGHT, CHECK = 4;	// CHECK: ListControl's check box column
 		public const int NOSEL = -2;		// a grid without a selected row, as ListControl reports it
 		public const int INITIALIZE = (int)Messages.APPLET_INITIALIZE, COMMAND = (int)Messages.APPLET_COMMAND,
 			WM_COMMAND = (int)Messages.WM_COMMAND, TIMER = (int)Messages.APPLET_TIMER,
@@ -73,6 +74,7 @@ namespace QuararixEngine
 		public string[] GridHeader = new string[0];
 		public int[] GridMap = new int[0];		// which field of a session row each column shows
 		public short[] GridWidths = new short[0];
+		public short[] GridTypes = new short[0];	// column types (ListControl's), text where none is given
 		protected Session S;
 
 		public static Dialog Create(string sProg)
@@ -81,6 +83,7 @@ namespace QuararixEngine
 			{
 				case "aspmain.d": return new MainDialog();
 				case "aspsecond.d": return new SecondDialog();
+				case "asplist.d": return new ListDialog();
 				case "htlogin.d":
 				case "asppda.d": return new MobileDialog();
 			}
@@ -202,7 +205,7 @@ namespace QuararixEngine
 				for (int i = 0; i < GridHeader.Length; i++)
 				{
 					p.nGridRows++;
-					pk.Short(c.Id).Short(0).Short(0).Short(i).Short(i == 0 ? K.RIGHT : 0).Short(30).Short(0)
+					pk.Short(c.Id).Short(0).Short(i < GridTypes.Length ? GridTypes[i] : (short)0).Short(i).Short(i == 0 ? K.RIGHT : 0).Short(30).Short(0)
 						.Short(0).Short(0).Short(0).Short(0).Short(GridHeader[i].Length).Short(GridWidths[i])
 						.Fixed(GridHeader[i], FenmeroGrid.MAX_GRIDHEADER);
 				}

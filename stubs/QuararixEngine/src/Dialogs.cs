@@ -1,7 +1,8 @@
 // QuararixEngine (stand-in for the dialog engine, see Program.cs): the dialog programs it serves.
 // aspmain.d  the start dialog: one control of each type the pages render, and buttons that compute,
 //            ask a yes/no message box, load the second dialog, set a timer, set frames and quit;
-// aspsecond.d a second dialog; htlogin.d / asppda.d the start dialog for phones and PDAs.
+// aspsecond.d a second dialog; asplist.d a grid of many pages and a few less common controls;
+// htlogin.d / asppda.d the start dialog for phones and PDAs.
 using System;
 
 namespace QuararixEngine
@@ -194,6 +195,42 @@ namespace QuararixEngine
 			}
 			else if (id == 5) x.Load = "aspmain.d";
 			else if (id == 6) x.Quit = true;
+		}
+	}
+
+	// asplist.d: a grid of 130 rows with a check column, starting with row 7 selected (its page shown), a label
+	// with brackets, a file field and a picture button whose caption a button clears.
+	class ListDialog : Dialog
+	{
+		protected override void Build(string sArgs)
+		{
+			Title = "QUARARIX list";
+			Cx = 330;
+			Cy = 200;
+			GridHeader = new[] { "No", "Name", "Done" };
+			GridMap = new[] { 0, 1, 2 };
+			GridWidths = new short[] { 10, 40, 10 };
+			GridTypes = new short[] { 0, 0, K.CHECK };
+			S.Rows.Clear();
+			for (int i = 1; i <= 130; i++) S.Rows.Add(new[] { i.ToString(), "Row " + i, "N", "" });
+			Add(1, K.STATIC, 10, 10, 140, 10, "Rows ]all[ below", 0);
+			Add(2, K.EDIT, 10, 24, 140, 12, "", K.TABSTOP | K.UPLOAD);
+			Add(3, K.DIB, 160, 10, 110, 20, ",Caption text", K.TABSTOP);
+			Add(4, K.GRID, 10, 40, 300, 80, "", K.GRID_NOTIFY).State = 7;
+			Button(5, 10, 150, "&Done rows");
+			Button(6, 75, 150, "C&lear picture");
+			Add(7, K.STATIC, 10, 170, 300, 10, "", 0);
+			FocusId = 5;
+		}
+
+		protected override void Command(Ctx x, int id, int code)
+		{
+			if (id == 5) SetText(x, 7, "Done: " + string.Join(" ", S.Rows.FindAll(r => r[2] == "J").ConvertAll(r => r[0])));
+			else if (id == 6)
+			{
+				Find(3).Text = "";
+				x.Set(Find(3));
+			}
 		}
 	}
 

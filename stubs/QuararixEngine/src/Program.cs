@@ -1,7 +1,7 @@
 // QuararixEngine: a plain stand-in for the dialog engine that 004_QUARARIX's Fenmero client
 // (Fenmero.Connect: WTSSConnect, WTSEConnect) talks to. The real engine runs the application's
 // dialog programs and cannot be had; this console program serves a few dialogs of its own
-// (aspmain.d, aspsecond.d, and htlogin.d/asppda.d for phones and PDAs), written from what the
+// (aspmain.d, aspsecond.d, asplist.d, and htlogin.d/asppda.d for phones and PDAs), written from what the
 // client sends and reads. It computes its answers from what the user enters.
 //
 //   mono QuararixEngine.exe [--port 5000] [--users engine.ini]

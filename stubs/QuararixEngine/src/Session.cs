@@ -194,6 +194,18 @@ namespace QuararixEngine
 					if (c == null) continue;
 					if (c.HasState) c.State = (short)(cd.dwState >> 16);
 					if (cd.nTextOffset >= 0 && c.HasInput) c.Text = Wire.CStr(texts, cd.nTextOffset, int.MaxValue);
+					if (cd.nTextOffset >= 0 && c.Type == K.GRID)
+					{
+						// the grid as the client's check boxes left it: 8 spaces, then each cell ending in a 0, the header first
+						int o = cd.nTextOffset + 8;
+						for (int r = -1; r < Rows.Count; r++)
+							foreach (int f in d.GridMap)
+							{
+								string v = Wire.CStr(texts, o, int.MaxValue);
+								o += Wire.Ansi.GetByteCount(v) + 1;
+								if (r >= 0) Rows[r][f] = v;
+							}
+					}
 				}
 			}
 			d.OnEvent(ctx, nMsg, wp, lp, texts);
