@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -198,6 +199,24 @@ namespace Quararix.Tests
         }
 
         [Fact]
+        public void ALongGridPagesFromItsFirstPageAndTheListDialogsControlsRender()
+        {
+            var b = new Browser();
+            b.LogIn();
+            b.Get("quararix.aspx?dlg=asplist.d");
+            Assert.Equal("Rows ]all[ below", b.Text("KR1"));             // a ']' before the '['
+            Assert.Matches("type=\"file\"[^>]*size=\"20\"", b.Page);     // characters: 140 / 7
+            b.PostBack("LC4$P4_4");                                       // 130 rows of 5: page 4 of 26
+            Assert.Equal("1 2 3 4 5 6 7 8 9 10 11 12 13 14 15", string.Join(" ",
+                Regex.Matches(b.Page, "id=\"LC4_P4_\\d+\"[^>]*>(-?\\d+)<").Cast<Match>().Select(m => m.Groups[1].Value)));
+            b.PostBack(Regex.Match(b.Page, "LC4\\$Y4_\\d+").Value);                // the link to the last page
+            Assert.Contains("Sid 26 av 26", b.Page);
+            Assert.Contains("Caption text", b.Page);
+            b.Submit("KR6", "Clear picture");
+            Assert.DoesNotContain("Caption text", b.Page);
+        }
+
+        [Fact]
         public void AButtonComputesFromTheTypedValuesAndStates()
         {
             var b = new Browser();
@@ -312,6 +331,25 @@ namespace Quararix.Tests
                 phone.Submit("KR2", "Bea", "KR3", "Add");
                 Assert.Matches("^Added 'Bea' \\(3 letters\\) as row \\d+\\.$", phone.Text("KR6"));
                 Assert.Matches("class=\"ListControlTR\"[\\s\\S]*Bea", phone.Page);   // the mobile list control
+            }
+            finally { site.Serve(site.Site); }
+        }
+
+        [Fact]
+        public void ThePhoneListShowsOnePageAndItsCheckBoxesReachTheirRows()
+        {
+            try
+            {
+                site.Serve(site.PhoneSite);
+                var phone = new Browser("Nokia6600/1.0 (4.09.1) SymbianOS/7.0s Series60/2.0 Profile/MIDP-2.0");
+                phone.Get("DefPhone.aspx?LOGIN=demo&PASSWD=demo");
+                phone.Get("quararix.aspx?dlg=asplist.d&phone=true");   // row 7 selected: page 2 of 5 rows
+                Assert.Matches("type=\"file\"[^>]*size=\"20\"", phone.Page);   // the table layout's file field
+                Assert.Contains(">Row 6<", phone.Page);
+                Assert.Contains(">Row 10<", phone.Page);
+                Assert.DoesNotContain(">Row 11<", phone.Page);
+                phone.Submit("LC4$X4_8_2", "on", "KR5", "Done rows");
+                Assert.Equal("Done: 8", phone.Text("KR7"));
             }
             finally { site.Serve(site.Site); }
         }

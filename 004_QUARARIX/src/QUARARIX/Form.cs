@@ -138,7 +138,7 @@ namespace QUARARIX
                                 }
                                 else
                                 {
-                                    if (Global.m_cCommon[nSessionIndex].m_session.m_bPhoneDevice && (controls[i].dwFlags1 & Vm.KR_ZONE_VM_OBJ) != Vm.KR_ZONE_VM_OBJ)
+                                    if (Global.m_cCommon[nSessionIndex].m_session.m_bPhoneDevice)
                                     {
                                         label = new Label();
                                         uint curID = 0;
@@ -173,7 +173,7 @@ namespace QUARARIX
                                 {
                                     label = new Label();
                                     int i1 = controls[i].sText.IndexOf('[');
-                                    int i2 = controls[i].sText.IndexOf(']');
+                                    int i2 = controls[i].sText.IndexOf(']', i1 + 1);
                                     if (i1 != -1 && i2 != -1)
                                     {
                                         string sPath = controls[i].sText.Substring(i1, i2 - i1);
@@ -218,7 +218,7 @@ namespace QUARARIX
                             if ((controls[i].dwFlags1 & Py.F_AddFile) == Py.F_AddFile)
                             {
                                 file.ID = string.Format("KR{0}", controls[i].nCtrlID);
-                                file.Size = Width(controls[i].nType, controls[i].cx);
+                                file.Size = Int32.Parse(Size(controls[i].nType, controls[i].cx));
                                 controls[i].control = file;
                             }
                             else
@@ -738,10 +738,6 @@ namespace QUARARIX
                 nSpaceRows = (mintop - maxbottom - grpTop) / CYSPACE; // Calculate as though group box in solution.
             }
             // Now create empty cells for extra spacing.
-            if (nSpaceRows > 0 && grp != null)
-            {
-                grp.spc_rows = new TableRow[nSpaceRows];
-            }
             int j;
             for (j = 0; j < nSpaceRows; j++)
             {
@@ -751,7 +747,7 @@ namespace QUARARIX
                 cell.Text = "&nbsp;";
                 if (grp != null)
                 {
-                    grp.spc_rows[j] = row; // We've got a row in the group box, (either tab or group box)
+                    AddTableRow(controls, Array.IndexOf(controls, grp), row); // We've got a row in the group box, (either tab or group box)
                 }
                 tab.Rows.Add(row);
             }
@@ -1270,7 +1266,7 @@ namespace QUARARIX
                             text.Style["Position"] = "Absolute";
                             text.Style["Top"] = string.Format("{0}px", cy);
                             text.Style["Left"] = string.Format("{0}px", cx);
-                            text.Size = width;
+                            text.Size = Int32.Parse(Size(controls[ii].nType, controls[ii].cx));
                         }
                         else
                         {

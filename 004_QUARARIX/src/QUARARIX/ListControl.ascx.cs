@@ -487,7 +487,7 @@ namespace QUARARIX
                     try
                     {
                         t = t.TrimStart(new char[]{});
-                        t = t.Replace( ',', '\0' );
+                        t = t.Replace( ",", "" );
 	                    t = t.Replace( '.', ',' );
                         dNum = Double.Parse(t);
                     }
@@ -623,7 +623,7 @@ namespace QUARARIX
                         t = (l - DISPLAYLINKS) + i+1;
                     else
                     {
-                            t = i + m_nCurPage-(nTotalPages/2);
+                            t = i + m_nCurPage-3;
                     }
 
                 if( m_nCurPage == t )
@@ -642,7 +642,7 @@ namespace QUARARIX
 			Table tab = new Table();
 
 			TableCell cell1 = new TableCell();
-            int nTotPages = m_nRows / m_nDisplayRows + 1;
+            int nTotPages = m_nTotalPages;
 
 
 			TableRow row2 = new TableRow();

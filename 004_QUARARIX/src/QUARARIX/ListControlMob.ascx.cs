@@ -529,7 +529,7 @@ namespace QUARARIX
 
 			string	sCustButtonColor	= "";
 
-			for ( int i = 0; i < sItems.Length / m_nCols - 1; i++ )
+			for ( int i = 0; i < m_nDisplayRows; i++ )
 			{
 				TableRow	row	= new TableRow();
 				m_tab.Rows.Add( row );
@@ -734,7 +734,7 @@ namespace QUARARIX
 					try
 					{
 						sVal = sVal.TrimStart();
-						sVal = sVal.Replace( ',', '\x0' );
+						sVal = sVal.Replace( ",", "" );
 						sVal = sVal.Replace( '.', ',' );
 						dVal = double.Parse( sVal );
 					} 
@@ -864,7 +864,7 @@ namespace QUARARIX
 				else
 				{
 					if ( ( m_nCurPage - 3 ) <= k - nDispLinks )
-						j	= i + m_nCurPage - nTotalPages / 2;
+						j	= i + m_nCurPage - 3;
 					else
 						j	= k - nDispLinks + i + 1;
 
@@ -883,7 +883,7 @@ namespace QUARARIX
 
 			tabFoot		= new Table();
 			cell			= new TableCell();
-			nTotalPages		= m_nRows / m_nDisplayRows + 1;
+			nTotalPages		= m_nTotalPages;
 			tabFoot.CellPadding = 1;
 			tabFoot.CellSpacing = 1;
 			row.Cells.Add( cell );
@@ -1057,7 +1057,9 @@ namespace QUARARIX
 			if ( m_sItems == null )
 				return null;
 
-			for ( i = 1; i <= m_nRows; i++ )
+			int	nFirst = m_nDisplayRows * ( m_nCurPage - 1 );	// the rows before the page shown
+
+			for ( i = nFirst + 1; i <= m_nRows && i <= nFirst + m_nDisplayRows; i++ )
 			{
 				for ( j = 0; j < m_nCols; j++ )
 				{
@@ -1067,9 +1069,9 @@ namespace QUARARIX
 
 						int	index	= MapCol( j );
 
-						if ( m_tab.Rows[i - 1].Cells[index].Controls.Count > 0 )
+						if ( m_tab.Rows[i - 1 - nFirst].Cells[index].Controls.Count > 0 )
 						{
-							CheckBox	check = (CheckBox)m_tab.Rows[i - 1].Cells[index].Controls[0];
+							CheckBox	check = (CheckBox)m_tab.Rows[i - 1 - nFirst].Cells[index].Controls[0];
 							if ( ( check.Checked == true && ( sVal == "N" || sVal == "" ) ) ||
 								( check.Checked == false && sVal == "J" ) )
 							{

@@ -116,6 +116,7 @@ namespace QUARARIX
             {
                 m_Img.Visible = false;
                 m_sText = "";
+                m_TextLiteral.Text = "";
             }
             else
             {
