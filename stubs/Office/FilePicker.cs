@@ -3,8 +3,11 @@
  * and Word's File New dialog (Word.cs) show a WinForms OpenFileDialog.
  * Without a human: when the environment variable OFFICE_PICK_FILE is set, no dialog is shown and
  * the file it names is picked, as if the user had chosen it and pressed OK.
+ * Like the office's, the dialog opens in the user's home folder when it is given no folder that exists
+ * (Mono's dialog would go to its last folder, and to a missing Desktop when that is gone).
  */
 using System.Collections.Generic;
+using System.IO;
 using System.Windows.Forms;
 using unoidl.com.sun.star.ui.dialogs;
 
@@ -18,6 +21,8 @@ namespace OfficeStandIn
             string answer = System.Environment.GetEnvironmentVariable("OFFICE_PICK_FILE");
             if (answer != null)
                 return answer;
+            if (!Directory.Exists(directory))
+                directory = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal);
             using (OpenFileDialog dialog = new OpenFileDialog { Title = title, InitialDirectory = directory, Filter = filter, FilterIndex = filterIndex })
                 return dialog.ShowDialog() == DialogResult.OK ? dialog.FileName : null;
         }

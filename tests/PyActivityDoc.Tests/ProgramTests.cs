@@ -100,8 +100,12 @@ namespace PyActivityDoc.Tests
                         if (answer != null && name != null)
                         {
                             seen.Add("dialog: " + f.Text);
+                            Button open = all.OfType<Button>().First(b => b.Text.Replace("&", "") == "Open");
+                            // The folder first: Open with a whole path fails while the dialog's remembered folder is gone.
+                            name.Text = Path.GetDirectoryName(answer);
+                            open.PerformClick();
                             name.Text = answer;
-                            all.OfType<Button>().First(b => b.Text.Replace("&", "") == "Open").PerformClick();
+                            open.PerformClick();
                             continue;
                         }
                         FieldInfo text = f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);

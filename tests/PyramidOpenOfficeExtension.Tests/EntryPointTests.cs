@@ -38,7 +38,10 @@ namespace PyramidOpenOfficeExtension.Tests
         public void Dispose()
         {
             if (timer != null)
+            {
                 timer.Dispose();
+                closer.Dispose();
+            }
             Directory.Delete(dir, true);
         }
 
@@ -80,13 +83,12 @@ namespace PyramidOpenOfficeExtension.Tests
 
         // ---- the user's part: acts on the dialogs when they show ----
 
-        Timer timer;
+        Timer timer, closer;
 
         /// <summary>Runs act on each shown form until it returns true; forms still open after 15 s are closed.</summary>
         void When(Func<Form, bool> act)
         {
             timer = new Timer { Interval = 100 };
-            int ticks = 0;
             bool done = false;
             timer.Tick += (s, e) =>
             {
@@ -94,23 +96,27 @@ namespace PyramidOpenOfficeExtension.Tests
                 foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
                     try
                     {
-                        if (f.Visible && (++ticks > 150 ? Close(f) : !done && (done = act(f))))
+                        if (f.Visible && !done && (done = act(f)))
                             break;
                     }
                     catch (System.Exception ex)
                     {
                         Console.Error.WriteLine(ex);
-                        ticks = 150;
+                        done = true;
+                        closer.Interval = 100;
                     }
                 timer.Start();
             };
+            // A timer of its own: a timer does not tick while its handler waits in a box that act opened.
+            closer = new Timer { Interval = 15000 };
+            closer.Tick += (s, e) =>
+            {
+                closer.Interval = 100;
+                foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Visible).ToList())
+                    f.Close();
+            };
             timer.Start();
-        }
-
-        static bool Close(Form f)
-        {
-            f.Close();
-            return false;
+            closer.Start();
         }
 
         static IEnumerable<Control> All(Control c)
