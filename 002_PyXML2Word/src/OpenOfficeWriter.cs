@@ -262,7 +262,7 @@ namespace PyXML2Word
                 this.xText = ((XTextDocument)this.xComponent).getText();
                 // To create a text cursor, which is used to enter text into the document,
                 // a XSimpleText interface is needed.
-                this.xSimpleText = (XSimpleText)this.xText;
+                this.xSimpleText = this.xText;
                 // This body-text cursor is later moved to field anchors by
                 // InsertGraphicObjectIntoField.
                 this.xTextCursor = xSimpleText.createTextCursor(); 
@@ -310,7 +310,7 @@ namespace PyXML2Word
                         // Get column number
                         if (colNum >= 65 && colNum <= 90)
                         {
-                            table.Add(Convert.ToInt32(colNum - 64), Convert.ToInt32(fieldArgs[2]));
+                            table.Add(colNum - 64, Convert.ToInt32(fieldArgs[2]));
                         }
                     }
                 }
@@ -550,7 +550,7 @@ namespace PyXML2Word
                 // ... and the XTextContent and get the graphic ... 
                 XTextContent xImage = GetGraphicObject(imagePath);
                 // ... and insert the picture before active text cursor position.
-                modCell.insertTextContent((XTextRange)xModCursor, xImage, false);
+                modCell.insertTextContent(xModCursor, xImage, false);
             }
         }
 
@@ -568,7 +568,7 @@ namespace PyXML2Word
                 // ... and get the graphic ... 
                 XTextContent xImage = GetGraphicObject(imagePath);
                 // ... and insert the picture before active text cursor position.
-                xText.insertTextContent((XTextRange)xTextCursor, xImage, false);
+                xText.insertTextContent(xTextCursor, xImage, false);
             }
         }
 
