@@ -198,10 +198,10 @@ namespace TelbeRia
 
         protected String CryptString(String str, int nKey, int nFlags)
         {
-            Encoding utf8 = Encoding.Unicode;
+            Encoding unicode = Encoding.Unicode;
             Encoding iso = Encoding.GetEncoding("iso-8859-1");
 
-            byte[] raInput = Encoding.Convert(utf8, iso, utf8.GetBytes(str));
+            byte[] raInput = Encoding.Convert(unicode, iso, unicode.GetBytes(str));
 
             byte[] Key = Encoding.ASCII.GetBytes("CRYPT_KEY_PLACEHOLDER");
 
