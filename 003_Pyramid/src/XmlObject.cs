@@ -798,10 +798,10 @@ namespace Pyramid
         try {
             // Always returns an object, which holds an empty document when no header was
             // unwrapped. ImportNode copies the header into the new document.
-            XmlObject nio = new XmlObject();
+            XmlObject header = new XmlObject();
             if ((soapHeader != null))
-                nio.doc.AppendChild(nio.doc.ImportNode(soapHeader, true));
-            return nio;
+                header.doc.AppendChild(header.doc.ImportNode(soapHeader, true));
+            return header;
         }
         catch (Exception e) {
             lastException = e;
