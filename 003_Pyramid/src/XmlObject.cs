@@ -799,7 +799,7 @@ namespace Pyramid
             // Always returns an object, which holds an empty document when no header was
             // unwrapped. ImportNode copies the header into the new document.
             XmlObject header = new XmlObject();
-            if ((soapHeader != null))
+            if (soapHeader != null)
                 header.doc.AppendChild(header.doc.ImportNode(soapHeader, true));
             return header;
         }
