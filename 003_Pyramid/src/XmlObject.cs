@@ -876,23 +876,23 @@ namespace Pyramid
 
         // Disposing the response closes the connection whether or not parsing succeeds.
         using (HttpWebResponse httpResponse = response) {
-        XmlObject n = new XmlObject();
+        XmlObject reply = new XmlObject();
         // Without a resolver, the reply cannot make the parser fetch external DTDs or entities.
-        n.doc.XmlResolver = null;
+        reply.doc.XmlResolver = null;
         // When the server names a charset, that charset decides the decoding. When it names none,
         // the parser detects the encoding from the XML declaration or byte order mark.
         if (response.ContentType.ToLower().Contains("charset=")) {
             Encoding encoding = Encoding.GetEncoding(response.CharacterSet);
             using (StreamReader streamReader = new StreamReader(response.GetResponseStream(), encoding)) {
-                n.doc.Load(streamReader);
+                reply.doc.Load(streamReader);
                 }
             }
         else {
             using (Stream stream = response.GetResponseStream()) {
-                n.doc.Load(stream);
+                reply.doc.Load(stream);
                 }
             }
-        return n;
+        return reply;
         }
         }
         catch (Exception e) {
@@ -947,20 +947,20 @@ namespace Pyramid
         }
 
         using (HttpWebResponse httpResponse = response) {
-        XmlObject n = new XmlObject();
-        n.doc.XmlResolver = null;
+        XmlObject reply = new XmlObject();
+        reply.doc.XmlResolver = null;
         if (response.ContentType.ToLower().Contains("charset=")) {
             Encoding encoding = Encoding.GetEncoding(response.CharacterSet);
             using (StreamReader streamReader = new StreamReader(response.GetResponseStream(), encoding)) {
-                n.doc.Load(streamReader);
+                reply.doc.Load(streamReader);
                 }
             }
         else {
             using (Stream stream = response.GetResponseStream()) {
-                n.doc.Load(stream);
+                reply.doc.Load(stream);
                 }
             }
-        return n;
+        return reply;
         } }
         catch (Exception e) {
             lastException = e;
