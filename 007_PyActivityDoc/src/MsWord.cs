@@ -118,11 +118,9 @@ namespace PyActivityDoc
                 if (!string.IsNullOrEmpty(fieldValues[i].name))
                 {
                     object docField = formFields.GetType().InvokeMember("Item", BindingFlags.GetProperty, null, formFields, new Object[] { fieldValues[i].name });
-                    object result = docField.GetType().InvokeMember("Range", BindingFlags.GetProperty, null, docField, null);
-                    docField = result;
+                    docField = docField.GetType().InvokeMember("Range", BindingFlags.GetProperty, null, docField, null);
 
-                    string text = fieldValues[i].value;
-                    result = docField.GetType().InvokeMember("Text", BindingFlags.SetProperty, null, docField, new Object[] { text });
+                    docField.GetType().InvokeMember("Text", BindingFlags.SetProperty, null, docField, new Object[] { fieldValues[i].value });
                 }
             }
         }
