@@ -78,7 +78,7 @@ namespace PyActivityDoc
           showTemplates = (args[1] == RUN_TEMPLATE);
         // Example: "612 - Aktiviteter" gives the dialog title "Öppna mall 612 - Aktiviteter".
         if (args.Length >= 3)
-         routine = "Öppna mall " + args[2];
+         routine = OPEN_FILE_DIALOG_TITLE + " " + args[2];
         // The OpenOffice flag is read only when exactly four arguments are given, and "o" counts
         // as well as "O".
         if (args.Length == 4)
