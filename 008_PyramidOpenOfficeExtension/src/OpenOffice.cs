@@ -113,10 +113,8 @@ namespace PyramidOpenOfficeExtension
         /// </summary>
         private string GetFileFilter(string sExtension)
         {
-            string sError = "";
-
-            sError = sExtension.ToUpper();
-            switch (sError)
+            string fileExt = sExtension.ToUpper();
+            switch (fileExt)
             {
                 case ".DOC": return "MS Word 97";
                 case ".DOCX": return "MS Word 97";
