@@ -222,8 +222,7 @@ namespace PyramidOpenOfficeExtension
                 GetTextDocumentAndTextViewCursor();
 
                 // Infoga textfältet i fältets position
-                object tmp = ((XMultiServiceFactory)xComponent).createInstance("com.sun.star.text.textfield.Input");
-                XTextField mInputField = (XTextField)tmp;
+                XTextField mInputField = (XTextField)((XMultiServiceFactory)xComponent).createInstance("com.sun.star.text.textfield.Input");
                 XPropertySet mXInputField = (XPropertySet)mInputField;
                 // Content holds the field's text, and Hint holds the name that FillTextFields
                 // later matches.
@@ -283,7 +282,7 @@ namespace PyramidOpenOfficeExtension
             while (xE.hasMoreElements())
             {
                 // nextElement returns a uno.Any whose Value holds the field object.
-                uno.Any element = (uno.Any)xE.nextElement();
+                uno.Any element = xE.nextElement();
                 XTextField xTextField = (XTextField)element.Value;
 
                 // Only capture input fields (User??)
@@ -381,7 +380,7 @@ namespace PyramidOpenOfficeExtension
                 }
                 // '_blank' opens the template or empty document in a new frame, and the result
                 // replaces xComponent for filling and saving.
-                xComponent = (XComponent)xComponentLoader.loadComponentFromURL(url, "_blank", 0, new PropertyValue[0]);
+                xComponent = xComponentLoader.loadComponentFromURL(url, "_blank", 0, new PropertyValue[0]);
 
                 if (!this.IsCalcDoc(sExt))
                 {
