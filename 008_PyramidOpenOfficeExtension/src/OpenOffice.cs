@@ -369,9 +369,9 @@ namespace PyramidOpenOfficeExtension
                     GetFileFromFilePicker(out url);
                     if (url == "") return;
 
-                    string saveExt  = url.Replace("file:///","");
-                       saveExt = saveExt.Replace("/","\\");
-                    string tmpExt = new FileInfo(saveExt).Extension;
+                    string templatePath  = url.Replace("file:///","");
+                       templatePath = templatePath.Replace("/","\\");
+                    string tmpExt = new FileInfo(templatePath).Extension;
                     if (tmpExt == "") return;
                 }
                 else
