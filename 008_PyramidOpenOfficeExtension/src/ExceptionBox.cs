@@ -168,10 +168,8 @@ namespace PyramidOpenOfficeExtension
             if (st.FrameCount > 0)
             {
                 string tmp;
-                System.Diagnostics.StackFrame frame;
-                foreach (System.Diagnostics.StackFrame f in st.GetFrames())
+                foreach (System.Diagnostics.StackFrame frame in st.GetFrames())
                 {
-                    frame = f;
                     tmp = System.IO.Path.GetFileName(frame.GetFileName());
 
                     desc += string.Format("{0} ({1}:{2})\n",
