@@ -52,8 +52,8 @@ namespace PyramidOpenOfficeExtension
             int start = 0, slut = 0;
             string startNum = "<" + num.ToString() + ">";
             string slutNum = "</" + num.ToString() + ">";
-            start = args.IndexOf("<" + num.ToString() + ">");
-            slut = args.IndexOf("</" + num.ToString() + ">");
+            start = args.IndexOf(startNum);
+            slut = args.IndexOf(slutNum);
             if (start > slut || slut == 0) return "";
 
             string word = args.Substring(start + startNum.Length, slut - start - startNum.Length);
