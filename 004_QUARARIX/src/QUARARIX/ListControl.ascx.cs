@@ -9,7 +9,7 @@ namespace QUARARIX
 {
 	public class ListControl : System.Web.UI.UserControl
 	{
-        private int DISPLAYLINKS = 15;
+        private int DISPLAYLINKS = DISPLAYLINKS_DEF;
 
         const int DISPLAYLINKS_DEF = 15;
         const int TYPE_TEXT = 0;

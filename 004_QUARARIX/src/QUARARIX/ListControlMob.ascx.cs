@@ -94,21 +94,21 @@ namespace QUARARIX
 				DISPLAYLINKS = 7;
 
 			#region Only double click
-			if ( ( m_nFlags & 2048 ) == 2048 )
+			if ( ( m_nFlags & (int)Fenmero.Global.SFS.SFS_NOTIFYSELC ) == (int)Fenmero.Global.SFS.SFS_NOTIFYSELC )
 			{
 				m_bSelChange	= true;
-				m_nFlags		= 2048;
+				m_nFlags		= (int)Fenmero.Global.SFS.SFS_NOTIFYSELC;
 			}
 
-			if ( ( m_nFlags & 4096 ) == 4096 )
+			if ( ( m_nFlags & (int)Fenmero.Global.SFS.SFS_DBLCLICK ) == (int)Fenmero.Global.SFS.SFS_DBLCLICK )
 			{
 				m_bDblclk		= true;
-				m_nFlags		= 2048;
+				m_nFlags		= (int)Fenmero.Global.SFS.SFS_NOTIFYSELC;
 			}
 
-			if ( ( m_nFlags & 2048 )	== 2048 &&
-				( m_nFlags & 4096 )	== 4096 )
-				m_nFlags &= 4096;
+			if ( ( m_nFlags & (int)Fenmero.Global.SFS.SFS_NOTIFYSELC )	== (int)Fenmero.Global.SFS.SFS_NOTIFYSELC &&
+				( m_nFlags & (int)Fenmero.Global.SFS.SFS_DBLCLICK )	== (int)Fenmero.Global.SFS.SFS_DBLCLICK )
+				m_nFlags &= (int)Fenmero.Global.SFS.SFS_DBLCLICK;
 			#endregion
 			
 			m_tab.Attributes["width"]	= "100%";
@@ -123,8 +123,8 @@ namespace QUARARIX
 			ParseDesc( desc );
 			m_nCurPage		= Global.m_cCommon[Global.GetSessionIndex()].m_session.GetListControlPage( dwDlgID, nCtrlID );
 
-			m_bAsLinks = (! (( ( m_nFlags & 2048 ) != 2048 ) &&
-				( ( m_nFlags & 4096 ) != 4096 ))) || ( ( m_nFlags & 4194304 ) == 4194304 );
+			m_bAsLinks = (! (( ( m_nFlags & (int)Fenmero.Global.SFS.SFS_NOTIFYSELC ) != (int)Fenmero.Global.SFS.SFS_NOTIFYSELC ) &&
+				( ( m_nFlags & (int)Fenmero.Global.SFS.SFS_DBLCLICK ) != (int)Fenmero.Global.SFS.SFS_DBLCLICK ))) || ( ( m_nFlags & (int)Fenmero.Global.SFS.SFS_SELLINKS ) == (int)Fenmero.Global.SFS.SFS_SELLINKS );
 
 			return true;
 		}
@@ -198,7 +198,7 @@ namespace QUARARIX
 			{
 				if ( m_desc[nCol].nType == TYPE_BITMAP )
 					return HorizontalAlign.NotSet;
-				if ( m_desc[nCol].nAlign == 1 )
+				if ( m_desc[nCol].nAlign == Fenmero.Global.DTA_RIGHT )
 					return HorizontalAlign.Right;				
 			}
 			return HorizontalAlign.Left;
@@ -253,15 +253,15 @@ namespace QUARARIX
 				return;
 
 			if ( bValid == true )
-				nType = 0;
+				nType = TYPE_TEXT;
 
 			if ( bDisableLink	 == true )
-				nType = 0;
+				nType = TYPE_TEXT;
 
 			cell			= new TableCell();
 			row.Cells.Add( cell );
 
-			if ( m_desc[nCol].nAlign == 1 )
+			if ( m_desc[nCol].nAlign == Fenmero.Global.DTA_RIGHT )
 				cell.Style.Add("text-align","right");
 
 			if ( bAddCSS == true )
@@ -315,7 +315,7 @@ namespace QUARARIX
 
 					LinkButton	link	= new LinkButton();
 
-					if ( ( m_nFlags & 4194304 ) == 4194304 )
+					if ( ( m_nFlags & (int)Fenmero.Global.SFS.SFS_SELLINKS ) == (int)Fenmero.Global.SFS.SFS_SELLINKS )
 						cell.Attributes.Add( "onclick", this.GetClickCommand( sItems, nCurRowIndex, nRow ) );
 
 
@@ -423,7 +423,7 @@ namespace QUARARIX
 				return;
 
 			if ( bValid == true )
-				nType = 0;
+				nType = TYPE_TEXT;
 
 			cell			= new TableCell();
 			row.Cells.Add( cell );
@@ -701,7 +701,7 @@ namespace QUARARIX
 
 			for ( i = 0; i < m_nCols; i++ )
 			{
-				if ( m_desc[i].nAlign == 1 && m_desc[i].nType != TYPE_BITMAP )
+				if ( m_desc[i].nAlign == Fenmero.Global.DTA_RIGHT && m_desc[i].nType != TYPE_BITMAP )
 					bSum = true;
 			}
 
@@ -714,7 +714,7 @@ namespace QUARARIX
 			string	sSum = "&nbsp;";
 
 			if ( nCol < 0 || nCol >= m_nCols ||
-				m_desc[nCol].nAlign != 1 ||
+				m_desc[nCol].nAlign != Fenmero.Global.DTA_RIGHT ||
 				m_desc[nCol].nType == TYPE_BITMAP )
 				return sSum;
 
@@ -992,7 +992,7 @@ namespace QUARARIX
 		{
 			int	nRes;
 
-			if ( ( ( m_nFlags & 2048 ) != 2048 &&
+			if ( ( ( m_nFlags & (int)Fenmero.Global.SFS.SFS_NOTIFYSELC ) != (int)Fenmero.Global.SFS.SFS_NOTIFYSELC &&
 				m_nSelected >= 0 ) == false )
 				nRes = TYPE_NOSEL;
 			else
