@@ -450,7 +450,7 @@ namespace QUARARIX
 					PictureControl pc = (PictureControl)m_controls[iSlot].control;
 					pc.Enabled = (((cd.dwState & Fenmero.Utils.Constants.ST_GRAYED)
 						== Fenmero.Utils.Constants.ST_GRAYED)?false:true);
-					if ((cd.dwState & 512) != 512)
+					if ((cd.dwState & ControlData.CTRL_TABSTOP) != ControlData.CTRL_TABSTOP)
 						pc.TabIndex = -1;
 					if ((m_controls[iSlot].dwFlags1 & Fenmero.Utils.Constants.EXTFLAG1_LISTBOX) == Fenmero.Utils.Constants.EXTFLAG1_LISTBOX) {
 						if(((PictureControl)m_controls[iSlot].control).GetCurState() != (short)PackStruct.HIWORD((uint)cd.dwState)) {
@@ -1073,10 +1073,10 @@ namespace QUARARIX
 				int iSlot;
 
 				ctrls = pack.ExtractControls(pktRes, btResult);
-				btTextSize = btResult.Length - (pktRes.nOffsetControls + 20*pktRes.nControls);
+				btTextSize = btResult.Length - (pktRes.nOffsetControls + ControlData.STRUCT_SIZE*pktRes.nControls);
 				btTextsX = new byte[btTextSize];
 				PackStruct.MemCopy(btResult, pktRes.nOffsetControls + 
-					20*pktRes.nControls, btTextsX, 0, btTextSize);
+					ControlData.STRUCT_SIZE*pktRes.nControls, btTextsX, 0, btTextSize);
 
 				for (iSlot = 0; iSlot < ctrls.Length; iSlot++)
 				{
@@ -1109,10 +1109,10 @@ namespace QUARARIX
 				byte[] btTextsX;
 
 				ctrls = pack.ExtractControls(pktRes, btResult);
-				btTextSize = btResult.Length - (pktRes.nOffsetControls + 20*pktRes.nControls);
+				btTextSize = btResult.Length - (pktRes.nOffsetControls + ControlData.STRUCT_SIZE*pktRes.nControls);
 				btTextsX = new byte[btTextSize];
 				PackStruct.MemCopy(btResult, pktRes.nOffsetControls + 
-					20*pktRes.nControls, btTextsX, 0, btTextSize);
+					ControlData.STRUCT_SIZE*pktRes.nControls, btTextsX, 0, btTextSize);
 
 				nResult = SetControlDataX(ctrls, btTextsX);
 			}
@@ -1149,11 +1149,11 @@ namespace QUARARIX
 
 			pRes.FromByte(btResult);
 			nSess = Global.GetSessionIndex();
-			if ((int)PackStruct.HIWORD((uint)pRes.nOpCode) == 29) {
+			if ((int)PackStruct.HIWORD((uint)pRes.nOpCode) == Generic.WTSE_SYSTEM_ERROR) {
 				Global.m_cCommon[nSess].m_session.m_c.m_sErrMsg = pRes.GetErrMsg(btResult);
 				return -1;
 			}
-			if (!Global.m_cCommon[nSess].m_session.m_bDoMsgBox && (pRes.nOpCode == 2)) return 1;
+			if (!Global.m_cCommon[nSess].m_session.m_bDoMsgBox && (pRes.nOpCode == ProtoFld.CODE_QUIT)) return 1;
 
 			if (pRes.nGridRows > 0) {
 				ModifyListControl(Global.m_cCommon[nSess].m_session.m_c.m_grid);
@@ -1299,7 +1299,7 @@ namespace QUARARIX
 				type, m_controls, m_btTextBlock)) ) {
 
 				// parse opcodes
-				if (iMsg == Fenmero.Utils.Constants.KR_EC_CLOSE || iMsg == 1133) { // returning from a dialog, dont touch results.
+				if (iMsg == Fenmero.Utils.Constants.KR_EC_CLOSE || iMsg == (int)Messages.APPLET_PDAOPTIMIZE) { // returning from a dialog, dont touch results.
 					nRet = 0;
 				}
 				else
@@ -1310,7 +1310,7 @@ namespace QUARARIX
 
 			if (nRet == -1) { // error
 
-				if (Global.m_cCommon[Global.GetSessionIndex()].m_session.m_nBootFlag == 0)
+				if (Global.m_cCommon[Global.GetSessionIndex()].m_session.m_nBootFlag == FenmeroSession.BOOT_NOTINIT)
 				{
 					// goto boot dialog instead
 					string sBootRedirect = string.Format("quararix.aspx?dlg={0}", 

@@ -52,7 +52,7 @@ namespace QUARARIX
 		{
 			m_ph = new PageHit[0];
 			m_c = new Fenmero.Connect.Connect();
-			m_nBootFlag = 0;
+			m_nBootFlag = BOOT_NOTINIT;
 			m_nCurFlags = 0;
 			m_sSetFrame = m_sFrameCmd = "";
 			m_nElapse = 0;
@@ -194,7 +194,7 @@ namespace QUARARIX
 			SetStartupParams(m_sInetAddr, m_nServicePort, m_sBootDlg, m_sBootParams, m_bPhoneDevice);
 
 			m_sPrevForm = "";
-			m_nBootFlag = 0;
+			m_nBootFlag = BOOT_NOTINIT;
 			m_bRestarted = true;
 			return(true);
 		}
@@ -204,7 +204,7 @@ namespace QUARARIX
 			if(m_sBootDlg == null)
 				m_sBootDlg = m_sCurForm;
 
-			bDoInit = (m_sCurForm != m_sPrevForm && m_nCurFlags != 4096);
+			bDoInit = (m_sCurForm != m_sPrevForm && m_nCurFlags != (int)LOADF.RELOAD);
 			m_sPrevForm = m_sCurForm;
 
 			if(m_c.LoadForm(m_sCurForm, m_sCurArgs, m_nCurFlags))

@@ -189,7 +189,7 @@ namespace QUARARIX
                                     {
                                         label.Style["background-color"] = "#" + label.BackColor.Name.ToString().Substring(2);
                                     }
-                                    if (controls[i].nCtrlID < 31500)
+                                    if (controls[i].nCtrlID < Generic.LCBASEID)
                                         label.ID = string.Format("KR{0}", controls[i].nCtrlID);
                                     if ((controls[i].dwFlags1 & Py.F_Right) == Py.F_Right)
                                         label.Style.Add("text-align", "right");
@@ -244,7 +244,7 @@ namespace QUARARIX
                                     text.Rows = controls[i].cy / CYSPACE;
                                 }
                                 if ((controls[i].dwFlags1 & Py.F_Password) == Py.F_Password) text.TextMode = TextBoxMode.Password;
-                                if ((controls[i].dwFlags1 & 1024) == 1024)
+                                if ((controls[i].dwFlags1 & Py.F_Change) == Py.F_Change)
                                 {
                                     text.AutoPostBack = true;
                                     text.TextChanged += new EventHandler(mf.TextChanged);
@@ -284,9 +284,9 @@ namespace QUARARIX
                         pictrl = new PictureControl();
                         pictrl.CreateControl(placeholder, controls[i].nCtrlID,
                             Width(controls[i].nType, controls[i].cx), Height(controls[i].nType, controls[i].cy),
-                            (controls[i].dwFlags1 & 4) == 4,
-                            (controls[i].dwFlags1 & 256) == 256,
-                            (controls[i].dwFlags1 & 32) == 32);
+                            (controls[i].dwFlags1 & Generic.FLAGS_FLATBTN) == Generic.FLAGS_FLATBTN,
+                            (controls[i].dwFlags1 & Generic.FLAGS_2STATE) == Generic.FLAGS_2STATE,
+                            (controls[i].dwFlags1 & Py.F_Center) == Py.F_Center);
                         pictrl.SetText(controls[i].sText);
                         pictrl.Enabled = true;
                         pictrl.ForeColor = GetColor(controls[i], true, pictrl.ForeColor);
@@ -1048,7 +1048,7 @@ namespace QUARARIX
                 f = FindFont(c.nFont);
                 if (f != null)
                 {
-                    if ((f.wFlags & 0x02) == 0x02) // Bold
+                    if ((f.wFlags & Generic.FONT_FLAGS_BOLD) == Generic.FONT_FLAGS_BOLD) // Bold
                     {
                         return true;
                     }
@@ -1065,7 +1065,7 @@ namespace QUARARIX
                 f = FindFont(c.nFont);
                 if (f != null)
                 {
-                    if ((f.wFlags & 0x04) == 0x04) // Italic
+                    if ((f.wFlags & Generic.FONT_FLAGS_ITALIC) == Generic.FONT_FLAGS_ITALIC) // Italic
                     {
                         return true;
                     }
@@ -1085,7 +1085,7 @@ namespace QUARARIX
                 {
                     if(f.sFamily.Length > 0)
                         {
-                        if (f.sFamily.ToUpper() == "Tahoma".ToUpper())
+                        if (f.sFamily.ToUpper() == Generic.DEFAULT_FONT.ToUpper())
                             return null;
                         return f.sFamily;
                         }

@@ -64,7 +64,7 @@ namespace QUARARIX
             SetCSS();
             SetJS();
 
-			bJustLogged = Global.m_cCommon[nSessionId].m_session.m_nBootFlag == 0;
+			bJustLogged = Global.m_cCommon[nSessionId].m_session.m_nBootFlag == FenmeroSession.BOOT_NOTINIT;
 
             bool bSetInitialFocus;
 
@@ -807,7 +807,7 @@ namespace QUARARIX
 					{
 						slist = (SelectList)m_controls[j].control;
 						slist.SetCurSel(nSel);//force a selection change on the server
-						ExecuteEvent(m_dwDlgID, m_controls, (int) Messages.APPLET_COMMAND, Fenmero.MemOp.PackStruct.MAKELONG((ushort)m_controls[j].nCtrlID,2) , m_controls[j].nCtrlID);
+						ExecuteEvent(m_dwDlgID, m_controls, (int) Messages.APPLET_COMMAND, Fenmero.MemOp.PackStruct.MAKELONG((ushort)m_controls[j].nCtrlID, Generic.LBN_DBLCLK) , m_controls[j].nCtrlID);
 						return;
 					}
 				}
@@ -821,7 +821,7 @@ namespace QUARARIX
 			{
 				if (m_controls[i].control == sender)
 				{
-					ExecuteEvent(m_dwDlgID, m_controls, (int) Messages.APPLET_COMMAND, Fenmero.MemOp.PackStruct.MAKELONG((ushort)m_controls[i].nCtrlID, 30) , m_controls[i].nCtrlID);					
+					ExecuteEvent(m_dwDlgID, m_controls, (int) Messages.APPLET_COMMAND, Fenmero.MemOp.PackStruct.MAKELONG((ushort)m_controls[i].nCtrlID, Generic.EN_TEXTCHANGED) , m_controls[i].nCtrlID);					
 					return;
 				}
 			}

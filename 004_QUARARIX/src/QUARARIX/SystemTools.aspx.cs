@@ -35,7 +35,7 @@ namespace QUARARIX
 
             Global.m_cCommon[Global.GetSessionIndex()].m_session.GetControls(ref uControls);
 
-            exec.ExecuteEvent(uControls, null, 1127, 1, 0, 0);
+            exec.ExecuteEvent(uControls, null, (int)Messages.APPLET_RECORD, 1, 0, 0);
         }
 
         private void LinkButton2_Click(object sender, EventArgs e)
@@ -46,7 +46,7 @@ namespace QUARARIX
 
             Global.m_cCommon[Global.GetSessionIndex()].m_session.GetControls(ref uControls);
 
-            exec.ExecuteEvent(uControls, null, 1127, 0, 0, 0);
+            exec.ExecuteEvent(uControls, null, (int)Messages.APPLET_RECORD, 0, 0, 0);
         }
     }
 }
