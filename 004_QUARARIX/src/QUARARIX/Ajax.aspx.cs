@@ -54,7 +54,7 @@ namespace QUARARIX
 
 			SetCSS();
 
-			bool bStartup = (Global.m_cCommon[nSessionIndex].m_session.m_nBootFlag == 0);
+			bool bStartup = (Global.m_cCommon[nSessionIndex].m_session.m_nBootFlag == FenmeroSession.BOOT_NOTINIT);
 
 			//Every time page is executed this is called to
 			//ensure sessions start in the correct place
@@ -122,7 +122,7 @@ namespace QUARARIX
 				m_form.MakeForm(PlaceHolder1,m_dwDlgID,m_controls,m_griddesc);
 
 				//always execute initdialog on cold dialog loading ((startup || new dialog)
-				ExecuteEvent(m_dwDlgID,m_controls,0x110,bCreated ? 0 : 1 ,0);
+				ExecuteEvent(m_dwDlgID,m_controls,(int)Messages.APPLET_INITIALIZE,bCreated ? 0 : 1 ,0);
 
 				AddBodyOnLoad(Body1);
 
@@ -183,7 +183,7 @@ namespace QUARARIX
 						//null out any data in the frame before re-execution
 						m_exec.AddControlData(sValue);
 						// Execute just the dlg page load which should contain the var changes
-						m_exec.ExecuteEvent(uint.Parse(sDlgId), null, 0x46d, int.Parse(sCtrlId), 0,0);
+						m_exec.ExecuteEvent(uint.Parse(sDlgId), null, (int)Messages.APPLET_PDAOPTIMIZE, int.Parse(sCtrlId), 0,0);
 						// gte tour frame changes bcak into form
 						sQueryRes = m_exec.MakeFrameCtrlData(Global.m_cCommon[Global.GetSessionIndex()].m_session.m_c.m_btResult);
 					}
@@ -209,7 +209,7 @@ namespace QUARARIX
 			if (CmdArgs.Value.Substring(0,1) == "F")
 			{
 				//Simulate a timer event
-				ExecuteEvent(m_dwDlgID,m_controls,0x46c,0,int.Parse(sCtrlID));
+				ExecuteEvent(m_dwDlgID,m_controls,(int)Messages.APPLET_FRAMECMD,0,int.Parse(sCtrlID));
 				bFrame = true;
 			}
 
@@ -230,7 +230,7 @@ namespace QUARARIX
 			TimerElapsed.Value = "";
 
 			//Execute the timer
-			ExecuteEvent(m_dwDlgID,m_controls,0x113,0,0);
+			ExecuteEvent(m_dwDlgID,m_controls,(int)Messages.APPLET_TIMER,0,0);
 
 		}
 
@@ -320,7 +320,7 @@ namespace QUARARIX
 		{
 			int nReply=0;
 
-			int type = Global.m_cCommon[Global.GetSessionIndex()].m_session.m_msg.dwFlags & 0x0f;
+			int type = Global.m_cCommon[Global.GetSessionIndex()].m_session.m_msg.dwFlags & (int)DLGF.DLGF_BASE;
 
 			if (type == 3 || type == 4) // yes no-cancel
 				if (Alert.Value == "1")
@@ -348,7 +348,7 @@ namespace QUARARIX
 		/// </summary>
 		private void SetMsg()
 		{
-			int type = Global.m_cCommon[Global.GetSessionIndex()].m_session.m_msg.dwFlags & 0x0f;
+			int type = Global.m_cCommon[Global.GetSessionIndex()].m_session.m_msg.dwFlags & (int)DLGF.DLGF_BASE;
 			// ? dialog  letting user reply to alert 
 			if (type > 0 && type < 6)
 				Alert.Value = "?" + Global.m_cCommon[Global.GetSessionIndex()].m_session.m_msg.sMsg;
@@ -399,7 +399,7 @@ namespace QUARARIX
 		/// </summary> 
 		private bool ExecuteEvent(uint dwDlgID, FenmeroControl[] controls, int iMsg, int wp, int lp)
 		{
-			if (m_bPageInvalid && iMsg != 0x110)
+			if (m_bPageInvalid && iMsg != (int)Messages.APPLET_INITIALIZE)
 				return false;
 
 			// sets the selected controlectA value in case executions change it to something else
@@ -408,7 +408,7 @@ namespace QUARARIX
 			bool bRet = m_exec.ExecuteEvent(dwDlgID,controls,iMsg,wp,lp, 0 );
 
 			// reset up so first item selected in a list box returned.
-			if (iMsg == 0x110 && wp == 1)
+			if (iMsg == (int)Messages.APPLET_INITIALIZE && wp == 1)
 				m_exec.SetListControlSel(controls, List.Value);
 
 
@@ -505,7 +505,7 @@ namespace QUARARIX
 			for (int i = 0; i < m_controls.Length;i++)
 				if (m_controls[i].control == sender)
 				{
-					ExecuteEvent(m_dwDlgID,m_controls,273,m_controls[i].nCtrlID,1);
+					ExecuteEvent(m_dwDlgID,m_controls,(int)Messages.APPLET_COMMAND,m_controls[i].nCtrlID,1);
 					break;
 				}
 		}
@@ -536,7 +536,7 @@ namespace QUARARIX
 			for (int i = 0; i < m_controls.Length;i++)
 				if (m_controls[i].control == sender)
 				{
-					ExecuteEvent(m_dwDlgID,m_controls,273,m_controls[i].nCtrlID,1);
+					ExecuteEvent(m_dwDlgID,m_controls,(int)Messages.APPLET_COMMAND,m_controls[i].nCtrlID,1);
 					break;
 				}
 
@@ -558,7 +558,7 @@ namespace QUARARIX
 				{
 					TabControl tc = (TabControl)m_controls[i].control;
 					tc.SetCurSel(nIndex);
-					ExecuteEvent(m_dwDlgID,m_controls,0,nTabCtrlID,0);
+					ExecuteEvent(m_dwDlgID,m_controls,(int)Messages.WM_COMMAND,nTabCtrlID,0);
 					break;
 				}
 
@@ -570,10 +570,10 @@ namespace QUARARIX
 			for (int i=0;i<m_controls.Length;i++)
 				if (m_controls[i].nCtrlID == nCtrlID)
 				{
-					if ((m_controls[i].dwFlags1 & 0x00000100) == 0x00000100)
+					if ((m_controls[i].dwFlags1 & (int)CTLF.CTLF_LIVE) == (int)CTLF.CTLF_LIVE)
 						((PictureControl)m_controls[i].control).SetCurState(-1);
 
-					ExecuteEvent(m_dwDlgID,m_controls,273,m_controls[i].nCtrlID,1);
+					ExecuteEvent(m_dwDlgID,m_controls,(int)Messages.APPLET_COMMAND,m_controls[i].nCtrlID,1);
 					break;
 				}
 		}
@@ -631,7 +631,7 @@ namespace QUARARIX
 					if (lb.ID.Substring(0,1) != "X" && lb.ID.Substring(0,1) != "Y")						
 						nCurRow = int.Parse(lb.Text);
 
-					ExecuteEvent(m_dwDlgID,m_controls,0,0,0);
+					ExecuteEvent(m_dwDlgID,m_controls,(int)Messages.WM_COMMAND,0,0);
 
 					((ListControl)m_controls[i].control).SetPage(nCurRow);
 				}
@@ -641,7 +641,7 @@ namespace QUARARIX
 					// emulate select changes of value
 					ushort code = ((ListControl)m_controls[i].control).WantEvent();
 					((ListControl)m_controls[i].control).SetCurSelInternal(nCurRow);
-					ExecuteEvent(m_dwDlgID,m_controls,273,Fenmero.MemOp.PackStruct.MAKELONG((ushort)m_controls[i].nCtrlID,code),m_controls[i].nCtrlID);
+					ExecuteEvent(m_dwDlgID,m_controls,(int)Messages.APPLET_COMMAND,Fenmero.MemOp.PackStruct.MAKELONG((ushort)m_controls[i].nCtrlID,code),m_controls[i].nCtrlID);
 				}
 			}
 		
@@ -668,7 +668,7 @@ namespace QUARARIX
 				if (nLoc == m_controls.Length)
 					return;// not found
 
-				ExecuteEvent(m_dwDlgID,m_controls,0,0,0);
+				ExecuteEvent(m_dwDlgID,m_controls,(int)Messages.WM_COMMAND,0,0);
 				((ListControl)m_controls[nLoc].control).SetPage(nRow);
 			}
 
@@ -679,7 +679,7 @@ namespace QUARARIX
 			for (int i = 0; i < m_controls.Length;i++)
 				if (m_controls[i].control == sender)
 				{
-					ExecuteEvent(m_dwDlgID,m_controls,273,m_controls[i].nCtrlID,1);
+					ExecuteEvent(m_dwDlgID,m_controls,(int)Messages.APPLET_COMMAND,m_controls[i].nCtrlID,1);
 					break;
 				}
 
@@ -690,7 +690,7 @@ namespace QUARARIX
 			for (int i = 0; i < m_controls.Length;i++)
 				if (m_controls[i].control == sender)
 				{
-					ExecuteEvent(m_dwDlgID,m_controls,273,Fenmero.MemOp.PackStruct.MAKELONG((ushort)m_controls[i].nCtrlID,1),m_controls[i].nCtrlID);
+					ExecuteEvent(m_dwDlgID,m_controls,(int)Messages.APPLET_COMMAND,Fenmero.MemOp.PackStruct.MAKELONG((ushort)m_controls[i].nCtrlID,1),m_controls[i].nCtrlID);
 					break;
 				}
 
@@ -716,7 +716,7 @@ namespace QUARARIX
 					{
 						sl = (SelectList)m_controls[nLoc].control;
 						sl.SetCurSel(nRow);
-						ExecuteEvent(m_dwDlgID,m_controls,273,Fenmero.MemOp.PackStruct.MAKELONG((ushort)m_controls[nLoc].nCtrlID,2),m_controls[nLoc].nCtrlID);
+						ExecuteEvent(m_dwDlgID,m_controls,(int)Messages.APPLET_COMMAND,Fenmero.MemOp.PackStruct.MAKELONG((ushort)m_controls[nLoc].nCtrlID,Generic.LBN_DBLCLK),m_controls[nLoc].nCtrlID);
 						break;
 					}
 			}
@@ -727,7 +727,7 @@ namespace QUARARIX
 			for (int i = 0; i < m_controls.Length;i++)
 				if (m_controls[i].control == sender)
 				{
-					ExecuteEvent(m_dwDlgID,m_controls,273,Fenmero.MemOp.PackStruct.MAKELONG((ushort)m_controls[i].nCtrlID,30),m_controls[i].nCtrlID);
+					ExecuteEvent(m_dwDlgID,m_controls,(int)Messages.APPLET_COMMAND,Fenmero.MemOp.PackStruct.MAKELONG((ushort)m_controls[i].nCtrlID,Generic.EN_TEXTCHANGED),m_controls[i].nCtrlID);
 					break;
 				}
 		}
@@ -739,7 +739,7 @@ namespace QUARARIX
 			uint dwID=0;
 
 			Fenmero.Structs.FenmeroControl[] controls = Global.m_cCommon[Global.GetSessionIndex()].m_session.GetControls(ref dwID);
-			exec.ExecuteEvent(dwID,null,0x467,0,0,0);
+			exec.ExecuteEvent(dwID,null,(int)Messages.APPLET_RECORD,0,0,0);
 		}
 
 		private void StartRecord_Click(object sender, System.EventArgs e)
@@ -749,7 +749,7 @@ namespace QUARARIX
 			uint dwID=0;
 
 			Fenmero.Structs.FenmeroControl[] controls = Global.m_cCommon[Global.GetSessionIndex()].m_session.GetControls(ref dwID);
-			exec.ExecuteEvent(dwID,null,0x467,1,0,0);
+			exec.ExecuteEvent(dwID,null,(int)Messages.APPLET_RECORD,1,0,0);
 		}
 	}
 }
