@@ -607,7 +607,6 @@ namespace QUARARIX
 				if ((nLoc = sSub.IndexOf('_')) >= 0)
 				{
 					nIndex = int.Parse(sSub.Substring(nLoc + 1));
-					string sRow = sSub.Substring(0,nLoc);
 					nCurRow = int.Parse(sSub.Substring(0,nLoc));
 				}
 				else
@@ -738,7 +737,7 @@ namespace QUARARIX
 			Exec exec = new Exec();
 			uint dwID=0;
 
-			Fenmero.Structs.FenmeroControl[] controls = Global.m_cCommon[Global.GetSessionIndex()].m_session.GetControls(ref dwID);
+			Global.m_cCommon[Global.GetSessionIndex()].m_session.GetControls(ref dwID);
 			exec.ExecuteEvent(dwID,null,(int)Messages.APPLET_RECORD,0,0,0);
 		}
 
@@ -748,7 +747,7 @@ namespace QUARARIX
 
 			uint dwID=0;
 
-			Fenmero.Structs.FenmeroControl[] controls = Global.m_cCommon[Global.GetSessionIndex()].m_session.GetControls(ref dwID);
+			Global.m_cCommon[Global.GetSessionIndex()].m_session.GetControls(ref dwID);
 			exec.ExecuteEvent(dwID,null,(int)Messages.APPLET_RECORD,1,0,0);
 		}
 	}

@@ -733,7 +733,7 @@ namespace QUARARIX
 				}
 				case KrCtlType.KR_RADIOBUTTON: {
 					System.Web.UI.WebControls.RadioButton radioButton = (System.Web.UI.WebControls.RadioButton)m_controls[iSlot].control;
-					radioButton.Text = CvtAnsiToString.StripAnd(m_controls[iSlot].sText);;
+					radioButton.Text = CvtAnsiToString.StripAnd(m_controls[iSlot].sText);
 					break;
 				}
 				case KrCtlType.KR_FRAME: {

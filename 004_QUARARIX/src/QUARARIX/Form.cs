@@ -53,8 +53,7 @@ namespace QUARARIX
             }
             if (w.nClrb != 0)
             {
-                FenmeroColor c = null;
-                c = FindColor(w.nClrb);
+                FenmeroColor c = FindColor(w.nClrb);
                 if (c != null) 
                 {
                     theBody.Style.Add("background-color", "#" + System.Drawing.Color.FromArgb(c.red, c.green, c.blue).Name.Substring(2));
@@ -113,8 +112,6 @@ namespace QUARARIX
                     case Fenmero.Controls.STATIC:
                         {
                             string sHy;
-                            int nText;
-                            int nDest;
                             if ((controls[i].dwFlags1 & Py.F_Hyper) == Py.F_Hyper)
                             {
                                 if ((controls[i].dwFlags1 & Vm.KR_ZONE_VM_OBJ) != Vm.KR_ZONE_VM_OBJ)
@@ -123,12 +120,8 @@ namespace QUARARIX
                                     if (sHy.Length > 0 && sHy[0]=='@') sHy = sHy.Substring(1);
                                     controls[i].dwFlags1 |= Py.F_HyperEx;
                                     link = new HyperLink();
-                                    nText = 1;
-                                    nDest = 1;
-                                    link.Text = SplitText(sHy, nText, nDest);
-                                    nText = 2;
-                                    nDest = 1;
-                                    link.NavigateUrl = SplitText(sHy, nText, nDest);
+                                    link.Text = SplitText(sHy, 1, 1);
+                                    link.NavigateUrl = SplitText(sHy, 2, 1);
                                     if (link.NavigateUrl.Length == 0) link.CssClass = "TextHyper"; // Hyper link that calls a VI and refreshes.
                                     if ((controls[i].dwFlags1 & Fenmero.CtlPos.WS_TABSTOP) != Fenmero.CtlPos.WS_TABSTOP) link.TabIndex = -1;
                                     controls[i].control = link;
@@ -176,7 +169,6 @@ namespace QUARARIX
                                     int i2 = controls[i].sText.IndexOf(']', i1 + 1);
                                     if (i1 != -1 && i2 != -1)
                                     {
-                                        string sPath = controls[i].sText.Substring(i1, i2 - i1);
                                         label.Text = controls[i].sText.Substring(i2 + 1);
                                         label.Style.Add("width", "3px");
                                     }

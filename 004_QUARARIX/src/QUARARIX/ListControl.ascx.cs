@@ -348,8 +348,6 @@ namespace QUARARIX
             nIndex += m_nDisplayRows * nCurRowIndex * m_nCols;
             nIndex += nRow * m_nCols;
 
-            int nRowIndexInt = nIndex / m_nCols;
-
             string sText;
 
             for (int i = 0; i < m_nCols; i++)
@@ -372,13 +370,9 @@ namespace QUARARIX
         {
 			string sText;
 
-			MainForm mf = (MainForm)m_parent.Page;
-
             int nIndex = m_nCols;
             nIndex += m_nDisplayRows * nCurRowIndex * m_nCols;
             nIndex += nRow * m_nCols;
-
-            int nRowIndexInt = nIndex / m_nCols;
 
 			if (nIndex < sItems.Length)
 				sText = sItems[nIndex];
@@ -510,12 +504,9 @@ namespace QUARARIX
         void CreateSum(string[] sItems, int nIndex)
         {
             TableRow row = new TableRow();
-            int nTotalPages = m_nTotalPages;
 
             if (Global.m_cCommon[Global.GetSessionIndex()].m_session.m_bSmallDevice == true || !WantSum(sItems))
                 return;
-
-			MainForm mf = (MainForm)m_parent.Page;
 
             m_tab.Rows.Add(row);
 

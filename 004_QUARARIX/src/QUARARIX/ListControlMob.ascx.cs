@@ -393,9 +393,6 @@ namespace QUARARIX
 		{
 			TableCell		cell;
 			string			sVal = "";
-			MainForm		form;
-
-			form	= (MainForm) m_parent.Page;
 
 			bool bValid = false;
 
@@ -478,8 +475,6 @@ namespace QUARARIX
 			index += m_nDisplayRows * nCurRowIndex * m_nCols;
 			index += nRow * m_nCols;
 
-			int cellid = index / m_nCols;
-
 			string	sVal;
 
 			for ( int i = 0; i < m_nCols; i++ )
@@ -501,13 +496,10 @@ namespace QUARARIX
 		private string GetHiddenVal(string[] sItems, int nCurRowIndex, int nRow)
 		{
 			string		sVal = "";
-			MainForm	form	= (MainForm)m_parent.Page;
 
 			int	index = m_nCols;
 			index += m_nDisplayRows * nCurRowIndex * m_nCols;
 			index += nRow * m_nCols;
-
-			int cellid = index / m_nCols;
 
 			if (index < sItems.Length)
 				sVal = sItems[index];
@@ -562,8 +554,6 @@ namespace QUARARIX
 						nOffset	= m_nCols;
 						nOffset += m_nDisplayRows * nCurIndex * m_nCols;
 						nOffset += i * m_nCols;
-
-						int cellid = nOffset / m_nCols;
 
 						nOffset += j;
 
@@ -754,16 +744,12 @@ namespace QUARARIX
 		private void CreateSum(string[] sItems, int nIndex)
 		{
 			TableRow	row	= new TableRow();
-			int	nTotalPages = m_nTotalPages;
-			MainForm	form;
 			int	i;
 			string	sSum;
 			TableCell		cell;
 
 			if ( Global.m_cCommon[Global.GetSessionIndex()].m_session.m_bSmallDevice == true || this.WantSum( sItems ) == false )
 				return;
-
-			form	= (MainForm)m_parent.Page;
 
 			m_tab.Rows.Add( row );
 
@@ -931,8 +917,6 @@ namespace QUARARIX
 
 		private bool CreateTableData()
 		{
-			bool	bRes = true;
-
 			if ( m_nCols <= 0 )
 				return false;
 
@@ -945,7 +929,7 @@ namespace QUARARIX
 
 			CreateRows( m_sItems, m_nCurPage - 1 );
 
-			return bRes;
+			return true;
 		}
 
 		public bool SetData(string[] sItems)

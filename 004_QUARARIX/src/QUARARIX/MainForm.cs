@@ -68,7 +68,7 @@ namespace QUARARIX
 
             bool bSetInitialFocus;
 
-			int nDialogIndex, nControl;
+			int nControl;
 				
 			if (!Global.m_cCommon[nSessionId].m_session.StartUp())
 			{
@@ -141,7 +141,7 @@ namespace QUARARIX
 
                     if (m_sBroadCast != "")
                     {
-                        m_sBroadCast = m_sBroadCast.Replace('|', (char)('\t'));
+                        m_sBroadCast = m_sBroadCast.Replace('|', '\t');
                         nControl = m_exec.AddControlData(m_sBroadCast);
                         ExecuteEvent(m_dwDlgID, m_controls, (int)Messages.APPLET_KRASPMSG, 0, nControl);
                     }
@@ -356,7 +356,7 @@ namespace QUARARIX
 					//Will reload dialog later as if opening app instead of dialog
 					if (sAjax == "true")
 					{
-						dlg.Value = sDlg.Trim().ToString();
+						dlg.Value = sDlg.Trim();
 					}
 				}
 			}
@@ -522,7 +522,7 @@ namespace QUARARIX
 			//store list controls data in case moved
 			m_exec.SetListControlSel(controls, List.Value);
 
-			bBuild = m_exec.ExecuteEvent(dwDlgID, controls, (int)iMsg, (int)wp, lp, 0);
+			bBuild = m_exec.ExecuteEvent(dwDlgID, controls, iMsg, wp, lp, 0);
 
 			//Restore list controls, as data will be lost if client-side reloaded
 			if (iMsg == (int)Messages.APPLET_INITIALIZE && wp == 1) m_exec.SetListControlSel(controls, List.Value);
@@ -707,7 +707,6 @@ namespace QUARARIX
 				if ((i = sPart.IndexOf('_')) >= 0)
 				{
 					nPage = Int32.Parse(sPart.Substring(i+1));
-					string sTemp = sPart.Substring(0, i);
 					nSel = Int32.Parse(sPart.Substring(0, i));
 				}
 				else nSel = Int32.Parse(sPart);
@@ -832,7 +831,7 @@ namespace QUARARIX
         {
             Exec ex = new Exec();
             uint dlgid = 0;
-            FenmeroControl[] ctrls = Global.m_cCommon[Global.GetSessionIndex()].m_session.GetControls(ref dlgid);
+            Global.m_cCommon[Global.GetSessionIndex()].m_session.GetControls(ref dlgid);
             ex.ExecuteEvent(dlgid, null, (int)Messages.APPLET_RECORD, 0, 0, 0);
         }
 
@@ -840,7 +839,7 @@ namespace QUARARIX
         {
             Exec ex = new Exec();
             uint dlgid = 0;
-            FenmeroControl[] ctrls = Global.m_cCommon[Global.GetSessionIndex()].m_session.GetControls(ref dlgid);
+            Global.m_cCommon[Global.GetSessionIndex()].m_session.GetControls(ref dlgid);
             ex.ExecuteEvent(dlgid, null, (int)Messages.APPLET_RECORD, 1, 0, 0);
         }
     }
