@@ -842,15 +842,15 @@ namespace QUARARIX
 			int pos = 0, equalSign;
 			int iSlot;
 			string idPart, sEvent, sScript;
-			int bIdFound;
+			int endPos;
 			string token = "[[JSCRIPTCTRL]]";
 			string endToken = "[[/JSCRIPTCTRL]]";
 			
 			pos = sText.IndexOf(token);
-			bIdFound = sText.IndexOf(endToken);
-			if ((pos == -1) || (bIdFound == -1))
+			endPos = sText.IndexOf(endToken);
+			if ((pos == -1) || (endPos == -1))
 				return;
-			msg = sText.Substring(pos, bIdFound - pos);
+			msg = sText.Substring(pos, endPos - pos);
 			token = "[[CTRLID=";
 			pos = msg.IndexOf(token);
 			while (pos != -1) {
@@ -948,7 +948,7 @@ namespace QUARARIX
 			string msg, token = "[[JSCRIPTFILE]]", endToken = "[[/JSCRIPTFILE]]";
 			int pos, endPos;
 			int size = token.Length; // same as end token
-			int bBodyOnLoadFound;
+			int nBodyOnLoadPos;
 
 			pos = sText.IndexOf(token);
 			endPos = sText.IndexOf(endToken);
@@ -964,8 +964,8 @@ namespace QUARARIX
 					" </script>";
 			}
 			// lets see if their is a function BodyOnLoad in m_sScript
-			bBodyOnLoadFound = pos = msg.IndexOf("BodyOnLoad()");
-			if (bBodyOnLoadFound != -1) {	// check if looking at function definition
+			nBodyOnLoadPos = pos = msg.IndexOf("BodyOnLoad()");
+			if (nBodyOnLoadPos != -1) {	// check if looking at function definition
 				msg = msg.Substring(0, (pos - 1)).TrimEnd(new char[0]);
 				if (msg.Length >= 8) {
 					if ((msg.Substring(msg.Length - 8)) == "function") {		
@@ -1278,7 +1278,7 @@ namespace QUARARIX
 			int nRet = -1;
 			PackStruct pack = new PackStruct();
 			ProtoFld pStruct = new ProtoFld();
-			Event type = new Event();
+			Event ev = new Event();
 
 			m_controls = controls;
 			m_dwDlgID = dwDlgID;
@@ -1289,14 +1289,14 @@ namespace QUARARIX
 			
 			pStruct.dwDlgID = m_dwDlgID;
 
-			type.uiMsg = iMsg;
-			type.wp = wp;
-			type.lp = lp;
+			ev.uiMsg = iMsg;
+			ev.wp = wp;
+			ev.lp = lp;
 
 			m_bReloadMsg = (iMsg == Fenmero.Utils.Constants.KR_EC_LOADED) && (wp == 1);
 
 			if (Global.m_cCommon[Global.GetSessionIndex()].m_session.m_c.Event(pack.MakeControlPacket(pStruct, 
-				type, m_controls, m_btTextBlock)) ) {
+				ev, m_controls, m_btTextBlock)) ) {
 
 				// parse opcodes
 				if (iMsg == Fenmero.Utils.Constants.KR_EC_CLOSE || iMsg == (int)Messages.APPLET_PDAOPTIMIZE) { // returning from a dialog, dont touch results.

@@ -112,12 +112,12 @@ namespace QUARARIX
 			return(m_sBootDlg);
 		}
 
-		public int IncPageHit(uint mhp)
+		public int IncPageHit(uint dwDlgID)
 		{
 			int i;
 			for(i = 0; i < m_ph.Length; i++)
 			{
-				if(m_ph[i].dwDlgID == mhp)
+				if(m_ph[i].dwDlgID == dwDlgID)
 					return(++m_ph[i].nHit);
 			}
 
@@ -126,18 +126,18 @@ namespace QUARARIX
 				tmp[i] = m_ph[i];
 
 			tmp[i] = new PageHit();
-			tmp[i].dwDlgID = mhp;
+			tmp[i].dwDlgID = dwDlgID;
 			tmp[i].nHit++;
 
 			m_ph = tmp;
 			return(tmp[i].nHit);
 		}
 
-		public int GetPageHit(uint mhp)
+		public int GetPageHit(uint dwDlgID)
 		{
 			for(int i = 0; i < m_ph.Length; i++)
 			{
-				if(m_ph[i].dwDlgID == mhp)
+				if(m_ph[i].dwDlgID == dwDlgID)
 					return(m_ph[i].nHit);
 			}
 			return(0);

@@ -879,7 +879,7 @@ namespace QUARARIX
             int nRows = 0;
             int nCols = 0;
             int k;
-            int nRealParentType = -1;
+            int iContainerSlot = -1;
             int nSessionIndex = Global.GetSessionIndex();
             tab = new Table();
 
@@ -888,7 +888,7 @@ namespace QUARARIX
             {
                 if (controls[i].nCtrlID == nContainerID)
                 {
-                    nRealParentType = i;
+                    iContainerSlot = i;
                     if(controls[i].nType==Fenmero.Controls.GROUP) tab = (Table)controls[i].control; // GROUPBOX
                     break;
                 }
@@ -904,7 +904,7 @@ namespace QUARARIX
             {
                 CheckSpace(tab, controls, nContainerID, i + 1);
                 row = new TableRow();
-                if (nRealParentType != -1) AddTableRow(controls, nRealParentType, row);
+                if (iContainerSlot != -1) AddTableRow(controls, iContainerSlot, row);
                 tab.Rows.Add(row);
                 // For each rows do cells
                 for (j = 0; j < nCols; j++)

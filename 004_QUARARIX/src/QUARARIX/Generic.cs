@@ -157,16 +157,16 @@ namespace QUARARIX
 		/// <param name="bPhoneDevice">True if client is phone device</param>
 		public void GetStartParams(ref string sInetAddr, ref int nPort, ref string sStartDlg, ref string sArgs, ref bool bPhoneDevice)
 		{
-            string sl = "", sp = " ", su = " ";
+            string sSettingsArgs = "", sLogin = " ", sPasswd = " ";
 		    bool bSmallDevice = Global.m_cCommon[Global.GetSessionIndex()].m_session.m_bSmallDevice;
 		    m_sLogDir = "";
-		    if (!GetStartParamsFile(ref sInetAddr, ref nPort, ref sStartDlg, ref sl, ref bSmallDevice, ref bPhoneDevice))
-		        GetStartParamsReg(ref sInetAddr, ref nPort, ref sStartDlg, ref sl, ref bSmallDevice, ref bPhoneDevice);
+		    if (!GetStartParamsFile(ref sInetAddr, ref nPort, ref sStartDlg, ref sSettingsArgs, ref bSmallDevice, ref bPhoneDevice))
+		        GetStartParamsReg(ref sInetAddr, ref nPort, ref sStartDlg, ref sSettingsArgs, ref bSmallDevice, ref bPhoneDevice);
 		    Global.m_cCommon[Global.GetSessionIndex()].m_session.m_bSmallDevice = bSmallDevice ? true : bPhoneDevice;
 
-			if (HttpContext.Current.Request.Params["LOGIN"] != null) sp = HttpContext.Current.Request.Params["LOGIN"];	
-			if (HttpContext.Current.Request.Params["PASSWD"] != null) su = HttpContext.Current.Request.Params["PASSWD"];	
-			sArgs = String.Format("'{0}' '{1}' '{2}'", sp, su, sl);
+			if (HttpContext.Current.Request.Params["LOGIN"] != null) sLogin = HttpContext.Current.Request.Params["LOGIN"];	
+			if (HttpContext.Current.Request.Params["PASSWD"] != null) sPasswd = HttpContext.Current.Request.Params["PASSWD"];	
+			sArgs = String.Format("'{0}' '{1}' '{2}'", sLogin, sPasswd, sSettingsArgs);
             if (sStartDlg == null || sStartDlg.Length <= 0) sStartDlg = "aspmain.d";
 			if (sInetAddr == null || sInetAddr.Length <= 0) sInetAddr = "localhost";
 			if (nPort == 0) nPort = 5000;
@@ -375,11 +375,11 @@ namespace QUARARIX
 		public void AddTempFile(string sFileName)
             {
                 int n;
-                bool bsh;
+                bool bFound;
                 int inx;
-                string[] shlf;
-                bool buh = m_sTempFiles == null;
-                if (buh)
+                string[] sNewFiles;
+                bool bAdd = m_sTempFiles == null;
+                if (bAdd)
                 {
                     n = 1;
 					m_sTempFiles = new string[1];
@@ -387,26 +387,26 @@ namespace QUARARIX
                 }
                 else
                 {
-                    bsh = false;
+                    bFound = false;
                     inx = 0;
-                    while (inx < m_sTempFiles.Length && !bsh)
+                    while (inx < m_sTempFiles.Length && !bFound)
                     {
-                        bsh = m_sTempFiles[inx].ToUpper() == sFileName.ToUpper();
+                        bFound = m_sTempFiles[inx].ToUpper() == sFileName.ToUpper();
                         inx++;
                     }
-                    buh = !bsh;
-                    if (buh)
+                    bAdd = !bFound;
+                    if (bAdd)
                     {
                         n = m_sTempFiles.Length + 1;
-                        shlf = new string[n];
+                        sNewFiles = new string[n];
                         inx = 0;
                         while (inx < n - 1)
                         {
-                            shlf[inx] = m_sTempFiles[inx];
+                            sNewFiles[inx] = m_sTempFiles[inx];
                             inx++;
                         }
-                        shlf[n-1] =  sFileName;
-						m_sTempFiles = shlf;
+                        sNewFiles[n-1] =  sFileName;
+						m_sTempFiles = sNewFiles;
                     }
                 }
             }

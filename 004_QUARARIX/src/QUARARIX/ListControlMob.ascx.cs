@@ -227,7 +227,7 @@ namespace QUARARIX
 
 			form	= (MainForm) m_parent.Page;
 
-			bool bValid = false;
+			bool bHide = false;
 
 			int	index = 0;
 
@@ -244,7 +244,7 @@ namespace QUARARIX
 			else 
 			{
 				sVal = "&nbsp;";
-				bValid = true;
+				bHide = true;
 			}
 
 			int	nType = FindColType( nCol );
@@ -252,7 +252,7 @@ namespace QUARARIX
 			if ( nType == TYPE_HIDDEN )
 				return;
 
-			if ( bValid == true )
+			if ( bHide == true )
 				nType = TYPE_TEXT;
 
 			if ( bDisableLink	 == true )
@@ -394,7 +394,7 @@ namespace QUARARIX
 			TableCell		cell;
 			string			sVal = "";
 
-			bool bValid = false;
+			bool bHide = false;
 
 			int	index = 0;
 
@@ -411,7 +411,7 @@ namespace QUARARIX
 			else 
 			{
 				sVal = "&nbsp;";
-				bValid = true;
+				bHide = true;
 			}
 
 			int	nType = FindColType( nCol );
@@ -419,7 +419,7 @@ namespace QUARARIX
 			if ( nType == TYPE_HIDDEN )
 				return;
 
-			if ( bValid == true )
+			if ( bHide == true )
 				nType = TYPE_TEXT;
 
 			cell			= new TableCell();
@@ -595,7 +595,7 @@ namespace QUARARIX
 									row.CssClass = "";
 
 									string[] nodes;
-									char	sepkomma = System.Convert.ToChar(";") ;
+									char	sepsemikolon = System.Convert.ToChar(";") ;
 									char	septab = System.Convert.ToChar("\t");
 									string	tmpstr;
 									TableCell cell;
@@ -610,7 +610,7 @@ namespace QUARARIX
 										{
 											string colwidths = tmpstr.Substring(0, index2);
 
-											nodes  = colwidths.Split(sepkomma);
+											nodes  = colwidths.Split(sepsemikolon);
 
 											// Kolumnerna
 											string[] subnodes = sItems[nOffset + 2].Split(septab);
@@ -662,10 +662,10 @@ namespace QUARARIX
 
 								if ( sItems[nOffset].Substring( 0, 3 ).Equals( "@LC" ) )
 								{
-									int		color	= sItems[nOffset].IndexOf( ":" );
-									if ( color > 0 )
+									int		nColon	= sItems[nOffset].IndexOf( ":" );
+									if ( nColon > 0 )
 									{
-										row.CssClass = sItems[nOffset].Substring( 1, color - 1);
+										row.CssClass = sItems[nOffset].Substring( 1, nColon - 1);
 										sCustButtonColor = row.CssClass;
 									}
 

@@ -247,14 +247,14 @@ namespace QUARARIX
 		private void ExecPDAOptimize()
 		{
 			//data in PDAValue, format   104,1,data where "dialog,1=getctrl,data"
-			string sData, sCtrl, sRes = "";
+			string sDlgID, sCtrl, sRes = "";
 			int nComma;
 
 			if (PDAValue.Value.Length == 0) return;
 
 			if ((nComma = PDAValue.Value.IndexOf(',')) != -1)
 			{
-				sData = PDAValue.Value.Substring(0, nComma);
+				sDlgID = PDAValue.Value.Substring(0, nComma);
 				sRes = PDAValue.Value.Substring(nComma+1);					//remove dialog
 				if ((nComma = sRes.IndexOf(',')) != -1)
 				{
@@ -263,7 +263,7 @@ namespace QUARARIX
 					if (sRes.Length > 0)
 					{
 						m_exec.AddControlData(sRes);
-						m_exec.ExecuteEvent(uint.Parse(sData), null, (int)Messages.APPLET_PDAOPTIMIZE, Int32.Parse(sCtrl), 0, 0);
+						m_exec.ExecuteEvent(uint.Parse(sDlgID), null, (int)Messages.APPLET_PDAOPTIMIZE, Int32.Parse(sCtrl), 0, 0);
 						sRes = m_exec.MakeFrameCtrlData(Global.m_cCommon[Global.GetSessionIndex()].m_session.m_c.m_btResult);
 					}
 				}
@@ -274,7 +274,7 @@ namespace QUARARIX
 		private string ExecAjax()
 		{
 			//data in ajaxdata, format   104,1,data where "dialog,1=getctrl,data"
-			string sData, sCtrl, sRes = "", sAjaxData, sResult = "";
+			string sDlgID, sCtrl, sRes = "", sAjaxData, sResult = "";
 			int nComma;
 
 			if (string.IsNullOrEmpty(this.Page.Request.Params["ajaxdata"])) return "";
@@ -282,7 +282,7 @@ namespace QUARARIX
 			sAjaxData = this.Page.Request.Params["ajaxdata"];
 			if ((nComma = sAjaxData.IndexOf(',')) != -1)
 			{
-				sData = sAjaxData.Substring(0, nComma);
+				sDlgID = sAjaxData.Substring(0, nComma);
 				sRes = sAjaxData.Substring(nComma+1);					//remove dialog
 				if ((nComma = sRes.IndexOf(',')) != -1)
 				{
@@ -291,7 +291,7 @@ namespace QUARARIX
 					if (sRes.Length > 0)
 					{
 						m_exec.AddControlData(sRes);
-						m_exec.ExecuteEvent(uint.Parse(sData), null, (int)Messages.APPLET_PDAOPTIMIZE, Int32.Parse(sCtrl), 0, 0);
+						m_exec.ExecuteEvent(uint.Parse(sDlgID), null, (int)Messages.APPLET_PDAOPTIMIZE, Int32.Parse(sCtrl), 0, 0);
 						sResult = m_exec.MakeFrameCtrlData(Global.m_cCommon[Global.GetSessionIndex()].m_session.m_c.m_btResult);
 					}
 				}

@@ -64,8 +64,8 @@ namespace QUARARIX
 			int pos;
 			string sTab;
 			string sFlags="0";
-			string sDef="0";
-			int nDef=0;
+			string sDisabled="0";
+			int nDisabled=0;
 			ClearAll();
 			pos = sTabStr.LastIndexOf(',');
 			m_nTabs=1;
@@ -75,14 +75,14 @@ namespace QUARARIX
 				sTabStr = sTabStr.Substring( 0, pos );
 				pos = sFlags.IndexOf(' ');
 				if (pos != -1) {
-					sDef = sFlags.Substring(pos+1);
+					sDisabled = sFlags.Substring(pos+1);
 					sFlags = sFlags.Substring( 0, pos );
 					try {
 						m_nTabs = int.Parse( sFlags );
-						nDef = int.Parse( sDef );
+						nDisabled = int.Parse( sDisabled );
 					} catch(System.FormatException) {
 						m_nTabs=1;
-						nDef = 0;
+						nDisabled = 0;
 					}
 				}
 			}
@@ -97,10 +97,10 @@ namespace QUARARIX
 				sTab = sTab.Replace("&&","@@@");
 				sTab = sTab.Replace("&","");
 				sTab = sTab.Replace("@@@","&");
-				bool bDef = false;
+				bool bDisabled = false;
 				int mask = ( 1 << m_nCnt );
-				bDef = (nDef & mask) == mask;
-				AddTab( sTab, false, bDef );
+				bDisabled = (nDisabled & mask) == mask;
+				AddTab( sTab, false, bDisabled );
 			} while( pos != -1 && m_nCnt < m_nTabs);
 			SetCurSel( 1 );
 		}
