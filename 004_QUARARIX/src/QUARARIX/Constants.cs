@@ -6,18 +6,18 @@ namespace QUARARIX
 	public class KrCtlType
 	{
 		public const short KR_TEXT = Fenmero.Controls.STATIC;
-		public const short KR_KEYBUTTON = Fenmero.Controls.EDIT;
-		public const short KR_BUTTON_MINI = Fenmero.Controls.TEXT;
+		public const short KR_EDIT = Fenmero.Controls.EDIT;
+		public const short KR_EDITM = Fenmero.Controls.TEXT;
 		public const short KR_PICTURE = Fenmero.Controls.DIB;
-		public const short KR_TOOLBAR = Fenmero.Controls.PUSHBUTTON;
+		public const short KR_PUSHBUTTON = Fenmero.Controls.PUSHBUTTON;
 		public const short KR_CHECKBOX = Fenmero.Controls.CHECKBOX;
 		public const short KR_RADIOBUTTON = Fenmero.Controls.RADIOBUTTON;
 		public const short KR_COMBO = Fenmero.Controls.COMBO;
 		public const short KR_COMBO_EDIT = Fenmero.Controls.DROPBOX;
 		public const short KR_LIST = Fenmero.Controls.SELECTLIST;
-		public const short KR_GROUP = Fenmero.Controls.IMAGE;
-		public const short KR_FRAME = Fenmero.Controls.TAB;
-		public const short KR_TAB = Fenmero.Controls.TABPAGE;
+		public const short KR_IMAGE = Fenmero.Controls.IMAGE;
+		public const short KR_TABSTRIP = Fenmero.Controls.TAB;
+		public const short KR_TABPAGE = Fenmero.Controls.TABPAGE;
 		public const short KR_GRID = Fenmero.Controls.GRID;
 		public const short KR_DATEPICK = Fenmero.Controls.DATE;
 	}

@@ -169,8 +169,8 @@ namespace QUARARIX
 						SaveCookie(m_controls[j]);
 						break;
 					}
-					case KrCtlType.KR_BUTTON_MINI:
-					case KrCtlType.KR_KEYBUTTON: {
+					case KrCtlType.KR_EDITM:
+					case KrCtlType.KR_EDIT: {
 						if ((m_controls[j].dwFlags1 & Fenmero.Utils.Constants.EXTFLAG1_INPUTFILE) == Fenmero.Utils.Constants.EXTFLAG1_INPUTFILE) {
 							inFile = (System.Web.UI.HtmlControls.HtmlInputFile)m_controls[j].control;
 							if (inFile.PostedFile != null && 
@@ -350,7 +350,7 @@ namespace QUARARIX
 						m_controls[j].bModified = true;
 						break;
 					}
-					case KrCtlType.KR_FRAME: {
+					case KrCtlType.KR_TABSTRIP: {
 						TabControl tabstrip = (TabControl)m_controls[j].control;
 						if (tabstrip.GetCurSel() != m_controls[j].dwStateHigh) 
 						{
@@ -431,8 +431,8 @@ namespace QUARARIX
 					break;
 				}
 
-				case KrCtlType.KR_BUTTON_MINI:
-				case KrCtlType.KR_KEYBUTTON: {
+				case KrCtlType.KR_EDITM:
+				case KrCtlType.KR_EDIT: {
 					if ((m_controls[iSlot].dwFlags1 & Fenmero.Utils.Constants.EXTFLAG1_INPUTFILE) == Fenmero.Utils.Constants.EXTFLAG1_INPUTFILE) {
 						System.Web.UI.HtmlControls.HtmlInputFile inFile = (System.Web.UI.HtmlControls.HtmlInputFile)m_controls[iSlot].control;
 						inFile.Disabled = ((cd.dwState & Fenmero.Utils.Constants.ST_GRAYED) == Fenmero.Utils.Constants.ST_GRAYED);
@@ -460,7 +460,7 @@ namespace QUARARIX
 					}
 					break;
 				}
-				case KrCtlType.KR_TOOLBAR: {
+				case KrCtlType.KR_PUSHBUTTON: {
 					if ((m_controls[iSlot].dwFlags1 & Fenmero.Utils.Constants.EXTFLAG1_BUTTON) == Fenmero.Utils.Constants.EXTFLAG1_BUTTON) {
 						System.Web.UI.WebControls.Button wb = (System.Web.UI.WebControls.Button)m_controls[iSlot].control;
 						wb.Enabled = (((cd.dwState & Fenmero.Utils.Constants.ST_GRAYED)
@@ -509,7 +509,7 @@ namespace QUARARIX
 					}
 					break;
 				}					
-				case KrCtlType.KR_FRAME:{
+				case KrCtlType.KR_TABSTRIP:{
 					TabControl tbstrip = (TabControl)m_controls[iSlot].control;
 					m_controls[iSlot].dwStateHigh = (short)PackStruct.HIWORD((uint)cd.dwState);
 					if (tbstrip.GetCurSel() != m_controls[iSlot].dwStateHigh) 
@@ -581,7 +581,7 @@ namespace QUARARIX
 					parent = m_controls[iSlot].cell; 
 					break;
 				}
-				case KrCtlType.KR_TAB: {
+				case KrCtlType.KR_TABPAGE: {
 					if (m_controls[iSlot].control != null) {
 						if (m_controls[iSlot].table != null) {
 							parent = (System.Web.UI.WebControls.TableCell)m_controls[iSlot].table.Parent;
@@ -602,19 +602,19 @@ namespace QUARARIX
 
 			bVisible = GetParentVisible(iSlot, m_controls[iSlot].bVisible);
 			switch (m_controls[iSlot].nType) {
-				case KrCtlType.KR_GROUP: {
+				case KrCtlType.KR_IMAGE: {
 					if (m_controls[iSlot].sText.Length == 0)
 						m_controls[iSlot].control.Visible = false;
 					else
 						m_controls[iSlot].control.Visible = bVisible;
 					break;
 				}
-				case KrCtlType.KR_FRAME: {
+				case KrCtlType.KR_TABSTRIP: {
 					TabControl tabstrip = (TabControl)m_controls[iSlot].control;
 					tabstrip.SetVisible(bVisible);
 					break;
 				}
-				case KrCtlType.KR_TAB: {
+				case KrCtlType.KR_TABPAGE: {
 					if (m_controls[iSlot].control != null) {
 						m_controls[iSlot].control.Visible = bVisible;
 						if (m_controls[iSlot].table != null) {
@@ -699,7 +699,7 @@ namespace QUARARIX
 					pc.SetText(m_controls[iSlot].sText);
 					break;
 				}
-				case KrCtlType.KR_TOOLBAR: {
+				case KrCtlType.KR_PUSHBUTTON: {
 					if ((m_controls[iSlot].dwFlags1 & Fenmero.Utils.Constants.EXTFLAG1_BUTTON) == Fenmero.Utils.Constants.EXTFLAG1_BUTTON) {
 						System.Web.UI.WebControls.Button wbutton = (System.Web.UI.WebControls.Button)m_controls[iSlot].control;
 						wbutton.Text = CvtAnsiToString.StripAnd(m_controls[iSlot].sText);
@@ -715,8 +715,8 @@ namespace QUARARIX
 					dtpick.Date = m_controls[iSlot].sText;
 					break;
 				}
-				case KrCtlType.KR_BUTTON_MINI:
-				case KrCtlType.KR_KEYBUTTON: {
+				case KrCtlType.KR_EDITM:
+				case KrCtlType.KR_EDIT: {
 					if ((m_controls[iSlot].dwFlags1 & Fenmero.Utils.Constants.EXTFLAG1_INPUTFILE) == Fenmero.Utils.Constants.EXTFLAG1_INPUTFILE) {
 						// no need to set file because all it does is caption the ctrl.
 					}
@@ -736,12 +736,12 @@ namespace QUARARIX
 					radioButton.Text = CvtAnsiToString.StripAnd(m_controls[iSlot].sText);
 					break;
 				}
-				case KrCtlType.KR_FRAME: {
+				case KrCtlType.KR_TABSTRIP: {
 					TabControl tbstrip = (TabControl)m_controls[iSlot].control;
 					tbstrip.SetTabs(m_controls[iSlot].sText);
 					break;
 				}
-				case KrCtlType.KR_GROUP: {
+				case KrCtlType.KR_IMAGE: {
 					string caption;
 					caption = QUARARIX.Form.SplitText(m_controls[iSlot].sText, 1, 1);
 					if ((m_controls[iSlot].dwFlags1 & Fenmero.Utils.Constants.EXTFLAG1_HTML_HREF) == Fenmero.Utils.Constants.EXTFLAG1_HTML_HREF) {
@@ -901,7 +901,7 @@ namespace QUARARIX
 							((PictureControl)m_controls[iSlot].control).Attributes.Add(sEvent, sScript);
 							break;
 						}
-						case KrCtlType.KR_TOOLBAR: {
+						case KrCtlType.KR_PUSHBUTTON: {
 							if ((m_controls[iSlot].dwFlags1 & Fenmero.Utils.Constants.EXTFLAG1_BUTTON) == Fenmero.Utils.Constants.EXTFLAG1_BUTTON) {
 								((System.Web.UI.WebControls.Button)m_controls[iSlot].control).Attributes.Add(sEvent, sScript);
 							}
@@ -910,8 +910,8 @@ namespace QUARARIX
 							}
 							break;
 						}
-						case KrCtlType.KR_BUTTON_MINI:
-						case KrCtlType.KR_KEYBUTTON: {
+						case KrCtlType.KR_EDITM:
+						case KrCtlType.KR_EDIT: {
 							// file inputs cant take these events
 							if ((m_controls[iSlot].dwFlags1 & Fenmero.Utils.Constants.EXTFLAG1_INPUTFILE) != Fenmero.Utils.Constants.EXTFLAG1_INPUTFILE) {
 								((System.Web.UI.WebControls.TextBox)m_controls[iSlot].control).Attributes.Add(sEvent, sScript);
@@ -926,11 +926,11 @@ namespace QUARARIX
 							((System.Web.UI.WebControls.RadioButton)m_controls[iSlot].control).Attributes.Add(sEvent, sScript);
 							break;
 						}
-						case KrCtlType.KR_FRAME: {
+						case KrCtlType.KR_TABSTRIP: {
 							((TabControl)m_controls[iSlot].control).Attributes.Add(sEvent, sScript);
 							break;
 						}
-						case KrCtlType.KR_GROUP: {
+						case KrCtlType.KR_IMAGE: {
 							if ((m_controls[iSlot].dwFlags1 & Fenmero.Utils.Constants.EXTFLAG1_HTML_HREF) == Fenmero.Utils.Constants.EXTFLAG1_HTML_HREF)
 								((System.Web.UI.WebControls.HyperLink)m_controls[iSlot].control).Attributes.Add(sEvent, sScript);
 							else
