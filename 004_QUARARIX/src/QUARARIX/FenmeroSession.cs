@@ -155,7 +155,7 @@ namespace QUARARIX
 
 		public bool StartUp()
 		{
-			int tmp;
+			int nSessionPort;
 
 			if(m_nBootFlag == BOOT_NOTINIT)
 			{
@@ -164,16 +164,16 @@ namespace QUARARIX
 					ua = "?";
 				m_sSessionID = HttpContext.Current.Session.SessionID + "(" + ua + ")";
 				Global.m_cCommon[Global.GetSessionIndex()].m_log.LogString("STARTAR NY WTSE " + HttpContext.Current.Session.SessionID);
-				tmp = m_c.Boot(m_sInetAddr, m_nPort, true, m_sCurArgs);
-				if(tmp == -1)
+				nSessionPort = m_c.Boot(m_sInetAddr, m_nPort, true, m_sCurArgs);
+				if(nSessionPort == -1)
 				{
 					m_nBootFlag = BOOT_FAIL;
 					return(false);
 				}
 				
 				m_nBootFlag = BOOT_SUCCEED;
-				m_nPort = tmp;
-				Global.m_cCommon[Global.GetSessionIndex()].m_log.LogString(HttpContext.Current.Session.SessionID + " port=" + tmp.ToString());
+				m_nPort = nSessionPort;
+				Global.m_cCommon[Global.GetSessionIndex()].m_log.LogString(HttpContext.Current.Session.SessionID + " port=" + nSessionPort.ToString());
 			}
 
 			if(m_nBootFlag == BOOT_FAIL)

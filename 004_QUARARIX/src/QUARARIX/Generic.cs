@@ -211,9 +211,8 @@ namespace QUARARIX
 						}
 					}
 				}
-				catch(Exception ex)
+				catch(Exception)
 				{
-					string s = ex.Source;
 				}
 			}
 			return bPhoneDevice;
@@ -297,9 +296,8 @@ namespace QUARARIX
 					} 
 					file.Close();
 				}
-				catch(Exception ex)
+				catch(Exception)
 				{
-					string s = ex.Source;
 				}
 			}
 

@@ -31,22 +31,22 @@ namespace QUARARIX
         private void LinkButton1_Click(object sender, EventArgs e)
         {
             Exec exec = new Exec();
-            uint uControls = 0;
+            uint dwDlgID = 0;
 
-            Global.m_cCommon[Global.GetSessionIndex()].m_session.GetControls(ref uControls);
+            Global.m_cCommon[Global.GetSessionIndex()].m_session.GetControls(ref dwDlgID);
 
-            exec.ExecuteEvent(uControls, null, (int)Messages.APPLET_RECORD, 1, 0, 0);
+            exec.ExecuteEvent(dwDlgID, null, (int)Messages.APPLET_RECORD, 1, 0, 0);
         }
 
         private void LinkButton2_Click(object sender, EventArgs e)
         {
             Exec exec = new Exec();
 
-            uint uControls = 0;
+            uint dwDlgID = 0;
 
-            Global.m_cCommon[Global.GetSessionIndex()].m_session.GetControls(ref uControls);
+            Global.m_cCommon[Global.GetSessionIndex()].m_session.GetControls(ref dwDlgID);
 
-            exec.ExecuteEvent(uControls, null, (int)Messages.APPLET_RECORD, 0, 0, 0);
+            exec.ExecuteEvent(dwDlgID, null, (int)Messages.APPLET_RECORD, 0, 0, 0);
         }
     }
 }
