@@ -1215,7 +1215,7 @@ namespace QUARARIX
 					// redirect to force session updates
 					if ((System.Web.HttpContext.Current.Request.Params["debug"] != null)
 						&& ((System.Web.HttpContext.Current.Request.Params["debug"] == "1")
-						|| (System.Web.HttpContext.Current.Request.Params["debug"].ToString() == "yes")))
+						|| (System.Web.HttpContext.Current.Request.Params["debug"] == "yes")))
 						System.Web.HttpContext.Current.Response.Redirect("quararix.aspx?dlg=new&debug=yes");
 					else {
 						if (Global.m_cCommon[Global.GetSessionIndex()].m_session.m_bPhoneDevice) {

@@ -179,7 +179,7 @@ namespace QUARARIX
                                     label.BackColor = GetColor(controls[i], false, label.BackColor);
                                     if (!label.BackColor.IsEmpty)
                                     {
-                                        label.Style["background-color"] = "#" + label.BackColor.Name.ToString().Substring(2);
+                                        label.Style["background-color"] = "#" + label.BackColor.Name.Substring(2);
                                     }
                                     if (controls[i].nCtrlID < Generic.LCBASEID)
                                         label.ID = string.Format("KR{0}", controls[i].nCtrlID);

@@ -565,7 +565,7 @@ namespace QUARARIX
 
 								string	tmpstr;
 
-								tmpstr = sItems[nOffset].ToString();
+								tmpstr = sItems[nOffset];
 								int index = tmpstr.IndexOf( ":", 0);
 								if ( index > -1 )
 								{
@@ -600,7 +600,7 @@ namespace QUARARIX
 									string	tmpstr;
 									TableCell cell;
 
-									tmpstr = sItems[nOffset].ToString();
+									tmpstr = sItems[nOffset];
 									int index = tmpstr.IndexOf( ":", 0);
 									if ( index > -1 )
 									{
@@ -644,7 +644,7 @@ namespace QUARARIX
 									row.CssClass = "ListControlTROdd";
 									bAddCSS		= false;
 									sCustButtonColor = "LCColTD";
-									if ( sItems[nOffset].ToString()[5] == '2' )
+									if ( sItems[nOffset][5] == '2' )
 										sCustButtonColor = "";
 								}
 								else
@@ -653,7 +653,7 @@ namespace QUARARIX
 										row.CssClass = "ListControlTREven";
 										bAddCSS		= false;
 										sCustButtonColor = "LCColTD";
-										if ( sItems[nOffset].ToString()[6] == '2' )
+										if ( sItems[nOffset][6] == '2' )
 											sCustButtonColor = "";
 									}
 
