@@ -169,8 +169,8 @@ namespace QUARARIX
 						SaveCookie(m_controls[j]);
 						break;
 					}
-					case KrCtlType.KR_BUTTON_MINI:
-					case KrCtlType.KR_KEYBUTTON: {
+					case KrCtlType.KR_EDITM:
+					case KrCtlType.KR_EDIT: {
 						if ((m_controls[j].dwFlags1 & Fenmero.Utils.Constants.EXTFLAG1_INPUTFILE) == Fenmero.Utils.Constants.EXTFLAG1_INPUTFILE) {
 							inFile = (System.Web.UI.HtmlControls.HtmlInputFile)m_controls[j].control;
 							if (inFile.PostedFile != null && 
@@ -350,7 +350,7 @@ namespace QUARARIX
 						m_controls[j].bModified = true;
 						break;
 					}
-					case KrCtlType.KR_FRAME: {
+					case KrCtlType.KR_TABSTRIP: {
 						TabControl tabstrip = (TabControl)m_controls[j].control;
 						if (tabstrip.GetCurSel() != m_controls[j].dwStateHigh) 
 						{
@@ -431,8 +431,8 @@ namespace QUARARIX
 					break;
 				}
 
-				case KrCtlType.KR_BUTTON_MINI:
-				case KrCtlType.KR_KEYBUTTON: {
+				case KrCtlType.KR_EDITM:
+				case KrCtlType.KR_EDIT: {
 					if ((m_controls[iSlot].dwFlags1 & Fenmero.Utils.Constants.EXTFLAG1_INPUTFILE) == Fenmero.Utils.Constants.EXTFLAG1_INPUTFILE) {
 						System.Web.UI.HtmlControls.HtmlInputFile inFile = (System.Web.UI.HtmlControls.HtmlInputFile)m_controls[iSlot].control;
 						inFile.Disabled = ((cd.dwState & Fenmero.Utils.Constants.ST_GRAYED) == Fenmero.Utils.Constants.ST_GRAYED);
@@ -450,7 +450,7 @@ namespace QUARARIX
 					PictureControl pc = (PictureControl)m_controls[iSlot].control;
 					pc.Enabled = (((cd.dwState & Fenmero.Utils.Constants.ST_GRAYED)
 						== Fenmero.Utils.Constants.ST_GRAYED)?false:true);
-					if ((cd.dwState & 512) != 512)
+					if ((cd.dwState & ControlData.CTRL_TABSTOP) != ControlData.CTRL_TABSTOP)
 						pc.TabIndex = -1;
 					if ((m_controls[iSlot].dwFlags1 & Fenmero.Utils.Constants.EXTFLAG1_LISTBOX) == Fenmero.Utils.Constants.EXTFLAG1_LISTBOX) {
 						if(((PictureControl)m_controls[iSlot].control).GetCurState() != (short)PackStruct.HIWORD((uint)cd.dwState)) {
@@ -460,7 +460,7 @@ namespace QUARARIX
 					}
 					break;
 				}
-				case KrCtlType.KR_TOOLBAR: {
+				case KrCtlType.KR_PUSHBUTTON: {
 					if ((m_controls[iSlot].dwFlags1 & Fenmero.Utils.Constants.EXTFLAG1_BUTTON) == Fenmero.Utils.Constants.EXTFLAG1_BUTTON) {
 						System.Web.UI.WebControls.Button wb = (System.Web.UI.WebControls.Button)m_controls[iSlot].control;
 						wb.Enabled = (((cd.dwState & Fenmero.Utils.Constants.ST_GRAYED)
@@ -509,7 +509,7 @@ namespace QUARARIX
 					}
 					break;
 				}					
-				case KrCtlType.KR_FRAME:{
+				case KrCtlType.KR_TABSTRIP:{
 					TabControl tbstrip = (TabControl)m_controls[iSlot].control;
 					m_controls[iSlot].dwStateHigh = (short)PackStruct.HIWORD((uint)cd.dwState);
 					if (tbstrip.GetCurSel() != m_controls[iSlot].dwStateHigh) 
@@ -581,7 +581,7 @@ namespace QUARARIX
 					parent = m_controls[iSlot].cell; 
 					break;
 				}
-				case KrCtlType.KR_TAB: {
+				case KrCtlType.KR_TABPAGE: {
 					if (m_controls[iSlot].control != null) {
 						if (m_controls[iSlot].table != null) {
 							parent = (System.Web.UI.WebControls.TableCell)m_controls[iSlot].table.Parent;
@@ -602,19 +602,19 @@ namespace QUARARIX
 
 			bVisible = GetParentVisible(iSlot, m_controls[iSlot].bVisible);
 			switch (m_controls[iSlot].nType) {
-				case KrCtlType.KR_GROUP: {
+				case KrCtlType.KR_IMAGE: {
 					if (m_controls[iSlot].sText.Length == 0)
 						m_controls[iSlot].control.Visible = false;
 					else
 						m_controls[iSlot].control.Visible = bVisible;
 					break;
 				}
-				case KrCtlType.KR_FRAME: {
+				case KrCtlType.KR_TABSTRIP: {
 					TabControl tabstrip = (TabControl)m_controls[iSlot].control;
 					tabstrip.SetVisible(bVisible);
 					break;
 				}
-				case KrCtlType.KR_TAB: {
+				case KrCtlType.KR_TABPAGE: {
 					if (m_controls[iSlot].control != null) {
 						m_controls[iSlot].control.Visible = bVisible;
 						if (m_controls[iSlot].table != null) {
@@ -699,7 +699,7 @@ namespace QUARARIX
 					pc.SetText(m_controls[iSlot].sText);
 					break;
 				}
-				case KrCtlType.KR_TOOLBAR: {
+				case KrCtlType.KR_PUSHBUTTON: {
 					if ((m_controls[iSlot].dwFlags1 & Fenmero.Utils.Constants.EXTFLAG1_BUTTON) == Fenmero.Utils.Constants.EXTFLAG1_BUTTON) {
 						System.Web.UI.WebControls.Button wbutton = (System.Web.UI.WebControls.Button)m_controls[iSlot].control;
 						wbutton.Text = CvtAnsiToString.StripAnd(m_controls[iSlot].sText);
@@ -715,8 +715,8 @@ namespace QUARARIX
 					dtpick.Date = m_controls[iSlot].sText;
 					break;
 				}
-				case KrCtlType.KR_BUTTON_MINI:
-				case KrCtlType.KR_KEYBUTTON: {
+				case KrCtlType.KR_EDITM:
+				case KrCtlType.KR_EDIT: {
 					if ((m_controls[iSlot].dwFlags1 & Fenmero.Utils.Constants.EXTFLAG1_INPUTFILE) == Fenmero.Utils.Constants.EXTFLAG1_INPUTFILE) {
 						// no need to set file because all it does is caption the ctrl.
 					}
@@ -733,15 +733,15 @@ namespace QUARARIX
 				}
 				case KrCtlType.KR_RADIOBUTTON: {
 					System.Web.UI.WebControls.RadioButton radioButton = (System.Web.UI.WebControls.RadioButton)m_controls[iSlot].control;
-					radioButton.Text = CvtAnsiToString.StripAnd(m_controls[iSlot].sText);;
+					radioButton.Text = CvtAnsiToString.StripAnd(m_controls[iSlot].sText);
 					break;
 				}
-				case KrCtlType.KR_FRAME: {
+				case KrCtlType.KR_TABSTRIP: {
 					TabControl tbstrip = (TabControl)m_controls[iSlot].control;
 					tbstrip.SetTabs(m_controls[iSlot].sText);
 					break;
 				}
-				case KrCtlType.KR_GROUP: {
+				case KrCtlType.KR_IMAGE: {
 					string caption;
 					caption = QUARARIX.Form.SplitText(m_controls[iSlot].sText, 1, 1);
 					if ((m_controls[iSlot].dwFlags1 & Fenmero.Utils.Constants.EXTFLAG1_HTML_HREF) == Fenmero.Utils.Constants.EXTFLAG1_HTML_HREF) {
@@ -842,15 +842,15 @@ namespace QUARARIX
 			int pos = 0, equalSign;
 			int iSlot;
 			string idPart, sEvent, sScript;
-			int bIdFound;
+			int endPos;
 			string token = "[[JSCRIPTCTRL]]";
 			string endToken = "[[/JSCRIPTCTRL]]";
 			
 			pos = sText.IndexOf(token);
-			bIdFound = sText.IndexOf(endToken);
-			if ((pos == -1) || (bIdFound == -1))
+			endPos = sText.IndexOf(endToken);
+			if ((pos == -1) || (endPos == -1))
 				return;
-			msg = sText.Substring(pos, bIdFound - pos);
+			msg = sText.Substring(pos, endPos - pos);
 			token = "[[CTRLID=";
 			pos = msg.IndexOf(token);
 			while (pos != -1) {
@@ -901,7 +901,7 @@ namespace QUARARIX
 							((PictureControl)m_controls[iSlot].control).Attributes.Add(sEvent, sScript);
 							break;
 						}
-						case KrCtlType.KR_TOOLBAR: {
+						case KrCtlType.KR_PUSHBUTTON: {
 							if ((m_controls[iSlot].dwFlags1 & Fenmero.Utils.Constants.EXTFLAG1_BUTTON) == Fenmero.Utils.Constants.EXTFLAG1_BUTTON) {
 								((System.Web.UI.WebControls.Button)m_controls[iSlot].control).Attributes.Add(sEvent, sScript);
 							}
@@ -910,8 +910,8 @@ namespace QUARARIX
 							}
 							break;
 						}
-						case KrCtlType.KR_BUTTON_MINI:
-						case KrCtlType.KR_KEYBUTTON: {
+						case KrCtlType.KR_EDITM:
+						case KrCtlType.KR_EDIT: {
 							// file inputs cant take these events
 							if ((m_controls[iSlot].dwFlags1 & Fenmero.Utils.Constants.EXTFLAG1_INPUTFILE) != Fenmero.Utils.Constants.EXTFLAG1_INPUTFILE) {
 								((System.Web.UI.WebControls.TextBox)m_controls[iSlot].control).Attributes.Add(sEvent, sScript);
@@ -926,11 +926,11 @@ namespace QUARARIX
 							((System.Web.UI.WebControls.RadioButton)m_controls[iSlot].control).Attributes.Add(sEvent, sScript);
 							break;
 						}
-						case KrCtlType.KR_FRAME: {
+						case KrCtlType.KR_TABSTRIP: {
 							((TabControl)m_controls[iSlot].control).Attributes.Add(sEvent, sScript);
 							break;
 						}
-						case KrCtlType.KR_GROUP: {
+						case KrCtlType.KR_IMAGE: {
 							if ((m_controls[iSlot].dwFlags1 & Fenmero.Utils.Constants.EXTFLAG1_HTML_HREF) == Fenmero.Utils.Constants.EXTFLAG1_HTML_HREF)
 								((System.Web.UI.WebControls.HyperLink)m_controls[iSlot].control).Attributes.Add(sEvent, sScript);
 							else
@@ -948,7 +948,7 @@ namespace QUARARIX
 			string msg, token = "[[JSCRIPTFILE]]", endToken = "[[/JSCRIPTFILE]]";
 			int pos, endPos;
 			int size = token.Length; // same as end token
-			int bBodyOnLoadFound;
+			int nBodyOnLoadPos;
 
 			pos = sText.IndexOf(token);
 			endPos = sText.IndexOf(endToken);
@@ -964,8 +964,8 @@ namespace QUARARIX
 					" </script>";
 			}
 			// lets see if their is a function BodyOnLoad in m_sScript
-			bBodyOnLoadFound = pos = msg.IndexOf("BodyOnLoad()");
-			if (bBodyOnLoadFound != -1) {	// check if looking at function definition
+			nBodyOnLoadPos = pos = msg.IndexOf("BodyOnLoad()");
+			if (nBodyOnLoadPos != -1) {	// check if looking at function definition
 				msg = msg.Substring(0, (pos - 1)).TrimEnd(new char[0]);
 				if (msg.Length >= 8) {
 					if ((msg.Substring(msg.Length - 8)) == "function") {		
@@ -1073,10 +1073,10 @@ namespace QUARARIX
 				int iSlot;
 
 				ctrls = pack.ExtractControls(pktRes, btResult);
-				btTextSize = btResult.Length - (pktRes.nOffsetControls + 20*pktRes.nControls);
+				btTextSize = btResult.Length - (pktRes.nOffsetControls + ControlData.STRUCT_SIZE*pktRes.nControls);
 				btTextsX = new byte[btTextSize];
 				PackStruct.MemCopy(btResult, pktRes.nOffsetControls + 
-					20*pktRes.nControls, btTextsX, 0, btTextSize);
+					ControlData.STRUCT_SIZE*pktRes.nControls, btTextsX, 0, btTextSize);
 
 				for (iSlot = 0; iSlot < ctrls.Length; iSlot++)
 				{
@@ -1109,10 +1109,10 @@ namespace QUARARIX
 				byte[] btTextsX;
 
 				ctrls = pack.ExtractControls(pktRes, btResult);
-				btTextSize = btResult.Length - (pktRes.nOffsetControls + 20*pktRes.nControls);
+				btTextSize = btResult.Length - (pktRes.nOffsetControls + ControlData.STRUCT_SIZE*pktRes.nControls);
 				btTextsX = new byte[btTextSize];
 				PackStruct.MemCopy(btResult, pktRes.nOffsetControls + 
-					20*pktRes.nControls, btTextsX, 0, btTextSize);
+					ControlData.STRUCT_SIZE*pktRes.nControls, btTextsX, 0, btTextSize);
 
 				nResult = SetControlDataX(ctrls, btTextsX);
 			}
@@ -1149,11 +1149,11 @@ namespace QUARARIX
 
 			pRes.FromByte(btResult);
 			nSess = Global.GetSessionIndex();
-			if ((int)PackStruct.HIWORD((uint)pRes.nOpCode) == 29) {
+			if ((int)PackStruct.HIWORD((uint)pRes.nOpCode) == Generic.WTSE_SYSTEM_ERROR) {
 				Global.m_cCommon[nSess].m_session.m_c.m_sErrMsg = pRes.GetErrMsg(btResult);
 				return -1;
 			}
-			if (!Global.m_cCommon[nSess].m_session.m_bDoMsgBox && (pRes.nOpCode == 2)) return 1;
+			if (!Global.m_cCommon[nSess].m_session.m_bDoMsgBox && (pRes.nOpCode == ProtoFld.CODE_QUIT)) return 1;
 
 			if (pRes.nGridRows > 0) {
 				ModifyListControl(Global.m_cCommon[nSess].m_session.m_c.m_grid);
@@ -1215,7 +1215,7 @@ namespace QUARARIX
 					// redirect to force session updates
 					if ((System.Web.HttpContext.Current.Request.Params["debug"] != null)
 						&& ((System.Web.HttpContext.Current.Request.Params["debug"] == "1")
-						|| (System.Web.HttpContext.Current.Request.Params["debug"].ToString() == "yes")))
+						|| (System.Web.HttpContext.Current.Request.Params["debug"] == "yes")))
 						System.Web.HttpContext.Current.Response.Redirect("quararix.aspx?dlg=new&debug=yes");
 					else {
 						if (Global.m_cCommon[Global.GetSessionIndex()].m_session.m_bPhoneDevice) {
@@ -1278,7 +1278,7 @@ namespace QUARARIX
 			int nRet = -1;
 			PackStruct pack = new PackStruct();
 			ProtoFld pStruct = new ProtoFld();
-			Event type = new Event();
+			Event ev = new Event();
 
 			m_controls = controls;
 			m_dwDlgID = dwDlgID;
@@ -1289,17 +1289,17 @@ namespace QUARARIX
 			
 			pStruct.dwDlgID = m_dwDlgID;
 
-			type.uiMsg = iMsg;
-			type.wp = wp;
-			type.lp = lp;
+			ev.uiMsg = iMsg;
+			ev.wp = wp;
+			ev.lp = lp;
 
 			m_bReloadMsg = (iMsg == Fenmero.Utils.Constants.KR_EC_LOADED) && (wp == 1);
 
 			if (Global.m_cCommon[Global.GetSessionIndex()].m_session.m_c.Event(pack.MakeControlPacket(pStruct, 
-				type, m_controls, m_btTextBlock)) ) {
+				ev, m_controls, m_btTextBlock)) ) {
 
 				// parse opcodes
-				if (iMsg == Fenmero.Utils.Constants.KR_EC_CLOSE || iMsg == 1133) { // returning from a dialog, dont touch results.
+				if (iMsg == Fenmero.Utils.Constants.KR_EC_CLOSE || iMsg == (int)Messages.APPLET_PDAOPTIMIZE) { // returning from a dialog, dont touch results.
 					nRet = 0;
 				}
 				else
@@ -1310,7 +1310,7 @@ namespace QUARARIX
 
 			if (nRet == -1) { // error
 
-				if (Global.m_cCommon[Global.GetSessionIndex()].m_session.m_nBootFlag == 0)
+				if (Global.m_cCommon[Global.GetSessionIndex()].m_session.m_nBootFlag == FenmeroSession.BOOT_NOTINIT)
 				{
 					// goto boot dialog instead
 					string sBootRedirect = string.Format("quararix.aspx?dlg={0}", 

@@ -52,7 +52,7 @@ namespace QUARARIX
 		{
 			m_ph = new PageHit[0];
 			m_c = new Fenmero.Connect.Connect();
-			m_nBootFlag = 0;
+			m_nBootFlag = BOOT_NOTINIT;
 			m_nCurFlags = 0;
 			m_sSetFrame = m_sFrameCmd = "";
 			m_nElapse = 0;
@@ -112,12 +112,12 @@ namespace QUARARIX
 			return(m_sBootDlg);
 		}
 
-		public int IncPageHit(uint mhp)
+		public int IncPageHit(uint dwDlgID)
 		{
 			int i;
 			for(i = 0; i < m_ph.Length; i++)
 			{
-				if(m_ph[i].dwDlgID == mhp)
+				if(m_ph[i].dwDlgID == dwDlgID)
 					return(++m_ph[i].nHit);
 			}
 
@@ -126,18 +126,18 @@ namespace QUARARIX
 				tmp[i] = m_ph[i];
 
 			tmp[i] = new PageHit();
-			tmp[i].dwDlgID = mhp;
+			tmp[i].dwDlgID = dwDlgID;
 			tmp[i].nHit++;
 
 			m_ph = tmp;
 			return(tmp[i].nHit);
 		}
 
-		public int GetPageHit(uint mhp)
+		public int GetPageHit(uint dwDlgID)
 		{
 			for(int i = 0; i < m_ph.Length; i++)
 			{
-				if(m_ph[i].dwDlgID == mhp)
+				if(m_ph[i].dwDlgID == dwDlgID)
 					return(m_ph[i].nHit);
 			}
 			return(0);
@@ -155,7 +155,7 @@ namespace QUARARIX
 
 		public bool StartUp()
 		{
-			int tmp;
+			int nSessionPort;
 
 			if(m_nBootFlag == BOOT_NOTINIT)
 			{
@@ -164,16 +164,16 @@ namespace QUARARIX
 					ua = "?";
 				m_sSessionID = HttpContext.Current.Session.SessionID + "(" + ua + ")";
 				Global.m_cCommon[Global.GetSessionIndex()].m_log.LogString("STARTAR NY WTSE " + HttpContext.Current.Session.SessionID);
-				tmp = m_c.Boot(m_sInetAddr, m_nPort, true, m_sCurArgs);
-				if(tmp == -1)
+				nSessionPort = m_c.Boot(m_sInetAddr, m_nPort, true, m_sCurArgs);
+				if(nSessionPort == -1)
 				{
 					m_nBootFlag = BOOT_FAIL;
 					return(false);
 				}
 				
 				m_nBootFlag = BOOT_SUCCEED;
-				m_nPort = tmp;
-				Global.m_cCommon[Global.GetSessionIndex()].m_log.LogString(HttpContext.Current.Session.SessionID + " port=" + tmp.ToString());
+				m_nPort = nSessionPort;
+				Global.m_cCommon[Global.GetSessionIndex()].m_log.LogString(HttpContext.Current.Session.SessionID + " port=" + nSessionPort.ToString());
 			}
 
 			if(m_nBootFlag == BOOT_FAIL)
@@ -194,7 +194,7 @@ namespace QUARARIX
 			SetStartupParams(m_sInetAddr, m_nServicePort, m_sBootDlg, m_sBootParams, m_bPhoneDevice);
 
 			m_sPrevForm = "";
-			m_nBootFlag = 0;
+			m_nBootFlag = BOOT_NOTINIT;
 			m_bRestarted = true;
 			return(true);
 		}
@@ -204,7 +204,7 @@ namespace QUARARIX
 			if(m_sBootDlg == null)
 				m_sBootDlg = m_sCurForm;
 
-			bDoInit = (m_sCurForm != m_sPrevForm && m_nCurFlags != 4096);
+			bDoInit = (m_sCurForm != m_sPrevForm && m_nCurFlags != (int)LOADF.RELOAD);
 			m_sPrevForm = m_sCurForm;
 
 			if(m_c.LoadForm(m_sCurForm, m_sCurArgs, m_nCurFlags))

@@ -53,8 +53,7 @@ namespace QUARARIX
             }
             if (w.nClrb != 0)
             {
-                FenmeroColor c = null;
-                c = FindColor(w.nClrb);
+                FenmeroColor c = FindColor(w.nClrb);
                 if (c != null) 
                 {
                     theBody.Style.Add("background-color", "#" + System.Drawing.Color.FromArgb(c.red, c.green, c.blue).Name.Substring(2));
@@ -113,8 +112,6 @@ namespace QUARARIX
                     case Fenmero.Controls.STATIC:
                         {
                             string sHy;
-                            int nText;
-                            int nDest;
                             if ((controls[i].dwFlags1 & Py.F_Hyper) == Py.F_Hyper)
                             {
                                 if ((controls[i].dwFlags1 & Vm.KR_ZONE_VM_OBJ) != Vm.KR_ZONE_VM_OBJ)
@@ -123,12 +120,8 @@ namespace QUARARIX
                                     if (sHy.Length > 0 && sHy[0]=='@') sHy = sHy.Substring(1);
                                     controls[i].dwFlags1 |= Py.F_HyperEx;
                                     link = new HyperLink();
-                                    nText = 1;
-                                    nDest = 1;
-                                    link.Text = SplitText(sHy, nText, nDest);
-                                    nText = 2;
-                                    nDest = 1;
-                                    link.NavigateUrl = SplitText(sHy, nText, nDest);
+                                    link.Text = SplitText(sHy, 1, 1);
+                                    link.NavigateUrl = SplitText(sHy, 2, 1);
                                     if (link.NavigateUrl.Length == 0) link.CssClass = "TextHyper"; // Hyper link that calls a VI and refreshes.
                                     if ((controls[i].dwFlags1 & Fenmero.CtlPos.WS_TABSTOP) != Fenmero.CtlPos.WS_TABSTOP) link.TabIndex = -1;
                                     controls[i].control = link;
@@ -176,7 +169,6 @@ namespace QUARARIX
                                     int i2 = controls[i].sText.IndexOf(']', i1 + 1);
                                     if (i1 != -1 && i2 != -1)
                                     {
-                                        string sPath = controls[i].sText.Substring(i1, i2 - i1);
                                         label.Text = controls[i].sText.Substring(i2 + 1);
                                         label.Style.Add("width", "3px");
                                     }
@@ -187,9 +179,9 @@ namespace QUARARIX
                                     label.BackColor = GetColor(controls[i], false, label.BackColor);
                                     if (!label.BackColor.IsEmpty)
                                     {
-                                        label.Style["background-color"] = "#" + label.BackColor.Name.ToString().Substring(2);
+                                        label.Style["background-color"] = "#" + label.BackColor.Name.Substring(2);
                                     }
-                                    if (controls[i].nCtrlID < 31500)
+                                    if (controls[i].nCtrlID < Generic.LCBASEID)
                                         label.ID = string.Format("KR{0}", controls[i].nCtrlID);
                                     if ((controls[i].dwFlags1 & Py.F_Right) == Py.F_Right)
                                         label.Style.Add("text-align", "right");
@@ -244,7 +236,7 @@ namespace QUARARIX
                                     text.Rows = controls[i].cy / CYSPACE;
                                 }
                                 if ((controls[i].dwFlags1 & Py.F_Password) == Py.F_Password) text.TextMode = TextBoxMode.Password;
-                                if ((controls[i].dwFlags1 & 1024) == 1024)
+                                if ((controls[i].dwFlags1 & Py.F_Change) == Py.F_Change)
                                 {
                                     text.AutoPostBack = true;
                                     text.TextChanged += new EventHandler(mf.TextChanged);
@@ -284,9 +276,9 @@ namespace QUARARIX
                         pictrl = new PictureControl();
                         pictrl.CreateControl(placeholder, controls[i].nCtrlID,
                             Width(controls[i].nType, controls[i].cx), Height(controls[i].nType, controls[i].cy),
-                            (controls[i].dwFlags1 & 4) == 4,
-                            (controls[i].dwFlags1 & 256) == 256,
-                            (controls[i].dwFlags1 & 32) == 32);
+                            (controls[i].dwFlags1 & Generic.FLAGS_FLATBTN) == Generic.FLAGS_FLATBTN,
+                            (controls[i].dwFlags1 & Generic.FLAGS_2STATE) == Generic.FLAGS_2STATE,
+                            (controls[i].dwFlags1 & Py.F_Center) == Py.F_Center);
                         pictrl.SetText(controls[i].sText);
                         pictrl.Enabled = true;
                         pictrl.ForeColor = GetColor(controls[i], true, pictrl.ForeColor);
@@ -887,7 +879,7 @@ namespace QUARARIX
             int nRows = 0;
             int nCols = 0;
             int k;
-            int nRealParentType = -1;
+            int iContainerSlot = -1;
             int nSessionIndex = Global.GetSessionIndex();
             tab = new Table();
 
@@ -896,7 +888,7 @@ namespace QUARARIX
             {
                 if (controls[i].nCtrlID == nContainerID)
                 {
-                    nRealParentType = i;
+                    iContainerSlot = i;
                     if(controls[i].nType==Fenmero.Controls.GROUP) tab = (Table)controls[i].control; // GROUPBOX
                     break;
                 }
@@ -912,7 +904,7 @@ namespace QUARARIX
             {
                 CheckSpace(tab, controls, nContainerID, i + 1);
                 row = new TableRow();
-                if (nRealParentType != -1) AddTableRow(controls, nRealParentType, row);
+                if (iContainerSlot != -1) AddTableRow(controls, iContainerSlot, row);
                 tab.Rows.Add(row);
                 // For each rows do cells
                 for (j = 0; j < nCols; j++)
@@ -1048,7 +1040,7 @@ namespace QUARARIX
                 f = FindFont(c.nFont);
                 if (f != null)
                 {
-                    if ((f.wFlags & 0x02) == 0x02) // Bold
+                    if ((f.wFlags & Generic.FONT_FLAGS_BOLD) == Generic.FONT_FLAGS_BOLD) // Bold
                     {
                         return true;
                     }
@@ -1065,7 +1057,7 @@ namespace QUARARIX
                 f = FindFont(c.nFont);
                 if (f != null)
                 {
-                    if ((f.wFlags & 0x04) == 0x04) // Italic
+                    if ((f.wFlags & Generic.FONT_FLAGS_ITALIC) == Generic.FONT_FLAGS_ITALIC) // Italic
                     {
                         return true;
                     }
@@ -1085,7 +1077,7 @@ namespace QUARARIX
                 {
                     if(f.sFamily.Length > 0)
                         {
-                        if (f.sFamily.ToUpper() == "Tahoma".ToUpper())
+                        if (f.sFamily.ToUpper() == Generic.DEFAULT_FONT.ToUpper())
                             return null;
                         return f.sFamily;
                         }

@@ -94,21 +94,21 @@ namespace QUARARIX
 				DISPLAYLINKS = 7;
 
 			#region Only double click
-			if ( ( m_nFlags & 2048 ) == 2048 )
+			if ( ( m_nFlags & (int)Fenmero.Global.SFS.SFS_NOTIFYSELC ) == (int)Fenmero.Global.SFS.SFS_NOTIFYSELC )
 			{
 				m_bSelChange	= true;
-				m_nFlags		= 2048;
+				m_nFlags		= (int)Fenmero.Global.SFS.SFS_NOTIFYSELC;
 			}
 
-			if ( ( m_nFlags & 4096 ) == 4096 )
+			if ( ( m_nFlags & (int)Fenmero.Global.SFS.SFS_DBLCLICK ) == (int)Fenmero.Global.SFS.SFS_DBLCLICK )
 			{
 				m_bDblclk		= true;
-				m_nFlags		= 2048;
+				m_nFlags		= (int)Fenmero.Global.SFS.SFS_NOTIFYSELC;
 			}
 
-			if ( ( m_nFlags & 2048 )	== 2048 &&
-				( m_nFlags & 4096 )	== 4096 )
-				m_nFlags &= 4096;
+			if ( ( m_nFlags & (int)Fenmero.Global.SFS.SFS_NOTIFYSELC )	== (int)Fenmero.Global.SFS.SFS_NOTIFYSELC &&
+				( m_nFlags & (int)Fenmero.Global.SFS.SFS_DBLCLICK )	== (int)Fenmero.Global.SFS.SFS_DBLCLICK )
+				m_nFlags &= (int)Fenmero.Global.SFS.SFS_DBLCLICK;
 			#endregion
 			
 			m_tab.Attributes["width"]	= "100%";
@@ -123,8 +123,8 @@ namespace QUARARIX
 			ParseDesc( desc );
 			m_nCurPage		= Global.m_cCommon[Global.GetSessionIndex()].m_session.GetListControlPage( dwDlgID, nCtrlID );
 
-			m_bAsLinks = (! (( ( m_nFlags & 2048 ) != 2048 ) &&
-				( ( m_nFlags & 4096 ) != 4096 ))) || ( ( m_nFlags & 4194304 ) == 4194304 );
+			m_bAsLinks = (! (( ( m_nFlags & (int)Fenmero.Global.SFS.SFS_NOTIFYSELC ) != (int)Fenmero.Global.SFS.SFS_NOTIFYSELC ) &&
+				( ( m_nFlags & (int)Fenmero.Global.SFS.SFS_DBLCLICK ) != (int)Fenmero.Global.SFS.SFS_DBLCLICK ))) || ( ( m_nFlags & (int)Fenmero.Global.SFS.SFS_SELLINKS ) == (int)Fenmero.Global.SFS.SFS_SELLINKS );
 
 			return true;
 		}
@@ -198,7 +198,7 @@ namespace QUARARIX
 			{
 				if ( m_desc[nCol].nType == TYPE_BITMAP )
 					return HorizontalAlign.NotSet;
-				if ( m_desc[nCol].nAlign == 1 )
+				if ( m_desc[nCol].nAlign == Fenmero.Global.DTA_RIGHT )
 					return HorizontalAlign.Right;				
 			}
 			return HorizontalAlign.Left;
@@ -227,7 +227,7 @@ namespace QUARARIX
 
 			form	= (MainForm) m_parent.Page;
 
-			bool bValid = false;
+			bool bHide = false;
 
 			int	index = 0;
 
@@ -244,7 +244,7 @@ namespace QUARARIX
 			else 
 			{
 				sVal = "&nbsp;";
-				bValid = true;
+				bHide = true;
 			}
 
 			int	nType = FindColType( nCol );
@@ -252,16 +252,16 @@ namespace QUARARIX
 			if ( nType == TYPE_HIDDEN )
 				return;
 
-			if ( bValid == true )
-				nType = 0;
+			if ( bHide == true )
+				nType = TYPE_TEXT;
 
 			if ( bDisableLink	 == true )
-				nType = 0;
+				nType = TYPE_TEXT;
 
 			cell			= new TableCell();
 			row.Cells.Add( cell );
 
-			if ( m_desc[nCol].nAlign == 1 )
+			if ( m_desc[nCol].nAlign == Fenmero.Global.DTA_RIGHT )
 				cell.Style.Add("text-align","right");
 
 			if ( bAddCSS == true )
@@ -315,7 +315,7 @@ namespace QUARARIX
 
 					LinkButton	link	= new LinkButton();
 
-					if ( ( m_nFlags & 4194304 ) == 4194304 )
+					if ( ( m_nFlags & (int)Fenmero.Global.SFS.SFS_SELLINKS ) == (int)Fenmero.Global.SFS.SFS_SELLINKS )
 						cell.Attributes.Add( "onclick", this.GetClickCommand( sItems, nCurRowIndex, nRow ) );
 
 
@@ -393,11 +393,8 @@ namespace QUARARIX
 		{
 			TableCell		cell;
 			string			sVal = "";
-			MainForm		form;
 
-			form	= (MainForm) m_parent.Page;
-
-			bool bValid = false;
+			bool bHide = false;
 
 			int	index = 0;
 
@@ -414,7 +411,7 @@ namespace QUARARIX
 			else 
 			{
 				sVal = "&nbsp;";
-				bValid = true;
+				bHide = true;
 			}
 
 			int	nType = FindColType( nCol );
@@ -422,8 +419,8 @@ namespace QUARARIX
 			if ( nType == TYPE_HIDDEN )
 				return;
 
-			if ( bValid == true )
-				nType = 0;
+			if ( bHide == true )
+				nType = TYPE_TEXT;
 
 			cell			= new TableCell();
 			row.Cells.Add( cell );
@@ -478,8 +475,6 @@ namespace QUARARIX
 			index += m_nDisplayRows * nCurRowIndex * m_nCols;
 			index += nRow * m_nCols;
 
-			int cellid = index / m_nCols;
-
 			string	sVal;
 
 			for ( int i = 0; i < m_nCols; i++ )
@@ -501,13 +496,10 @@ namespace QUARARIX
 		private string GetHiddenVal(string[] sItems, int nCurRowIndex, int nRow)
 		{
 			string		sVal = "";
-			MainForm	form	= (MainForm)m_parent.Page;
 
 			int	index = m_nCols;
 			index += m_nDisplayRows * nCurRowIndex * m_nCols;
 			index += nRow * m_nCols;
-
-			int cellid = index / m_nCols;
 
 			if (index < sItems.Length)
 				sVal = sItems[index];
@@ -563,8 +555,6 @@ namespace QUARARIX
 						nOffset += m_nDisplayRows * nCurIndex * m_nCols;
 						nOffset += i * m_nCols;
 
-						int cellid = nOffset / m_nCols;
-
 						nOffset += j;
 
 						if ( nOffset < sItems.Length && sItems[nOffset].Length > 6 )
@@ -575,7 +565,7 @@ namespace QUARARIX
 
 								string	tmpstr;
 
-								tmpstr = sItems[nOffset].ToString();
+								tmpstr = sItems[nOffset];
 								int index = tmpstr.IndexOf( ":", 0);
 								if ( index > -1 )
 								{
@@ -605,12 +595,12 @@ namespace QUARARIX
 									row.CssClass = "";
 
 									string[] nodes;
-									char	sepkomma = System.Convert.ToChar(";") ;
+									char	sepsemikolon = System.Convert.ToChar(";") ;
 									char	septab = System.Convert.ToChar("\t");
 									string	tmpstr;
 									TableCell cell;
 
-									tmpstr = sItems[nOffset].ToString();
+									tmpstr = sItems[nOffset];
 									int index = tmpstr.IndexOf( ":", 0);
 									if ( index > -1 )
 									{
@@ -620,7 +610,7 @@ namespace QUARARIX
 										{
 											string colwidths = tmpstr.Substring(0, index2);
 
-											nodes  = colwidths.Split(sepkomma);
+											nodes  = colwidths.Split(sepsemikolon);
 
 											// Kolumnerna
 											string[] subnodes = sItems[nOffset + 2].Split(septab);
@@ -654,7 +644,7 @@ namespace QUARARIX
 									row.CssClass = "ListControlTROdd";
 									bAddCSS		= false;
 									sCustButtonColor = "LCColTD";
-									if ( sItems[nOffset].ToString()[5] == '2' )
+									if ( sItems[nOffset][5] == '2' )
 										sCustButtonColor = "";
 								}
 								else
@@ -663,7 +653,7 @@ namespace QUARARIX
 										row.CssClass = "ListControlTREven";
 										bAddCSS		= false;
 										sCustButtonColor = "LCColTD";
-										if ( sItems[nOffset].ToString()[6] == '2' )
+										if ( sItems[nOffset][6] == '2' )
 											sCustButtonColor = "";
 									}
 
@@ -672,10 +662,10 @@ namespace QUARARIX
 
 								if ( sItems[nOffset].Substring( 0, 3 ).Equals( "@LC" ) )
 								{
-									int		color	= sItems[nOffset].IndexOf( ":" );
-									if ( color > 0 )
+									int		nColon	= sItems[nOffset].IndexOf( ":" );
+									if ( nColon > 0 )
 									{
-										row.CssClass = sItems[nOffset].Substring( 1, color - 1);
+										row.CssClass = sItems[nOffset].Substring( 1, nColon - 1);
 										sCustButtonColor = row.CssClass;
 									}
 
@@ -701,7 +691,7 @@ namespace QUARARIX
 
 			for ( i = 0; i < m_nCols; i++ )
 			{
-				if ( m_desc[i].nAlign == 1 && m_desc[i].nType != TYPE_BITMAP )
+				if ( m_desc[i].nAlign == Fenmero.Global.DTA_RIGHT && m_desc[i].nType != TYPE_BITMAP )
 					bSum = true;
 			}
 
@@ -714,7 +704,7 @@ namespace QUARARIX
 			string	sSum = "&nbsp;";
 
 			if ( nCol < 0 || nCol >= m_nCols ||
-				m_desc[nCol].nAlign != 1 ||
+				m_desc[nCol].nAlign != Fenmero.Global.DTA_RIGHT ||
 				m_desc[nCol].nType == TYPE_BITMAP )
 				return sSum;
 
@@ -754,16 +744,12 @@ namespace QUARARIX
 		private void CreateSum(string[] sItems, int nIndex)
 		{
 			TableRow	row	= new TableRow();
-			int	nTotalPages = m_nTotalPages;
-			MainForm	form;
 			int	i;
 			string	sSum;
 			TableCell		cell;
 
 			if ( Global.m_cCommon[Global.GetSessionIndex()].m_session.m_bSmallDevice == true || this.WantSum( sItems ) == false )
 				return;
-
-			form	= (MainForm)m_parent.Page;
 
 			m_tab.Rows.Add( row );
 
@@ -931,8 +917,6 @@ namespace QUARARIX
 
 		private bool CreateTableData()
 		{
-			bool	bRes = true;
-
 			if ( m_nCols <= 0 )
 				return false;
 
@@ -945,7 +929,7 @@ namespace QUARARIX
 
 			CreateRows( m_sItems, m_nCurPage - 1 );
 
-			return bRes;
+			return true;
 		}
 
 		public bool SetData(string[] sItems)
@@ -992,7 +976,7 @@ namespace QUARARIX
 		{
 			int	nRes;
 
-			if ( ( ( m_nFlags & 2048 ) != 2048 &&
+			if ( ( ( m_nFlags & (int)Fenmero.Global.SFS.SFS_NOTIFYSELC ) != (int)Fenmero.Global.SFS.SFS_NOTIFYSELC &&
 				m_nSelected >= 0 ) == false )
 				nRes = TYPE_NOSEL;
 			else

@@ -64,11 +64,11 @@ namespace QUARARIX
             SetCSS();
             SetJS();
 
-			bJustLogged = Global.m_cCommon[nSessionId].m_session.m_nBootFlag == 0;
+			bJustLogged = Global.m_cCommon[nSessionId].m_session.m_nBootFlag == FenmeroSession.BOOT_NOTINIT;
 
             bool bSetInitialFocus;
 
-			int nDialogIndex, nControl;
+			int nControl;
 				
 			if (!Global.m_cCommon[nSessionId].m_session.StartUp())
 			{
@@ -141,7 +141,7 @@ namespace QUARARIX
 
                     if (m_sBroadCast != "")
                     {
-                        m_sBroadCast = m_sBroadCast.Replace('|', (char)('\t'));
+                        m_sBroadCast = m_sBroadCast.Replace('|', '\t');
                         nControl = m_exec.AddControlData(m_sBroadCast);
                         ExecuteEvent(m_dwDlgID, m_controls, (int)Messages.APPLET_KRASPMSG, 0, nControl);
                     }
@@ -247,14 +247,14 @@ namespace QUARARIX
 		private void ExecPDAOptimize()
 		{
 			//data in PDAValue, format   104,1,data where "dialog,1=getctrl,data"
-			string sData, sCtrl, sRes = "";
+			string sDlgID, sCtrl, sRes = "";
 			int nComma;
 
 			if (PDAValue.Value.Length == 0) return;
 
 			if ((nComma = PDAValue.Value.IndexOf(',')) != -1)
 			{
-				sData = PDAValue.Value.Substring(0, nComma);
+				sDlgID = PDAValue.Value.Substring(0, nComma);
 				sRes = PDAValue.Value.Substring(nComma+1);					//remove dialog
 				if ((nComma = sRes.IndexOf(',')) != -1)
 				{
@@ -263,7 +263,7 @@ namespace QUARARIX
 					if (sRes.Length > 0)
 					{
 						m_exec.AddControlData(sRes);
-						m_exec.ExecuteEvent(uint.Parse(sData), null, (int)Messages.APPLET_PDAOPTIMIZE, Int32.Parse(sCtrl), 0, 0);
+						m_exec.ExecuteEvent(uint.Parse(sDlgID), null, (int)Messages.APPLET_PDAOPTIMIZE, Int32.Parse(sCtrl), 0, 0);
 						sRes = m_exec.MakeFrameCtrlData(Global.m_cCommon[Global.GetSessionIndex()].m_session.m_c.m_btResult);
 					}
 				}
@@ -274,7 +274,7 @@ namespace QUARARIX
 		private string ExecAjax()
 		{
 			//data in ajaxdata, format   104,1,data where "dialog,1=getctrl,data"
-			string sData, sCtrl, sRes = "", sAjaxData, sResult = "";
+			string sDlgID, sCtrl, sRes = "", sAjaxData, sResult = "";
 			int nComma;
 
 			if (string.IsNullOrEmpty(this.Page.Request.Params["ajaxdata"])) return "";
@@ -282,7 +282,7 @@ namespace QUARARIX
 			sAjaxData = this.Page.Request.Params["ajaxdata"];
 			if ((nComma = sAjaxData.IndexOf(',')) != -1)
 			{
-				sData = sAjaxData.Substring(0, nComma);
+				sDlgID = sAjaxData.Substring(0, nComma);
 				sRes = sAjaxData.Substring(nComma+1);					//remove dialog
 				if ((nComma = sRes.IndexOf(',')) != -1)
 				{
@@ -291,7 +291,7 @@ namespace QUARARIX
 					if (sRes.Length > 0)
 					{
 						m_exec.AddControlData(sRes);
-						m_exec.ExecuteEvent(uint.Parse(sData), null, (int)Messages.APPLET_PDAOPTIMIZE, Int32.Parse(sCtrl), 0, 0);
+						m_exec.ExecuteEvent(uint.Parse(sDlgID), null, (int)Messages.APPLET_PDAOPTIMIZE, Int32.Parse(sCtrl), 0, 0);
 						sResult = m_exec.MakeFrameCtrlData(Global.m_cCommon[Global.GetSessionIndex()].m_session.m_c.m_btResult);
 					}
 				}
@@ -356,7 +356,7 @@ namespace QUARARIX
 					//Will reload dialog later as if opening app instead of dialog
 					if (sAjax == "true")
 					{
-						dlg.Value = sDlg.Trim().ToString();
+						dlg.Value = sDlg.Trim();
 					}
 				}
 			}
@@ -522,7 +522,7 @@ namespace QUARARIX
 			//store list controls data in case moved
 			m_exec.SetListControlSel(controls, List.Value);
 
-			bBuild = m_exec.ExecuteEvent(dwDlgID, controls, (int)iMsg, (int)wp, lp, 0);
+			bBuild = m_exec.ExecuteEvent(dwDlgID, controls, iMsg, wp, lp, 0);
 
 			//Restore list controls, as data will be lost if client-side reloaded
 			if (iMsg == (int)Messages.APPLET_INITIALIZE && wp == 1) m_exec.SetListControlSel(controls, List.Value);
@@ -707,7 +707,6 @@ namespace QUARARIX
 				if ((i = sPart.IndexOf('_')) >= 0)
 				{
 					nPage = Int32.Parse(sPart.Substring(i+1));
-					string sTemp = sPart.Substring(0, i);
 					nSel = Int32.Parse(sPart.Substring(0, i));
 				}
 				else nSel = Int32.Parse(sPart);
@@ -807,7 +806,7 @@ namespace QUARARIX
 					{
 						slist = (SelectList)m_controls[j].control;
 						slist.SetCurSel(nSel);//force a selection change on the server
-						ExecuteEvent(m_dwDlgID, m_controls, (int) Messages.APPLET_COMMAND, Fenmero.MemOp.PackStruct.MAKELONG((ushort)m_controls[j].nCtrlID,2) , m_controls[j].nCtrlID);
+						ExecuteEvent(m_dwDlgID, m_controls, (int) Messages.APPLET_COMMAND, Fenmero.MemOp.PackStruct.MAKELONG((ushort)m_controls[j].nCtrlID, Generic.LBN_DBLCLK) , m_controls[j].nCtrlID);
 						return;
 					}
 				}
@@ -821,7 +820,7 @@ namespace QUARARIX
 			{
 				if (m_controls[i].control == sender)
 				{
-					ExecuteEvent(m_dwDlgID, m_controls, (int) Messages.APPLET_COMMAND, Fenmero.MemOp.PackStruct.MAKELONG((ushort)m_controls[i].nCtrlID, 30) , m_controls[i].nCtrlID);					
+					ExecuteEvent(m_dwDlgID, m_controls, (int) Messages.APPLET_COMMAND, Fenmero.MemOp.PackStruct.MAKELONG((ushort)m_controls[i].nCtrlID, Generic.EN_TEXTCHANGED) , m_controls[i].nCtrlID);					
 					return;
 				}
 			}
@@ -832,7 +831,7 @@ namespace QUARARIX
         {
             Exec ex = new Exec();
             uint dlgid = 0;
-            FenmeroControl[] ctrls = Global.m_cCommon[Global.GetSessionIndex()].m_session.GetControls(ref dlgid);
+            Global.m_cCommon[Global.GetSessionIndex()].m_session.GetControls(ref dlgid);
             ex.ExecuteEvent(dlgid, null, (int)Messages.APPLET_RECORD, 0, 0, 0);
         }
 
@@ -840,7 +839,7 @@ namespace QUARARIX
         {
             Exec ex = new Exec();
             uint dlgid = 0;
-            FenmeroControl[] ctrls = Global.m_cCommon[Global.GetSessionIndex()].m_session.GetControls(ref dlgid);
+            Global.m_cCommon[Global.GetSessionIndex()].m_session.GetControls(ref dlgid);
             ex.ExecuteEvent(dlgid, null, (int)Messages.APPLET_RECORD, 1, 0, 0);
         }
     }
