@@ -144,10 +144,10 @@ namespace  Fenmero.Structs
 				int nMsgLen = 0;
 				for( int stIndex = nOffsetTexts; stIndex < data.Length && data[stIndex] != 0;
 					++nMsgLen, ++stIndex ) ;
-				byte[] errMsg7  = new byte[ nMsgLen ];
-				Fenmero.MemOp.PackStruct.MemCopy(  data, nOffsetTexts,errMsg7, 0, nMsgLen );
+				byte[] errMsg  = new byte[ nMsgLen ];
+				Fenmero.MemOp.PackStruct.MemCopy(  data, nOffsetTexts,errMsg, 0, nMsgLen );
 		  
-				return Fenmero.MemOp.CvtAnsiToString.Cvt( errMsg7 ) ;
+				return Fenmero.MemOp.CvtAnsiToString.Cvt( errMsg ) ;
 			}
 			return "";
 		}
