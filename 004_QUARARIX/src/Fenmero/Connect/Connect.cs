@@ -71,7 +71,7 @@ namespace Fenmero.Connect
 				cBoot.szLang = szTemp.ToCharArray();
 			}
 
-			cProto.nOpCode = 1;
+			cProto.nOpCode = ProtoFld.CODE_BOOT;
 			cProto.nUnionVar = 80;				// Position för att tala om att kolumn/grid finns
 
 			PackStruct cParse = new PackStruct();
@@ -116,7 +116,7 @@ namespace Fenmero.Connect
 			
 			Global.m_cCommon[nSessionIndex].m_log.LogString("KALLAR PÅ DISCONNECT");
 
-			cProto.nOpCode = 2;
+			cProto.nOpCode = ProtoFld.CODE_QUIT;
 			PackStruct cParse = new PackStruct();
 			m_btResult = m_cWTSE.Connect(cParse.MakeDisconnectPacket(cProto));
 			return true;	
@@ -164,7 +164,7 @@ namespace Fenmero.Connect
 			ProtoFld cProto = new ProtoFld();
 			LoadDesc cLoad = new LoadDesc();
 
-			cProto.nOpCode = 3;
+			cProto.nOpCode = ProtoFld.CODE_LOADDLG;
 			cProto.nUnionVar = 80;
 
 			cLoad.szProgram = sForm.ToCharArray();
@@ -225,7 +225,7 @@ namespace Fenmero.Connect
 			ProtoFld cProto = new ProtoFld();
 			
 			cProto.dwDlgID = dwMHP;
-			cProto.nOpCode = 4;
+			cProto.nOpCode = ProtoFld.CODE_UNLOADDLG;
 			cProto.nUnionVar = 80;
 
 			PackStruct cParse = new PackStruct();
