@@ -72,7 +72,7 @@ namespace Fenmero.Connect
 			}
 
 			cProto.nOpCode = ProtoFld.CODE_BOOT;
-			cProto.nUnionVar = 80;				// Position för att tala om att kolumn/grid finns
+			cProto.nUnionVar = ProtoFld.STRUCT_SIZE;				// Position för att tala om att kolumn/grid finns
 
 			PackStruct cParse = new PackStruct();
 			
@@ -165,7 +165,7 @@ namespace Fenmero.Connect
 			LoadDesc cLoad = new LoadDesc();
 
 			cProto.nOpCode = ProtoFld.CODE_LOADDLG;
-			cProto.nUnionVar = 80;
+			cProto.nUnionVar = ProtoFld.STRUCT_SIZE;
 
 			cLoad.szProgram = sForm.ToCharArray();
 			cLoad.szArg = sArgs.ToCharArray();
@@ -226,7 +226,7 @@ namespace Fenmero.Connect
 			
 			cProto.dwDlgID = dwMHP;
 			cProto.nOpCode = ProtoFld.CODE_UNLOADDLG;
-			cProto.nUnionVar = 80;
+			cProto.nUnionVar = ProtoFld.STRUCT_SIZE;
 
 			PackStruct cParse = new PackStruct();
 			m_btResult = m_cWTSE.Connect(cProto.ToByte());
