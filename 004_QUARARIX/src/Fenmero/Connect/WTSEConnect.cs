@@ -43,7 +43,7 @@ namespace Fenmero.Connect
 			string sHeader = btSend.Length.ToString();
 			sHeader=sHeader.PadLeft(HEADER_SIZE,'0');
 			btHeader=CvtAnsiToString.Cvt(sHeader.ToCharArray());
-			btHeader[0]=2;
+			btHeader[0]=Generic.DATA_CRYPT;
 			
 			PackStruct.MemCopy(btHeader, 0, btPacket, 0, btHeader.Length);
 			PackStruct.MemCopy(btSend, 0, btPacket, HEADER_SIZE, btSend.Length);
@@ -54,7 +54,7 @@ namespace Fenmero.Connect
 		private byte[] RemoveHeader(byte[] btRecv, int nRecv)
 		{
 			byte[] btSend=new byte[nRecv];
-			bool bEncrypt=(btRecv[0]&0x02)==0x02;
+			bool bEncrypt=(btRecv[0]&Generic.DATA_CRYPT)==Generic.DATA_CRYPT;
 
 			PackStruct.MemCopy(btRecv, HEADER_SIZE, btSend, 0, nRecv-HEADER_SIZE);
 
