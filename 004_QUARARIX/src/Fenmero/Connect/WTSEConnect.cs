@@ -678,7 +678,7 @@ namespace Fenmero.Connect
                   Global.m_cCommon[nServer].m_log.ErrorString(e.Message + " (Socketfel:" + e.ErrorCode + ")");
 
                 // Autoutloggning @ 20 minuter
-                if (m_wtstime.Diff() >= 20)
+                if (m_wtstime.Diff() >= Generic.FENMERO_CONNECTION_TIMEOUT)
                     MakeErr(nErrF, "Du är automatiskt utloggad.", m_sServer, m_nPort);
                 else
                 {
