@@ -104,9 +104,9 @@ namespace Fenmero.Structs
 
 			int nSession = QUARARIX.Global.GetSessionIndex();
 			if( QUARARIX.Global.m_cCommon[ nSession ].m_session.m_bSmallDevice )
-				bVisible = !( ( dwFlags1 & 0x800000 ) == 0x800000 );
+				bVisible = !( ( dwFlags1 & QUARARIX.Generic.FLAGS_HIDDEN ) == QUARARIX.Generic.FLAGS_HIDDEN );
 			else
-				bVisible = ( dwFlags1 & 0x800000 ) != 0x800000 && nCtrlID < 31500;
+				bVisible = ( dwFlags1 & QUARARIX.Generic.FLAGS_HIDDEN ) != QUARARIX.Generic.FLAGS_HIDDEN && nCtrlID < QUARARIX.Generic.LCBASEID;
 		}
 
 		public const int STRUCT_SIZE = 30;
