@@ -228,7 +228,6 @@ namespace Fenmero.Connect
 			cProto.nOpCode = ProtoFld.CODE_UNLOADDLG;
 			cProto.nUnionVar = ProtoFld.STRUCT_SIZE;
 
-			PackStruct cParse = new PackStruct();
 			m_btResult = m_cWTSE.Connect(cProto.ToByte());
 			return true;
 		}

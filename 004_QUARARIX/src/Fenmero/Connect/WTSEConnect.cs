@@ -365,7 +365,6 @@ namespace Fenmero.Connect
 			if(requestedValue.ToUpper()=="SIZE")
 			{								
 				target = Global.m_cCommon[Global.GetSessionIndex()].m_session.m_sSize;
-                byte[] infoProto=pSendBack.ToByte();
                 BufRes = new byte[DataGlobal.PROTO_SIZE + target.Length + 1];
 			}
 			else if(target!=null)
@@ -392,28 +391,23 @@ namespace Fenmero.Connect
 
 				}
 
-                byte[] infoProto=pSendBack.ToByte();
-
                 BufRes = new byte[DataGlobal.PROTO_SIZE + target.Length + 1];
 			}
 			// 'Go Client'
 			else if(requestedValue.ToUpper()=="VER")
 			{								
 				target = Assembly.GetExecutingAssembly().GetName().Version.ToString();
-                byte[] infoProto=pSendBack.ToByte();
                 BufRes = new byte[DataGlobal.PROTO_SIZE + target.Length + 1];
             }
     	    else if(requestedValue.ToUpper()=="DLG" && Global.m_cCommon[Global.GetSessionIndex()].m_session.m_bSmallDevice)
 			{
 				// We need some parameter
                 target = "asppda.d";
-                byte[] infoProto=pSendBack.ToByte();
                 BufRes = new byte[DataGlobal.PROTO_SIZE + target.Length + 1];
 			}
 			else if(requestedValue.ToUpper()=="CURWIDTH")
 			{
                 target = Global.m_cCommon[Global.GetSessionIndex()].m_session.m_nPhoneWidth.ToString();
-                byte[] infoProto=pSendBack.ToByte();
                 BufRes = new byte[DataGlobal.PROTO_SIZE + target.Length + 1];
             }
 			// bad request
