@@ -546,8 +546,7 @@ namespace Fenmero.Connect
 				
 				Global.m_cCommon[Global.GetSessionIndex()].m_session.SetErrorString(m_sError);
 
-				Exception excp=new Exception(m_sError);
-				throw excp;
+				throw new Exception(m_sError);
             }
 			else if(pRes.nOpCode==(short)BLOCKTYPE.BLCK_MSGBOX)
 			{
@@ -595,9 +594,7 @@ namespace Fenmero.Connect
 
         private byte[] HandleBlockCall(byte[] btRecv)
         {
-            byte[] btSend = null;
-            btSend = ParseBlockCall(btRecv);
-            return btSend;
+            return ParseBlockCall(btRecv);
         }
 
         private void ThreadSleep()
