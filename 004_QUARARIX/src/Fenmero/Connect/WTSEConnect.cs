@@ -38,7 +38,7 @@ namespace Fenmero.Connect
 			byte[] btPacket = new byte[btSend.Length+HEADER_SIZE];
 			byte[] btHeader;
 
-			crypt.DoCrypt(btSend,btSend.Length,0);
+			crypt.DoCrypt(btSend,btSend.Length,Crypt.Crypt.CR_ENCRYPT);
 
 			string sHeader = btSend.Length.ToString();
 			sHeader=sHeader.PadLeft(HEADER_SIZE,'0');
@@ -61,7 +61,7 @@ namespace Fenmero.Connect
 			if(bEncrypt)
 			{
 				Crypt.Crypt crypt = new Crypt.Crypt("CRYPT_KEY_PLACEHOLDER".ToCharArray());
-				crypt.DoCrypt(btSend,btSend.Length,1);		
+				crypt.DoCrypt(btSend,btSend.Length,Crypt.Crypt.CR_DECRYPT);		
 			}
 			return btSend;
 

@@ -87,7 +87,7 @@ namespace Fenmero.Crypt
 							lKey += lKey + k + bptr[i] + iSalt;
 
 							//different between enc and dec 
-							lKey += (decrypt == 1 ? k : bptr[i]);
+							lKey += (decrypt == CR_DECRYPT ? k : bptr[i]);
 						}
 						
 						bptr[i] = (Byte) k;
