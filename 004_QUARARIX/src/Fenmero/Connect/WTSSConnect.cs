@@ -114,8 +114,7 @@ namespace Fenmero.Connect
 
 			try
 			{
-				int port = nPort;
-				client = new TcpClient(server, port); 
+				client = new TcpClient(server, nPort); 
 
 				NetworkStream stream = client.GetStream();
 				nErrF++;

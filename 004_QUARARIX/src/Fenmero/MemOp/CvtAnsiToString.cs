@@ -44,8 +44,7 @@ namespace Fenmero.MemOp
 
 		public static String StripAnd(string s)
 		{
-			string ret = "";
-			ret = s;
+			string ret = s;
 			ret = ret.Replace("&&", "@@@");
 			ret = ret.Replace("&", "");
 			ret = ret.Replace("@@@", "&");
