@@ -44,7 +44,7 @@ namespace Fenmero.Structs {
 
 				this.dwFlags = *(int*)( p + offset ); offset += 4;
 				this.dwParentID = *(int*)( p + offset ); offset += 4;	
-				Fenmero.MemOp.PackStruct.MemCopy( data, offset, sProgram, 0, SHORT_PATH ); offset +=60;
+				Fenmero.MemOp.PackStruct.MemCopy( data, offset, sProgram, 0, SHORT_PATH ); offset +=SHORT_PATH;
 				Fenmero.MemOp.PackStruct.MemCopy( data, offset, sArgument, 0, MAX_ARGSTRING );  offset +=MAX_ARGSTRING;
 				this.nModalPort	= *(short*)( p + offset ); offset += 2;
 				Fenmero.MemOp.PackStruct.MemCopy( data, offset, sSpecs, 0, MAX_SPECS );	offset +=MAX_SPECS;

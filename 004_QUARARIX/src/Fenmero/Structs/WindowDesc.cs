@@ -38,8 +38,8 @@ namespace Fenmero.Structs
 			byte[]   szFamily1 = new byte[ LF_FACESIZE ];
 			byte[]  szTitle1 = new byte[ MAX_TITLE ];
 
-			byte[]  szVer1 = new byte[25];
-			byte[]   szBkgImage1 = new byte[ 25 ];
+			byte[]  szVer1 = new byte[MAX_KRP_VERSION];
+			byte[]   szBkgImage1 = new byte[ MAX_IMAGE ];
 			
 			fixed( byte* p = data )
 			{
@@ -58,8 +58,8 @@ namespace Fenmero.Structs
 				nStyle = *(short*)( p + offset ); offset += 2;
 				
 
-				Fenmero.MemOp.PackStruct.MemCopy( data, offset,szVer1, 0, 25 ); offset+=25;
-				Fenmero.MemOp.PackStruct.MemCopy( data, offset, szBkgImage1, 0, 25 ); offset+=25;
+				Fenmero.MemOp.PackStruct.MemCopy( data, offset,szVer1, 0, MAX_KRP_VERSION ); offset+=MAX_KRP_VERSION;
+				Fenmero.MemOp.PackStruct.MemCopy( data, offset, szBkgImage1, 0, MAX_IMAGE ); offset+=MAX_IMAGE;
 			}
 			
 			this.sFamily = Fenmero.MemOp.CvtAnsiToString.Cvt( szFamily1 );
