@@ -21,8 +21,8 @@ namespace Fenmero.Structs
 				this.dwFlags = *(int*)( p + offset ); offset += 4;
 				int nMsgOffset = *(int*)( p + offset ); offset += 4;
 				int nTitleOffset = *(int*)( p + offset ); offset += 4;
-				nMsgOffset -= 80;
-				nTitleOffset -= 80;
+				nMsgOffset -= ProtoFld.STRUCT_SIZE;
+				nTitleOffset -= ProtoFld.STRUCT_SIZE;
 
 				int nLen = 0;
 				while( p[ nMsgOffset + nLen ] != 0 )

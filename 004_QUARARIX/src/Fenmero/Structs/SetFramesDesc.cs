@@ -18,7 +18,7 @@ namespace Fenmero.Structs
 			fixed( byte* p = data )
 			{
 				int nLen = 0;
-				int nStart = 80;
+				int nStart = ProtoFld.STRUCT_SIZE;
 				while( p[ nStart + nLen ] != 0 )
 					nLen++;
 				byte[] text = new byte[ nLen + 1 ];
