@@ -189,7 +189,7 @@ namespace Fenmero.Connect
             byte[] BufRes = new byte[DataGlobal.PROTO_SIZE + DataGlobal.FILE_NAME_LEN];
             string source = "";
                                     
-			string FilenameToSave=ExtractTargetName(pRes, btResult, 8);		
+			string FilenameToSave=ExtractTargetName(pRes, btResult, DataGlobal.TCP_PACK_HDR_LEN);		
 			ProtoFld pSendBack=new ProtoFld();
 
 			if(FilenameToSave.Length<=0)
