@@ -22,12 +22,12 @@ namespace Fenmero.Connect
 		public int Boot(string sServer, int nPort, bool bLargeDevice, string sParams)
 		{
 			WTSSConnect cFENMERO = new WTSSConnect();
-			byte[] btEspa = new byte[10];
-			int nPort1 = cFENMERO.Connect(sServer, nPort, btEspa, true);
+			byte[] btRequest = new byte[10];
+			int nSessionPort = cFENMERO.Connect(sServer, nPort, btRequest, true);
 
 			int nSession = QUARARIX.Global.GetSessionIndex();
 
-			if (nPort1 == -1)
+			if (nSessionPort == -1)
 			{
 				m_sErrMsg = cFENMERO.m_sError;
 				Global.m_cCommon[nSession].m_session.SetErrorString(m_sErrMsg);
@@ -38,7 +38,7 @@ namespace Fenmero.Connect
 
 			m_cWTSE = new WTSEConnect();
 			m_cWTSE.SetINetAddr(sServer);
-			m_cWTSE.SetPort(nPort1, nPort);
+			m_cWTSE.SetPort(nSessionPort, nPort);
 
 			BootDesc cBoot = new BootDesc();
 			ProtoFld cProto = new ProtoFld();
@@ -96,7 +96,7 @@ namespace Fenmero.Connect
 			}
 
 			m_nStatus = 0;
-			return nPort1;
+			return nSessionPort;
 		}
 		
 		public bool ReBoot()
@@ -220,11 +220,11 @@ namespace Fenmero.Connect
 			return true;
 		}
 
-		public bool UnloadForm(uint dwMHP)
+		public bool UnloadForm(uint dlgID)
 		{
 			ProtoFld cProto = new ProtoFld();
 			
-			cProto.dwDlgID = dwMHP;
+			cProto.dwDlgID = dlgID;
 			cProto.nOpCode = ProtoFld.CODE_UNLOADDLG;
 			cProto.nUnionVar = ProtoFld.STRUCT_SIZE;
 
