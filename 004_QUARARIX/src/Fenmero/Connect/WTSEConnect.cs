@@ -346,9 +346,9 @@ namespace Fenmero.Connect
 		}
 		private string ExtractParam(byte[] btResult)
 		{
-            byte[] FileName = new byte[DataGlobal.TEXT_PARAM_SIZE];
-            PackStruct.MemCopy(btResult, DataGlobal.PROTO_SIZE, FileName, 0, DataGlobal.TEXT_PARAM_SIZE);
-			return CvtAnsiToString.Cvt(FileName);
+            byte[] ParamName = new byte[DataGlobal.TEXT_PARAM_SIZE];
+            PackStruct.MemCopy(btResult, DataGlobal.PROTO_SIZE, ParamName, 0, DataGlobal.TEXT_PARAM_SIZE);
+			return CvtAnsiToString.Cvt(ParamName);
 		}
 		private byte[] GetParam(ProtoFld pRes, byte[] btResult)
 		{
