@@ -22,12 +22,12 @@ namespace Fenmero.Connect
 		public int Boot(string sServer, int nPort, bool bLargeDevice, string sParams)
 		{
 			WTSSConnect cFENMERO = new WTSSConnect();
-			byte[] btEspa = new byte[10];
-			int nPort1 = cFENMERO.Connect(sServer, nPort, btEspa, true);
+			byte[] btRequest = new byte[10];
+			int nSessionPort = cFENMERO.Connect(sServer, nPort, btRequest, true);
 
 			int nSession = QUARARIX.Global.GetSessionIndex();
 
-			if (nPort1 == -1)
+			if (nSessionPort == -1)
 			{
 				m_sErrMsg = cFENMERO.m_sError;
 				Global.m_cCommon[nSession].m_session.SetErrorString(m_sErrMsg);
@@ -38,7 +38,7 @@ namespace Fenmero.Connect
 
 			m_cWTSE = new WTSEConnect();
 			m_cWTSE.SetINetAddr(sServer);
-			m_cWTSE.SetPort(nPort1, nPort);
+			m_cWTSE.SetPort(nSessionPort, nPort);
 
 			BootDesc cBoot = new BootDesc();
 			ProtoFld cProto = new ProtoFld();
@@ -71,8 +71,8 @@ namespace Fenmero.Connect
 				cBoot.szLang = szTemp.ToCharArray();
 			}
 
-			cProto.nOpCode = 1;
-			cProto.nUnionVar = 80;				// Position för att tala om att kolumn/grid finns
+			cProto.nOpCode = ProtoFld.CODE_BOOT;
+			cProto.nUnionVar = ProtoFld.STRUCT_SIZE;				// Position för att tala om att kolumn/grid finns
 
 			PackStruct cParse = new PackStruct();
 			
@@ -96,7 +96,7 @@ namespace Fenmero.Connect
 			}
 
 			m_nStatus = 0;
-			return nPort1;
+			return nSessionPort;
 		}
 		
 		public bool ReBoot()
@@ -116,7 +116,7 @@ namespace Fenmero.Connect
 			
 			Global.m_cCommon[nSessionIndex].m_log.LogString("KALLAR PÅ DISCONNECT");
 
-			cProto.nOpCode = 2;
+			cProto.nOpCode = ProtoFld.CODE_QUIT;
 			PackStruct cParse = new PackStruct();
 			m_btResult = m_cWTSE.Connect(cParse.MakeDisconnectPacket(cProto));
 			return true;	
@@ -164,8 +164,8 @@ namespace Fenmero.Connect
 			ProtoFld cProto = new ProtoFld();
 			LoadDesc cLoad = new LoadDesc();
 
-			cProto.nOpCode = 3;
-			cProto.nUnionVar = 80;
+			cProto.nOpCode = ProtoFld.CODE_LOADDLG;
+			cProto.nUnionVar = ProtoFld.STRUCT_SIZE;
 
 			cLoad.szProgram = sForm.ToCharArray();
 			cLoad.szArg = sArgs.ToCharArray();
@@ -220,15 +220,14 @@ namespace Fenmero.Connect
 			return true;
 		}
 
-		public bool UnloadForm(uint dwMHP)
+		public bool UnloadForm(uint dlgID)
 		{
 			ProtoFld cProto = new ProtoFld();
 			
-			cProto.dwDlgID = dwMHP;
-			cProto.nOpCode = 4;
-			cProto.nUnionVar = 80;
+			cProto.dwDlgID = dlgID;
+			cProto.nOpCode = ProtoFld.CODE_UNLOADDLG;
+			cProto.nUnionVar = ProtoFld.STRUCT_SIZE;
 
-			PackStruct cParse = new PackStruct();
 			m_btResult = m_cWTSE.Connect(cProto.ToByte());
 			return true;
 		}

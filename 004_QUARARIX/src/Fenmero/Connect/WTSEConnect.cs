@@ -38,12 +38,12 @@ namespace Fenmero.Connect
 			byte[] btPacket = new byte[btSend.Length+HEADER_SIZE];
 			byte[] btHeader;
 
-			crypt.DoCrypt(btSend,btSend.Length,0);
+			crypt.DoCrypt(btSend,btSend.Length,Crypt.Crypt.CR_ENCRYPT);
 
 			string sHeader = btSend.Length.ToString();
 			sHeader=sHeader.PadLeft(HEADER_SIZE,'0');
 			btHeader=CvtAnsiToString.Cvt(sHeader.ToCharArray());
-			btHeader[0]=2;
+			btHeader[0]=Generic.DATA_CRYPT;
 			
 			PackStruct.MemCopy(btHeader, 0, btPacket, 0, btHeader.Length);
 			PackStruct.MemCopy(btSend, 0, btPacket, HEADER_SIZE, btSend.Length);
@@ -54,14 +54,14 @@ namespace Fenmero.Connect
 		private byte[] RemoveHeader(byte[] btRecv, int nRecv)
 		{
 			byte[] btSend=new byte[nRecv];
-			bool bEncrypt=(btRecv[0]&0x02)==0x02;
+			bool bEncrypt=(btRecv[0]&Generic.DATA_CRYPT)==Generic.DATA_CRYPT;
 
 			PackStruct.MemCopy(btRecv, HEADER_SIZE, btSend, 0, nRecv-HEADER_SIZE);
 
 			if(bEncrypt)
 			{
 				Crypt.Crypt crypt = new Crypt.Crypt("CRYPT_KEY_PLACEHOLDER".ToCharArray());
-				crypt.DoCrypt(btSend,btSend.Length,1);		
+				crypt.DoCrypt(btSend,btSend.Length,Crypt.Crypt.CR_DECRYPT);		
 			}
 			return btSend;
 
@@ -189,7 +189,7 @@ namespace Fenmero.Connect
             byte[] BufRes = new byte[DataGlobal.PROTO_SIZE + DataGlobal.FILE_NAME_LEN];
             string source = "";
                                     
-			string FilenameToSave=ExtractTargetName(pRes, btResult, 8);		
+			string FilenameToSave=ExtractTargetName(pRes, btResult, DataGlobal.TCP_PACK_HDR_LEN);		
 			ProtoFld pSendBack=new ProtoFld();
 
 			if(FilenameToSave.Length<=0)
@@ -346,9 +346,9 @@ namespace Fenmero.Connect
 		}
 		private string ExtractParam(byte[] btResult)
 		{
-            byte[] FileName = new byte[DataGlobal.TEXT_PARAM_SIZE];
-            PackStruct.MemCopy(btResult, DataGlobal.PROTO_SIZE, FileName, 0, DataGlobal.TEXT_PARAM_SIZE);
-			return CvtAnsiToString.Cvt(FileName);
+            byte[] ParamName = new byte[DataGlobal.TEXT_PARAM_SIZE];
+            PackStruct.MemCopy(btResult, DataGlobal.PROTO_SIZE, ParamName, 0, DataGlobal.TEXT_PARAM_SIZE);
+			return CvtAnsiToString.Cvt(ParamName);
 		}
 		private byte[] GetParam(ProtoFld pRes, byte[] btResult)
 		{
@@ -365,7 +365,6 @@ namespace Fenmero.Connect
 			if(requestedValue.ToUpper()=="SIZE")
 			{								
 				target = Global.m_cCommon[Global.GetSessionIndex()].m_session.m_sSize;
-                byte[] infoProto=pSendBack.ToByte();
                 BufRes = new byte[DataGlobal.PROTO_SIZE + target.Length + 1];
 			}
 			else if(target!=null)
@@ -392,28 +391,23 @@ namespace Fenmero.Connect
 
 				}
 
-                byte[] infoProto=pSendBack.ToByte();
-
                 BufRes = new byte[DataGlobal.PROTO_SIZE + target.Length + 1];
 			}
 			// 'Go Client'
 			else if(requestedValue.ToUpper()=="VER")
 			{								
 				target = Assembly.GetExecutingAssembly().GetName().Version.ToString();
-                byte[] infoProto=pSendBack.ToByte();
                 BufRes = new byte[DataGlobal.PROTO_SIZE + target.Length + 1];
             }
     	    else if(requestedValue.ToUpper()=="DLG" && Global.m_cCommon[Global.GetSessionIndex()].m_session.m_bSmallDevice)
 			{
 				// We need some parameter
                 target = "asppda.d";
-                byte[] infoProto=pSendBack.ToByte();
                 BufRes = new byte[DataGlobal.PROTO_SIZE + target.Length + 1];
 			}
 			else if(requestedValue.ToUpper()=="CURWIDTH")
 			{
                 target = Global.m_cCommon[Global.GetSessionIndex()].m_session.m_nPhoneWidth.ToString();
-                byte[] infoProto=pSendBack.ToByte();
                 BufRes = new byte[DataGlobal.PROTO_SIZE + target.Length + 1];
             }
 			// bad request
@@ -552,8 +546,7 @@ namespace Fenmero.Connect
 				
 				Global.m_cCommon[Global.GetSessionIndex()].m_session.SetErrorString(m_sError);
 
-				Exception excp=new Exception(m_sError);
-				throw excp;
+				throw new Exception(m_sError);
             }
 			else if(pRes.nOpCode==(short)BLOCKTYPE.BLCK_MSGBOX)
 			{
@@ -601,9 +594,7 @@ namespace Fenmero.Connect
 
         private byte[] HandleBlockCall(byte[] btRecv)
         {
-            byte[] btSend = null;
-            btSend = ParseBlockCall(btRecv);
-            return btSend;
+            return ParseBlockCall(btRecv);
         }
 
         private void ThreadSleep()
@@ -678,7 +669,7 @@ namespace Fenmero.Connect
                   Global.m_cCommon[nServer].m_log.ErrorString(e.Message + " (Socketfel:" + e.ErrorCode + ")");
 
                 // Autoutloggning @ 20 minuter
-                if (m_wtstime.Diff() >= 20)
+                if (m_wtstime.Diff() >= Generic.FENMERO_CONNECTION_TIMEOUT)
                     MakeErr(nErrF, "Du är automatiskt utloggad.", m_sServer, m_nPort);
                 else
                 {
