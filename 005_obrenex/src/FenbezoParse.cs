@@ -336,13 +336,13 @@ namespace obrenex
                   INPUTTag itag=new INPUTTag(tag,sectionTag[tagLevel-1].index);
                   if ((itag.isHidden() && itag.isDatafield()) || itag.isValueDatafield())
                   {
-                    Query.addParNoDuplDataFromIx("fenmero.RETFIELD",itag.setname(),sectionTag[tagLevel-1].getreadrecords());
+                    Query.addParNoDuplDataFromIx("fenmero.RETFIELD",itag.sname(),sectionTag[tagLevel-1].getreadrecords());
                   }
-                  else if ("$12214".Equals(itag.setname()))
+                  else if ("$12214".Equals(itag.sname()))
                   {
-                    Query.addParNoDuplDataFromIx("fenmero.RETFIELD",itag.setname(),sectionTag[tagLevel-1].getreadrecords());
+                    Query.addParNoDuplDataFromIx("fenmero.RETFIELD",itag.sname(),sectionTag[tagLevel-1].getreadrecords());
                   }
-                  if (itag.isSrcDatafield() && !itag.srcDataField().Equals(itag.setname()))
+                  if (itag.isSrcDatafield() && !itag.srcDataField().Equals(itag.sname()))
                   {
                     Query.addParNoDuplDataFromIx("fenmero.RETFIELD",itag.srcDataField(),sectionTag[tagLevel-1].getreadrecords());
                   }
@@ -742,12 +742,12 @@ namespace obrenex
                   {
                     if (itag.isValueDatafield())
                     {
-                      itag.setvalue(Reply.findinRecord(itag.setname(),sectionTag[tagLevel-1].index));
+                      itag.setvalue(Reply.findinRecord(itag.sname(),sectionTag[tagLevel-1].index));
                     }
                   }
                   else  if (itag.isDatafield())
                   {
-                    itag.setvalue(Reply.findinRecord(itag.setname(),sectionTag[tagLevel-1].index));
+                    itag.setvalue(Reply.findinRecord(itag.sname(),sectionTag[tagLevel-1].index));
                   }
                   if (itag.isSrcDatafield())
                   {

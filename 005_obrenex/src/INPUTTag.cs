@@ -85,7 +85,7 @@ namespace obrenex {
              public String stype(){
                     return type;
              }
-             public String setname(){
+             public String sname(){
                     return name;
              }
              public String svalue(){
