@@ -20,8 +20,8 @@ namespace obrenex
 		public const int LESS = 3;
 		public const int GREATER_OR_EQUAL = 4;
 		public const int LESS_OR_EQUAL = 5;
-		public const int StartsWith = 6;
-		public const int EndsWith = 7;
+		public const int STARTS_WITH = 6;
+		public const int ENDS_WITH = 7;
 		public const int CONTAINS = 8;
 		public const int EMPTY = 9;
 		public const int NOT_EMPTY = 10;
@@ -998,11 +998,11 @@ namespace obrenex
 			}
 			else if (Op.ToLower().Equals("startswith"))
 			{
-				return StartsWith;
+				return STARTS_WITH;
 			}
 			else if (Op.ToLower().Equals("endswith"))
 			{
-				return EndsWith;
+				return ENDS_WITH;
 			}
 			else if (Op.ToLower().Equals("contains"))
 			{
@@ -1188,9 +1188,9 @@ namespace obrenex
 						return (Val1.ToLower()).CompareTo(ValCompareTo.ToLower()) <= 0;
 					}
 					return tmpRes;
-				case IFTag.StartsWith:
+				case IFTag.STARTS_WITH:
 					return (Val1.ToLower()).StartsWith(ValCompareTo.ToLower());
-				case IFTag.EndsWith:
+				case IFTag.ENDS_WITH:
 					return (Val1.ToLower()).EndsWith(ValCompareTo.ToLower());
 				case IFTag.CONTAINS:
 					return (Val1.ToLower()).IndexOf(ValCompareTo.ToLower()) >= 0;
@@ -1387,9 +1387,9 @@ namespace obrenex
 						return (Val1.ToLower()).CompareTo(ValCompareTo.ToLower()) <= 0;
 					}
 					return tmpRes;
-				case IFTag.StartsWith:
+				case IFTag.STARTS_WITH:
 					return (Val1.ToLower()).StartsWith(ValCompareTo.ToLower());
-				case IFTag.EndsWith:
+				case IFTag.ENDS_WITH:
 					return (Val1.ToLower()).EndsWith(ValCompareTo.ToLower());
 				case IFTag.CONTAINS:
 					return (Val1.ToLower()).IndexOf(ValCompareTo.ToLower()) >= 0;
