@@ -50,8 +50,7 @@ namespace obrenex
 		// detta är det ursprungliga värde IF satsen hade
 		private bool bIfOk;
 		private bool m_isScanPage;
-		public
-		bool m_inQuery;
+		public bool m_inQuery;
 
 		// added to or/and -query for extra parameter to compare with well
 		private bool m_isS_P;
@@ -1454,7 +1453,7 @@ namespace obrenex
 			{
 				switch (wc[wc_i])
 				{
-					case '\u002a': // Check all possibilities
+					case '*': // Check all possibilities
 						wc_i = wc_i + 1; // * yelds true right away
 						while (sp_i < n_sp)
 						{
@@ -1479,7 +1478,7 @@ namespace obrenex
 				} // switch
 			} // while
 
-			while ((wc_i < n_wc) && (wc[wc_i] == '\u002a'))
+			while ((wc_i < n_wc) && (wc[wc_i] == '*'))
 			{
 				wc_i = wc_i + 1;
 			} // while
@@ -1626,7 +1625,7 @@ namespace obrenex
 								sbSearch.Append(' ');
 							}
 							break;
-						case '\u0022':
+						case '"':
 							if (InString)
 							{ // it was the last '"'
 							  // do search
