@@ -1046,7 +1046,6 @@ namespace obrenex
 			int opnum = OpNum(op);
 			bool tmpRes;
 			// 091108 needed for <if name="" op="evendiv" -value="2">
-			int temp;
 			int temp1;
 
 			switch (opnum)
@@ -1200,8 +1199,7 @@ namespace obrenex
 				case IFTag.EVEN:
 					try
 					{
-						temp = System.Convert.ToInt32(Val1);
-						temp1 = temp;
+						temp1 = System.Convert.ToInt32(Val1);
 					} // try
 					catch (System.Exception)
 					{
@@ -1211,8 +1209,7 @@ namespace obrenex
 				case IFTag.ODD:
 					try
 					{
-						temp = System.Convert.ToInt32(Val1);
-						temp1 = temp;
+						temp1 = System.Convert.ToInt32(Val1);
 					} // try
 					catch (System.Exception)
 					{
@@ -1245,7 +1242,6 @@ namespace obrenex
 			int opnum = OpNum(op);
 			bool tmpRes;
 			// 091108 needed for <if name="" op="evendiv" -value="2">
-			int temp;
 			int temp1;
 
 			switch (opnum)
@@ -1399,8 +1395,7 @@ namespace obrenex
 				case IFTag.EVEN:
 					try
 					{
-						temp = System.Convert.ToInt32(Val1);
-						temp1 = temp;
+						temp1 = System.Convert.ToInt32(Val1);
 					} // try
 					catch (System.Exception)
 					{
@@ -1410,8 +1405,7 @@ namespace obrenex
 				case IFTag.ODD:
 					try
 					{
-						temp = System.Convert.ToInt32(Val1);
-						temp1 = temp;
+						temp1 = System.Convert.ToInt32(Val1);
 					} // try
 					catch (System.Exception)
 					{
@@ -1442,11 +1436,10 @@ namespace obrenex
 
 		private bool wildcard(string sp, string wc)
 		{
-			int wc_i = 0, n_wc, m;
+			int wc_i = 0, n_wc;
 			int sp_i = 0, n_sp;
 
-			m = sp.Length;
-			n_sp = m;
+			n_sp = sp.Length;
 			n_wc = wc.Length;
 
 			while ((sp_i < n_sp) && (wc_i < n_wc))
@@ -1497,9 +1490,8 @@ namespace obrenex
 		private int compareAdvanced(string Val1, int iOp, string ValCompareTo)
 		{
 			bool WordFound;
-			int op = iOp;
 
-			switch (op)
+			switch (iOp)
 			{
 				case '+':
 					// Now check for existence
