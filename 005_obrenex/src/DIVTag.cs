@@ -501,9 +501,7 @@ namespace obrenex
                 }
             }
 
-            string sResult = sb.ToString();
-
-            return sResult;
+            return sb.ToString();
         }
     }
 }

@@ -494,8 +494,7 @@
 						break;
 				}
 			}
-			String retStr = retStrBuff.ToString();
-			return retStr;
+			return retStrBuff.ToString();
 		}
 	}
 }

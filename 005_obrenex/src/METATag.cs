@@ -578,7 +578,6 @@ namespace obrenex
             StringBuilder outstring = new StringBuilder();
             int i;
             char c;
-            String returnstring;
 
             for (i = 0; i < instring.Length; i++)
             {
@@ -622,8 +621,7 @@ namespace obrenex
                         break;
                 }
             }
-            returnstring = outstring.ToString();
-            return (returnstring);
+            return outstring.ToString();
         }
     }
 }
