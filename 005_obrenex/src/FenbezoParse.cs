@@ -183,25 +183,25 @@ namespace obrenex
       HttpContext.Current.Trace.Write("scanPage()");
       while((c=instring.read()) != -1)
       {
-        if (c == (int)'<' || c == iDI || c == (int)'[') //36=$  60=<
+        if (c == '<' || c == iDI || c == '[') //36=$  60=<
         {
           iFirst = instring.read(); //32 = ' '
           if (iFirst != 32)
           {
             if (bWml)
             {
-              if (c == iDI && (char)iFirst == '(')
+              if (c == iDI && iFirst == '(')
               {
                 continue;  //Hopp över wml/wmlscript
               }
-              if (c == iDI && (char)iFirst == iDI) //Hopp över wml/wmlscript
+              if (c == iDI && iFirst == iDI) //Hopp över wml/wmlscript
               {
                 iFirst = instring.read();
               }
             }
             try
             {
-              if (c == (int)'<')
+              if (c == '<')
               {
                 tag = scanTag(iFirst,instring);
                 if (If_Level > 0)
@@ -408,7 +408,7 @@ namespace obrenex
                     ht.toQuery();
                 }
               }
-              else if (c == (int)'[')
+              else if (c == '[')
               {
                 tag = scanTagBracket(iFirst,instring);
                 if (tag.StartsWith("[$") && tagLevel > 0)
@@ -457,14 +457,14 @@ namespace obrenex
         string tt;
         while((c=instring.read()) != -1)
         {
-          if (c == (int)'<' || c == iDI || c == (int)'[') //36=$  60=<
+          if (c == '<' || c == iDI || c == '[') //36=$  60=<
           {
             iFirst = instring.read(); //32 = ' '
             if (iFirst != 32)
             {
               if (bWml)
               {
-                if (c == iDI && iFirst == (int)'(')
+                if (c == iDI && iFirst == '(')
                 {
                   Print((char)c);
                   Print((char)iFirst);
@@ -475,7 +475,7 @@ namespace obrenex
                   iFirst = instring.read();
                 }
               }
-              if (c == (int)'<')
+              if (c == '<')
               {
                 tag = scanTag(iFirst,instring);
                 if (ifLevel > 0)
@@ -907,7 +907,7 @@ namespace obrenex
                   Print(tag);
                 }
               }
-              else if (c == (int)'[')  //Sista delen av parsningen
+              else if (c == '[')  //Sista delen av parsningen
               {
                 tag = scanTagBracket(iFirst,instring);
                 if (tag.StartsWith("['"))
@@ -1059,9 +1059,9 @@ namespace obrenex
       while((c=instring.read()) != -1)
       {
         buf.Append((char)c);
-        if (c == (int)'<')
+        if (c == '<')
           inPar++;
-        if (c == (int)'>')
+        if (c == '>')
         {
           inPar--;
           if (inPar == 0)
@@ -1112,9 +1112,9 @@ namespace obrenex
       while((c=instring.read()) != -1)
       {
         buf.Append((char)c);
-        if (c == (int)'[')
+        if (c == '[')
           inPar++;
-        if (c == (int)']')
+        if (c == ']')
         {
           inPar--;
           if (inPar == 0)
@@ -1322,7 +1322,7 @@ namespace obrenex
       }
       if (bOK)
       {
-        m_out.Write((char)c);
+        m_out.Write(c);
       }
     }
 
