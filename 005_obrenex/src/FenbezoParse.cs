@@ -1351,8 +1351,8 @@ namespace obrenex
          }
          else
          {
-           Encoding iso88591 = Encoding.GetEncoding(1252);
-           buffer.Append(iso88591.GetString(slice,0,readLength));
+           Encoding cp1252 = Encoding.GetEncoding(1252);
+           buffer.Append(cp1252.GetString(slice,0,readLength));
          }
        }
        return buffer.ToString();
@@ -1378,8 +1378,8 @@ namespace obrenex
          }
          else
          {
-           Encoding iso88591 = Encoding.GetEncoding(1252);
-           buffer.Append(iso88591.GetString(slice,0,readLength));
+           Encoding cp1252 = Encoding.GetEncoding(1252);
+           buffer.Append(cp1252.GetString(slice,0,readLength));
          }
        }
        return buffer.ToString();
