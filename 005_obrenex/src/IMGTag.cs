@@ -186,7 +186,7 @@ namespace obrenex
 
 		private string partWithValue(string part, string value) {
 			char c;
-			int removed = -1, i = -1;;
+			int removed = -1, i = -1;
 			StringBuilder rc = new StringBuilder(100);
 			if (value == null || part.IndexOf('$') == -1) return part;
 
@@ -203,7 +203,7 @@ namespace obrenex
 		
 		private string partWithValue(string part, string[] value) {
 			char c;
-			int removed = -1, i = -1;;
+			int removed = -1, i = -1;
 			StringBuilder rc = new StringBuilder(100);
 			if (value == null || part.IndexOf('$') == -1) return part;
 
