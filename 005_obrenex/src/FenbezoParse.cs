@@ -238,8 +238,7 @@ namespace obrenex
                     }
                     else
                     {
-                      int ival = sectionTag[tagLevel].count;
-                      Query.addPar("fenmero.COUNT",ival.ToString());
+                      Query.addPar("fenmero.COUNT",sectionTag[tagLevel].count.ToString());
                     }
 
                     Query.addPar("fenmero.BETA",sectionTag[tagLevel].sBeta);
@@ -1246,8 +1245,7 @@ namespace obrenex
         }
         if (hLang.ContainsKey(sQ))
         {
-          string s=hLang[sQ].ToString();
-          return s;
+          return hLang[sQ].ToString();
         }
         else
           return orig;
