@@ -205,8 +205,7 @@ namespace obrenex {
             //----------------------------------------------------
             public void characters(char[] ch, int start, int length)
             {
-            	String cbuff = new String(ch).Substring(start, length);
-                m_charBuff.Append(cbuff);
+                m_charBuff.Append(new String(ch).Substring(start, length));
             }
        }
 }
