@@ -183,25 +183,25 @@ namespace obrenex
       HttpContext.Current.Trace.Write("scanPage()");
       while((c=instring.read()) != -1)
       {
-        if (c == (int)'<' || c == iDI || c == (int)'[') //36=$  60=<
+        if (c == '<' || c == iDI || c == '[') //36=$  60=<
         {
           iFirst = instring.read(); //32 = ' '
           if (iFirst != 32)
           {
             if (bWml)
             {
-              if (c == iDI && (char)iFirst == '(')
+              if (c == iDI && iFirst == '(')
               {
                 continue;  //Hopp över wml/wmlscript
               }
-              if (c == iDI && (char)iFirst == iDI) //Hopp över wml/wmlscript
+              if (c == iDI && iFirst == iDI) //Hopp över wml/wmlscript
               {
                 iFirst = instring.read();
               }
             }
             try
             {
-              if (c == (int)'<')
+              if (c == '<')
               {
                 tag = scanTag(iFirst,instring);
                 if (If_Level > 0)
@@ -238,8 +238,7 @@ namespace obrenex
                     }
                     else
                     {
-                      int ival = sectionTag[tagLevel].count;
-                      Query.addPar("fenmero.COUNT",ival.ToString());
+                      Query.addPar("fenmero.COUNT",sectionTag[tagLevel].count.ToString());
                     }
 
                     Query.addPar("fenmero.BETA",sectionTag[tagLevel].sBeta);
@@ -336,13 +335,13 @@ namespace obrenex
                   INPUTTag itag=new INPUTTag(tag,sectionTag[tagLevel-1].index);
                   if ((itag.isHidden() && itag.isDatafield()) || itag.isValueDatafield())
                   {
-                    Query.addParNoDuplDataFromIx("fenmero.RETFIELD",itag.setname(),sectionTag[tagLevel-1].getreadrecords());
+                    Query.addParNoDuplDataFromIx("fenmero.RETFIELD",itag.sname(),sectionTag[tagLevel-1].getreadrecords());
                   }
-                  else if ("$12214".Equals(itag.setname()))
+                  else if ("$12214".Equals(itag.sname()))
                   {
-                    Query.addParNoDuplDataFromIx("fenmero.RETFIELD",itag.setname(),sectionTag[tagLevel-1].getreadrecords());
+                    Query.addParNoDuplDataFromIx("fenmero.RETFIELD",itag.sname(),sectionTag[tagLevel-1].getreadrecords());
                   }
-                  if (itag.isSrcDatafield() && !itag.srcDataField().Equals(itag.setname()))
+                  if (itag.isSrcDatafield() && !itag.srcDataField().Equals(itag.sname()))
                   {
                     Query.addParNoDuplDataFromIx("fenmero.RETFIELD",itag.srcDataField(),sectionTag[tagLevel-1].getreadrecords());
                   }
@@ -408,7 +407,7 @@ namespace obrenex
                     ht.toQuery();
                 }
               }
-              else if (c == (int)'[')
+              else if (c == '[')
               {
                 tag = scanTagBracket(iFirst,instring);
                 if (tag.StartsWith("[$") && tagLevel > 0)
@@ -457,14 +456,14 @@ namespace obrenex
         string tt;
         while((c=instring.read()) != -1)
         {
-          if (c == (int)'<' || c == iDI || c == (int)'[') //36=$  60=<
+          if (c == '<' || c == iDI || c == '[') //36=$  60=<
           {
             iFirst = instring.read(); //32 = ' '
             if (iFirst != 32)
             {
               if (bWml)
               {
-                if (c == iDI && iFirst == (int)'(')
+                if (c == iDI && iFirst == '(')
                 {
                   Print((char)c);
                   Print((char)iFirst);
@@ -475,7 +474,7 @@ namespace obrenex
                   iFirst = instring.read();
                 }
               }
-              if (c == (int)'<')
+              if (c == '<')
               {
                 tag = scanTag(iFirst,instring);
                 if (ifLevel > 0)
@@ -742,12 +741,12 @@ namespace obrenex
                   {
                     if (itag.isValueDatafield())
                     {
-                      itag.setvalue(Reply.findinRecord(itag.setname(),sectionTag[tagLevel-1].index));
+                      itag.setvalue(Reply.findinRecord(itag.sname(),sectionTag[tagLevel-1].index));
                     }
                   }
                   else  if (itag.isDatafield())
                   {
-                    itag.setvalue(Reply.findinRecord(itag.setname(),sectionTag[tagLevel-1].index));
+                    itag.setvalue(Reply.findinRecord(itag.sname(),sectionTag[tagLevel-1].index));
                   }
                   if (itag.isSrcDatafield())
                   {
@@ -907,7 +906,7 @@ namespace obrenex
                   Print(tag);
                 }
               }
-              else if (c == (int)'[')  //Sista delen av parsningen
+              else if (c == '[')  //Sista delen av parsningen
               {
                 tag = scanTagBracket(iFirst,instring);
                 if (tag.StartsWith("['"))
@@ -1059,9 +1058,9 @@ namespace obrenex
       while((c=instring.read()) != -1)
       {
         buf.Append((char)c);
-        if (c == (int)'<')
+        if (c == '<')
           inPar++;
-        if (c == (int)'>')
+        if (c == '>')
         {
           inPar--;
           if (inPar == 0)
@@ -1112,9 +1111,9 @@ namespace obrenex
       while((c=instring.read()) != -1)
       {
         buf.Append((char)c);
-        if (c == (int)'[')
+        if (c == '[')
           inPar++;
-        if (c == (int)']')
+        if (c == ']')
         {
           inPar--;
           if (inPar == 0)
@@ -1246,8 +1245,7 @@ namespace obrenex
         }
         if (hLang.ContainsKey(sQ))
         {
-          string s=hLang[sQ].ToString();
-          return s;
+          return hLang[sQ].ToString();
         }
         else
           return orig;
@@ -1322,7 +1320,7 @@ namespace obrenex
       }
       if (bOK)
       {
-        m_out.Write((char)c);
+        m_out.Write(c);
       }
     }
 
@@ -1351,8 +1349,8 @@ namespace obrenex
          }
          else
          {
-           Encoding iso88591 = Encoding.GetEncoding(1252);
-           buffer.Append(iso88591.GetString(slice,0,readLength));
+           Encoding cp1252 = Encoding.GetEncoding(1252);
+           buffer.Append(cp1252.GetString(slice,0,readLength));
          }
        }
        return buffer.ToString();
@@ -1378,8 +1376,8 @@ namespace obrenex
          }
          else
          {
-           Encoding iso88591 = Encoding.GetEncoding(1252);
-           buffer.Append(iso88591.GetString(slice,0,readLength));
+           Encoding cp1252 = Encoding.GetEncoding(1252);
+           buffer.Append(cp1252.GetString(slice,0,readLength));
          }
        }
        return buffer.ToString();

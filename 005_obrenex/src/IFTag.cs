@@ -20,8 +20,8 @@ namespace obrenex
 		public const int LESS = 3;
 		public const int GREATER_OR_EQUAL = 4;
 		public const int LESS_OR_EQUAL = 5;
-		public const int StartsWith = 6;
-		public const int EndsWith = 7;
+		public const int STARTS_WITH = 6;
+		public const int ENDS_WITH = 7;
 		public const int CONTAINS = 8;
 		public const int EMPTY = 9;
 		public const int NOT_EMPTY = 10;
@@ -50,8 +50,7 @@ namespace obrenex
 		// detta är det ursprungliga värde IF satsen hade
 		private bool bIfOk;
 		private bool m_isScanPage;
-		public
-		bool m_inQuery;
+		public bool m_inQuery;
 
 		// added to or/and -query for extra parameter to compare with well
 		private bool m_isS_P;
@@ -998,11 +997,11 @@ namespace obrenex
 			}
 			else if (Op.ToLower().Equals("startswith"))
 			{
-				return StartsWith;
+				return STARTS_WITH;
 			}
 			else if (Op.ToLower().Equals("endswith"))
 			{
-				return EndsWith;
+				return ENDS_WITH;
 			}
 			else if (Op.ToLower().Equals("contains"))
 			{
@@ -1047,7 +1046,6 @@ namespace obrenex
 			int opnum = OpNum(op);
 			bool tmpRes;
 			// 091108 needed for <if name="" op="evendiv" -value="2">
-			int temp;
 			int temp1;
 
 			switch (opnum)
@@ -1188,9 +1186,9 @@ namespace obrenex
 						return (Val1.ToLower()).CompareTo(ValCompareTo.ToLower()) <= 0;
 					}
 					return tmpRes;
-				case IFTag.StartsWith:
+				case IFTag.STARTS_WITH:
 					return (Val1.ToLower()).StartsWith(ValCompareTo.ToLower());
-				case IFTag.EndsWith:
+				case IFTag.ENDS_WITH:
 					return (Val1.ToLower()).EndsWith(ValCompareTo.ToLower());
 				case IFTag.CONTAINS:
 					return (Val1.ToLower()).IndexOf(ValCompareTo.ToLower()) >= 0;
@@ -1201,8 +1199,7 @@ namespace obrenex
 				case IFTag.EVEN:
 					try
 					{
-						temp = System.Convert.ToInt32(Val1);
-						temp1 = temp;
+						temp1 = System.Convert.ToInt32(Val1);
 					} // try
 					catch (System.Exception)
 					{
@@ -1212,8 +1209,7 @@ namespace obrenex
 				case IFTag.ODD:
 					try
 					{
-						temp = System.Convert.ToInt32(Val1);
-						temp1 = temp;
+						temp1 = System.Convert.ToInt32(Val1);
 					} // try
 					catch (System.Exception)
 					{
@@ -1246,7 +1242,6 @@ namespace obrenex
 			int opnum = OpNum(op);
 			bool tmpRes;
 			// 091108 needed for <if name="" op="evendiv" -value="2">
-			int temp;
 			int temp1;
 
 			switch (opnum)
@@ -1387,9 +1382,9 @@ namespace obrenex
 						return (Val1.ToLower()).CompareTo(ValCompareTo.ToLower()) <= 0;
 					}
 					return tmpRes;
-				case IFTag.StartsWith:
+				case IFTag.STARTS_WITH:
 					return (Val1.ToLower()).StartsWith(ValCompareTo.ToLower());
-				case IFTag.EndsWith:
+				case IFTag.ENDS_WITH:
 					return (Val1.ToLower()).EndsWith(ValCompareTo.ToLower());
 				case IFTag.CONTAINS:
 					return (Val1.ToLower()).IndexOf(ValCompareTo.ToLower()) >= 0;
@@ -1400,8 +1395,7 @@ namespace obrenex
 				case IFTag.EVEN:
 					try
 					{
-						temp = System.Convert.ToInt32(Val1);
-						temp1 = temp;
+						temp1 = System.Convert.ToInt32(Val1);
 					} // try
 					catch (System.Exception)
 					{
@@ -1411,8 +1405,7 @@ namespace obrenex
 				case IFTag.ODD:
 					try
 					{
-						temp = System.Convert.ToInt32(Val1);
-						temp1 = temp;
+						temp1 = System.Convert.ToInt32(Val1);
 					} // try
 					catch (System.Exception)
 					{
@@ -1443,18 +1436,17 @@ namespace obrenex
 
 		private bool wildcard(string sp, string wc)
 		{
-			int wc_i = 0, n_wc, m;
+			int wc_i = 0, n_wc;
 			int sp_i = 0, n_sp;
 
-			m = sp.Length;
-			n_sp = m;
+			n_sp = sp.Length;
 			n_wc = wc.Length;
 
 			while ((sp_i < n_sp) && (wc_i < n_wc))
 			{
 				switch (wc[wc_i])
 				{
-					case '\u002a': // Check all possibilities
+					case '*': // Check all possibilities
 						wc_i = wc_i + 1; // * yelds true right away
 						while (sp_i < n_sp)
 						{
@@ -1479,7 +1471,7 @@ namespace obrenex
 				} // switch
 			} // while
 
-			while ((wc_i < n_wc) && (wc[wc_i] == '\u002a'))
+			while ((wc_i < n_wc) && (wc[wc_i] == '*'))
 			{
 				wc_i = wc_i + 1;
 			} // while
@@ -1498,9 +1490,8 @@ namespace obrenex
 		private int compareAdvanced(string Val1, int iOp, string ValCompareTo)
 		{
 			bool WordFound;
-			int op = iOp;
 
-			switch (op)
+			switch (iOp)
 			{
 				case '+':
 					// Now check for existence
@@ -1626,7 +1617,7 @@ namespace obrenex
 								sbSearch.Append(' ');
 							}
 							break;
-						case '\u0022':
+						case '"':
 							if (InString)
 							{ // it was the last '"'
 							  // do search
