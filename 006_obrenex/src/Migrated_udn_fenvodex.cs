@@ -392,7 +392,7 @@ namespace obrenex
 					}
 
 					// sends to host
-					if(!sendPacket(uSock.m_Socket, uSock.m_OutStream, OutPacket, 1, InPacket.find("fenmero.PAGE")))
+					if(!sendPacket(uSock.m_Socket, uSock.m_OutStream, OutPacket, FenbezoData.QUERY, InPacket.find("fenmero.PAGE")))
 					{
 						if(isDT)
 							uLog.Log("X", "Error sendPacket for Debitech payment report. DT id:"+OutPacket.find("$DT_NR"));
@@ -432,13 +432,13 @@ namespace obrenex
 				{
 					switch(Reply.getType())
 					{
-						case 3: //timeout
+						case FenbezoReply.TIMEOUT:
 							Trace.Write("TIMEOUT");
 							uLog.Log("TIMEOUT");
 							ShowErrorMessage("902", Reply, toClient, sHostUrl, m_sRoot, "sys_stat", InPacket.find("fenmero.PAGE"), m_sHomedir, par, lang, bWml);
 							return;
 
-						case 4: //error
+						case FenbezoReply.ERROR:
 							Trace.Write("ERROR");
 							uLog.Log("ERROR");
 							ShowErrorMessage("901", Reply, toClient, sHostUrl, m_sRoot, "sys_stat", InPacket.find("fenmero.PAGE"), m_sHomedir, par, lang, bWml);
