@@ -836,7 +836,7 @@ namespace obrenex
 
 				for (i=0; lang_tmp.Length > i; i++)
 				{
-					s = lang_tmp[i].ToString().Trim();
+					s = lang_tmp[i].Trim();
 
 					int index = s.IndexOf("=");
 					if (index== -1 || s.StartsWith("//") || s.Length==0)
@@ -1299,7 +1299,7 @@ namespace obrenex
 			//create binding listener
 			if(Session["sv.fenbezo.listener"]==null)
 			{
-				BindingListener bl = new BindingListener((udn_fenvodex)this, iMode, 0);
+				BindingListener bl = new BindingListener(this, iMode, 0);
 			
 				Session["sv.fenbezo.listener"] = bl;
 			}
@@ -1424,7 +1424,7 @@ namespace obrenex
 				
 				try 
 				{
-					OutStream.Write(outgoing.ToString());
+					OutStream.Write(outgoing);
 					OutStream.Flush();
 				}
 				catch(System.IO.IOException e) 
@@ -1543,7 +1543,7 @@ namespace obrenex
 						}
 						else 
 						{
-							incoming = incoming.Substring(8, Convert.ToInt32(bytesRead)-8);
+							incoming = incoming.Substring(8, bytesRead-8);
 						}
 					
 						s = incoming;
@@ -1566,7 +1566,7 @@ namespace obrenex
 							}
 					
 							incoming = encoding.GetString(incomingByte);
-							incoming = incoming.Substring(0, Convert.ToInt32(bytesRead));
+							incoming = incoming.Substring(0, bytesRead);
 
 							s = s + incoming;
 					
