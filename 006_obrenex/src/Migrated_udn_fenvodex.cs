@@ -1103,9 +1103,7 @@ namespace obrenex
 		{
 			SessionRegister sessreg = Global.sessionReg;
 
-			bool hasExpired = (!sessreg.containsSession(Session.SessionID)) || sessreg.hasExpired(Session.SessionID,Session.Timeout);
-
-			return hasExpired;
+			return (!sessreg.containsSession(Session.SessionID)) || sessreg.hasExpired(Session.SessionID,Session.Timeout);
 		}
 
 		protected  bool thisSession()
@@ -1307,9 +1305,7 @@ namespace obrenex
 
 		private string encodeLineBreaks(string message)
 		{
-			string response = message;
-
-			return response;
+			return message;
 		}
 
 		private string decryptLogin(string instring)
@@ -1597,9 +1593,8 @@ namespace obrenex
 				}
 
 				uLog.Log("D", "******Reply ("+page+") **************************************************");
-				string s2 = s;
 				uLog.Log("D", s);
-				uLog.Log("D", s2);
+				uLog.Log("D", s);
         
 				return s;
 			}
