@@ -1312,11 +1312,11 @@ namespace obrenex
 		{
 			StringBuilder tmps = new StringBuilder();
 
-			int out_Renamed;
+			int charCode;
     
 			for(int jj=0; jj<instring.Length; jj++)
 			{
-				out_Renamed = instring[jj];
+				charCode = instring[jj];
     
 				if(instring.Length>(jj+5) && instring[jj]== '&' && instring[(jj+1)] == '#' && instring[jj+5] == ';')
 				{
@@ -1325,7 +1325,7 @@ namespace obrenex
 				}
 				else
 				{
-					tmps.Append((char)out_Renamed);
+					tmps.Append((char)charCode);
 				}
 			}
     
@@ -1612,13 +1612,13 @@ namespace obrenex
 			try
 			{		
 				Response.ContentType = "text/html";		
-				TextWriter out_Renamed = Response.Output;
+				TextWriter toClient = Response.Output;
 
 				//get parameters			
 				string myError = Request.Params.Get("page");
 		
-				out_Renamed.Flush();
-				out_Renamed.Close();
+				toClient.Flush();
+				toClient.Close();
 
 				errorpage.Visible = true;
 				errorpage.Text=HttpUtility.HtmlEncode(myError);
