@@ -392,7 +392,7 @@ namespace obrenex
 					}
 
 					// sends to host
-					if(!sendPacket(uSock.m_Socket, uSock.m_OutStream, OutPacket, 1, InPacket.find("fenmero.PAGE")))
+					if(!sendPacket(uSock.m_Socket, uSock.m_OutStream, OutPacket, FenbezoData.QUERY, InPacket.find("fenmero.PAGE")))
 					{
 						if(isDT)
 							uLog.Log("X", "Error sendPacket for Debitech payment report. DT id:"+OutPacket.find("$DT_NR"));
@@ -432,13 +432,13 @@ namespace obrenex
 				{
 					switch(Reply.getType())
 					{
-						case 3: //timeout
+						case FenbezoReply.TIMEOUT:
 							Trace.Write("TIMEOUT");
 							uLog.Log("TIMEOUT");
 							ShowErrorMessage("902", Reply, toClient, sHostUrl, m_sRoot, "sys_stat", InPacket.find("fenmero.PAGE"), m_sHomedir, par, lang, bWml);
 							return;
 
-						case 4: //error
+						case FenbezoReply.ERROR:
 							Trace.Write("ERROR");
 							uLog.Log("ERROR");
 							ShowErrorMessage("901", Reply, toClient, sHostUrl, m_sRoot, "sys_stat", InPacket.find("fenmero.PAGE"), m_sHomedir, par, lang, bWml);
@@ -836,7 +836,7 @@ namespace obrenex
 
 				for (i=0; lang_tmp.Length > i; i++)
 				{
-					s = lang_tmp[i].ToString().Trim();
+					s = lang_tmp[i].Trim();
 
 					int index = s.IndexOf("=");
 					if (index== -1 || s.StartsWith("//") || s.Length==0)
@@ -1103,9 +1103,7 @@ namespace obrenex
 		{
 			SessionRegister sessreg = Global.sessionReg;
 
-			bool hasExpired = (!sessreg.containsSession(Session.SessionID)) || sessreg.hasExpired(Session.SessionID,Session.Timeout);
-
-			return hasExpired;
+			return (!sessreg.containsSession(Session.SessionID)) || sessreg.hasExpired(Session.SessionID,Session.Timeout);
 		}
 
 		protected  bool thisSession()
@@ -1299,7 +1297,7 @@ namespace obrenex
 			//create binding listener
 			if(Session["sv.fenbezo.listener"]==null)
 			{
-				BindingListener bl = new BindingListener((udn_fenvodex)this, iMode, 0);
+				BindingListener bl = new BindingListener(this, iMode, 0);
 			
 				Session["sv.fenbezo.listener"] = bl;
 			}
@@ -1307,20 +1305,18 @@ namespace obrenex
 
 		private string encodeLineBreaks(string message)
 		{
-			string response = message;
-
-			return response;
+			return message;
 		}
 
 		private string decryptLogin(string instring)
 		{
 			StringBuilder tmps = new StringBuilder();
 
-			int out_Renamed;
+			int charCode;
     
 			for(int jj=0; jj<instring.Length; jj++)
 			{
-				out_Renamed = instring[jj];
+				charCode = instring[jj];
     
 				if(instring.Length>(jj+5) && instring[jj]== '&' && instring[(jj+1)] == '#' && instring[jj+5] == ';')
 				{
@@ -1329,7 +1325,7 @@ namespace obrenex
 				}
 				else
 				{
-					tmps.Append((char)out_Renamed);
+					tmps.Append((char)charCode);
 				}
 			}
     
@@ -1424,7 +1420,7 @@ namespace obrenex
 				
 				try 
 				{
-					OutStream.Write(outgoing.ToString());
+					OutStream.Write(outgoing);
 					OutStream.Flush();
 				}
 				catch(System.IO.IOException e) 
@@ -1543,7 +1539,7 @@ namespace obrenex
 						}
 						else 
 						{
-							incoming = incoming.Substring(8, Convert.ToInt32(bytesRead)-8);
+							incoming = incoming.Substring(8, bytesRead-8);
 						}
 					
 						s = incoming;
@@ -1566,7 +1562,7 @@ namespace obrenex
 							}
 					
 							incoming = encoding.GetString(incomingByte);
-							incoming = incoming.Substring(0, Convert.ToInt32(bytesRead));
+							incoming = incoming.Substring(0, bytesRead);
 
 							s = s + incoming;
 					
@@ -1597,9 +1593,8 @@ namespace obrenex
 				}
 
 				uLog.Log("D", "******Reply ("+page+") **************************************************");
-				string s2 = s;
 				uLog.Log("D", s);
-				uLog.Log("D", s2);
+				uLog.Log("D", s);
         
 				return s;
 			}
@@ -1617,13 +1612,13 @@ namespace obrenex
 			try
 			{		
 				Response.ContentType = "text/html";		
-				TextWriter out_Renamed = Response.Output;
+				TextWriter toClient = Response.Output;
 
 				//get parameters			
 				string myError = Request.Params.Get("page");
 		
-				out_Renamed.Flush();
-				out_Renamed.Close();
+				toClient.Flush();
+				toClient.Close();
 
 				errorpage.Visible = true;
 				errorpage.Text=HttpUtility.HtmlEncode(myError);
