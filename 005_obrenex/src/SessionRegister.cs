@@ -1,53 +1,99 @@
 using System;
 using System.Collections;
-using System.Threading;
 using System.Web;
-using obrenex;
-/// <summary>
-/// Summary description for SessionRegister.
-/// </summary>
-public class SessionRegister
+using System.Web.Security;
+using System.Runtime.CompilerServices;
+
+namespace obrenex
 {
-  static public UniLog uLog;
-  public Hashtable m_sessionRegister;
-  public Hashtable retryList;
-  public Thread maintainRetriesThread;
+    /*------------------------- SessionRegister -----------------------------*/
+    /// <summary>
+    /// This class implements functionality to help users handling sessions between the client
+    /// and the ios server. A session contains communication contexts.
+    /// To make the communication interchangable without the user having to specify a sesion identifer
+    /// a session identifier is provided by the <code>FenbezoData</code> class, also called the
+    /// client data object. See that class for more details.
+    /// </summary>   
+    public class SessionRegister
+    {
+        public Hashtable reg;
+        public SessionRegister()
+        {
+            reg = new Hashtable();
+        }
 
-  public SessionRegister()
-  {
-    m_sessionRegister = new Hashtable();
-    retryList = new Hashtable();
-  }
+        public SessionRegister(int initialCapacity)
+        {
+            reg = new Hashtable(initialCapacity);
+        }
 
-  public void removeSession(string sessionId)
-  {
-    m_sessionRegister.Remove(sessionId);
-  }
+        [MethodImplAttribute(MethodImplOptions.Synchronized)]
+        public void addSession(String id, DateTime starttime)
+        {
+            reg.Add(id, starttime);
+        }
 
-  public void registerSession(string sessionId, udn_fenvodex us)
-  {
-    m_sessionRegister.Add(sessionId, us);
-  }
+        [MethodImplAttribute(MethodImplOptions.Synchronized)]
+        public void addSession(udn_fenvodex up, String id, DateTime starttime)
+        {
+            reg.Add(id, starttime);
+            reg.Add(id + "udn_fenvodex", up);
+        }
 
-  public void registerSession(string sessionId, obrenex.udn_fenvodex_support us)
-  {
-    m_sessionRegister.Add(sessionId, us);
-  }
+        [MethodImplAttribute(MethodImplOptions.Synchronized)]
+        public void removeSession(String id)
+        {
+            reg.Remove(id + "udn_fenvodex");
+            reg.Remove(id);
+        }
 
-  public Boolean sessionRegistered(string sessionId)
-	{
-    return m_sessionRegister.ContainsKey(sessionId);		
-	}
-  
-  public udn_fenvodex getSession_udn_fenvodex(string sessionId)
-  {
-    udn_fenvodex result = (udn_fenvodex)m_sessionRegister[sessionId];
-    return result;
-  }
+        [MethodImplAttribute(MethodImplOptions.Synchronized)]
+        public udn_fenvodex getSession_udn_fenvodex(String id)
+        {
+            return (udn_fenvodex)reg[id + "udn_fenvodex"];
+        }
 
-  public obrenex.udn_fenvodex_support getSession_udn_fenvodex_support(string sessionId)
-	{
-	  obrenex.udn_fenvodex_support result = (obrenex.udn_fenvodex_support)m_sessionRegister[sessionId];
-	  return result;
-	}
-} //end SessionRegister
+        [MethodImplAttribute(MethodImplOptions.Synchronized)]
+        public bool containsSession(String id)
+        {
+            return reg.ContainsKey(id);
+        }
+
+        [MethodImplAttribute(MethodImplOptions.Synchronized)]
+        public DateTime getCreationTime(String sessid)
+        {
+            return (DateTime)reg[sessid];
+        }
+
+        [MethodImplAttribute(MethodImplOptions.Synchronized)]
+        public ICollection sessIds()
+        {
+            return reg.Keys;
+        }
+        [MethodImplAttribute(MethodImplOptions.Synchronized)]
+        public bool hasExpired(String sessid, int timeout)
+        {
+            try
+            {
+                if (!containsSession(sessid))
+                {
+                    return true;
+                }
+                else if (((DateTime)reg[sessid]).AddMinutes(timeout) < DateTime.Now)
+                {
+                    removeSession(sessid);
+                    return true;
+                }
+                else
+                {
+                    return false;
+                }
+            }
+            catch (Exception e)
+            {
+                udn_fenvodex.uLog.Log("X", "Fel i sessionsregistret. " + e.Message);
+                return true;
+            }
+        }
+    }
+}
