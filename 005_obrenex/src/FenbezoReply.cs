@@ -58,7 +58,7 @@ namespace obrenex
 		*/
 		public void setPacketERROR()
 		{
-			m_Packet = 4+SEP;
+			m_Packet = ERROR+SEP;
 		}
 
 		/**
@@ -92,7 +92,7 @@ namespace obrenex
 					case ERROR:
 						for(; arPacket.Length>par; par++)
 						{
-							pPar = arPacket[par].ToString();
+							pPar = arPacket[par];
 							if (pPar.StartsWith("fenmero.XMLLAYOUT")) continue;	// We will never process XMLLAYOUT
                             addPar(pPar);
 						}
@@ -408,7 +408,7 @@ namespace obrenex
 					StringBuilder sb5							= new StringBuilder(variable.Length+12);
 					for (int j=0; j<variable.Length; j++)
 					{
-						int    e										= (int)variable[j];
+						int    e										= variable[j];
 						if (e == '&' && j + 6<=variable.Length &&
 							variable.Substring(j, j+6-j).Equals("&quot;"))  {
 							sb5.Append("&quot;"); 
@@ -440,9 +440,9 @@ namespace obrenex
 					bool bok										= false;
 					for (int j=0; j<variable.Length; j++)
 					{
-						int  e											= (int)variable[j];
-						if (e == '<' || e == (int)139 ) bok = true;
-						else if (e == '>' || e == (int)155) bok = false;
+						int  e											= variable[j];
+						if (e == '<' || e == 139 ) bok = true;
+						else if (e == '>' || e == 155) bok = false;
 							
 						if (e == 10 || e == 13) 
 						{
@@ -458,7 +458,7 @@ namespace obrenex
 							j	+=5;
 							continue;
 						}
-						if (e == (int)'[' && j + 6<variable.Length &&
+						if (e == '[' && j + 6<variable.Length &&
 							variable.Substring(j , j+7-j).Equals("[!ubr!]"))  {
 							j	+=6;
 							continue;
@@ -473,9 +473,9 @@ namespace obrenex
 					bool bok										= false;
 					for (int j=0; j<variable.Length; j++)
 					{
-						int  e											= (int)variable[j];
-						if (e == '<' || e == (int)139 ) bok = true;
-						else if (e == '>' || e == (int)155) bok = false;
+						int  e											= variable[j];
+						if (e == '<' || e == 139 ) bok = true;
+						else if (e == '>' || e == 155) bok = false;
 							
 						if (e == 10 || e == 13) 
 						{
