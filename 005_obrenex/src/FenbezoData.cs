@@ -140,7 +140,6 @@ namespace obrenex
 								int charCount;
 								String hitta = "fenmero.END=" + SEP;
 								charCount = Convert.ToInt32(find("fenmero.SIZE"));
-								int ichar = Convert.ToInt32 (charCount);
 								int epos = m_Packet.LastIndexOf (hitta);
 								int dataChecksum;
 								int fenmeroChecksum = 0;
@@ -151,21 +150,20 @@ namespace obrenex
 								catch 
 								{
 								}
-								int iwtsChecksum = Convert.ToInt32(fenmeroChecksum);
 								if (epos > 0)
 								{
 									strtPos = epos + hitta.Length;
-									if (iwtsChecksum != 0)
+									if (fenmeroChecksum != 0)
 									{
 										dataChecksum = 0;
-										for (int i = strtPos; i < strtPos + ichar; i++)
+										for (int i = strtPos; i < strtPos + charCount; i++)
 										{
 											dataChecksum += m_Packet[i];
 										}
 									}
 									else
 										dataChecksum = 0;
-									if (iwtsChecksum == dataChecksum || iwtsChecksum == 0)
+									if (fenmeroChecksum == dataChecksum || fenmeroChecksum == 0)
 									{
 										try
 										{
@@ -190,7 +188,7 @@ namespace obrenex
 									else
 										udn_fenvodex.uLog.Log("X", "Checksum error: file="+FILENAME + 
 											"Checksum=" + dataChecksum +
-											"Given checksum=" + iwtsChecksum);
+											"Given checksum=" + fenmeroChecksum);
 								}
 							}
 							else
