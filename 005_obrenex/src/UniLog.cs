@@ -107,12 +107,8 @@ namespace obrenex
 		{
 				if (!m_bLog || m_iLog == 0)
 						return;
-				DateTime datum;
-				datum = new DateTime();
-				datum = System.Convert.ToDateTime(System.DateTime.Now);
-				DateTime datum2;
-				datum2= new DateTime();
-				datum2 = System.Convert.ToDateTime(System.DateTime.Now);
+				DateTime datum = System.DateTime.Now;
+				DateTime datum2 = System.DateTime.Now;
 
 				StreamWriter w = null;
 				lock (lockLog)
@@ -128,9 +124,7 @@ namespace obrenex
 
 				if ((m_iLog & 2)!=0)
 				{
-					System.IO.TextWriter dD;
-					dD=System.Console.Error;
-					dD.WriteLine(datum.ToString()+" "+datum2.ToString()+" >"+sText+"<");
+					System.Console.Error.WriteLine(datum.ToString()+" "+datum2.ToString()+" >"+sText+"<");
 				}
 		
 		} //end Log(String)
