@@ -76,31 +76,31 @@ namespace obrenex
         /// </summary>
         private int GetNewPort(bool terminateFault)
         {
-            int intError = 0;
+            int newPort = 0;
             try
             {
                 TcpClient trySocket = new TcpClient(m_Host, m_Port);
                 trySocket.SendTimeout = m_iSocketTimeout;
                 NetworkStream tryInStream;
                 tryInStream = trySocket.GetStream();
-                intError = receiveNewPort(tryInStream);
-                us_gen.uLog.Log("new port=" + Convert.ToString(intError));
+                newPort = receiveNewPort(tryInStream);
+                us_gen.uLog.Log("new port=" + Convert.ToString(newPort));
 
                 tryInStream.Close();
                 trySocket.Close();
 
-                if (intError == 0)
+                if (newPort == 0)
                     us_gen.uLog.Log("S", "Multiengine: FENMERO returned a zero Port");
             }
             catch (System.IO.IOException e)
             {
                 if (terminateFault)
-                    us_gen.uLog.Log("X", "Could not attach to host, shutting down: (Host=" + m_Host + " Port=" + intError + ") " + e.Message);
-                intError = 0;
+                    us_gen.uLog.Log("X", "Could not attach to host, shutting down: (Host=" + m_Host + " Port=" + newPort + ") " + e.Message);
+                newPort = 0;
             }
 
-            us_gen.uLog.Log("D", "GenAttach engin port nr: " + intError);
-            return (intError);
+            us_gen.uLog.Log("D", "GenAttach engin port nr: " + newPort);
+            return (newPort);
         }
 
         private bool attachHost(bool terminateFault)
