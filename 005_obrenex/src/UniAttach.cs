@@ -271,7 +271,7 @@ namespace obrenex {
                     if( m_KeepConnected){// kontakta FENMERO med global socket
                         System.IO.Stream InStream = m_GlobalSocket.GetStream();
 			System.IO.Stream OutStream = m_GlobalSocket.GetStream();
-                        String szOutput = System.Convert.ToString("CMD:P     ");
+                        String szOutput = "CMD:P     ";
                         byte[] output = System.Text.Encoding.UTF8.GetBytes(szOutput);
                         try{
                             OutStream.Write(output, 0, szOutput.Length);
@@ -457,7 +457,7 @@ namespace obrenex {
                     szOutput = System.Text.Encoding.UTF8.GetString(input1);
                     return Convert.ToInt32(szOutput);
                 }else{
-                    szOutput = Convert.ToString("CMD:P     ");
+                    szOutput = "CMD:P     ";
                     byte[] output = System.Text.Encoding.UTF8.GetBytes(szOutput);
                     OutStream.Write(output, 0, szOutput.Length);
 

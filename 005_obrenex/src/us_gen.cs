@@ -461,7 +461,7 @@ namespace obrenex
                         if (endmes < 0) {
                             chunk = chunk.Substring(8);
                         } else {
-                            chunk = chunk.Substring(8, System.Convert.ToInt32(bytesRead) - 8);
+                            chunk = chunk.Substring(8, bytesRead - 8);
                         }
                         incoming = chunk;
                         iBytesread = bytesRead - 8;
@@ -476,7 +476,7 @@ namespace obrenex
                                 bytesRead = iStream.Read(data, 0, 8193);
                                 if (bytesRead > 0) {
                                     chunk = enc.GetString(data);
-                                    chunk = chunk.Substring(0, System.Convert.ToInt32(bytesRead));
+                                    chunk = chunk.Substring(0, bytesRead);
                                     incoming = incoming + chunk;
                                     iBytesread = iBytesread + bytesRead;
                                     if (iBytesread == lengthINT - 8) {
@@ -952,7 +952,7 @@ namespace obrenex
                 int indexPos;
 
                 for (int i1 = 0; s1.Length > i1; i1++) {
-                    s = s1[i1].ToString().Trim();
+                    s = s1[i1].Trim();
                     if ((indexPos = s.IndexOf("=")) == -1 || s.StartsWith("//")) {
                         continue;
                     }

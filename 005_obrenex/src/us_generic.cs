@@ -69,7 +69,7 @@ namespace obrenex
 			    iLen = System.Int32.Parse(sBuf.Substring(1,7));
 			    if (iPos<0)
 			    	sBuf = sBuf.Substring(8);  //get rid of header
-			    else sBuf= sBuf.Substring(8,System.Convert.ToInt32(iRead)-8);
+			    else sBuf= sBuf.Substring(8,iRead-8);
 			    sBufWork=sBuf;
 			    totalread=iRead-8;
 			    if (iRead == iLen) breadfull = true;
@@ -81,7 +81,7 @@ namespace obrenex
 				    	iRead = reader.Read(bufferArr,0, 8193);
 				    	if (iRead <=0) return("ERROR"); 
 				   		sBuf=swedStr.GetString(bufferArr);
-						sBuf=sBuf.Substring(0,System.Convert.ToInt32(iRead)); //get rid of the extra spaces 
+						sBuf=sBuf.Substring(0,iRead); //get rid of the extra spaces 
 					    sBufWork+=sBuf;
 				    	totalread+=iRead;
 				    	if (totalread==(iLen-8)) breadfull=true;
