@@ -71,13 +71,11 @@ namespace obrenex
 		{
 			if (m_Packet != null)
 			{
-				string workArray;
 				String pPar = "";
 				System.Text.StringBuilder sb= new System.Text.StringBuilder();
 				sb.Append(m_Packet);
 
-				workArray		= m_Packet;
-				string[] arPacket	= workArray.Split((char)1);
+				string[] arPacket	= m_Packet.Split((char)1);
 				for (int a=0; arPacket.Length>a; a++) {
 					sb.Append(arPacket[a]);
 				}

@@ -343,7 +343,6 @@ namespace obrenex {
                 System.Net.Sockets.TcpClient tcpc = new System.Net.Sockets.TcpClient(m_Host2, m_Port2);
                 tcpc.SendTimeout=m_iSocketTimeout;
 		System.Net.Sockets.NetworkStream INs = tcpc.GetStream();
-                System.Net.Sockets.NetworkStream OUTs = tcpc.GetStream();
                 iPortNr = receiveNewPort1(INs);
                 INs.Close();tcpc.Close();
 

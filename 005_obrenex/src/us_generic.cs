@@ -58,13 +58,11 @@ namespace obrenex
 			try {
 			    bufferArr = new byte[8193];
 			    iRead = reader.Read(bufferArr,0, 8193);
-			    System.Text.Encoding inStr = new  System.Text.UTF8Encoding();
 			    System.Text.Encoding swedStr= System.Text.Encoding.GetEncoding(1252);
 			    if (iRead==0) return("ERROR");
 		    	
 			    sBuf = swedStr.GetString(bufferArr);
-		    	int iPos=sBuf.Length;
-		    	iPos=sBuf.IndexOf("\x00",0);
+		    	int iPos=sBuf.IndexOf("\x00",0);
 			    cFunction = sBuf[0];  
 			    iLen = System.Int32.Parse(sBuf.Substring(1,7));
 			    if (iPos<0)
