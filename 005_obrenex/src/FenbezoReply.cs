@@ -58,7 +58,7 @@ namespace obrenex
 		*/
 		public void setPacketERROR()
 		{
-			m_Packet = 4+SEP;
+			m_Packet = ERROR+SEP;
 		}
 
 		/**
@@ -71,13 +71,11 @@ namespace obrenex
 		{
 			if (m_Packet != null)
 			{
-				string workArray;
 				String pPar = "";
 				System.Text.StringBuilder sb= new System.Text.StringBuilder();
 				sb.Append(m_Packet);
 
-				workArray		= m_Packet;
-				string[] arPacket	= workArray.Split((char)1);
+				string[] arPacket	= m_Packet.Split((char)1);
 				for (int a=0; arPacket.Length>a; a++) {
 					sb.Append(arPacket[a]);
 				}
@@ -92,7 +90,7 @@ namespace obrenex
 					case ERROR:
 						for(; arPacket.Length>par; par++)
 						{
-							pPar = arPacket[par].ToString();
+							pPar = arPacket[par];
 							if (pPar.StartsWith("fenmero.XMLLAYOUT")) continue;	// We will never process XMLLAYOUT
                             addPar(pPar);
 						}
@@ -408,7 +406,7 @@ namespace obrenex
 					StringBuilder sb5							= new StringBuilder(variable.Length+12);
 					for (int j=0; j<variable.Length; j++)
 					{
-						int    e										= (int)variable[j];
+						int    e										= variable[j];
 						if (e == '&' && j + 6<=variable.Length &&
 							variable.Substring(j, j+6-j).Equals("&quot;"))  {
 							sb5.Append("&quot;"); 
@@ -440,9 +438,9 @@ namespace obrenex
 					bool bok										= false;
 					for (int j=0; j<variable.Length; j++)
 					{
-						int  e											= (int)variable[j];
-						if (e == '<' || e == (int)139 ) bok = true;
-						else if (e == '>' || e == (int)155) bok = false;
+						int  e											= variable[j];
+						if (e == '<' || e == 139 ) bok = true;
+						else if (e == '>' || e == 155) bok = false;
 							
 						if (e == 10 || e == 13) 
 						{
@@ -458,7 +456,7 @@ namespace obrenex
 							j	+=5;
 							continue;
 						}
-						if (e == (int)'[' && j + 6<variable.Length &&
+						if (e == '[' && j + 6<variable.Length &&
 							variable.Substring(j , j+7-j).Equals("[!ubr!]"))  {
 							j	+=6;
 							continue;
@@ -473,9 +471,9 @@ namespace obrenex
 					bool bok										= false;
 					for (int j=0; j<variable.Length; j++)
 					{
-						int  e											= (int)variable[j];
-						if (e == '<' || e == (int)139 ) bok = true;
-						else if (e == '>' || e == (int)155) bok = false;
+						int  e											= variable[j];
+						if (e == '<' || e == 139 ) bok = true;
+						else if (e == '>' || e == 155) bok = false;
 							
 						if (e == 10 || e == 13) 
 						{

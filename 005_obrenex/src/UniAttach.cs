@@ -271,7 +271,7 @@ namespace obrenex {
                     if( m_KeepConnected){// kontakta FENMERO med global socket
                         System.IO.Stream InStream = m_GlobalSocket.GetStream();
 			System.IO.Stream OutStream = m_GlobalSocket.GetStream();
-                        String szOutput = System.Convert.ToString("CMD:P     ");
+                        String szOutput = "CMD:P     ";
                         byte[] output = System.Text.Encoding.UTF8.GetBytes(szOutput);
                         try{
                             OutStream.Write(output, 0, szOutput.Length);
@@ -343,7 +343,6 @@ namespace obrenex {
                 System.Net.Sockets.TcpClient tcpc = new System.Net.Sockets.TcpClient(m_Host2, m_Port2);
                 tcpc.SendTimeout=m_iSocketTimeout;
 		System.Net.Sockets.NetworkStream INs = tcpc.GetStream();
-                System.Net.Sockets.NetworkStream OUTs = tcpc.GetStream();
                 iPortNr = receiveNewPort1(INs);
                 INs.Close();tcpc.Close();
 
@@ -457,7 +456,7 @@ namespace obrenex {
                     szOutput = System.Text.Encoding.UTF8.GetString(input1);
                     return Convert.ToInt32(szOutput);
                 }else{
-                    szOutput = Convert.ToString("CMD:P     ");
+                    szOutput = "CMD:P     ";
                     byte[] output = System.Text.Encoding.UTF8.GetBytes(szOutput);
                     OutStream.Write(output, 0, szOutput.Length);
 
