@@ -281,8 +281,7 @@ namespace obrenex
 
 		private string getstring(string Token)
 		{
-			string o			= Token.ToString();
-			return o;
+			return Token.ToString();
 		}
 
 		/**

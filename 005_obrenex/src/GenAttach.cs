@@ -145,9 +145,7 @@ namespace obrenex
                 Int32 bytes = InStream.Read(data, 0, data.Length);
 
                 String decode = System.Text.Encoding.ASCII.GetString(data, 0, bytes);
-                int up_port = Convert.ToInt32(decode);
-
-                return up_port;
+                return Convert.ToInt32(decode);
             }
             catch (System.IO.IOException e)
             {

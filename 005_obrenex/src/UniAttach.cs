@@ -481,9 +481,7 @@ namespace obrenex {
             byte[] input1 = new byte[100];
             int iLength = InStream.Read( input1, 0, input1.Length );
             string byteString = Encoding.ASCII.GetString( input1, 0, iLength ) ;            
-            int port=Convert.ToInt32(byteString);
-
-            return port;
+            return Convert.ToInt32(byteString);
           } catch(System.IO.IOException e) {
             udn_fenvodex.uLog.Log("X", "receiveNewPort: IOException " + e.Message);
             return 0;
