@@ -70,18 +70,18 @@ namespace Fenmero.MemOp
 			byte[] s1 = p.ToByte();
 			byte[] s2 = b.ToByte();
 
-			MemCopy(s1,0,s,0,16*5);
-			MemCopy(s2,0,s,16*5,1118);
+			MemCopy(s1,0,s,0,ProtoFld.STRUCT_SIZE);
+			MemCopy(s2,0,s,ProtoFld.STRUCT_SIZE,BootDesc.STRUCT_SIZE);
 
 			return s;
 		}
 
 		public byte[] MakeDisconnectPacket(ProtoFld p)
 		{
-			byte[] s = new byte[80];
+			byte[] s = new byte[ProtoFld.STRUCT_SIZE];
 			byte[] s1 = p.ToByte();
 
-			MemCopy(s1,0,s,0,16*5);
+			MemCopy(s1,0,s,0,ProtoFld.STRUCT_SIZE);
 
 			return s;
 		}
@@ -161,19 +161,19 @@ namespace Fenmero.MemOp
 				}
 			}
 
-			nSize += 5*16;
-			nSize += 4*3;
+			nSize += ProtoFld.STRUCT_SIZE;
+			nSize += Event.STRUCT_SIZE;
 			nSize += ControlData.STRUCT_SIZE * nModified;
 
 			byte[] btPro = new byte[nSize];
 
 			p.nOpCode = 5;
-			p.nUnionVar = p.nStructSize = 5*16;
+			p.nUnionVar = p.nStructSize = ProtoFld.STRUCT_SIZE;
 			p.nControls = nModified;
-			p.nOffsetControls = 5*16+12;
-			p.nOffsetTexts = 5*16+12 + i;
-			MemCopy(p.ToByte(),0,btPro,0,5*16);
-			MemCopy(e.ToByte(),0,btPro,5*16,4*3);
+			p.nOffsetControls = ProtoFld.STRUCT_SIZE+Event.STRUCT_SIZE;
+			p.nOffsetTexts = ProtoFld.STRUCT_SIZE+Event.STRUCT_SIZE + i;
+			MemCopy(p.ToByte(),0,btPro,0,ProtoFld.STRUCT_SIZE);
+			MemCopy(e.ToByte(),0,btPro,ProtoFld.STRUCT_SIZE,Event.STRUCT_SIZE);
 			MemCopy(btAllControls,0,btPro,p.nOffsetControls,
 				i);
 			MemCopy(btTexts,0,btPro,p.nOffsetTexts,nSizeData);
@@ -200,8 +200,8 @@ namespace Fenmero.MemOp
 		public Fenmero.Structs.LoadDesc ExtractLoadPacket(Fenmero.Structs.ProtoFld p, byte[] btSrc)
 		{
 			Fenmero.Structs.LoadDesc l = new Fenmero.Structs.LoadDesc();
-			byte[] bt = new byte[470];
-			MemCopy(btSrc,p.nExecCmd,bt,0,470);
+			byte[] bt = new byte[LoadDesc.STRUCT_SIZE];
+			MemCopy(btSrc,p.nExecCmd,bt,0,LoadDesc.STRUCT_SIZE);
 			l.FromByte(bt);
 			return l;
 		}
@@ -211,8 +211,8 @@ namespace Fenmero.MemOp
 			byte[] bt1 = p.ToByte();
 			byte[] bt2 = l.ToByte();
 
-			MemCopy(bt1,0,bt,0,5*16);
-			MemCopy(bt2,0,bt,5*16,470);
+			MemCopy(bt1,0,bt,0,ProtoFld.STRUCT_SIZE);
+			MemCopy(bt2,0,bt,ProtoFld.STRUCT_SIZE,LoadDesc.STRUCT_SIZE);
 
 			return bt;
 		}
@@ -229,12 +229,12 @@ namespace Fenmero.MemOp
 			Fenmero.Structs.ProtoFld krp,
 			byte[] btResult)
 		{
-			byte[] btWindowDesc = new byte[224];
+			byte[] btWindowDesc = new byte[WindowDesc.STRUCT_SIZE];
 			Fenmero.Structs.WindowDesc wD = new Fenmero.Structs.WindowDesc();
 
 			MemCopy(btResult,
 				krp.nUnionVar,
-				btWindowDesc, 0, 224);
+				btWindowDesc, 0, WindowDesc.STRUCT_SIZE);
 
 			wD.FromByte(btWindowDesc);
 
@@ -246,19 +246,19 @@ namespace Fenmero.MemOp
 			byte[] btResult)
 		{
 			Fenmero.Structs.FenmeroFont[] r = new Fenmero.Structs.FenmeroFont[krp.nFonts];
-			byte[] btFontDesc = new byte[38];
+			byte[] btFontDesc = new byte[FenmeroFont.STRUCT_SIZE];
 			int cnt= 0;
 
 			for(int i=0;i<krp.nFonts;i++)
 			{
 				MemCopy(btResult,
 				krp.nOffsetFonts+cnt,
-			btFontDesc, 0, 38);
+			btFontDesc, 0, FenmeroFont.STRUCT_SIZE);
 
 				Fenmero.Structs.FenmeroFont f = new Fenmero.Structs.FenmeroFont();
 				f.FromByte(btFontDesc);
 				r[i] = f;
-				cnt += 38;
+				cnt += FenmeroFont.STRUCT_SIZE;
 			}
 
 			return r;
@@ -272,19 +272,19 @@ namespace Fenmero.MemOp
 			Fenmero.Structs.FenmeroColor[] r = 
 				new Fenmero.Structs.FenmeroColor[krp.nColors];
 			byte[] btColorDesc = new byte[ 
-				1*4+1*2];
+				FenmeroColor.STRUCT_SIZE];
 			int cnt= 0;
 
 			for(int i=0;i<krp.nColors;i++)
 			{
 				MemCopy(btResult,
 					krp.nOffsetColors+cnt,
-					btColorDesc, 0, 1*4+1*2);
+					btColorDesc, 0, FenmeroColor.STRUCT_SIZE);
 
 				Fenmero.Structs.FenmeroColor wt = new Fenmero.Structs.FenmeroColor();
 				wt.FromByte(btColorDesc);
 				r[i] = wt;
-				cnt += 1*4+1*2;
+				cnt += FenmeroColor.STRUCT_SIZE;
 			}
 
 			return r;
@@ -297,7 +297,7 @@ namespace Fenmero.MemOp
 		{
 			Fenmero.Structs.FenmeroControl[] r = 
 				new Fenmero.Structs.FenmeroControl[krp.nControls];
-			byte[] btControlDesc = new byte[30];
+			byte[] btControlDesc = new byte[FenmeroControl.STRUCT_SIZE];
 			byte[] btControlTexts = null;
 			int cnt= 0;
 			int nTLen = btResult.Length - krp.nOffsetTexts;
@@ -312,12 +312,12 @@ namespace Fenmero.MemOp
 			{
 				MemCopy(btResult,
 					krp.nOffsetControls+cnt,
-					btControlDesc, 0, 30);
+					btControlDesc, 0, FenmeroControl.STRUCT_SIZE);
 
 				Fenmero.Structs.FenmeroControl wc = new Fenmero.Structs.FenmeroControl();
 				wc.FromByte(btControlDesc,btControlTexts);
 				r[i] = wc;
-				cnt += 30;
+				cnt += FenmeroControl.STRUCT_SIZE;
 			}
 
 			return r;
@@ -329,16 +329,16 @@ namespace Fenmero.MemOp
 		{
 			Fenmero.Structs.FenmeroGrid[] r = 
 				new Fenmero.Structs.FenmeroGrid[krp.nGridRows];
-			byte[] bt = new byte[61];
+			byte[] bt = new byte[FenmeroGrid.STRUCT_SIZE];
 			int cnt= 0;
 
 			for(int i=0;i<krp.nGridRows;i++)
 			{
 				MemCopy(btResult,
 					krp.nOffsetGridCtrl+cnt,
-					bt, 0, 61);
+					bt, 0, FenmeroGrid.STRUCT_SIZE);
 
-				cnt += 61;
+				cnt += FenmeroGrid.STRUCT_SIZE;
 
 				Fenmero.Structs.FenmeroGrid wg = new Fenmero.Structs.FenmeroGrid();
 				wg.FromByte(bt);
