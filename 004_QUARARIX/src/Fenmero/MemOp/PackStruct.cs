@@ -167,7 +167,7 @@ namespace Fenmero.MemOp
 
 			byte[] btPro = new byte[nSize];
 
-			p.nOpCode = 5;
+			p.nOpCode = ProtoFld.CODE_EXECEVENT;
 			p.nUnionVar = p.nStructSize = ProtoFld.STRUCT_SIZE;
 			p.nControls = nModified;
 			p.nOffsetControls = ProtoFld.STRUCT_SIZE+Event.STRUCT_SIZE;
